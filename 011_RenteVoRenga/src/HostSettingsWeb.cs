@@ -8,7 +8,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Aw.Common;
+using Velveren.Common;
 using Velveren.Import;
 using Velveren.Interface;
 using Velveren.Import.Renga;
@@ -1316,7 +1316,7 @@ public sealed class HostSettingsWeb : WebForm
             // published.
             if (Telemetry.PublishAuthSuccess(_broker, "Host", "desktop_loopback", "host_settings"))
             {
-                Aw.Common.ZigguratDesktopSession.Instance.RememberLastAuth("host_settings", "desktop_loopback");
+                Velveren.Common.ZigguratDesktopSession.Instance.RememberLastAuth("host_settings", "desktop_loopback");
             }
 
             PublishZigguratSessionChanged();

@@ -28,6 +28,7 @@ using Renga;
 using Action = System.Action;
 using Application = System.Windows.Forms.Application;
 using Message = Velveren.Interface.Message;
+using Color = System.Drawing.Color;
 using Timer = System.Threading.Timer;
 
 namespace RenteVo.Renga

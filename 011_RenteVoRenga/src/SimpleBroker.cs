@@ -7,6 +7,7 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Windows.Forms;
 using Velveren.Common;
+using Message = Velveren.Interface.Message;
 
 namespace RenteVo.Renga;
 

@@ -9,7 +9,7 @@ namespace Renga
     /// InternalCall tells the runtime not to expect a managed body.
     /// </summary>
     [ComImport, TypeIdentifier, Guid("EE71E77C-64BB-45A1-9311-9945C13A82DC")]
-    public interface IApplication
+    public partial interface IApplication
     {
         [DispId(4), MethodImpl(MethodImplOptions.InternalCall)]
         int GetMainWindowHandle();

@@ -144,9 +144,9 @@ internal static class ErrorStatSink
             var dot = rest.IndexOf('.');
             return dot > 0 ? rest[..dot] : rest;
         }
-        if (loggerName.StartsWith("Aw.Import", StringComparison.Ordinal))
+        if (loggerName.StartsWith("Velveren.Import", StringComparison.Ordinal))
             return "Import";
-        if (loggerName.StartsWith("Aw.Common", StringComparison.Ordinal))
+        if (loggerName.StartsWith("Velveren.Common", StringComparison.Ordinal))
             return "Common";
         return "Host";
     }

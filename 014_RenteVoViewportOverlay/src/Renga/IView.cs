@@ -24,12 +24,22 @@ namespace Renga
         ViewType_Assembly,
         ViewType_PipeSystem,
         ViewType_DuctSystem,
-        ViewType_ElectricalSystem
+        ViewType_ElectricalSystem,
+        ViewType_Model,
+        ViewType_Properties,
+        ViewType_Navisworks,
+        ViewType_BCF,
+        ViewType_Clash,
+        ViewType_Rules,
+        ViewType_Graph,
+        ViewType_ClassificationTree,
+        ViewType_Print,
+        ViewType_Task
     }
 
     [ComImport]
     [Guid("86AE7780-872D-421B-AEB4-A984A5A9AFC8"), TypeIdentifier]
-    public interface IView
+    public partial interface IView
     {
         /// <summary>
         /// This placeholder occupies the one vtable slot before Type, so the getter binds to the

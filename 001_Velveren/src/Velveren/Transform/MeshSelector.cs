@@ -143,7 +143,7 @@ namespace Velveren.Transform
             {
                 var rulesForCondition = config.rules.Where(p => condition.rules.Contains(p.id));
                 // A condition without rules admits every mesh of its categories.
-                if (rulesForCondition.Count() == 0) return (true, condition.material != null ? new Color(condition.material) : null);
+                if (rulesForCondition.Count() == 0) return (true, condition.material != null ? new Color(condition.material) : (Color?)null);
                 foreach (Rule rule in rulesForCondition)
                 {
                     allow = (false, null);
@@ -158,14 +158,14 @@ namespace Velveren.Transform
                         // A property the mesh lacks is skipped, so it neither passes nor fails the
                         // condition, unless the rule lists "undefined", which makes it pass.
                         if (!rule.value.Contains("undefined")) continue;
-                        allow = (true, condition.material != null ? new Color(condition.material) : null);
+                        allow = (true, condition.material != null ? new Color(condition.material) : (Color?)null);
                         continue;
                     }
                     // The values of one rule act as OR, and the rules of a condition act as AND:
                     // the first rule that fails rejects the condition.
                     foreach (string value in rule.value)
                     {
-                        var tmpAllow = (true, condition.material != null ? new Color(condition.material) : null);
+                        var tmpAllow = (true, condition.material != null ? new Color(condition.material) : (Color?)null);
                         // An unknown operand never matches, so the rule fails.
                         switch (rule.operand)
                         {

@@ -1,3 +1,4 @@
+using Velveren.Common;
 using Velveren.Config;
 using Velveren.Geometry;
 using Velveren.Interface;
@@ -17,7 +18,7 @@ using Triangle = Velveren.Geometry.Triangle;
 
 namespace Velveren.Import.Renga
 {
-    public class App : Velveren.Import.Renga.Base, IImport
+    public partial class App : Velveren.Import.Base, IImport
     {
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
 
@@ -1297,9 +1298,9 @@ namespace Velveren.Import.Renga
         /// </summary>
         /// <param name="meshId">id обьекта</param>
         /// <returns>список портов обьекта</returns>
-        public List<Port> GetPortsByMeshId(int meshId)
+        public List<Velveren.Geometry.Port> GetPortsByMeshId(int meshId)
         {
-            List<Port> ports = new List<Port>();
+            List<Velveren.Geometry.Port> ports = new List<Velveren.Geometry.Port>();
             var mo = renga.Project.Model.GetObjects().GetById(meshId);
             var objectWithPorts = mo as IObjectWithPorts;
             if (objectWithPorts != null)
@@ -1346,7 +1347,7 @@ namespace Velveren.Import.Renga
                     var devices = GetMeshesWithParamById(route.SelectMany(route => new int[] { route.SourceId, route.TargetId }).Distinct().ToList(), true, true);
                     DeviceTree dt = new DeviceTree(devices,
                         route,
-                        (mesh) => orderFields.Select(orderField => mesh.properties.SingleOrDefault(p => p.Name == orderField)?.Value?.ToString()).ToList()); // лямбда для получения ключа
+                        (mesh) => orderFields.Select(orderField => mesh.properties.SingleOrDefault(p => p.Name == orderField).Value?.ToString()).ToList()); // лямбда для получения ключа
                     dt.ColumnHeaders = orderFields;
                     boardsWithTargetIdAndPortIndex.Add((board.id, targetId, devices, route, dt, boardDaliMp4, targetPortIdex));
                 }

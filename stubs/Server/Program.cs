@@ -1,0 +1,410 @@
+// Stand-in for the project's servers: sign-in, cloud settings profiles, usage statistics, the
+// update manifest and installer files. One small HTTP server on 127.0.0.1 that keeps everything
+// in files of a data folder:
+//   server.json         the one local user (login, organizations, service codes), statistics key,
+//                       token lifetime; written with defaults on the first start
+//   sessions.json       signed-in sessions (tokens)
+//   profiles/<id>.json  cloud profiles
+//   statistics.jsonl    statistics rows, one per line
+//   installers/<channel>/manifest.json and the files it names, served as they are
+// Usage: mono LocalServer.exe <dataDir> [port]   (port defaults to 8790)
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace LocalServer
+{
+    internal static class Program
+    {
+        private static int Main(string[] args)
+        {
+            if (args.Length < 1)
+            {
+                Console.Error.WriteLine("usage: LocalServer.exe <dataDir> [port]");
+                return 2;
+            }
+            var server = new Server(Path.GetFullPath(args[0]));
+            var prefix = $"http://127.0.0.1:{(args.Length > 1 ? int.Parse(args[1]) : 8790)}/";
+            var listener = new HttpListener();
+            listener.Prefixes.Add(prefix);
+            listener.Start();
+            Console.WriteLine($"listening on {prefix}, data in {Path.GetFullPath(args[0])}");
+            while (true)
+                server.Handle(listener.GetContext());
+        }
+    }
+
+    internal sealed class Reply
+    {
+        public int Status;
+        public JToken Json;
+        public string FilePath;
+
+        public static Reply Ok(JToken json, int status = 200) => new Reply { Status = status, Json = json };
+
+        public static Reply Error(int status, string code, string message) =>
+            new Reply { Status = status, Json = new JObject { ["error"] = code, ["message"] = message } };
+    }
+
+    internal sealed class Server
+    {
+        private readonly string dir;
+        private readonly JObject config;
+        private readonly HashSet<string> nonces = new HashSet<string>();
+
+        public Server(string dataDir)
+        {
+            dir = dataDir;
+            Directory.CreateDirectory(dir);
+            var path = Path.Combine(dir, "server.json");
+            if (!File.Exists(path))
+            {
+                File.WriteAllText(path, new JObject
+                {
+                    ["user"] = new JObject
+                    {
+                        ["login"] = "local",
+                        ["displayName"] = "Локальный пользователь",
+                        ["organizations"] = new JArray(new JObject
+                        {
+                            ["organizationId"] = Guid.NewGuid().ToString("D"),
+                            ["name"] = "Локальная организация",
+                            ["role"] = "owner",
+                        }),
+                        ["serviceCodes"] = new JArray(),
+                    },
+                    ["statApiKey"] = "YOUR_API_KEY",
+                    ["tokenLifetimeMinutes"] = 60,
+                }.ToString());
+            }
+            config = (JObject)Parse(File.ReadAllText(path));
+        }
+
+        private JObject User => (JObject)config["user"];
+
+        private string Login => (string)User["login"];
+
+        private static JToken Parse(string json) =>
+            JsonConvert.DeserializeObject<JToken>(json, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
+
+        private static string Now() => DateTime.UtcNow.ToString("o");
+
+        public void Handle(HttpListenerContext ctx)
+        {
+            var req = ctx.Request;
+            Reply reply;
+            try
+            {
+                string body;
+                using (var reader = new StreamReader(req.InputStream, Encoding.UTF8)) body = reader.ReadToEnd();
+                reply = Route(req, body);
+            }
+            catch (Exception ex)
+            {
+                reply = Reply.Error(500, "server_error", ex.Message);
+            }
+            Console.WriteLine($"{req.HttpMethod} {req.RawUrl} -> {reply.Status}");
+
+            var res = ctx.Response;
+            res.StatusCode = reply.Status;
+            byte[] bytes = null;
+            if (reply.FilePath != null)
+            {
+                res.ContentType = reply.FilePath.EndsWith(".json", StringComparison.OrdinalIgnoreCase) ? "application/json" : "application/octet-stream";
+                bytes = File.ReadAllBytes(reply.FilePath);
+            }
+            else if (reply.Json != null)
+            {
+                res.ContentType = "application/json; charset=utf-8";
+                bytes = Encoding.UTF8.GetBytes(reply.Json.ToString(Formatting.None));
+            }
+            if (bytes != null)
+            {
+                res.ContentLength64 = bytes.Length;
+                res.OutputStream.Write(bytes, 0, bytes.Length);
+            }
+            res.Close();
+        }
+
+        private Reply Route(HttpListenerRequest req, string body)
+        {
+            var method = req.HttpMethod.ToUpperInvariant();
+            var seg = req.Url.AbsolutePath.Trim('/').Split('/').Select(Uri.UnescapeDataString).ToArray();
+            var path = string.Join("/", seg);
+
+            if (method == "GET" && path == "health") return Reply.Ok(new JObject { ["ok"] = true });
+            if (method == "POST" && path == "auth/desktop/login") return SignIn();
+            if (method == "POST" && path == "auth/refresh") return Refresh(body);
+            if (method == "GET" && path == "auth/me") return Me(req);
+            if (method == "POST" && path == "auth/logout") return SignOut(req);
+            if (method == "POST" && path == "statistic/stat/append") return StatAppend(req, body);
+            if (method == "GET" && path == "statistic/stat/rows") return StatRows();
+            if (method == "GET" && seg.Length >= 2 && seg[0] == "installers") return InstallerFile(seg.Skip(1).ToArray());
+            if (seg.Length >= 5 && seg[0] == "api" && seg[1] == "plugin-settings" && seg[4] == "profiles")
+            {
+                if (seg.Length == 7 && seg[6] == "promote" && method == "POST")
+                    return Promote(req, seg[2], seg[3], seg[5], body);
+                if (seg.Length <= 6)
+                    return Profiles(req, method, seg[2], seg[3], seg.Length == 6 ? seg[5] : null, body);
+            }
+            return Reply.Error(404, "not_found", "No such endpoint");
+        }
+
+        // ---------------- sign-in ----------------
+
+        private string SessionsPath => Path.Combine(dir, "sessions.json");
+
+        private JArray LoadSessions() => File.Exists(SessionsPath) ? (JArray)Parse(File.ReadAllText(SessionsPath)) : new JArray();
+
+        private void SaveSessions(JArray sessions) => File.WriteAllText(SessionsPath, sessions.ToString());
+
+        private static string NewToken()
+        {
+            var bytes = new byte[32];
+            using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(bytes);
+            return BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant();
+        }
+
+        private JObject IssueTokens(JArray sessions, string login)
+        {
+            var session = new JObject
+            {
+                ["login"] = login,
+                ["accessToken"] = NewToken(),
+                ["refreshToken"] = NewToken(),
+                ["expiresAt"] = DateTimeOffset.UtcNow.AddMinutes((int?)config["tokenLifetimeMinutes"] ?? 60).ToUnixTimeSeconds(),
+            };
+            sessions.Add(session);
+            SaveSessions(sessions);
+            return (JObject)session.DeepClone();
+        }
+
+        /// <summary>The one configured local user is signed in.</summary>
+        private Reply SignIn() => Reply.Ok(IssueTokens(LoadSessions(), Login));
+
+        private Reply Refresh(string body)
+        {
+            var refreshToken = (string)(Parse(body) as JObject)?["refreshToken"];
+            var sessions = LoadSessions();
+            var old = sessions.FirstOrDefault(s => !string.IsNullOrEmpty(refreshToken) && (string)s["refreshToken"] == refreshToken);
+            if (old == null) return Reply.Error(401, "unauthorized", "Unknown refresh token");
+            old.Remove();
+            return Reply.Ok(IssueTokens(sessions, (string)old["login"]));
+        }
+
+        /// <summary>Login of a valid bearer token, or null.</summary>
+        private string Authenticate(HttpListenerRequest req)
+        {
+            var header = req.Headers["Authorization"] ?? "";
+            if (!header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)) return null;
+            var token = header.Substring(7).Trim();
+            var session = LoadSessions().FirstOrDefault(s => (string)s["accessToken"] == token);
+            return session != null && (long)session["expiresAt"] > DateTimeOffset.UtcNow.ToUnixTimeSeconds()
+                ? (string)session["login"]
+                : null;
+        }
+
+        private Reply Me(HttpListenerRequest req)
+        {
+            if (Authenticate(req) == null) return Reply.Error(401, "unauthorized", "Sign in first");
+            var me = (JObject)User.DeepClone();
+            me["activeOrganizationId"] = me["activeOrganizationId"] ?? me["organizations"]?.FirstOrDefault()?["organizationId"];
+            return Reply.Ok(me);
+        }
+
+        private Reply SignOut(HttpListenerRequest req)
+        {
+            var token = (req.Headers["Authorization"] ?? "").Replace("Bearer ", "").Trim();
+            var sessions = LoadSessions();
+            foreach (var s in sessions.Where(s => (string)s["accessToken"] == token).ToList()) s.Remove();
+            SaveSessions(sessions);
+            return new Reply { Status = 204 };
+        }
+
+        private bool IsMember(Guid orgId) =>
+            User["organizations"]?.Any(o => Guid.TryParse((string)o["organizationId"], out var id) && id == orgId) == true;
+
+        // ---------------- cloud profiles ----------------
+
+        private string ProfilesDir => Path.Combine(dir, "profiles");
+
+        private JObject LoadProfile(string id) =>
+            Guid.TryParse(id, out var guid) && File.Exists(Path.Combine(ProfilesDir, guid.ToString("D") + ".json"))
+                ? (JObject)Parse(File.ReadAllText(Path.Combine(ProfilesDir, guid.ToString("D") + ".json")))
+                : null;
+
+        private void SaveProfile(JObject record)
+        {
+            Directory.CreateDirectory(ProfilesDir);
+            File.WriteAllText(Path.Combine(ProfilesDir, (string)record["id"] + ".json"), record.ToString());
+        }
+
+        private static JObject Summary(JObject record)
+        {
+            var summary = (JObject)record.DeepClone();
+            summary.Remove("body");
+            return summary;
+        }
+
+        private static Reply NotFound() => Reply.Error(404, "not_found", "Profile not found");
+
+        /// <summary>Fields of a posted envelope written into a record, with a new etag.</summary>
+        private static void Write(JObject record, JObject envelope)
+        {
+            record["displayName"] = (string)envelope["displayName"] ?? (string)record["displayName"] ?? "";
+            record["profileKind"] = (string)envelope["profileKind"] ?? (string)record["profileKind"];
+            record["schemaVersion"] = (int?)envelope["schemaVersion"] ?? (int?)record["schemaVersion"] ?? 1;
+            record["formatVersion"] = (int?)envelope["formatVersion"] ?? 1;
+            record["body"] = envelope["body"] as JObject ?? new JObject();
+            record["etag"] = Guid.NewGuid().ToString("N");
+            record["updatedAt"] = Now();
+        }
+
+        private Reply Profiles(HttpListenerRequest req, string method, string scope, string pluginId, string id, string body)
+        {
+            if (scope != "personal" && scope != "org" && scope != "community") return Reply.Error(404, "not_found", "Unknown scope");
+            var login = Authenticate(req);
+            if (login == null && !(scope == "community" && method == "GET")) return Reply.Error(401, "unauthorized", "Sign in first");
+            Guid? orgId = Guid.TryParse(req.QueryString["orgId"], out var org) ? org : (Guid?)null;
+            if (scope == "org" && (orgId == null || !IsMember(orgId.Value))) return Reply.Error(403, "forbidden", "Not a member of the organization");
+
+            bool Visible(JObject r) =>
+                (string)r["scope"] == scope && (string)r["pluginId"] == pluginId
+                && (scope != "personal" || (string)r["ownerLogin"] == login)
+                && (scope != "org" || (string)r["orgId"] == orgId?.ToString("D"));
+
+            if (id == null)
+            {
+                if (method == "GET")
+                {
+                    var kind = req.QueryString["kind"];
+                    var list = (Directory.Exists(ProfilesDir) ? Directory.GetFiles(ProfilesDir, "*.json") : Array.Empty<string>())
+                        .Select(f => (JObject)Parse(File.ReadAllText(f)))
+                        .Where(r => Visible(r) && (string.IsNullOrEmpty(kind) || (string)r["profileKind"] == kind))
+                        .OrderByDescending(r => (string)r["updatedAt"], StringComparer.Ordinal)
+                        .Select(Summary);
+                    return Reply.Ok(new JArray(list));
+                }
+                if (method == "POST")
+                {
+                    var record = new JObject
+                    {
+                        ["id"] = Guid.NewGuid().ToString("D"),
+                        ["scope"] = scope,
+                        ["orgId"] = orgId?.ToString("D"),
+                        ["pluginId"] = pluginId,
+                        ["ownerLogin"] = login,
+                        ["ownerDisplayName"] = (string)User["displayName"],
+                        ["createdAt"] = Now(),
+                    };
+                    Write(record, Parse(body) as JObject ?? new JObject());
+                    SaveProfile(record);
+                    return Reply.Ok(record, 201);
+                }
+                return Reply.Error(405, "method_not_allowed", method);
+            }
+
+            var existing = LoadProfile(id);
+            if (existing == null || !Visible(existing)) return NotFound();
+            if (method == "GET") return Reply.Ok(existing);
+            if (scope == "community" && (string)existing["ownerLogin"] != login) return Reply.Error(403, "forbidden", "Only the owner may change the profile");
+            if (method == "PUT")
+            {
+                var ifMatch = (req.Headers["If-Match"] ?? "").Trim().Trim('"');
+                if (ifMatch.Length > 0 && ifMatch != (string)existing["etag"]) return Reply.Error(412, "etag_mismatch", "Profile was changed by someone else");
+                Write(existing, Parse(body) as JObject ?? new JObject());
+                SaveProfile(existing);
+                return Reply.Ok(existing);
+            }
+            if (method == "DELETE")
+            {
+                File.Delete(Path.Combine(ProfilesDir, (string)existing["id"] + ".json"));
+                return new Reply { Status = 204 };
+            }
+            return Reply.Error(405, "method_not_allowed", method);
+        }
+
+        /// <summary>A personal profile copied (or moved) to an organization or the community.</summary>
+        private Reply Promote(HttpListenerRequest req, string scope, string pluginId, string id, string body)
+        {
+            var login = Authenticate(req);
+            if (login == null) return Reply.Error(401, "unauthorized", "Sign in first");
+            var source = LoadProfile(id);
+            if (scope != "personal" || source == null || (string)source["scope"] != "personal"
+                || (string)source["pluginId"] != pluginId || (string)source["ownerLogin"] != login) return NotFound();
+            var ifMatch = (req.Headers["If-Match"] ?? "").Trim().Trim('"');
+            if (ifMatch.Length > 0 && ifMatch != (string)source["etag"]) return Reply.Error(412, "etag_mismatch", "Profile was changed by someone else");
+
+            var request = Parse(body) as JObject ?? new JObject();
+            var target = (string)request["target"];
+            Guid? orgId = Guid.TryParse((string)request["orgId"], out var org) ? org : (Guid?)null;
+            if (target != "org" && target != "community") return Reply.Error(400, "bad_request", "target must be org or community");
+            if (target == "org" && (orgId == null || !IsMember(orgId.Value))) return Reply.Error(403, "forbidden", "Not a member of the organization");
+
+            var copy = (JObject)source.DeepClone();
+            copy["id"] = Guid.NewGuid().ToString("D");
+            copy["scope"] = target;
+            copy["orgId"] = target == "org" ? orgId?.ToString("D") : null;
+            copy["createdAt"] = Now();
+            copy["updatedAt"] = Now();
+            copy["etag"] = Guid.NewGuid().ToString("N");
+            SaveProfile(copy);
+            if ((string)request["mode"] == "move") File.Delete(Path.Combine(ProfilesDir, (string)source["id"] + ".json"));
+            return Reply.Ok(copy);
+        }
+
+        // ---------------- statistics ----------------
+
+        private string StatisticsPath => Path.Combine(dir, "statistics.jsonl");
+
+        private static string Hex(byte[] bytes) => BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant();
+
+        /// <summary>Rows signed as the plug-in's ApiSigner signs them: HMAC-SHA256 with the statistics key.</summary>
+        private Reply StatAppend(HttpListenerRequest req, string body)
+        {
+            var key = (string)config["statApiKey"] ?? "";
+            var timestamp = req.Headers["X-Timestamp"] ?? "";
+            var nonce = req.Headers["X-Nonce"] ?? "";
+            if (req.Headers["X-Api-Key"] != key) return Reply.Error(401, "unauthorized", "Unknown API key");
+            if (!long.TryParse(timestamp, out var ts) || Math.Abs(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - ts) > 300)
+                return Reply.Error(401, "unauthorized", "Stale timestamp");
+            if (nonce.Length == 0 || !nonces.Add(nonce)) return Reply.Error(401, "unauthorized", "Nonce reused");
+
+            string contentHash = "";
+            if (!string.IsNullOrEmpty(body))
+                using (var sha = SHA256.Create()) contentHash = Hex(sha.ComputeHash(Encoding.UTF8.GetBytes(body)));
+            var url = "http://" + req.Headers["Host"] + req.RawUrl;
+            var stringToSign = $"{req.HttpMethod.ToLowerInvariant()}\n{url}\n{timestamp}\n{nonce}\n{contentHash}";
+            string expected;
+            using (var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(key))) expected = Hex(hmac.ComputeHash(Encoding.UTF8.GetBytes(stringToSign)));
+            if (!string.Equals(expected, req.Headers["X-Signature"], StringComparison.OrdinalIgnoreCase))
+                return Reply.Error(401, "unauthorized", "Bad signature");
+
+            if (!(Parse(body) is JArray rows)) return Reply.Error(400, "bad_request", "A JSON array of rows is expected");
+            var lines = rows.OfType<JObject>().Select(r =>
+            {
+                r["receivedAt"] = Now();
+                return r.ToString(Formatting.None);
+            }).ToList();
+            File.AppendAllLines(StatisticsPath, lines);
+            return Reply.Ok(new JObject { ["appended"] = lines.Count });
+        }
+
+        private Reply StatRows() =>
+            Reply.Ok(new JArray((File.Exists(StatisticsPath) ? File.ReadAllLines(StatisticsPath) : Array.Empty<string>())
+                .Where(l => l.Trim().Length > 0).Select(Parse)));
+
+        // ---------------- update manifest and installer files ----------------
+
+        private Reply InstallerFile(string[] parts)
+        {
+            var root = Path.GetFullPath(Path.Combine(dir, "installers"));
+            var file = Path.GetFullPath(Path.Combine(new[] { root }.Concat(parts).ToArray()));
+            if (!file.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.Ordinal) || !File.Exists(file))
+                return Reply.Error(404, "not_found", "No such file");
+            return new Reply { Status = 200, FilePath = file };
+        }
+    }
+}
