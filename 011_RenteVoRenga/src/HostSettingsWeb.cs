@@ -17,6 +17,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NLog;
 using Renga;
+using Message = Velveren.Interface.Message;
 
 namespace RenteVo.Renga;
 

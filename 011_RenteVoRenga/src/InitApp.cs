@@ -29,6 +29,7 @@ using Action = System.Action;
 using Application = System.Windows.Forms.Application;
 using Message = Velveren.Interface.Message;
 using Color = System.Drawing.Color;
+using FlowDirection = System.Windows.Forms.FlowDirection;
 using Timer = System.Threading.Timer;
 
 namespace RenteVo.Renga

@@ -68,7 +68,7 @@ internal sealed class ThemeCloudSettingsHelper
         };
     }
 
-    public async Task<JArray> ListAsync(CancellationToken ct)
+    public async Task<JArray> ListAsync(CancellationToken ct = default)
     {
         // The login is read before the request, so ownership is judged against the session as it
         // was when listing began.
@@ -85,7 +85,7 @@ internal sealed class ThemeCloudSettingsHelper
         return outArr;
     }
 
-    public async Task<JObject> GetAsync(string profileId, CancellationToken ct)
+    public async Task<JObject> GetAsync(string profileId, CancellationToken ct = default)
     {
         // A non-GUID id fails here before any network call; in ColorsByIdAsync that exception is
         // caught and the id is simply skipped.
@@ -107,7 +107,7 @@ internal sealed class ThemeCloudSettingsHelper
     }
 
     /// <summary>Цвета тем сообщества по id (параллельный GET), сбой по одной записи не валит список.</summary>
-    public async Task<JObject> ColorsByIdAsync(IEnumerable<string>? profileIds, CancellationToken ct)
+    public async Task<JObject> ColorsByIdAsync(IEnumerable<string>? profileIds, CancellationToken ct = default)
     {
         // Ids are trimmed and deduplicated case-insensitively, so "ABC" and "abc " trigger one
         // request and only the first spelling becomes a key.
@@ -159,7 +159,7 @@ internal sealed class ThemeCloudSettingsHelper
         return outObj;
     }
 
-    public async Task<JObject> CreateAsync(string displayName, JObject colors, CancellationToken ct)
+    public async Task<JObject> CreateAsync(string displayName, JObject colors, CancellationToken ct = default)
     {
         EnsureLoggedIn();
         // A blank name falls back to a default one; unlike rename, the length is not limited here.
@@ -182,7 +182,7 @@ internal sealed class ThemeCloudSettingsHelper
         return Summary(saved, ZigguratDesktopSession.Instance.Snapshot.Login);
     }
 
-    public async Task<JObject> RenameAsync(string profileId, string displayName, CancellationToken ct)
+    public async Task<JObject> RenameAsync(string profileId, string displayName, CancellationToken ct = default)
     {
         EnsureLoggedIn();
         if (!Guid.TryParse(profileId, out var cloudId))
@@ -206,7 +206,7 @@ internal sealed class ThemeCloudSettingsHelper
         return await ReplaceAsync(cloudId, detail, name, body, ct).ConfigureAwait(false);
     }
 
-    public async Task<JObject> UpdateColorsAsync(string profileId, JObject colors, CancellationToken ct)
+    public async Task<JObject> UpdateColorsAsync(string profileId, JObject colors, CancellationToken ct = default)
     {
         EnsureLoggedIn();
         if (!Guid.TryParse(profileId, out var cloudId))
@@ -249,7 +249,7 @@ internal sealed class ThemeCloudSettingsHelper
         return Summary(updated, ZigguratDesktopSession.Instance.Snapshot.Login);
     }
 
-    public async Task DeleteAsync(string profileId, CancellationToken ct)
+    public async Task DeleteAsync(string profileId, CancellationToken ct = default)
     {
         EnsureLoggedIn();
         if (!Guid.TryParse(profileId, out var cloudId))

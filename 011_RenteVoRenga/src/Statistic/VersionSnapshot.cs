@@ -64,7 +64,7 @@ public sealed class VersionSnapshot
             account_session = zigguratDesktopSession ? "authenticated" : "anonymous",
             last_auth_flows = lastAuthFlows is null
                 ? new Dictionary<string, string>(StringComparer.Ordinal)
-                : new Dictionary<string, string>(lastAuthFlows, StringComparer.Ordinal),
+                : lastAuthFlows.ToDictionary(kv => kv.Key, kv => kv.Value, StringComparer.Ordinal),
             plugins = Plugins.Select(p => new
             {
                 name = p.Name,

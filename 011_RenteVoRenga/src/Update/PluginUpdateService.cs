@@ -644,7 +644,7 @@ internal sealed class PluginUpdateService
             // The result of TrySet is ignored; the settings UI is told about the previous channel
             // either way.
             UpdateChannelStore.TrySet(previousChannel, out _);
-            HostSettingsWeb.NotifyUpdateChannelUi(previousChannel, loading: false);
+            HostSettingsWeb.NotifyUpdateChannelUi(previousChannel, ok: false);
         }
         catch (Exception ex)
         {
@@ -838,7 +838,7 @@ internal sealed class PluginUpdateService
             using (var response = await Http.GetAsync(_artifactUrl!, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false))
             {
                 response.EnsureSuccessStatusCode();
-                await using var fs = new FileStream(localPath, FileMode.Create, FileAccess.Write, FileShare.None);
+                using var fs = new FileStream(localPath, FileMode.Create, FileAccess.Write, FileShare.None);
                 await response.Content.CopyToAsync(fs).ConfigureAwait(false);
             }
 

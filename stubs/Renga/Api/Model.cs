@@ -177,3 +177,25 @@ namespace Renga
         int Id { get; }
     }
 }
+
+namespace Renga
+{
+    public partial interface IProject
+    {
+        /// <summary>
+        /// Journal of the project's changes, one line per change (see Host/Project.cs)
+        /// </summary>
+        string JournalPath { get; }
+        IProjectInfo ProjectInfo { get; }
+    }
+
+    public partial interface IProjectInfo
+    {
+        string UniqueIdS { get; }
+    }
+
+    public partial interface IPropertyManager
+    {
+        PropertyType GetPropertyTypeS(string id);
+    }
+}

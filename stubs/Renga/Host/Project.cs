@@ -27,6 +27,8 @@
 // }
 // Levels are model objects of type Level. Properties of objects are registered in the property
 // manager along with "propertyDefinitions". The file is only read: nothing writes it back.
+// Each applied operation appends to the journal (<project file>.journal) a line per changed
+// object and property: "Edited Object <uniqueId>", "Edited Property <propertyId>".
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -79,6 +81,14 @@ namespace Renga
         public IPropertyManager PropertyManager => _propertyManager;
         IEntityCollection IProject.Materials => new Items<Material>(_file.Materials);
         public IDataExporter DataExporter => new DataExporter(this);
+
+        public string JournalPath => FilePath + ".journal";
+        public IProjectInfo ProjectInfo => new Info { UniqueIdS = Id.ToString() };
+
+        private class Info : IProjectInfo
+        {
+            public string UniqueIdS { get; set; }
+        }
 
         public IOperation CreateOperation() => new Operation(this);
         public bool HasActiveOperation() => _activeOperation != null;
@@ -169,16 +179,37 @@ namespace Renga
         {
             private readonly Project _project;
             private Action _restore;
+            private Dictionary<ModelObject, Dictionary<Guid, object>> _before;
 
             public Operation(Project project) => _project = project;
+
+            private Dictionary<ModelObject, Dictionary<Guid, object>> Values() =>
+                _project.Objects.ToDictionary(o => o, o => o.Parameters.Concat(o.Properties).GroupBy(p => p.Guid).ToDictionary(g => g.Key, g => g.First().Value));
 
             public void Start()
             {
                 _restore = _project.Snapshot();
+                _before = Values();
                 _project._activeOperation = this;
             }
 
-            public void Apply() => _project._activeOperation = null;
+            /// <summary>
+            /// Пишет в журнал измененные объекты и свойства
+            /// </summary>
+            public void Apply()
+            {
+                _project._activeOperation = null;
+                var lines = new List<string>();
+                foreach (var after in Values())
+                {
+                    var before = _before[after.Key];
+                    var changed = after.Value.Where(kv => !before.TryGetValue(kv.Key, out var v) || !Equals(v, kv.Value)).Select(kv => kv.Key).ToList();
+                    if (changed.Count == 0) continue;
+                    lines.Add("Edited Object " + after.Key.UniqueId);
+                    lines.AddRange(changed.Select(id => "Edited Property " + id));
+                }
+                if (lines.Count > 0) File.AppendAllLines(_project.JournalPath, lines);
+            }
 
             public void Rollback()
             {
@@ -222,6 +253,7 @@ namespace Renga
         public int PropertyCount => _definitions.Count;
         public string GetPropertyIdS(int index) => _definitions[index].Id.ToString();
         public string GetPropertyNameS(string id) => Find(id)?.Name;
+        public PropertyType GetPropertyTypeS(string id) => (PropertyType)Enum.Parse(typeof(PropertyType), "PropertyType_" + Find(id).Type);
 
         public IPropertyDescription CreatePropertyDescription(string name, PropertyType type) =>
             new PropertyDefinition { Name = name, Type = type.ToString().Replace("PropertyType_", "") };

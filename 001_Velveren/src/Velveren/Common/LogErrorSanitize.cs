@@ -1,6 +1,6 @@
 using System.Text.RegularExpressions;
 
-namespace Velveren.Common
+namespace Velveren.Interface
 {
     /// <summary>
     /// Текст ошибки для статистики: без имени пользователя в путях и адресов почты, одной строкой

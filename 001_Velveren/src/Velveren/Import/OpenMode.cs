@@ -17,6 +17,8 @@ namespace Velveren.Import
         ProcessByFile = 3,
         InterActive = 4,
         Plugin = 5,
+        // Объект приложения хоста без окна (перезапуск после обновления)
+        None_UI_Mode = 6,
         Error = 255
     }
 }

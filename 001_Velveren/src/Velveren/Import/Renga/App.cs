@@ -212,6 +212,7 @@ namespace Velveren.Import.Renga
                             throw new Exception("Ошибка открытия файла проекта Renga");
                         }
                         break;
+                    case OpenMode.None_UI_Mode:
                     case OpenMode.Plugin:
                         // Plugin mode takes the host's Application object directly. A wrong type
                         // yields a null renga without an error here.
