@@ -55,7 +55,7 @@ namespace RenteVo.Export
         private int _dialogRequestId;
         private volatile bool _pageReady;
         private volatile bool _ifcSettingsChecked;
-        private Configuration<Config.Config> _config;
+        private Configuration<Config> _config;
 
         private string _daeCachedPath;
         private string _daeCachedFormat;
@@ -109,7 +109,7 @@ namespace RenteVo.Export
             // Constructor order matters: the config instance is taken before LoadWindowProperty
             // and LoadCachedFormStateFromConfig read it, and the cached fields are filled before
             // InitializeWebView2 builds the DAE and IFC form models from them.
-            _config = Configuration<Config.Config>.Instance;
+            _config = Configuration<Config>.Instance;
             _handling = Handling.GetInstance();
 
             InitializeComponent();
@@ -195,12 +195,12 @@ namespace RenteVo.Export
             };
 
             var templates = LoadTemplates();
-            modelExportForm.Templates = new List<Template>();
+            modelExportForm.Templates = new List<Model.Template>();
             if (templates != null)
             {
                 foreach (var template in templates)
                 {
-                    modelExportForm.Templates.Add(new Template
+                    modelExportForm.Templates.Add(new Model.Template
                     {
                         Name = template.Name,
                         Title = template.Title,
@@ -391,7 +391,7 @@ namespace RenteVo.Export
                         // After a successful reset the config is reloaded and the geometry check
                         // is queued again. It only reruns if the page has reloaded since the last
                         // check, because _ifcSettingsChecked stays set.
-                        var ok = ToolPackageConventions.ResetUserConfigFromSeed(InstallConventions.ExportPackageId, toolWasImportedThisSession: true);
+                        var ok = ToolPackageConventions.ResetUserConfigFromSeed(InstallConventions.ExportPackageId, force: true);
                         if (ok)
                         {
                             _config.LoadConfig(ToolPackageConventions.GetUserConfigRelativePath(InstallConventions.ExportPackageId));
@@ -501,8 +501,7 @@ namespace RenteVo.Export
             // toast: an empty list means success.
             var resultMessages = _handling.Start(
                 new object[] { new OpenParam { Mode = _param.Mode, Param = _param.Param }, model.FormatSelected, model.Path, false },
-                UpdateForm,
-                showCompletionDialog: true);
+                UpdateForm);
 
             if (resultMessages.Count <= 0)
             {
@@ -549,7 +548,7 @@ namespace RenteVo.Export
                 model.Path,
                 model.ExportMode,
                 model.HideRooms,
-                progress: step => SendIfcExportProgress(step.Step, ToUiState(step.State), step.Message));
+                pipelineStepCallback: step => SendIfcExportProgress(step.Step, ToUiState(step.State), step.Message));
 
             // Blank messages are skipped both for toasts and for the telemetry count.
             foreach (var message in result.Item1)

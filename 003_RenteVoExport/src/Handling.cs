@@ -10,12 +10,13 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
-using Aw.Common;
+using Velveren.Common;
 using Velveren.Config;
 using Velveren.Geometry;
 using Velveren.Import;
 using Velveren.Interface;
 using RenteVo.Export.Model;
+using Message = Velveren.Interface.Message;
 
 namespace RenteVo.Export
 {
@@ -25,7 +26,7 @@ namespace RenteVo.Export
         private IDisposable _lifecycleSubscription;
         private static Handling _instance;
         private bool _isDisposing;
-        private Import.Renga.App renga;
+        private Velveren.Import.Renga.App renga;
         private object _ifcPluginParam;
         
         
@@ -136,7 +137,7 @@ namespace RenteVo.Export
             var form = ExportWeb.GetInstance(openParam, isIfc);
 
             // Создаем контекст Renga
-            renga = new Import.Renga.App();
+            renga = new Velveren.Import.Renga.App();
             renga.Open(openParam);
             renga.InitHook(null);
 
@@ -208,7 +209,7 @@ namespace RenteVo.Export
                 // form, and creates one only when none exists.
                 if (renga == null)
                 {
-                    renga = new Import.Renga.App();
+                    renga = new Velveren.Import.Renga.App();
                     renga.Open(openParam);
                     renga.InitHook(null);
                 }
@@ -288,7 +289,7 @@ namespace RenteVo.Export
             }
         }
 
-        public Import.Renga.App GetIfcRengaApp()
+        public Velveren.Import.Renga.App GetIfcRengaApp()
         {
             return renga;
         }
@@ -602,7 +603,7 @@ namespace RenteVo.Export
 
                 // Перед экспортом проверяем обязательные параметры адреса;
                 // останавливаем процесс экспорта без выполнения, если проверки не пройдены
-                var preflightObjectIds = IfcAddrPreflight.FindIncomplete(renga, objectIds, new Synonym(""), out var preflightStats);
+                var preflightObjectIds = IfcAddrPreflight.FindIncomplete(renga, objectIds, new Sinonim(""), out var preflightStats);
 
                 if (preflightObjectIds.Count > 0)
                 {
@@ -735,10 +736,10 @@ namespace RenteVo.Export
             // qp is fixed, so the Renga import plugin is always the one chosen.
             if(qp == "RengaAPI")
             {
-                impPlugin = "Aw.Import.Renga.App";
+                impPlugin = "Velveren.Import.Renga.App, Velveren";
             }
  
-            IImport? ip = Helper.CreateInstance(impPlugin) as IImport;
+            IImport? ip = Velveren.Import.Helper.CreateInstance(impPlugin) as IImport;
             if (ip == null)
             {
                 CriticalErrorAdd($"Импорт из {impPlugin} невозможен", null);
@@ -795,7 +796,7 @@ namespace RenteVo.Export
 
                 foreach (Follow f in follows)
                 {
-                    var mod = Transform.Helper.CreateInstance(f.modificator, f.option) as IModify;
+                    var mod = Velveren.Transform.Helper.CreateInstance(f.modificator, f.option) as IModify;
                     if (mod != null)
                     {
                         mod.Model = srcModels;

@@ -47,7 +47,7 @@ internal static class IfcAddrPreflight
     /// contains '*'. Objects without any cat-synonym property are counted as construction and never
     /// reported.
     /// </summary>
-    internal static List<int> FindIncomplete(Velveren.Import.Renga.App renga, List<int> exportIds, Synonym sinonim, out IfcAddrPreflightStats stats)
+    internal static List<int> FindIncomplete(Velveren.Import.Renga.App renga, List<int> exportIds, Sinonim sinonim, out IfcAddrPreflightStats stats)
     {
         stats = default;
         var incompleteIds = new List<int>();
@@ -176,7 +176,7 @@ internal static class IfcAddrPreflight
             return "";
         return mesh.properties
             .FirstOrDefault(x => names.Contains(x.Name) && x.Value != null)
-            ?.Value?.ToString() ?? "";
+            .Value?.ToString() ?? "";
     }
 
     private static bool IsIncompletePart(string value)

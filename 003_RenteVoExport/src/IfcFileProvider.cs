@@ -1,4 +1,4 @@
-using Aw.Common;
+using Velveren.Common;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NLog;

@@ -1,8 +1,8 @@
 using NLog;
-using Aw.Common;
+using Velveren.Common;
 using Velveren.Geometry;
 using Velveren.Interface;
-using Aw.Model;
+using Velveren.Geometry;
 using RenteVo.Flight.Handlers;
 using RenteVo.Flight.Models;
 using Newtonsoft.Json;
@@ -507,7 +507,7 @@ namespace RenteVo.Flight
                 {
                     try
                     {
-                        bool ok = ToolPackageConventions.ResetUserConfigFromSeed(PluginToolId, createBackup: true);
+                        bool ok = ToolPackageConventions.ResetUserConfigFromSeed(PluginToolId, force: true);
 
                         if (ok)
                         {

@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Aw.Common;
+using Velveren.Common;
 using Velveren.Geometry;
 using Velveren.Import;
 using Velveren.Import.Renga;
@@ -580,7 +580,7 @@ namespace RenteVo.Flight
                 var cfgService = Configuration<Config>.Instance;
                 if (!cfgService.IsLoaded)
                 {
-                    cfgService.LoadConfig(ToolPackageConventions.GetUserConfigRelativePath("Flight"), createDefault: true);
+                    cfgService.LoadConfig(ToolPackageConventions.GetUserConfigRelativePath("Flight"), loadFirstTime: true);
                 }
 
                 var scope = cfgService.JsonRoot?["cloudScopeByProject"]?[projectKey]?.ToString();

@@ -1,6 +1,6 @@
 using System;
 using NLog;
-using Aw.Common;
+using Velveren.Common;
 using Velveren.Interface;
 
 namespace RenteVo.Flight

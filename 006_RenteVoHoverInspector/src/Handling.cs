@@ -4,12 +4,13 @@ using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
-using Aw.Common;
+using Velveren.Common;
 using Velveren.Import;
 using Velveren.Import.Renga;
 using Velveren.Interface;
 using NLog;
 using M = Renga.ViewType;
+using Message = Velveren.Interface.Message;
 
 namespace RenteVo.HoverInspector
 {

@@ -20,7 +20,7 @@ using System.Windows.Forms;
 
 namespace RenteVo.Library
 {
-    public class Handling : IRengaPlugin
+    public partial class Handling : IRengaPlugin
     {
         private static readonly Logger _logger = LogManager.GetCurrentClassLogger();
 
@@ -32,7 +32,7 @@ namespace RenteVo.Library
         #region properties
         public List<Vendor> Vendors;
         public List<Category> Categories;
-        public List<Device> Devices;
+        public List<RestApi.Device> Devices;
         public List<Description> Descriptions;
         public List<RengaAction> Actions { get; set; }
 
@@ -256,7 +256,7 @@ namespace RenteVo.Library
         {
             try
             {
-                string token = _config.ConfigObject.Security.Token;
+                string token = _config.ConfigObject.Security.Token.ToString();
                 RestApiClient client = new RestApiClient(_config.ConfigObject.Library.Addr, _config.ConfigObject.Security.Token);
                 Role = client.GetRole(_config.ConfigObject.Security.Token);
                 // A null or empty role means the token was rejected; categories, vendors and

@@ -1,4 +1,4 @@
-using Aw.Common;
+using Velveren.Common;
 using RenteVo.Library.Model;
 using RenteVo.Library.RestApi;
 using Microsoft.Web.WebView2.Core;
@@ -179,7 +179,7 @@ namespace RenteVo.Library
             return _instance;
         }
 
-        private Aw.Common.Configuration<Config> _config;
+        private Velveren.Common.Configuration<Config> _config;
         
         /// <summary>
         /// The message handler is attached after InitializeComponent creates the base controls, so
@@ -188,7 +188,7 @@ namespace RenteVo.Library
         private LibraryWeb()
         {
             _handling = Handling.GetInstance();
-            _config = Aw.Common.Configuration<Config>.Instance;
+            _config = Velveren.Common.Configuration<Config>.Instance;
             InitializeComponent();
             LoadWindowProperty(_config);
             webView2.WebMessageReceived += WebView2_WebMessageReceived;
@@ -265,9 +265,9 @@ namespace RenteVo.Library
                 base.WebView2_WebMessageReceived(sender, e);
                 // Распарсить сообщение в формате JSON              
 
-                var webMessageJson = JObject.Parse(e.WebMessageAsJson).Where(a => a.Key == "Name").FirstOrDefault().Value.ToString();
+                var webMessageJson = JObject.Parse(e.WebMessageAsJson).Where((KeyValuePair<string, JToken> a) => a.Key == "Name").FirstOrDefault().Value.ToString();
                 // A message without Name or Data throws here and is logged by the outer catch.
-                var data = JObject.Parse(e.WebMessageAsJson).Where(a => a.Key == "Data").FirstOrDefault().Value;
+                var data = JObject.Parse(e.WebMessageAsJson).Where((KeyValuePair<string, JToken> a) => a.Key == "Data").FirstOrDefault().Value;
 
                 switch (webMessageJson)
                 {

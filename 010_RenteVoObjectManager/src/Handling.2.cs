@@ -1,13 +1,8 @@
-using Aw.Common;
-using Aw.Common.DaliTree;
-using Aw.Common.Search;
+using Velveren.Common;
 using Velveren.Geometry;
 using Velveren.Import.Renga;
-using RenteVo.ObjectManager.Abstractions;
 using RenteVo.ObjectManager.Model;
 using RenteVo.ObjectManager.Services;
-using RenteVo.ObjectManager.PluginMetadata;
-using RenteVo.ObjectManager.RengaGeometry;
 using Velveren.Interface;
 using NLog;
 using System;

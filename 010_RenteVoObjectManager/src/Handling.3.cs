@@ -1,10 +1,8 @@
-using Velveren.Actions;
 using Velveren.Common;
 using Velveren.Config;
 using Velveren.Geometry;
 using Velveren.Import.Renga;
 using Velveren.Interface;
-using Microsoft.VisualBasic.FileIO;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using Newtonsoft.Json;

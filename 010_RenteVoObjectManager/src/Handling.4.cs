@@ -1,11 +1,8 @@
-using Aw.Common;
+using Velveren.Common;
 using Velveren.Config;
-using Velveren.Export.Renga;
 using Velveren.Geometry;
-using Aw.Helpers;
 using Velveren.Import.Renga;
 using Velveren.Interface;
-using Aw.Prototyping;
 using NLog;
 using System;
 using System.Collections.Concurrent;

@@ -1,7 +1,6 @@
 namespace RenteVo.ObjectManager;
 
-using Aw.Actions;
-using Aw.Common;
+using Velveren.Common;
 using Velveren.Config;
 using Velveren.Geometry;
 using Velveren.Import.Renga;

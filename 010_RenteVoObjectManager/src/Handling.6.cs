@@ -1,9 +1,5 @@
-using Aw.Common;
+using Velveren.Common;
 using Velveren.Geometry;
-using Velveren.Geometry.Checker;
-using Velveren.Geometry.Commands;
-using Velveren.Geometry.Grid;
-using Velveren.Geometry.Projections;
 using Velveren.Interface;
 using NLog;
 using System;

@@ -1,8 +1,8 @@
-using Aw.Common;
+using Velveren.Common;
 using Velveren.Geometry;
 using Velveren.Interface;
 using RenteVo.ObjectManager.Services;
-using Aw.Transfer;
+using Velveren.Transfer;
 using Microsoft.Win32.SafeHandles;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -23,7 +23,7 @@ using NlogLogger = NLog.Logger;
 using Velveren.Config;
 using IOFile = System.IO.File;
 using IOPath = System.IO.Path;
-using Aw.Model;
+using Velveren.Geometry;
 
 namespace RenteVo.ObjectManager
 {
@@ -567,6 +567,7 @@ namespace RenteVo.ObjectManager
             return prop.Value.ToString();
         }
 
+#if false // повтор GetLevelId(Mesh): действует форма из Handling.3
         internal static int? GetLevelId(Mesh mesh)
         {
             if (mesh?.properties == null) return null;
@@ -576,6 +577,7 @@ namespace RenteVo.ObjectManager
             return prop.Name != null && prop.Value != null && int.TryParse(prop.Value.ToString(), out var val) ? val : (int?)null;
            
         }
+#endif
 
         
 

@@ -1,15 +1,13 @@
-using Aw.Common;
+using Velveren.Common;
 using Velveren.Config;
 using Velveren.Geometry;
 using Velveren.Import;
 using Velveren.Import.Renga;
 using Velveren.Interface;
 using RenteVo.ObjectManager.Services;
-using RenteVo.ObjectManager.Web;
 
 using NLog;
 
-using RengaModel;
 
 namespace RenteVo.ObjectManager
 {

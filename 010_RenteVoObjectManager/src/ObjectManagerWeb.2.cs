@@ -1,4 +1,4 @@
-using Aw.Common;
+using Velveren.Common;
 using Velveren.Geometry;
 using Velveren.Interface;
 using RenteVo.ObjectManager.Model;

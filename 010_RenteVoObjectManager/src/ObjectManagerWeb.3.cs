@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows.Forms;
-using Aw.Common;
+using Velveren.Common;
 using RenteVo.ObjectManager.Model;
 using RenteVo.ObjectManager.Properties;
 using RenteVo.ObjectManager.Services;

@@ -1,14 +1,6 @@
-using Aw.Common;
-using Aw.Common.Geometry;
+using Velveren.Common;
 using Velveren.Geometry;
-using Aw.GeometryProcessor;
 using Velveren.Import.Renga;
-using Velveren.Import.Renga.TypeOperations;
-using Velveren.Import.Renga.TypeOperations.RouteOperations;
-using Aw.Model.Renga;
-using Aw.Model.Renga.Settings;
-using Aw.Model.Renga.Utils;
-using Aw.Model.Web;
 using RenteVo.ObjectManager.Model;
 using RenteVo.ObjectManager.Services;
 using Microsoft.Web.WebView2.Core;

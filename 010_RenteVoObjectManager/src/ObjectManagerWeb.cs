@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using Microsoft.Web.WebView2.WinForms;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Aw.Common;
+using Velveren.Common;
 using Velveren.Geometry;
 using Drawing = System.Drawing;
 using Forms = System.Windows.Forms;

@@ -91,9 +91,9 @@ internal static class GroupNumberWritePlan
     /// Yields one entry per positive room id of each matched path with a positive proposed number.
     /// A room in several matches appears several times.
     /// </summary>
-    public static List<(int RoomId, int Number, string Value)> CollectRoomValues(IEnumerable<GroupPathMatch>? matches)
+    public static List<(int RoomId, int Number, string Text)> CollectRoomValues(IEnumerable<GroupPathMatch>? matches)
     {
-        var list = new List<(int RoomId, int Number, string Value)>();
+        var list = new List<(int RoomId, int Number, string Text)>();
         if (matches == null)
             return list;
 
@@ -113,10 +113,10 @@ internal static class GroupNumberWritePlan
         return list;
     }
 
-    public static List<(int RoomId, int FloorNumber, string Value)> CollectFloorRoomValues(
+    public static List<(int RoomId, int Number, string Text)> CollectFloorRoomValues(
         IEnumerable<GroupPathMatch>? matches)
     {
-        var list = new List<(int RoomId, int FloorNumber, string Value)>();
+        var list = new List<(int RoomId, int Number, string Text)>();
         if (matches == null)
             return list;
 

@@ -4,12 +4,11 @@ using System.Windows.Forms;
 
 using Velveren.Import;
 using Velveren.Interface;
-using Aw.Common;
+using Velveren.Common;
 
 using NLog;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Aw.Model;
 using Velveren.Import.Renga;
 using Renga;
 
@@ -34,6 +33,7 @@ namespace RenteVo.TepManager
         private IDisposable _lifecycleSubscription;
         private Action<Velveren.Interface.Message> _cameraStateHandler;
         private CameraStateSnapshot _latestCameraState;
+        private Velveren.Import.Renga.App _import;
         #endregion
 
         #region Properties

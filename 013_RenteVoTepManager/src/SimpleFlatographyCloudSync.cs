@@ -1,6 +1,6 @@
 using System.Net.Http;
 using System.Net.Http.Headers;
-using Aw.Common;
+using Velveren.Common;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -95,7 +95,7 @@ internal sealed class SimpleFlatographyCloudSync
         return orgId.Value;
     }
 
-    public async Task<JArray> ListCloudAsync(string scope, CancellationToken ct)
+    public async Task<JArray> ListCloudAsync(string scope, CancellationToken ct = default)
     {
         var settingsScope = ParseSettingsScope(scope);
         // Community profiles can be listed without signing in; personal and org listings require a
@@ -136,7 +136,7 @@ internal sealed class SimpleFlatographyCloudSync
         string ProfileId,
         string Source,
         string Etag,
-        DateTimeOffset ModifiedAt)> LoadCloudForApplyAsync(string profileId, string scope, CancellationToken ct)
+        DateTimeOffset ModifiedAt)> LoadCloudForApplyAsync(string profileId, string scope, CancellationToken ct = default)
     {
         if (!Guid.TryParse(profileId, out var id))
             throw new InvalidOperationException("Некорректный id профиля");
@@ -238,7 +238,7 @@ internal sealed class SimpleFlatographyCloudSync
         return deleted;
     }
 
-    public async Task<JObject> PushLocalAsync(string presetId, string targetScope, CancellationToken ct)
+    public async Task<JObject> PushLocalAsync(string presetId, string targetScope, CancellationToken ct = default)
     {
         var preset = _local.GetById(presetId);
         if (preset?.Settings == null)
@@ -302,7 +302,7 @@ internal sealed class SimpleFlatographyCloudSync
         };
     }
 
-    public async Task DeleteCloudAsync(string profileId, string scope, CancellationToken ct)
+    public async Task DeleteCloudAsync(string profileId, string scope, CancellationToken ct = default)
     {
         if (!Guid.TryParse(profileId, out var id))
             throw new InvalidOperationException("Некорректный id профиля");
@@ -447,7 +447,7 @@ internal sealed class SimpleFlatographyCloudSync
                || msg.IndexOf("Profile not found", StringComparison.OrdinalIgnoreCase) >= 0;
     }
 
-    public async Task<JObject> PromoteAsync(string cloudProfileId, CancellationToken ct)
+    public async Task<JObject> PromoteAsync(string cloudProfileId, CancellationToken ct = default)
     {
         if (!Guid.TryParse(cloudProfileId, out var id))
             throw new InvalidOperationException("Некорректный id профиля");
@@ -469,7 +469,7 @@ internal sealed class SimpleFlatographyCloudSync
         };
     }
 
-    public async Task<JObject> PromoteToCommunityAsync(string cloudProfileId, CancellationToken ct)
+    public async Task<JObject> PromoteToCommunityAsync(string cloudProfileId, CancellationToken ct = default)
     {
         if (!Guid.TryParse(cloudProfileId, out var id))
             throw new InvalidOperationException("Некорректный id профиля");

@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Velveren.Import;
 using Velveren.Import.Renga;
-using Velveren.Import.Service;
 using Newtonsoft.Json.Linq;
 using Renga;
 

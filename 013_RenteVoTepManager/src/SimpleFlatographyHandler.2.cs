@@ -1,7 +1,6 @@
 using Velveren.Common;
 using Velveren.Import.Renga;
 using Velveren.Interface;
-using Velveren.Model;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NLog;
@@ -141,7 +140,7 @@ namespace RenteVo.TepManager
                 || string.Equals(scope, "org", StringComparison.OrdinalIgnoreCase)
                 || string.Equals(scope, "community", StringComparison.OrdinalIgnoreCase))
             {
-                _ = HandleSaveCloudPresetAsync(data, scope);
+                _ = SaveCloudPresetAsync(data, scope);
                 return;
             }
 

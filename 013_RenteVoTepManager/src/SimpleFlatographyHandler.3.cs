@@ -7,10 +7,8 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
 using NLog;
-using Velveren.Model;
 using Renga;
 using RenProperty = Renga.IProperty;
-using RenPropertyCollection = Renga.IPropertyCollection;
 
 namespace RenteVo.TepManager
 {

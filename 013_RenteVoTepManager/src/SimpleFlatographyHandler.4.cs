@@ -2,14 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-using Aw.Contracts.Messages;
 using Velveren.Import.Renga;
-using Velveren.Import.TepManager;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NLog;
 using Renga;
-using Aw.Common;
+using Velveren.Common;
 
 namespace RenteVo.TepManager
 {

@@ -269,7 +269,7 @@ internal partial class SimpleFlatographyHandler : TepManagerHandlerBase, ITepMes
                 return;
             }
 
-            var context = CollectLevelPlanContext(data, project, allowAutoCreateNumberProperty: false);
+            var context = CollectLevelPlanContext(data, project, false);
             if (context == null)
                 return;
 
@@ -294,7 +294,7 @@ internal partial class SimpleFlatographyHandler : TepManagerHandlerBase, ITepMes
                 .Where(t => t != null)
                 .Cast<GroupContourTemplate>()
                 .ToList();
-            var encoded = GroupPathCodec.EncodeV2(points, contours, manual: true, recordedMaxNumber: maxNumber);
+            var encoded = GroupPathCodec.EncodeV2(points, contours, maxGroupNumber: maxNumber);
             if (string.IsNullOrWhiteSpace(encoded))
             {
                 SendError("Не удалось закодировать путь групп.");

@@ -298,7 +298,7 @@ namespace RenteVo.TepManager
             };
         }
 
-        private JObject BuildLevelPlanPayload(JToken data, bool includeProposed)
+        private JObject BuildLevelPlanPayload(JToken data, bool getDrawRooms)
         {
             var project = Handling.Import?.GetProject();
             if (project?.Model == null)
@@ -307,7 +307,7 @@ namespace RenteVo.TepManager
                 return null;
             }
 
-            var context = CollectLevelPlanContext(data, project, includeProposed);
+            var context = CollectLevelPlanContext(data, project, getDrawRooms);
             return context?.ToPayload();
         }
 

@@ -1,7 +1,4 @@
 using Velveren.Import.Renga;
-using Velveren.Interface.Interface.TepManager;
-using RenteVo.TepManager.Handling;
-using RenteVo.TepManager.Msg;
 using NLog;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -724,7 +721,7 @@ namespace RenteVo.TepManager
                     pm.RegisterPropertyS(guid.ToString(), "Путь групп помещений", PropertyType.PropertyType_String);
                 }
 
-                if (RengaProjectPropertiesImporter.TryResolveObjectType("Level", ref levelTypeName, ref levelType))
+                if (RengaProjectPropertiesImporter.TryResolveObjectType("Level", out levelTypeName, out levelType))
                 {
                     pm.AssignPropertyToTypeS(guid.ToString(), levelType.ToString());
                 }
@@ -795,7 +792,7 @@ namespace RenteVo.TepManager
 
             Guid roomType = default;
             string roomTypeName = default;
-            if (!RengaProjectPropertiesImporter.TryResolveObjectType("Room", ref roomTypeName, ref roomType))
+            if (!RengaProjectPropertiesImporter.TryResolveObjectType("Room", out roomTypeName, out roomType))
             {
                 return false;
             }

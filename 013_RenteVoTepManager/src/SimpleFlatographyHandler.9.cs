@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using Velveren.Interface;
-using Clipper2Lib;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NLog;
@@ -14,11 +13,6 @@ namespace RenteVo.TepManager
     /// </summary>
     internal partial class SimpleFlatographyHandler : TepManagerHandlerBase, ITepMessageHandler
     {
-        /// <summary>
-        /// Module-level logger, initialised via NLog's GetCurrentClassLogger.
-        /// </summary>
-        private static readonly Logger _logger = LogManager.GetCurrentClassLogger();
-
         /// <summary>
         /// Returns the group number already assigned to the given room ids if every assigned id
         /// parses to the same positive group number; otherwise null (unassigned, or the targets

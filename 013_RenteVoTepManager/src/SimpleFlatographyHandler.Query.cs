@@ -591,7 +591,7 @@ namespace RenteVo.TepManager {
             string resolvedName = null;
             // When the type name cannot be resolved, the element object type is used as the
             // fallback.
-            if (Velveren.Import.Renga.RengaProjectPropertiesImporter.TryResolveObjectType(targetType, ref resolvedName, ref resolvedType) && resolvedType != Guid.Empty) {
+            if (Velveren.Import.Renga.RengaProjectPropertiesImporter.TryResolveObjectType(targetType, out resolvedName, out resolvedType) && resolvedType != Guid.Empty) {
                 typeGuid = resolvedType;
             }
 

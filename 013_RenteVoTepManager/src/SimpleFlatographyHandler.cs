@@ -14,7 +14,7 @@ using Renga;
 
 namespace RenteVo.TepManager
 {
-    internal partial class SimpleFlatographyHandler : TepManagerHandlerBase, Velveren.Interface.ITepMessageHandler
+    internal partial class SimpleFlatographyHandler : TepManagerHandlerBase, ITepMessageHandler
     {
         /// <summary>
         /// Room plan outlines are cached across requests and are dropped only by a full
@@ -200,7 +200,7 @@ namespace RenteVo.TepManager
                     _roomPlanOutlines.Clear();
                 }
 
-                var objs = GetRooms(project);
+                var objs = GetRooms(project, false);
                 var roomProps = GetRoomProperties(project);
                 var roomFields = GetParametersFromFirstRoom(objs);
 
@@ -304,7 +304,7 @@ namespace RenteVo.TepManager
                 // Defaults are applied before validation so a request that omits filter fields is
                 // checked in its normalised form.
                 ApplyFilterRequestDefaults(req);
-                ValidateRequiredSelections(req, requireWriteSelections: false);
+                ValidateRequiredSelections(req, writeValidation: false);
                 WarnIfParameterUsedForClassification(req);
 
                 Renga.IProject project = Handling.Import?.GetProject();

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Aw.Common.Renga;
 using Velveren.Import.Renga;
 using Newtonsoft.Json.Linq;
 using Renga;

@@ -215,7 +215,7 @@ internal static class SimpleFlatographySettingsMapper
     /// order. An empty result falls back to the built-in default list, so the summer-room set is
     /// never empty.
     /// </summary>
-    private static List<string> NormalizeSummerRoomNameTokens(IEnumerable<string>? tokens)
+    internal static List<string> NormalizeSummerRoomNameTokens(IEnumerable<string>? tokens)
     {
         var result = new List<string>();
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -232,7 +232,7 @@ internal static class SimpleFlatographySettingsMapper
         return result;
     }
 
-    private static List<string> NormalizeNameTokens(IEnumerable<string>? tokens)
+    internal static List<string> NormalizeNameTokens(IEnumerable<string>? tokens)
     {
         var result = new List<string>();
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -249,7 +249,7 @@ internal static class SimpleFlatographySettingsMapper
         return result;
     }
 
-    private static List<string> NormalizeApartmentTypeEnumValues(IEnumerable<string>? values)
+    internal static List<string> NormalizeApartmentTypeEnumValues(IEnumerable<string>? values)
     {
         var result = new List<string>();
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
-using Aw.Common;
+using Velveren.Common;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
-using Aw.Common;
+using Velveren.Common;
 using NLog;
 using Renga;
 

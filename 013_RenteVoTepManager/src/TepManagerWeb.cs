@@ -5,7 +5,7 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Aw.Common;
+using Velveren.Common;
 using Velveren.Interface;
 using NLog;
 using Newtonsoft.Json.Linq;

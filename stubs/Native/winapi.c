@@ -294,12 +294,35 @@ HRESULT AccessibleObjectFromPoint(POINT point, void **acc, void *child)
 
 /* ---- ole32 ---- */
 
-/* No COM running object table exists on Linux. */
+/* The running object table: no host instance registers in it on Linux, so it is empty. One
+ * static table object (IRunningObjectTable) whose EnumRunning gives an enumerator (IEnumMoniker)
+ * that has nothing; both ignore reference counting, being static. */
+typedef struct { void **vtbl; } ComObject;
+static HRESULT com_query(ComObject *self, const void *iid, void **out) { (void)iid; *out = self; return S_OK; }
+static UINT com_ref(ComObject *self) { (void)self; return 1; }
+static HRESULT com_notimpl(void) { return E_NOTIMPL; }
+static HRESULT enum_next(ComObject *self, UINT count, void **items, UINT *fetched)
+{
+    (void)self; (void)count; (void)items;
+    if (fetched) *fetched = 0;
+    return 1; /* S_FALSE: no more monikers */
+}
+static HRESULT enum_reset(ComObject *self) { (void)self; return S_OK; }
+/* IUnknown, Next, Skip, Reset, Clone */
+static void *enum_vtbl[] = { com_query, com_ref, com_ref, enum_next, com_notimpl, enum_reset, com_notimpl };
+static ComObject empty_enum = { enum_vtbl };
+static HRESULT rot_enum_running(ComObject *self, void **out) { (void)self; *out = &empty_enum; return S_OK; }
+/* IUnknown, Register, Revoke, IsRunning, GetObject, NoteChangeTime, GetTimeOfLastChange, EnumRunning */
+static void *rot_vtbl[] = { com_query, com_ref, com_ref, com_notimpl, com_notimpl, com_notimpl, com_notimpl,
+                            com_notimpl, com_notimpl, rot_enum_running };
+static ComObject empty_rot = { rot_vtbl };
+
 HRESULT GetRunningObjectTable(UINT reserved, void **rot)
 {
     (void)reserved;
-    if (rot) *rot = NULL;
-    return E_NOTIMPL;
+    if (!rot) return E_INVALIDARG;
+    *rot = &empty_rot;
+    return S_OK;
 }
 
 /* ---- shlwapi ---- */
@@ -366,4 +389,214 @@ int StrCmpLogicalW(const uint16_t *a, const uint16_t *b)
         b++;
     }
     return *a ? 1 : (*b ? -1 : 0);
+}
+
+/* ---- user32: windows of a process, focus, pointer and keys (007 Library's Sys) ---- */
+
+#include <X11/Xatom.h>
+#include <X11/Xutil.h>
+#include <X11/keysym.h>
+#define BOOL XMD_BOOL /* Xmd.h has its own BOOL */
+#include <X11/Xlibint.h>
+#include <X11/extensions/XResproto.h>
+#undef BOOL
+
+typedef BOOL (*WNDENUMPROC)(HWND, intptr_t);
+
+/* The top-level windows (children of the root), in stacking order. */
+BOOL EnumWindows(WNDENUMPROC proc, intptr_t lParam)
+{
+    Window root, parent, *children = NULL;
+    unsigned int n = 0, i;
+    if (!proc || !x_begin())
+        return 0;
+    XQueryTree(dpy, DefaultRootWindow(dpy), &root, &parent, &children, &n);
+    x_end();
+    for (i = 0; i < n; i++)
+        if (!proc((HWND)(uintptr_t)children[i], lParam))
+            break;
+    if (children)
+        XFree(children);
+    return 1;
+}
+
+/* The process id of the client that created the window, asked from the X-Resource extension
+ * (request QueryClientIds with the local client PID mask). Called inside x_begin. */
+static UINT x_client_pid(Window w)
+{
+    int major, event, error;
+    UINT pid = 0;
+    xXResQueryClientIdsReq *req;
+    xXResQueryClientIdsReply rep;
+    xXResClientIdSpec spec;
+    if (!XQueryExtension(dpy, "X-Resource", &major, &event, &error))
+        return 0;
+    LockDisplay(dpy);
+    GetReq(XResQueryClientIds, req);
+    req->reqType = major;
+    req->XResReqType = X_XResQueryClientIds;
+    req->length += sz_xXResClientIdSpec >> 2;
+    req->numSpecs = 1;
+    spec.client = (CARD32)w;
+    spec.mask = X_XResLocalClientPIDMask;
+    Data(dpy, (char *)&spec, sz_xXResClientIdSpec);
+    if (_XReply(dpy, (xReply *)&rep, 0, xFalse)) {
+        size_t size = (size_t)rep.length * 4;
+        unsigned char *buf = size ? Xmalloc(size) : NULL;
+        if (buf) {
+            _XRead(dpy, (char *)buf, (long)size);
+            if (rep.numIds >= 1 && size >= sizeof(xXResClientIdValue) + 4
+                && ((xXResClientIdValue *)buf)->length >= 1)
+                pid = *(CARD32 *)(buf + sizeof(xXResClientIdValue));
+            Xfree(buf);
+        }
+    }
+    UnlockDisplay(dpy);
+    SyncHandle();
+    return pid;
+}
+
+/* The process id from _NET_WM_PID, else from the X server (X-Resource); the thread id returned
+ * is the same number. */
+UINT GetWindowThreadProcessId(HWND hwnd, UINT *processId)
+{
+    Atom type;
+    int format;
+    unsigned long count, after;
+    unsigned char *data = NULL;
+    UINT pid = 0;
+    if (processId)
+        *processId = 0;
+    if (!hwnd || !x_begin())
+        return 0;
+    if (XGetWindowProperty(dpy, (Window)(uintptr_t)hwnd, XInternAtom(dpy, "_NET_WM_PID", False), 0, 1, False,
+                           XA_CARDINAL, &type, &format, &count, &after, &data) == Success && data && count == 1)
+        pid = (UINT)*(unsigned long *)data;
+    if (data)
+        XFree(data);
+    if (!pid)
+        pid = x_client_pid((Window)(uintptr_t)hwnd);
+    x_end();
+    if (processId)
+        *processId = pid;
+    return pid;
+}
+
+/* The title (_NET_WM_NAME, else WM_NAME) as UTF-16, cut to count - 1 characters. */
+int GetWindowTextW(HWND hwnd, uint16_t *text, int count)
+{
+    Atom type;
+    int format, n = 0;
+    unsigned long len = 0, after;
+    unsigned char *data = NULL, *p;
+    char *name = NULL;
+    if (!text || count <= 0)
+        return 0;
+    text[0] = 0;
+    if (!hwnd || !x_begin())
+        return 0;
+    if (XGetWindowProperty(dpy, (Window)(uintptr_t)hwnd, XInternAtom(dpy, "_NET_WM_NAME", False), 0, 4096, False,
+                           XInternAtom(dpy, "UTF8_STRING", False), &type, &format, &len, &after, &data) != Success || !data) {
+        data = NULL;
+        if (XFetchName(dpy, (Window)(uintptr_t)hwnd, &name) && name)
+            len = strlen(name);
+        p = (unsigned char *)name;
+    } else
+        p = data;
+    /* UTF-8 to UTF-16 (the code points of the basic plane) */
+    while (p && len > 0 && *p && n < count - 1) {
+        unsigned int c = *p++;
+        len--;
+        if (c >= 0xE0 && len >= 2) { c = ((c & 0x0F) << 12) | ((p[0] & 0x3F) << 6) | (p[1] & 0x3F); p += 2; len -= 2; }
+        else if (c >= 0xC0 && len >= 1) { c = ((c & 0x1F) << 6) | (p[0] & 0x3F); p++; len--; }
+        text[n++] = (uint16_t)c;
+    }
+    text[n] = 0;
+    if (data)
+        XFree(data);
+    if (name)
+        XFree(name);
+    x_end();
+    return n;
+}
+
+BOOL SetForegroundWindow(HWND hwnd)
+{
+    if (!hwnd || !x_begin())
+        return 0;
+    XRaiseWindow(dpy, (Window)(uintptr_t)hwnd);
+    XSetInputFocus(dpy, (Window)(uintptr_t)hwnd, RevertToParent, CurrentTime);
+    x_end();
+    return 1;
+}
+
+/* The top-level window (child of the root) that holds the keyboard focus. */
+HWND GetForegroundWindow(void)
+{
+    Window focus, root, parent, *children;
+    unsigned int n;
+    int revert;
+    if (!x_begin())
+        return NULL;
+    XGetInputFocus(dpy, &focus, &revert);
+    while (focus != None && focus != PointerRoot && XQueryTree(dpy, focus, &root, &parent, &children, &n)) {
+        if (children)
+            XFree(children);
+        if (parent == root)
+            break;
+        focus = parent;
+    }
+    x_end();
+    return focus == None || focus == PointerRoot ? NULL : (HWND)(uintptr_t)focus;
+}
+
+BOOL SetCursorPos(int x, int y)
+{
+    if (!x_begin())
+        return 0;
+    XWarpPointer(dpy, None, DefaultRootWindow(dpy), 0, 0, 0, 0, x, y);
+    x_end();
+    return 1;
+}
+
+static unsigned int key_state; /* ControlMask while VK_CONTROL is down */
+
+static void send_key(Window w, unsigned char vk, int down)
+{
+    XKeyEvent ev;
+    KeySym sym = vk == 0x11 ? XK_Control_L : (vk >= 'A' && vk <= 'Z') ? (KeySym)(vk + 32) : (KeySym)vk;
+    if (vk == 0x11)
+        key_state = down ? ControlMask : 0;
+    memset(&ev, 0, sizeof ev);
+    ev.type = down ? KeyPress : KeyRelease;
+    ev.display = dpy;
+    ev.window = w;
+    ev.root = DefaultRootWindow(dpy);
+    ev.same_screen = True;
+    ev.state = vk == 0x11 ? 0 : key_state;
+    ev.keycode = XKeysymToKeycode(dpy, sym);
+    XSendEvent(dpy, w, True, down ? KeyPressMask : KeyReleaseMask, (XEvent *)&ev);
+}
+
+/* A key sent to the window that has the focus (flags 2: key up). */
+void keybd_event(unsigned char vk, unsigned char scan, UINT flags, uintptr_t extra)
+{
+    Window focus;
+    int revert;
+    if (!x_begin())
+        return;
+    XGetInputFocus(dpy, &focus, &revert);
+    if (focus != None && focus != PointerRoot)
+        send_key(focus, vk, !(flags & 2));
+    x_end();
+}
+
+/* Only WM_KEYDOWN / WM_KEYUP (wParam: the virtual key) reach the window, as key events. */
+BOOL PostMessageW(HWND hwnd, UINT msg, uintptr_t wParam, intptr_t lParam)
+{
+    if (!hwnd || (msg != 0x100 && msg != 0x101) || !x_begin())
+        return 0;
+    send_key((Window)(uintptr_t)hwnd, (unsigned char)wParam, msg == 0x100);
+    x_end();
+    return 1;
 }

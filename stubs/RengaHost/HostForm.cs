@@ -41,6 +41,11 @@ namespace RengaHost
                 _app.Selection.SetSelectedObjects(_objects.SelectedItems.Cast<ListViewItem>().Select(i => (int)i.Tag).ToArray());
             var refresh = new Button { Text = "Refresh", Dock = DockStyle.Top };
             refresh.Click += (s, e) => FillObjects();
+            // The active view, as the host's view tabs choose it
+            var view = new ComboBox { Dock = DockStyle.Top, DropDownStyle = ComboBoxStyle.DropDownList };
+            view.Items.AddRange(Enum.GetNames(typeof(Renga.ViewType)));
+            view.SelectedItem = _app.ActiveView?.Type.ToString();
+            view.SelectedIndexChanged += (s, e) => _app.ActivateView((Renga.ViewType)Enum.Parse(typeof(Renga.ViewType), (string)view.SelectedItem));
             FillObjects();
 
             _messages = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true };
@@ -53,7 +58,7 @@ namespace RengaHost
             FormClosed += (s, e) => _ui.MessageShown -= OnMessageShown;
 
             var right = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal };
-            right.Panel1.Controls.Add(Group("Project objects", _objects, refresh));
+            right.Panel1.Controls.Add(Group("Project objects", _objects, refresh, view));
             right.Panel2.Controls.Add(Group("Message boxes", _messages));
             var main = new SplitContainer { Dock = DockStyle.Fill };
             main.Panel1.Controls.Add(Group("Panels and context menus", _commands));

@@ -7,6 +7,10 @@
 //   profiles/<id>.json  cloud profiles
 //   statistics.jsonl    statistics rows, one per line
 //   installers/<channel>/manifest.json and the files it names, served as they are
+//   library/            the device library (007): users.json (token -> role), categories.json,
+//                       vendors.json, descriptions.json, clipboardVersions.json (host version ->
+//                       clipboard format), favorites.json (token -> device ids), devices/<id>.json
+//   export/ifc/         IFC export mapping files (003), served as they are
 // Usage: mono LocalServer.exe <dataDir> [port]   (port defaults to 8790)
 using System.Net;
 using System.Security.Cryptography;
@@ -149,6 +153,8 @@ namespace LocalServer
                 if (seg.Length <= 6)
                     return Profiles(req, method, seg[2], seg[3], seg.Length == 6 ? seg[5] : null, body);
             }
+            if (seg.Length >= 2 && seg[0] == "library") return Library(req, method, seg.Skip(1).ToArray(), body);
+            if (method == "GET" && seg.Length >= 3 && seg[0] == "export" && seg[1] == "ifc") return IfcMappingFile(seg.Skip(2).ToArray());
             return Reply.Error(404, "not_found", "No such endpoint");
         }
 
@@ -401,6 +407,204 @@ namespace LocalServer
         private Reply InstallerFile(string[] parts)
         {
             var root = Path.GetFullPath(Path.Combine(dir, "installers"));
+            var file = Path.GetFullPath(Path.Combine(new[] { root }.Concat(parts).ToArray()));
+            if (!file.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.Ordinal) || !File.Exists(file))
+                return Reply.Error(404, "not_found", "No such file");
+            return new Reply { Status = 200, FilePath = file };
+        }
+
+        // ---------------- device library (007) ----------------
+        // Endpoints under /library/, the caller's token in "Authorization: Bearer <token>":
+        //   GET role; GET categories | vendors | descriptions; GET clipboard-versions/<host version>;
+        //   POST devices/search {categories, vendors, places, text, verClipboard} (place 1: favourites);
+        //   GET devices/<id>; GET devices/<id>/clipboard?ver=<host version>&count=true|false
+        //   (Bin: base64 of the GZip-compressed data); POST devices (DeviceAdd; a known RengaGuid
+        //   updates its device); DELETE devices/by-guid/<guid> (number deleted);
+        //   PUT | DELETE favorites/<id>.
+
+        private string LibraryDir => Path.Combine(dir, "library");
+
+        private JArray LibraryList(string name)
+        {
+            var path = Path.Combine(LibraryDir, name + ".json");
+            return File.Exists(path) ? (JArray)Parse(File.ReadAllText(path)) : new JArray();
+        }
+
+        private JObject LibraryMap(string name)
+        {
+            var path = Path.Combine(LibraryDir, name + ".json");
+            return File.Exists(path) ? (JObject)Parse(File.ReadAllText(path)) : new JObject();
+        }
+
+        private void LibrarySave(string name, JToken value)
+        {
+            Directory.CreateDirectory(LibraryDir);
+            File.WriteAllText(Path.Combine(LibraryDir, name + ".json"), value.ToString());
+        }
+
+        private string DevicesDir => Path.Combine(LibraryDir, "devices");
+
+        private List<JObject> LibraryDevices() =>
+            (Directory.Exists(DevicesDir) ? Directory.GetFiles(DevicesDir, "*.json") : Array.Empty<string>())
+                .Select(f => (JObject)Parse(File.ReadAllText(f))).OrderBy(d => (int)d["DeviceId"]).ToList();
+
+        private JObject LibraryDevice(string id) =>
+            int.TryParse(id, out var n) && File.Exists(Path.Combine(DevicesDir, n + ".json"))
+                ? (JObject)Parse(File.ReadAllText(Path.Combine(DevicesDir, n + ".json"))) : null;
+
+        private void LibrarySaveDevice(JObject device)
+        {
+            Directory.CreateDirectory(DevicesDir);
+            File.WriteAllText(Path.Combine(DevicesDir, (int)device["DeviceId"] + ".json"), device.ToString());
+        }
+
+        /// <summary>Clipboard format of a host version (clipboardVersions.json: ClipboardVersionId, VerClipboard, VerRenga)</summary>
+        private JToken LibraryClipboardVersion(string verRenga) =>
+            LibraryList("clipboardVersions").FirstOrDefault(v => (string)v["VerRenga"] == verRenga);
+
+        private static byte[] Gzip(byte[] data)
+        {
+            using (var output = new MemoryStream())
+            {
+                using (var gzip = new System.IO.Compression.GZipStream(output, System.IO.Compression.CompressionMode.Compress))
+                    gzip.Write(data, 0, data.Length);
+                return output.ToArray();
+            }
+        }
+
+        private static List<int> Ids(JToken list) => list?.Type == JTokenType.Array ? list.Select(i => (int)i).ToList() : new List<int>();
+
+        private Reply Library(HttpListenerRequest req, string method, string[] seg, string body)
+        {
+            var header = req.Headers["Authorization"] ?? "";
+            var token = header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? header.Substring(7).Trim().ToLowerInvariant() : "";
+            var role = (string)LibraryList("users").FirstOrDefault(u => ((string)u["token"] ?? "").ToLowerInvariant() == token)?["role"];
+            if (role == null) return Reply.Error(401, "unauthorized", "Unknown token");
+            var path = string.Join("/", seg);
+            var favorites = LibraryMap("favorites");
+            var mine = Ids(favorites[token]);
+
+            if (method == "GET" && path == "role") return Reply.Ok(new JObject { ["Role"] = role });
+            if (method == "GET" && (path == "categories" || path == "vendors" || path == "descriptions")) return Reply.Ok(LibraryList(path));
+            if (method == "GET" && seg.Length == 2 && seg[0] == "clipboard-versions")
+            {
+                var version = LibraryClipboardVersion(seg[1]);
+                return version != null ? Reply.Ok(version) : Reply.Error(404, "not_found", "Unknown host version");
+            }
+            if (method == "POST" && path == "devices/search")
+            {
+                var q = Parse(body) as JObject ?? new JObject();
+                List<int> categories = Ids(q["categories"]), vendors = Ids(q["vendors"]), places = Ids(q["places"]);
+                var text = ((string)q["text"] ?? "").Trim();
+                var format = q["verClipboard"]?.Type == JTokenType.Integer ? (string)LibraryClipboardVersion((string)q["verClipboard"])?["VerClipboard"] ?? "" : null;
+                var found = LibraryDevices().Where(d =>
+                    (categories.Count == 0 || categories.Contains((int)d["CategoryId"]))
+                    && (vendors.Count == 0 || vendors.Contains((int)d["VendorId"]))
+                    && (!places.Contains(1) || mine.Contains((int)d["DeviceId"]))
+                    && (text.Length == 0 || ((string)d["DeviceName"] ?? "").IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0
+                        || ((string)d["Article"] ?? "").IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0)
+                    && (format == null || d["Clipboards"]?[format] != null))
+                    .Select(d => new JObject(d.Properties().Where(p => p.Name != "Clipboards" && p.Name != "Properties")));
+                return Reply.Ok(new JArray(found));
+            }
+            if (method == "POST" && path == "devices") return LibraryAddDevice(role, Parse(body) as JObject);
+            if (method == "DELETE" && seg.Length == 3 && seg[0] == "devices" && seg[1] == "by-guid")
+            {
+                if (role != "admin") return Reply.Error(403, "forbidden", "Only an admin deletes devices");
+                var gone = LibraryDevices().Where(d => string.Equals((string)d["RengaGuid"], seg[2], StringComparison.OrdinalIgnoreCase)).ToList();
+                foreach (var d in gone) File.Delete(Path.Combine(DevicesDir, (int)d["DeviceId"] + ".json"));
+                return Reply.Ok(gone.Count);
+            }
+            if (seg.Length >= 2 && seg[0] == "devices" || seg.Length == 2 && seg[0] == "favorites")
+            {
+                var device = LibraryDevice(seg[1]);
+                if (device == null) return Reply.Error(404, "not_found", "No such device");
+                var id = (int)device["DeviceId"];
+                if (seg[0] == "favorites" && (method == "PUT" || method == "DELETE"))
+                {
+                    mine.Remove(id);
+                    if (method == "PUT") mine.Add(id);
+                    favorites[token] = new JArray(mine);
+                    LibrarySave("favorites", favorites);
+                    return Reply.Ok(new JObject { ["DeviceId"] = id, ["Favorite"] = method == "PUT" });
+                }
+                if (method == "GET" && seg.Length == 2)
+                {
+                    var descriptions = LibraryList("descriptions");
+                    var properties = (device["Properties"] as JObject ?? new JObject()).Properties().Select(p =>
+                    {
+                        var description = descriptions.FirstOrDefault(x => (string)x["DescriptionId"] == p.Name);
+                        return new JObject { ["Val"] = p.Value.ToString(), ["Title"] = description?["Title"], ["Units"] = description?["Units"] };
+                    });
+                    return Reply.Ok(new JObject
+                    {
+                        ["DeviceId"] = id,
+                        ["DeviceName"] = device["DeviceName"],
+                        ["Category"] = LibraryList("categories").FirstOrDefault(c => (int)c["CategoryId"] == (int)device["CategoryId"])?["CategoryName"],
+                        ["Vendor"] = LibraryList("vendors").FirstOrDefault(v => (int)v["VendorId"] == (int)device["VendorId"])?["VendorName"],
+                        ["Article"] = device["Article"],
+                        ["ImageIds"] = new JArray(),
+                        ["Propertiesfks"] = new JArray(properties),
+                        ["Version"] = string.Join(", ", (device["Clipboards"] as JObject ?? new JObject()).Properties().Select(p => p.Name)),
+                        ["Favorite"] = mine.Contains(id),
+                    });
+                }
+                if (method == "GET" && seg.Length == 3 && seg[2] == "clipboard")
+                {
+                    var format = (string)LibraryClipboardVersion(req.QueryString["ver"])?["VerClipboard"];
+                    var bin = format != null ? (string)device["Clipboards"]?[format] : null;
+                    if (bin == null) return Reply.Error(404, "not_found", "No clipboard data for this host version");
+                    if (req.QueryString["count"] == "true")
+                    {
+                        device["Downloads"] = ((int?)device["Downloads"] ?? 0) + 1;
+                        LibrarySaveDevice(device);
+                    }
+                    return Reply.Ok(new JObject { ["Bin"] = Convert.ToBase64String(Gzip(Convert.FromBase64String(bin))), ["Format"] = format });
+                }
+            }
+            return Reply.Error(404, "not_found", "No such endpoint");
+        }
+
+        /// <summary>A device from the admin's upload: its clipboard under its format, properties by description id</summary>
+        private Reply LibraryAddDevice(string role, JObject add)
+        {
+            if (role != "admin") return Reply.Error(403, "forbidden", "Only an admin adds devices");
+            JObject Fail(string message) => new JObject { ["Status"] = "rollback", ["Operation"] = "none", ["MessageDescription"] = message };
+            if (add == null) return Reply.Error(400, "bad_request", "A device is expected");
+            if (!LibraryList("categories").Any(c => (int)c["CategoryId"] == ((int?)add["CategoryId"] ?? 0))) return Reply.Ok(Fail("Неизвестная категория"));
+            if (!LibraryList("vendors").Any(v => (int)v["VendorId"] == ((int?)add["VendorId"] ?? 0))) return Reply.Ok(Fail("Неизвестный производитель"));
+            var format = (string)add["VerClipboard"] ?? "";
+            if (!LibraryList("clipboardVersions").Any(v => (string)v["VerClipboard"] == format)) return Reply.Ok(Fail("Неизвестный формат буфера обмена"));
+            if (string.IsNullOrEmpty((string)add["Bin"])) return Reply.Ok(Fail("Нет данных буфера обмена"));
+
+            var devices = LibraryDevices();
+            var guid = (string)add["RengaGuid"];
+            var device = guid != null ? devices.FirstOrDefault(d => string.Equals((string)d["RengaGuid"], guid, StringComparison.OrdinalIgnoreCase)) : null;
+            var operation = device != null ? "update" : "insert";
+            device ??= new JObject
+            {
+                ["DeviceId"] = devices.Count == 0 ? 1 : devices.Max(d => (int)d["DeviceId"]) + 1,
+                ["RengaGuid"] = guid ?? Guid.NewGuid().ToString("D"),
+                ["Clipboards"] = new JObject(),
+            };
+            foreach (var field in new[] { "DeviceName", "Article", "Code", "CategoryId", "VendorId", "Img", "UrlImages" })
+                device[field] = add[field];
+            device["Properties"] = add["Properties"] as JObject ?? new JObject();
+            device["Clipboards"][format] = add["Bin"];
+            LibrarySaveDevice(device);
+            return Reply.Ok(new JObject
+            {
+                ["RengaGuid"] = device["RengaGuid"], ["DeviceId"] = device["DeviceId"], ["Status"] = "commit",
+                ["Operation"] = operation, ["MessageDescription"] = $"Устройство {(int)device["DeviceId"]} записано",
+            });
+        }
+
+        // ---------------- IFC export mapping files (003) ----------------
+        // GET export/ifc/<file>: the mapping file from the data folder's export/ifc/, as it is.
+
+        private Reply IfcMappingFile(string[] parts)
+        {
+            var root = Path.GetFullPath(Path.Combine(dir, "export", "ifc"));
             var file = Path.GetFullPath(Path.Combine(new[] { root }.Concat(parts).ToArray()));
             if (!file.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.Ordinal) || !File.Exists(file))
                 return Reply.Error(404, "not_found", "No such file");

@@ -8,7 +8,7 @@ namespace Renga
     /// Only the curve endpoints are exposed, as Point3D values.
     /// </summary>
     [ComImport, TypeIdentifier, Guid("7302EBAE-6E39-4831-8B56-7B79BA6C5C8E")]
-    public interface ICurve3D
+    public partial interface ICurve3D
     {
         [DispId(3), MethodImpl(MethodImplOptions.InternalCall)]
         Point3D GetBeginPoint();

@@ -9,7 +9,7 @@ namespace Renga
     /// GetById.
     /// </summary>
     [ComImport, TypeIdentifier, Guid("6D193059-9942-488E-8667-E39E4FDB448E")]
-    public interface IEntityCollection
+    public partial interface IEntityCollection
     {
         [DispId(1), MethodImpl(MethodImplOptions.InternalCall)]
         [return: MarshalAs(UnmanagedType.Interface)]

@@ -8,7 +8,7 @@ namespace Renga;
 /// </summary>
 [Guid("8BCCA074-D8D4-4EBB-85FF-E558DB1660ED"), InterfaceType(ComInterfaceType.InterfaceIsDual), ComImport]
 [TypeIdentifier]
-public interface IProperty
+public partial interface IProperty
 {
     [DispId(1)]
     void SetDoubleValue([In] double value_);

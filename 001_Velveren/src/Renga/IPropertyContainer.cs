@@ -9,7 +9,7 @@ namespace Renga;
 /// </summary>
 [Guid("F8C7F785-4DA3-4F3F-BB0D-A6E41A5B86A2"), InterfaceType(ComInterfaceType.InterfaceIsDual), ComImport]
 [TypeIdentifier]
-public interface IPropertyContainer
+public partial interface IPropertyContainer
 {
     /// <summary>
     /// Placeholder for two unused vtable slots so GetS lands on the host's third slot.

@@ -5,7 +5,7 @@ namespace Renga;
 
 [Guid("1D239235-D8BE-4E3C-8291-81AEF7CF1F4C"), InterfaceType(ComInterfaceType.InterfaceIsDual), ComImport]
 [TypeIdentifier]
-public interface IPropertyDescription
+public partial interface IPropertyDescription
 {
     /// <summary>
     /// Reserves the first two vtable slots so SetEnumerationItems binds to the third.

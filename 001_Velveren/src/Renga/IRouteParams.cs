@@ -8,7 +8,7 @@ namespace Renga;
 /// </summary>
 [Guid("944227AE-299E-4B60-8557-F14B7492E6E4"), InterfaceType(ComInterfaceType.InterfaceIsDual), ComImport]
 [TypeIdentifier]
-public interface IRouteParams
+public partial interface IRouteParams
 {
     [return: MarshalAs(UnmanagedType.Interface)]
     [DispId(1)]

@@ -124,7 +124,7 @@ namespace RenteVo.Flight.Handlers
                 // The picker is created once and then reused by later saves.
                 if (FlightWeb.filePicker == null)
                 {
-                    FlightWeb.filePicker = new Aw.Common.FilePicker(FlightWeb.synchronizationContext);
+                    FlightWeb.filePicker = new Velveren.Common.FilePicker(FlightWeb.synchronizationContext);
                 }
 
                 FlightWeb.filePicker.ShowSaveFilePicker((string? filePath) =>

@@ -2,7 +2,7 @@ using System;
 using System.Buffers;
 using System.Collections.Generic;
 using System.Linq;
-using Velveren.Model;
+using Velveren.Geometry;
 using NLog;
 using Renga;
 namespace RenteVo.Generator.Features;

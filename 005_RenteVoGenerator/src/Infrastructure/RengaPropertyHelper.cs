@@ -139,16 +139,16 @@ namespace RenteVo.Generator.Infrastructure
                 // depend on the user's locale.
                 switch (parameter.ValueType)
                 {
-                    case Renga.ParameterValueType.PVT_String:
+                    case Renga.ParameterValueType.ParameterValueType_String:
                         return parameter.GetStringValue();
 
-                    case Renga.ParameterValueType.PVT_Int:
+                    case Renga.ParameterValueType.ParameterValueType_Int:
                         return parameter.GetIntValue().ToString(CultureInfo.InvariantCulture);
 
-                    case Renga.ParameterValueType.PVT_Double:
+                    case Renga.ParameterValueType.ParameterValueType_Double:
                         return parameter.GetDoubleValue().ToString(CultureInfo.InvariantCulture);
 
-                    case Renga.ParameterValueType.PVT_Bool:
+                    case Renga.ParameterValueType.ParameterValueType_Bool:
                         // Booleans become lowercase "true" or "false", which bool.TryParse on the
                         // write path accepts again.
                         return parameter.GetBoolValue() ? "true" : "false";
@@ -188,9 +188,9 @@ namespace RenteVo.Generator.Infrastructure
                 // the final null.
                 switch (property.Type)
                 {
-                    case Renga.PropertyType.PT_String:
+                    case Renga.PropertyType.PropertyType_String:
                         return property.GetStringValue();
-                    case Renga.PropertyType.PT_Enumeration:
+                    case Renga.PropertyType.PropertyType_Enumeration:
                         try
                         {
                             var enumerationValue = property.GetEnumerationValue();
@@ -225,36 +225,36 @@ namespace RenteVo.Generator.Infrastructure
                         // The break is reached only when the enumeration value is null or reading
                         // it threw, and the method then returns null.
                         break;
-                    case Renga.PropertyType.PT_Integer:
+                    case Renga.PropertyType.PropertyType_Integer:
                         // Если свойство числовое, просто возвращаем это число как строку.
                         return property.GetIntegerValue()
                             .ToString(CultureInfo.InvariantCulture);
-                    case Renga.PropertyType.PT_Double:
+                    case Renga.PropertyType.PropertyType_Double:
                         return property.GetDoubleValue().ToString(
                             CultureInfo.InvariantCulture);
-                    case Renga.PropertyType.PT_Bool:
+                    case Renga.PropertyType.PropertyType_Boolean:
                         return property.GetBooleanValue() ? "true" : "false";
-                    case Renga.PropertyType.PT_Logical:
+                    case Renga.PropertyType.PropertyType_Logical:
                         // Logical values are formatted with the current culture's ToString, unlike
                         // the numeric cases.
                         return property.GetLogicalValue().ToString();
-                    case Renga.PropertyType.PT_Length:
+                    case Renga.PropertyType.PropertyType_Length:
                         // Measures are read in fixed units (mm, degrees, m², m³, kg), and
                         // TryWritePropertyValue writes them back in the same units, so a snapshot
                         // round-trips.
-                        return property.GetLengthValue(Renga.LengthUnit.LU_Millimeter).ToString(
+                        return property.GetLengthValue(Renga.LengthUnit.LengthUnit_Millimeters).ToString(
                             CultureInfo.InvariantCulture);
-                    case Renga.PropertyType.PT_Angle:
-                        return property.GetAngleValue(Renga.AngleUnit.AU_Degree).ToString(
+                    case Renga.PropertyType.PropertyType_Angle:
+                        return property.GetAngleValue(Renga.AngleUnit.AngleUnit_Degrees).ToString(
                             CultureInfo.InvariantCulture);
-                    case Renga.PropertyType.PT_Area:
-                        return property.GetAreaValue(Renga.AreaUnit.AU_SquareMeter).ToString(
+                    case Renga.PropertyType.PropertyType_Area:
+                        return property.GetAreaValue(Renga.AreaUnit.AreaUnit_Meters2).ToString(
                             CultureInfo.InvariantCulture);
-                    case Renga.PropertyType.PT_Volume:
-                        return property.GetVolumeValue(Renga.VolumeUnit.VU_CubicMeter).ToString(
+                    case Renga.PropertyType.PropertyType_Volume:
+                        return property.GetVolumeValue(Renga.VolumeUnit.VolumeUnit_Meters3).ToString(
                             CultureInfo.InvariantCulture);
-                    case Renga.PropertyType.PT_Mass:
-                        return property.GetMassValue(Renga.MassUnit.MU_Kilogram).ToString(
+                    case Renga.PropertyType.PropertyType_Mass:
+                        return property.GetMassValue(Renga.MassUnit.MassUnit_Kilograms).ToString(
                             CultureInfo.InvariantCulture);
                 }
             }
@@ -500,14 +500,14 @@ namespace RenteVo.Generator.Infrastructure
             {
                 switch (property.Type)
                 {
-                    case Renga.PropertyType.PT_String:
+                    case Renga.PropertyType.PropertyType_String:
                         property.SetStringValue(value);
                         return true;
 
-                    case Renga.PropertyType.PT_Enumeration:
+                    case Renga.PropertyType.PropertyType_Enumeration:
                     // An enumeration is written by its integer code, which matches what
                     // SnapshotWritablePropertyValues stores for enumerations.
-                    case Renga.PropertyType.PT_Integer:
+                    case Renga.PropertyType.PropertyType_Integer:
                         if (TryParseInt(value, out var intValue))
                         {
                             property.SetIntegerValue(intValue);
@@ -515,7 +515,7 @@ namespace RenteVo.Generator.Infrastructure
                         }
                         return false;
 
-                    case Renga.PropertyType.PT_Double:
+                    case Renga.PropertyType.PropertyType_Double:
                         // Смешанный ввод при копированием
                         if (TryParseInvariantDoubleFromUserString(value, out var doubleValue))
                         {
@@ -524,48 +524,48 @@ namespace RenteVo.Generator.Infrastructure
                         }
                         return false;
 
-                    case Renga.PropertyType.PT_Length:
+                    case Renga.PropertyType.PropertyType_Length:
                         // Length is interpreted in millimetres, so "2500" sets 2.5 m.
                         if (TryParseInvariantDoubleFromUserString(value, out var lengthValue))
                         {
-                            property.SetLengthValue(lengthValue, Renga.LengthUnit.LU_Millimeter);
+                            property.SetLengthValue(lengthValue, Renga.LengthUnit.LengthUnit_Millimeters);
                             return true;
                         }
                         return false;
 
-                    case Renga.PropertyType.PT_Area:
+                    case Renga.PropertyType.PropertyType_Area:
                         if (TryParseInvariantDoubleFromUserString(value, out var areaValue))
                         {
-                            property.SetAreaValue(areaValue, Renga.AreaUnit.AU_SquareMeter);
+                            property.SetAreaValue(areaValue, Renga.AreaUnit.AreaUnit_Meters2);
                             return true;
                         }
                         return false;
 
-                    case Renga.PropertyType.PT_Volume:
+                    case Renga.PropertyType.PropertyType_Volume:
                         if (TryParseInvariantDoubleFromUserString(value, out var volumeValue))
                         {
-                            property.SetVolumeValue(volumeValue, Renga.VolumeUnit.VU_CubicMeter);
+                            property.SetVolumeValue(volumeValue, Renga.VolumeUnit.VolumeUnit_Meters3);
                             return true;
                         }
                         return false;
 
-                    case Renga.PropertyType.PT_Angle:
+                    case Renga.PropertyType.PropertyType_Angle:
                         if (TryParseInvariantDoubleFromUserString(value, out var angleValue))
                         {
-                            property.SetAngleValue(angleValue, Renga.AngleUnit.AU_Degree);
+                            property.SetAngleValue(angleValue, Renga.AngleUnit.AngleUnit_Degrees);
                             return true;
                         }
                         return false;
 
-                    case Renga.PropertyType.PT_Mass:
+                    case Renga.PropertyType.PropertyType_Mass:
                         if (TryParseInvariantDoubleFromUserString(value, out var massValue))
                         {
-                            property.SetMassValue(massValue, Renga.MassUnit.MU_Kilogram);
+                            property.SetMassValue(massValue, Renga.MassUnit.MassUnit_Kilograms);
                             return true;
                         }
                         return false;
 
-                    case Renga.PropertyType.PT_Bool:
+                    case Renga.PropertyType.PropertyType_Boolean:
                         // bool.TryParse accepts only "true" or "false", ignoring case and
                         // surrounding spaces; "1" or "да" give false.
                         if (bool.TryParse(value, out var boolValue))
@@ -595,11 +595,11 @@ namespace RenteVo.Generator.Infrastructure
             {
                 switch (parameter.ValueType)
                 {
-                    case Renga.ParameterValueType.PVT_String:
+                    case Renga.ParameterValueType.ParameterValueType_String:
                         parameter.SetStringValue(value);
                         return true;
 
-                    case Renga.ParameterValueType.PVT_Int:
+                    case Renga.ParameterValueType.ParameterValueType_Int:
                         if (TryParseInt(value, out var intValue))
                         {
                             parameter.SetIntValue(intValue);
@@ -607,7 +607,7 @@ namespace RenteVo.Generator.Infrastructure
                         }
                         return false;
 
-                    case Renga.ParameterValueType.PVT_Double:
+                    case Renga.ParameterValueType.ParameterValueType_Double:
                         if (TryParseInvariantDoubleFromUserString(value, out var doubleValue))
                         {
                             parameter.SetDoubleValue(doubleValue);
@@ -615,7 +615,7 @@ namespace RenteVo.Generator.Infrastructure
                         }
                         return false;
 
-                    case Renga.ParameterValueType.PVT_Bool:
+                    case Renga.ParameterValueType.ParameterValueType_Bool:
                         if (bool.TryParse(value, out var boolValue))
                         {
                             parameter.SetBoolValue(boolValue);
@@ -767,12 +767,12 @@ namespace RenteVo.Generator.Infrastructure
 
                         // Logical properties are left out because TryWritePropertyValue has no
                         // case for them.
-                        if (property.Type == Renga.PropertyType.PT_Logical)
+                        if (property.Type == Renga.PropertyType.PropertyType_Logical)
                             continue;
 
                         // Перечисления сохраняются числовым кодом значения.
                         string text;
-                        if (property.Type == Renga.PropertyType.PT_Enumeration)
+                        if (property.Type == Renga.PropertyType.PropertyType_Enumeration)
                             text = TryReadEnumerationReplayValue(property)
                                    ?? TryReadPropertyAsString(property);
                         else

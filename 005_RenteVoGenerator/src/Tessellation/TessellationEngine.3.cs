@@ -1,6 +1,6 @@
 using RenteVo.Generator.Geometry;
 using RenteVo.Generator.Models;
-using RenteVo.Generator.Utils;
+// using RenteVo.Generator.Utils;
 using Clipper2Lib;
 
 namespace RenteVo.Generator.Tessellation

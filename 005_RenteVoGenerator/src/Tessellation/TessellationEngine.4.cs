@@ -2,7 +2,7 @@ using RenteVo.Generator.Models;
 using RenteVo.Generator.Geometry;
 using Clipper2Lib;
 using Newtonsoft.Json;
-using Aw.Common;
+using Velveren.Common;
 
 namespace RenteVo.Generator.Tessellation;
 

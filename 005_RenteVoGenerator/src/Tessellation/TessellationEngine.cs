@@ -10,8 +10,8 @@ using RenteVo.Generator.Features;
 using RenteVo.Generator.Infrastructure;
 using RenteVo.Generator.Geometry;
 using RenteVo.Generator.ReflexGrid;
-using RenteVo.Generator.BspGrid;
-using RenteVo.Generator.VoronoiGrid;
+// using RenteVo.Generator.BspGrid;
+// using RenteVo.Generator.VoronoiGrid;
 
 namespace RenteVo.Generator.Tessellation
 {

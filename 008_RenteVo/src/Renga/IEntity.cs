@@ -8,7 +8,7 @@ namespace Renga
     [ComImport]
     [Guid("014033F6-309E-4B26-8F33-AEFA157058DD")]
     [TypeIdentifier]
-    public interface IEntity
+    public partial interface IEntity
     {
         /// <summary>
         /// ID объекта

@@ -45,6 +45,11 @@ namespace Renga
         public static readonly Guid Wall = new Guid("7C23C11E-801C-5BA7-B3F5-432A0242BF98");
         public static readonly Guid Window = new Guid("67EB68C1-6E96-5F73-89A9-E74846148DD6");
         public static readonly Guid WiringAccessory = new Guid("B44923B5-161B-5081-AD5A-25C415262B66");
+        public static readonly Guid Equipment = new Guid("4922C18F-2D8E-591E-AE6F-F846F289A266");
+        public static readonly Guid Hatch = new Guid("00BAA61C-97EB-504B-AD5F-E2CE84B7CFFD");
+        public static readonly Guid MechanicalEquipment = new Guid("9A90305C-94CA-515D-AFDE-261C61428BAB");
+        public static readonly Guid Opening = new Guid("8B80A2D5-4F04-558D-AF2F-181672ACDF27");
+        public static readonly Guid PlumbingFixture = new Guid("7FD1973F-B439-5C55-AA71-7175EAA8BA3C");
     }
 
     public static class ParameterIds

@@ -12,9 +12,14 @@ namespace Renga
         private static readonly Selection _selection = new Selection();
         private static bool _visible = true;
 
-        public int GetMainWindowHandle() => (int)System.Diagnostics.Process.GetCurrentProcess().MainWindowHandle;
+        /// <summary>
+        /// Окно хоста - первая открытая форма процесса (Mono не знает MainWindowHandle)
+        /// </summary>
+        public int GetMainWindowHandle() => System.Windows.Forms.Application.OpenForms.Count > 0
+            ? (int)System.Windows.Forms.Application.OpenForms[0].Handle
+            : (int)System.Diagnostics.Process.GetCurrentProcess().MainWindowHandle;
 
-        public IView ActiveView => _view;
+        public IView ActiveView => (IView)_otherView ?? _view;
 
         public bool HasProject() => _project != null;
 
@@ -53,6 +58,7 @@ namespace Renga
             _selection.SetSelectedObjects(new int[0]);
             _project = null;
             _view = null;
+            _otherView = null;
             ApplicationEventSource.NotifyProjectClosed();
             return 0;
         }
@@ -73,7 +79,7 @@ namespace Renga
     /// <summary>
     /// Выделение объектов сессии; событие Changed - при смене набора id
     /// </summary>
-    internal class Selection : ISelection
+    internal partial class Selection : ISelection
     {
         private int[] _ids = new int[0];
 
@@ -93,7 +99,7 @@ namespace Renga
     /// <summary>
     /// Источник события смены выделения (помощник SDK хоста)
     /// </summary>
-    public class SelectionEventSource : IDisposable
+    public partial class SelectionEventSource : IDisposable
     {
         private readonly Selection _selection;
 
@@ -110,7 +116,7 @@ namespace Renga
         public void Dispose() => _selection.Changed -= OnChanged;
     }
 
-    internal class IfcExportSettings : IIfcExportSettings
+    internal partial class IfcExportSettings : IIfcExportSettings
     {
         public string ValueMappingFilePath { get; set; } = "";
         public string EntityTypeMappingFilePath { get; set; } = "";

@@ -10,7 +10,7 @@ namespace Renga
     /// <summary>
     /// Сущность проекта: id, имя, параметры и свойства (объект модели, стиль, материал)
     /// </summary>
-    internal class Entity : IEntity, IParameterContainer, IPropertyContainer
+    internal partial class Entity : IEntity, IParameterContainer, IPropertyContainer
     {
         public int Id { get; set; }
         public string Name { get; set; }
@@ -33,7 +33,7 @@ namespace Renga
     /// Значение параметра или свойства. Type - имя ParameterValueType / PropertyType без префикса.
     /// Длины хранятся в мм, площади в м², объемы в м³, массы в кг, углы в градусах.
     /// </summary>
-    internal class Parameter : IParameter, IParameterDefinition, IProperty
+    internal partial class Parameter : IParameter, IParameterDefinition, IProperty
     {
         public Guid Guid { get; set; }
         public string Name { get; set; }
@@ -111,7 +111,7 @@ namespace Renga
         public static T Parse<T>(string name) => (T)Enum.Parse(typeof(T), typeof(T).Name + "_" + (name ?? "Undefined"));
     }
 
-    internal class ModelObject : Entity, IModelObject, ILevelObject, IObjectWithMaterial, IObjectWithLayeredMaterial, IObjectWithPorts, IQuantityContainer
+    internal partial class ModelObject : Entity, IModelObject, ILevelObject, IObjectWithMaterial, IObjectWithLayeredMaterial, IObjectWithPorts, IQuantityContainer
     {
         public Guid UniqueId { get; set; } = Guid.NewGuid();
         /// <summary>
@@ -152,7 +152,7 @@ namespace Renga
             Quantities.TryGetValue(QuantityName(id), out var value) ? new Quantity(QuantityName(id), value) : null;
     }
 
-    internal class LevelObject : ModelObject, ILevel
+    internal partial class LevelObject : ModelObject, ILevel
     {
         public LevelObject() => Type = nameof(ObjectTypes.Level);
 
@@ -160,7 +160,7 @@ namespace Renga
         public string LevelName => Name;
     }
 
-    internal class RouteObject : ModelObject, IRouteParams
+    internal partial class RouteObject : ModelObject, IRouteParams
     {
         public RouteData Route { get; set; } = new RouteData();
 
@@ -177,7 +177,7 @@ namespace Renga
         void IRouteParams._VtblGap1_2() { }
     }
 
-    internal class RouteData
+    internal partial class RouteData
     {
         public int SourceId { get; set; }
         public int TargetId { get; set; }
@@ -189,13 +189,13 @@ namespace Renga
         public List<ObjectOnRoute> ObjectsOnRoute { get; set; } = new List<ObjectOnRoute>();
     }
 
-    internal class ObjectOnRoute : IObjectOnRoutePlacement
+    internal partial class ObjectOnRoute : IObjectOnRoutePlacement
     {
         public int Id { get; set; }
         public double parameter { get; set; }
     }
 
-    internal class Curve : ICurve3D
+    internal partial class Curve : ICurve3D
     {
         private readonly double[] _begin, _end;
 
@@ -210,7 +210,7 @@ namespace Renga
         public Point3D GetEndPoint() => Point(_end);
     }
 
-    internal class Port : IPort
+    internal partial class Port : IPort
     {
         public string Name { get; set; }
         /// <summary>
@@ -226,7 +226,7 @@ namespace Renga
     /// <summary>
     /// Количество объекта; тип - по имени из QuantityIds
     /// </summary>
-    internal class Quantity : IQuantity
+    internal partial class Quantity : IQuantity
     {
         private readonly string _name;
         private readonly double _value;
@@ -253,7 +253,7 @@ namespace Renga
         public double AsMass(MassUnit unit) => _value * Units.Mass(unit);
     }
 
-    internal class Material : Entity, IMaterial
+    internal partial class Material : Entity, IMaterial
     {
         /// <summary>
         /// RGBA, 0..255
@@ -263,7 +263,7 @@ namespace Renga
         Color IMaterial.Color => new Color { Red = Color[0], Green = Color[1], Blue = Color[2], Alpha = Color[3] };
     }
 
-    internal class LayeredMaterial : Entity, ILayeredMaterial
+    internal partial class LayeredMaterial : Entity, ILayeredMaterial
     {
         /// <summary>
         /// Имя LayeredMaterialGroup без префикса: Wall, Floor, Roof, Insulation
@@ -279,7 +279,7 @@ namespace Renga
     /// <summary>
     /// Слой многослойного материала; Id - номер слоя
     /// </summary>
-    internal class MaterialLayer : IMaterialLayer, ILayer
+    internal partial class MaterialLayer : IMaterialLayer, ILayer
     {
         public int Id { get; set; }
         public int MaterialId { get; set; }
@@ -292,7 +292,7 @@ namespace Renga
     /// Один список служит всеми коллекциями хоста: каждый метод интерфейса отдает элемент по индексу
     /// или по id
     /// </summary>
-    internal class Items<T> : List<T>, IModelObjectCollection, IEntityCollection, IGuidCollection, ILayerCollection,
+    internal partial class Items<T> : List<T>, IModelObjectCollection, IEntityCollection, IGuidCollection, ILayerCollection,
         IMaterialLayerCollection, IExportedObject3DCollection, IGridWithMaterialCollection
     {
         public Items(IEnumerable<T> items) : base(items) { }

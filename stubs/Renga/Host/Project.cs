@@ -4,6 +4,7 @@
 // Project file (JSON; names are case-insensitive; lengths in mm, areas in m², volumes in m³,
 // masses in kg, colours 0..255):
 // {
+//   "uniqueId": "guid",   // the project's unique id (optional; a new one on each opening)
 //   "levels":    [ { "id": 1, "uniqueId": "guid", "name": "Этаж 1", "elevation": 0 } ],
 //   "materials": [ { "id": 1, "name": "Бетон", "color": [128, 128, 128, 255] } ],
 //   "layeredMaterials": [ { "id": 1, "name": "Стена 200", "group": "Wall", "baseLayerIndex": 0,
@@ -35,7 +36,7 @@ using Newtonsoft.Json.Linq;
 
 namespace Renga
 {
-    internal class ProjectFile
+    internal partial class ProjectFile
     {
         public List<LevelObject> Levels { get; set; } = new List<LevelObject>();
         public List<Material> Materials { get; set; } = new List<Material>();
@@ -45,7 +46,7 @@ namespace Renga
         public List<JObject> Objects { get; set; } = new List<JObject>();
     }
 
-    internal class Project : IProject, IModel, IMaterialManager, ILayeredMaterialManager
+    internal partial class Project : IProject, IModel, IMaterialManager, ILayeredMaterialManager
     {
         private readonly ProjectFile _file;
         private readonly PropertyManager _propertyManager;
@@ -110,7 +111,7 @@ namespace Renga
 
         // IModel
         public IModelObjectCollection GetObjects() => new Items<ModelObject>(Objects);
-        public Guid Id { get; } = Guid.NewGuid();
+        public Guid Id => _file.UniqueId ??= Guid.NewGuid();
 
         public IMaterial GetMaterial(int id) => _file.Materials.FirstOrDefault(m => m.Id == id);
         public ILayeredMaterial GetLayeredMaterial(int id) => _file.LayeredMaterials.FirstOrDefault(m => m.Id == id);
@@ -162,8 +163,10 @@ namespace Renga
             var lists = entities.SelectMany(e => new[] { e.Parameters, e.Properties }).Select(l => (List: l, Items: l.ToList())).ToList();
             var values = lists.SelectMany(l => l.Items).Select(p => (Parameter: p, p.Value)).ToList();
             var definitions = _file.PropertyDefinitions.Select(d => (Definition: d, Expressions: d.Expressions.ToList())).ToList();
+            var objects = SnapshotObjects();
             return () =>
             {
+                objects();
                 foreach (var (list, items) in lists) { list.Clear(); list.AddRange(items); }
                 foreach (var (parameter, value) in values) parameter.Value = value;
                 _file.PropertyDefinitions.Clear();
@@ -202,7 +205,7 @@ namespace Renga
                 var lines = new List<string>();
                 foreach (var after in Values())
                 {
-                    var before = _before[after.Key];
+                    var before = _before.TryGetValue(after.Key, out var known) ? known : new Dictionary<Guid, object>();
                     var changed = after.Value.Where(kv => !before.TryGetValue(kv.Key, out var v) || !Equals(v, kv.Value)).Select(kv => kv.Key).ToList();
                     if (changed.Count == 0) continue;
                     lines.Add("Edited Object " + after.Key.UniqueId);
@@ -222,7 +225,7 @@ namespace Renga
     /// <summary>
     /// Зарегистрированное свойство проекта (оно же описание при регистрации)
     /// </summary>
-    internal class PropertyDefinition : IPropertyDescription
+    internal partial class PropertyDefinition : IPropertyDescription
     {
         public Guid Id { get; set; }
         public string Name { get; set; }
@@ -237,7 +240,7 @@ namespace Renga
         void IPropertyDescription._VtblGap1_2() { }
     }
 
-    internal class PropertyManager : IPropertyManager
+    internal partial class PropertyManager : IPropertyManager
     {
         private readonly Project _project;
         private readonly List<PropertyDefinition> _definitions;

@@ -13,7 +13,7 @@ namespace Renga
         public IUI UI => _ui;
     }
 
-    public class UIClass : IUI
+    public partial class UIClass : IUI
     {
         private readonly object _lock = new object();
         private readonly List<UIPanelExtensionClass> _primaryPanel = new List<UIPanelExtensionClass>();
@@ -57,7 +57,7 @@ namespace Renga
         }
     }
 
-    public class ActionClass : IAction
+    public partial class ActionClass : IAction
     {
         private string _displayName;
         private IImage _icon;
@@ -75,7 +75,7 @@ namespace Renga
         public void Trigger() => Pressed?.Invoke(this, EventArgs.Empty);
     }
 
-    public class ImageClass : IImage
+    public partial class ImageClass : IImage
     {
         public byte[] Data { get; private set; }
         public string FilePath { get; private set; }
@@ -108,7 +108,7 @@ namespace Renga
         }
     }
 
-    public class UIPanelExtensionClass : IUIPanelExtension
+    public partial class UIPanelExtensionClass : IUIPanelExtension
     {
         private readonly List<ActionClass> _buttons = new List<ActionClass>();
 
@@ -120,7 +120,7 @@ namespace Renga
         }
     }
 
-    public class ContextMenuClass : IContextMenu
+    public partial class ContextMenuClass : IContextMenu
     {
         private readonly List<ContextMenuNodeItemClass> _nodes = new List<ContextMenuNodeItemClass>();
 
@@ -134,7 +134,7 @@ namespace Renga
         }
     }
 
-    public class ContextMenuNodeItemClass : IContextMenuNodeItem
+    public partial class ContextMenuNodeItemClass : IContextMenuNodeItem
     {
         private readonly List<ActionClass> _actions = new List<ActionClass>();
 

@@ -4,7 +4,7 @@
 
 namespace Renga
 {
-    public class ActionEventSource : IDisposable
+    public partial class ActionEventSource : IDisposable
     {
         private ActionClass _action;
 
@@ -25,11 +25,11 @@ namespace Renga
         }
     }
 
-    public class ProjectCloseEventArgs : EventArgs
+    public partial class ProjectCloseEventArgs : EventArgs
     {
     }
 
-    public class ApplicationEventSource : IDisposable
+    public partial class ApplicationEventSource : IDisposable
     {
         // Every live source of the session; all instances serve the one running application.
         private static readonly List<ApplicationEventSource> _live = new List<ApplicationEventSource>();

@@ -39,6 +39,22 @@ namespace Velveren.Common
         }
 
         /// <summary>
+        /// Заменяет файл настроек инструмента seed-файлом (force - и когда файл уже есть); false, если
+        /// seed-файла нет
+        /// </summary>
+        public static bool ResetUserConfigFromSeed(string toolId, bool force = true)
+        {
+            var relativePath = GetUserConfigRelativePath(toolId);
+            var seed = PluginPaths.GetDefaultSeedPath(relativePath);
+            var userPath = PluginPaths.GetUserDataPath(relativePath);
+            if (!File.Exists(seed)) return false;
+            if (!force && File.Exists(userPath)) return true;
+            Directory.CreateDirectory(Path.GetDirectoryName(userPath)!);
+            File.Copy(seed, userPath, true);
+            return true;
+        }
+
+        /// <summary>
         /// Заменяет общие настройки хоста seed-файлом и перечитывает их; false, если seed-файла нет
         /// </summary>
         public static bool ResetHostSharedSettingsFromSeed()

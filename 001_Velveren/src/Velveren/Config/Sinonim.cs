@@ -67,7 +67,7 @@ namespace Velveren.Config
 
             foreach (PropertyInfo propertyInfo in properties)
             {
-                if (propertyInfo.PropertyType == typeof(string[]))
+                if (propertyInfo.PropertyType == typeof(string[]) && propertyInfo.GetIndexParameters().Length == 0)
                 {
                     string[] values = (string[])propertyInfo.GetValue(similary)!;
                     if (values.Contains(searchValue))
@@ -99,7 +99,7 @@ namespace Velveren.Config
             foreach (PropertyInfo property in similaryProperties)
             {
                 // Проверяем, является ли свойство массивом строк
-                if (property.PropertyType == typeof(string[]))
+                if (property.PropertyType == typeof(string[]) && property.GetIndexParameters().Length == 0)
                 {
                     // Получаем значение свойства (массив строк)
                     string[] values = (string[])property.GetValue(similary)!;
@@ -136,5 +136,10 @@ namespace Velveren.Config
         public string[] roomName { get; set; }
         public string[] roomNumber { get; set; }
 
+        /// <summary>
+        /// Список по его имени: similary["cat"] - cat; нет такого списка - KeyNotFoundException
+        /// </summary>
+        public string[] this[string name] =>
+            (string[])(typeof(Similary).GetProperty(name)?.GetValue(this) ?? throw new KeyNotFoundException(name));
     }
 }

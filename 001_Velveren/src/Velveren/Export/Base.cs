@@ -20,7 +20,9 @@ namespace Velveren.Export
         protected abstract void SaveModel(Model model, string filePath);
 
         /// <summary>
-        /// Одна модель пишется в defaultPath; при нескольких к имени файла добавляется имя модели
+        /// Одна модель пишется в defaultPath; при нескольких к имени файла добавляется имя модели.
+        /// Путь папки (кончается на '\' или '/') или "" (папка файла проекта модели) - в ней
+        /// файл на модель: &lt;имя модели&gt;.&lt;формат&gt;
         /// </summary>
         public bool Save(string defaultPath)
         {
@@ -29,7 +31,9 @@ namespace Velveren.Export
                 if (Model == null || Model.Count == 0) return false;
                 foreach (var model in Model)
                 {
-                    string path = Model.Count == 1 ? defaultPath
+                    string path = defaultPath == "" || defaultPath.EndsWith("\\") || defaultPath.EndsWith("/")
+                        ? Path.Combine(defaultPath == "" ? Path.GetDirectoryName(model.source) : defaultPath.TrimEnd('\\', '/'), model.name + "." + Name.ToLowerInvariant())
+                        : Model.Count == 1 ? defaultPath
                         : Path.Combine(Path.GetDirectoryName(defaultPath) ?? "", Path.GetFileNameWithoutExtension(defaultPath) + "_" + model.name + Path.GetExtension(defaultPath));
                     SaveModel(model, path);
                 }

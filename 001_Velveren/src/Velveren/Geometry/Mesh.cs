@@ -43,6 +43,16 @@ namespace Velveren.Geometry
         }
 
         /// <summary>
+        /// Диагональ габарита: минимальный и максимальный углы; у меша без вершин - исключение
+        /// </summary>
+        public (Point3D min, Point3D max) BoundingBoxDiagonal()
+        {
+            var v = Vertices().ToList();
+            if (v.Count == 0) throw new InvalidOperationException($"Mesh {id} has no vertices");
+            return (new Point3D(v.Min(p => p.X), v.Min(p => p.Y), v.Min(p => p.Z)), new Point3D(v.Max(p => p.X), v.Max(p => p.Y), v.Max(p => p.Z)));
+        }
+
+        /// <summary>
         /// Габаритный параллелепипед меша: 12 треугольников
         /// </summary>
         public List<Triangle> BoundingBox()

@@ -37,7 +37,8 @@ namespace Velveren.Interface
         SelectedInExplorer,
         ObjectsSelected,
         SelectionInDocumentTreeIsNotEmpty,
-        ContextGeometry
+        // Контекстное меню объекта модели (007): там, где InitApp размещает ObjectInModel
+        ContextGeometry = ObjectInModel
     }
 
     /// <summary>

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using NLog;
-using Aw.Common;
+using Velveren.Common;
 using Velveren.Interface;
 using Velveren.Import;
 using System.Collections.Generic;
@@ -35,7 +35,7 @@ namespace RenteVo.Modules
             return _instance;
         }
 
-        public Import.Renga.App Import => _import;
+        public Velveren.Import.Renga.App Import => _import;
         public List<RengaAction> Actions { get; set; }
         public byte MenuId { get; } = 2;
         /// <summary>
@@ -81,7 +81,7 @@ namespace RenteVo.Modules
         }
         public bool ShowWebExportForm(object param)
         {
-            _broker?.Publish(new Message("renga/stat/Modules/Show/"));
+            _broker?.Publish(new Message("renga/stat/Modules/Show/", null));
 
             var openParam = new OpenParam(){
                                Mode = OpenMode.Modules,
@@ -129,7 +129,7 @@ namespace RenteVo.Modules
                     return false;
                 }
 
-                _broker?.Publish(new Message("renga/stat/Modules/ResetZ/"));
+                _broker?.Publish(new Message("renga/stat/Modules/ResetZ/", null));
 
                 var project = _import.GetProject();
                 if (project == null)
@@ -203,7 +203,7 @@ namespace RenteVo.Modules
         public void Start(OpenParam openParam)
         {
             // Replaces any earlier import without disposing it.
-            _import = new Import.Renga.App();
+            _import = new Velveren.Import.Renga.App();
             _import.Open(openParam);
         }
 

@@ -1,4 +1,4 @@
-using Aw.Common;
+using Velveren.Common;
 using Velveren.Interface;
 using RenteVo.Modules.Handlers;
 using Microsoft.Web.WebView2.Core;
@@ -12,6 +12,7 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using Message = Velveren.Interface.Message;
 
 namespace RenteVo.Modules
 {
@@ -56,7 +57,7 @@ namespace RenteVo.Modules
         /// This accessor has side effects: every read restores a minimized window and activates it.
         /// </summary>
         public static ModulesWeb Instance => GetInstance();
-        public Aw.Common.FilePicker filePicker { get => base.filePicker; set => base.filePicker = value; }
+        public Velveren.Common.FilePicker filePicker { get => base.filePicker; set => base.filePicker = value; }
         public System.Threading.SynchronizationContext synchronizationContext { get => base.synchronizationContext; set => base.synchronizationContext = value; }
 
         /// <summary>

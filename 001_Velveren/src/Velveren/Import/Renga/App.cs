@@ -213,6 +213,13 @@ namespace Velveren.Import.Renga
                         }
                         break;
                     case OpenMode.None_UI_Mode:
+                    case OpenMode.Auto:
+                    case OpenMode.Full:
+                    case OpenMode.AppFromPluginLib:
+                    case OpenMode.LocalAttach:
+                    case OpenMode.Modules:
+                    case OpenMode.Renga:
+                    case OpenMode.Unknown:
                     case OpenMode.Plugin:
                         // Plugin mode takes the host's Application object directly. A wrong type
                         // yields a null renga without an error here.

@@ -9,7 +9,7 @@ namespace Velveren.Import.Renga
     /// <summary>
     /// Static lookups that turn host guids and enums into lowercase text labels.
     /// </summary>
-    public class Helper
+    public partial class Helper
     {
         /// <summary>
         /// Builds a new dictionary on every call. "building element" and "element" share one id, so

@@ -18,7 +18,7 @@ namespace Velveren.Import.Renga
 
 
     [Serializable]
-    class ParameterCollection
+    public class ParameterCollection
     {
         [NonSerialized]
         readonly static Logger logger = LogManager.GetCurrentClassLogger();

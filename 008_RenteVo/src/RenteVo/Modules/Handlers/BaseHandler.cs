@@ -1,4 +1,4 @@
-using Velveren.Model;
+using Velveren.Geometry;
 using NLog;
 using System;
 using System.Collections.Generic;

@@ -1,0 +1,4 @@
+namespace RenteVo.Generator.BIM
+{
+    public class FloorObjectFactory { }
+}

@@ -1,0 +1,4 @@
+namespace RenteVo.Generator.Extraction
+{
+    public class RoomGeometryExtractor { }
+}

@@ -1,0 +1,5 @@
+namespace RenteVo.Generator.Features
+{
+    public class PolygonContourProcessor { }
+    public class SensorControlBuilder { }
+}

@@ -1,0 +1,5 @@
+namespace RenteVo.Generator
+{
+    public enum TessellationMode { Standard, SmartBsp, ChebyshevVoronoi, ReflexGrid, ReflexProjection }
+    public class GeneratorFormConfig { }
+}

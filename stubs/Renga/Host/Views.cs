@@ -1,0 +1,33 @@
+// Stand-in for the host application: switching the active view. The 3D view is the project's
+// model view (View.cs); any other view type is a plain view that only tells its type and number.
+
+namespace Renga
+{
+    public partial class ApplicationClass
+    {
+        private static PlainView _otherView;
+        private static int _lastViewId = 1;
+
+        /// <summary>
+        /// Делает активным вид этого типа (как выбор вкладки вида в хосте)
+        /// </summary>
+        public void ActivateView(ViewType type)
+        {
+            if (_project == null) return;
+            _otherView = type == ViewType.ViewType_View3D ? null : new PlainView(type, ++_lastViewId);
+        }
+    }
+
+    internal sealed partial class PlainView : IView
+    {
+        public PlainView(ViewType type, int id)
+        {
+            Type = type;
+            Id = id;
+        }
+
+        public int Id { get; }
+        public ViewType Type { get; }
+        void IView._VtblGap1_1() { }
+    }
+}

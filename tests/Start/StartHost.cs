@@ -1,0 +1,118 @@
+using System.Reflection;
+using System.Windows.Forms;
+using Newtonsoft.Json;
+using Velveren.Interface;
+using Xunit;
+using Message = Velveren.Interface.Message;
+
+namespace StartTests
+{
+    /// <summary>
+    /// The host example's part for the start tests: one UI thread with a message loop, a project
+    /// opened in the host stand-in, and RenteVo.Renga.dll loaded from the built plug-in folder
+    /// (build/plugin, with its tools/) and initialized, as stubs/RengaHost does.
+    /// </summary>
+    public sealed class StartHost : IDisposable
+    {
+        public static readonly string PluginDir = Path.Combine(FindRoot(), "build", "plugin");
+        public readonly string ProjectPath;
+        public readonly Renga.ApplicationClass App;
+        public readonly object InitApp;
+        public readonly bool Initialized;
+        public int UiThreadId;
+        private Control _ui;
+
+        public StartHost()
+        {
+            _ = VelverenTests.TestProject.Dir; // the user data folder of the test run
+            // The seed files of the plug-in folder, beside the Velveren.dll this process uses
+            var velverenDir = Path.GetDirectoryName(typeof(Velveren.Common.PluginPaths).Assembly.Location);
+            foreach (var seed in Directory.GetFiles(PluginDir, "*.json").Append(Path.Combine(PluginDir, "NLog.config")))
+                File.Copy(seed, Path.Combine(velverenDir, Path.GetFileName(seed)), true);
+            ProjectPath = Path.Combine(VelverenTests.TestProject.Dir, "start.json");
+            File.WriteAllText(ProjectPath, JsonConvert.SerializeObject(new
+            {
+                levels = new[] { new { id = 1, name = "Этаж 1", elevation = 0 } },
+                propertyDefinitions = new[] { new { id = MarkId, name = "Марка", type = "String" } },
+                objects = new[]
+                {
+                    new { id = 10, uniqueId = WallUid, type = "Wall", name = "Стена 1", levelId = 1,
+                          placement = new[] { 0, 0, 0 }, box = new[] { 5000, 200, 3000 },
+                          properties = new[] { new { guid = MarkId, name = "Марка", type = "String", value = "С-1" } } },
+                },
+            }));
+            var ready = new ManualResetEventSlim();
+            var thread = new Thread(() =>
+            {
+                _ui = new Control();
+                _ui.CreateControl();
+                UiThreadId = Thread.CurrentThread.ManagedThreadId;
+                ready.Set();
+                Application.Run();
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.IsBackground = true;
+            thread.Start();
+            ready.Wait();
+            App = Ui(() => new Renga.ApplicationClass());
+            Assert.Equal(0, Ui(() => App.OpenProject(ProjectPath)));
+            var assembly = Assembly.LoadFrom(Path.Combine(PluginDir, "RenteVo.Renga.dll"));
+            var type = assembly.GetExportedTypes().Single(t => typeof(Renga.IPlugin).IsAssignableFrom(t));
+            InitApp = Ui(() => Activator.CreateInstance(type));
+            Initialized = Ui(() => ((Renga.IPlugin)InitApp).Initialize(PluginDir));
+        }
+
+        public static readonly Guid MarkId = new Guid("3f1d0d2e-6b1a-4c55-8f2e-1b6a2e9c7d10");
+        public static readonly Guid WallUid = new Guid("6a1e2f0c-1a2b-4c3d-8e9f-000000000010");
+
+        public Renga.UIClass HostUi => (Renga.UIClass)App.UI;
+
+        public IMessageBroker Broker => (IMessageBroker)Field(InitApp, "_broker");
+
+        public T Ui<T>(Func<T> f) => (T)_ui.Invoke(f);
+
+        public void Ui(Action a) => _ui.Invoke(a);
+
+        public static object Field(object o, string name) =>
+            o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Static).GetValue(o);
+
+        /// <summary>
+        /// Waits (the UI thread keeps pumping) until the condition holds
+        /// </summary>
+        public static void WaitFor(Func<bool> condition, int ms = 5000)
+        {
+            var until = DateTime.UtcNow.AddMilliseconds(ms);
+            while (!condition())
+            {
+                Assert.True(DateTime.UtcNow < until, "timed out");
+                Thread.Sleep(20);
+            }
+        }
+
+        /// <summary>
+        /// Collects the broker messages of a topic pattern, with the thread each arrived on
+        /// </summary>
+        public List<(Message Message, int Thread)> Listen(string pattern)
+        {
+            var got = new List<(Message, int)>();
+            Broker.Subscribe(pattern, m => { lock (got) got.Add((m, Thread.CurrentThread.ManagedThreadId)); });
+            return got;
+        }
+
+        public void Dispose()
+        {
+            Ui(() => ((Renga.IPlugin)InitApp).Stop());
+            Ui(Application.ExitThread);
+        }
+
+        private static string FindRoot()
+        {
+            var dir = Path.GetDirectoryName(typeof(StartHost).Assembly.Location);
+            while (dir != null && !File.Exists(Path.Combine(dir, "RengaPlugin.sln"))) dir = Path.GetDirectoryName(dir);
+            return dir;
+        }
+    }
+
+    [CollectionDefinition("Start")]
+    public class StartCollection : ICollectionFixture<StartHost> { }
+}

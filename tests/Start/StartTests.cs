@@ -1,0 +1,171 @@
+using System.Collections;
+using System.Net;
+using System.Text;
+using System.Windows.Forms;
+using Newtonsoft.Json.Linq;
+using Velveren.Common;
+using Velveren.Interface;
+using Xunit;
+using Message = Velveren.Interface.Message;
+
+namespace StartTests
+{
+    [Collection("Start")]
+    public class StartTests
+    {
+        private readonly StartHost _host;
+
+        public StartTests(StartHost host) => _host = host;
+
+        private IDictionary Plugins => (IDictionary)StartHost.Field(_host.InitApp, "plugins");
+
+        [Fact]
+        public void Start_LoadsEveryToolAndPlacesTheMenuButton()
+        {
+            Assert.True(_host.Initialized);
+            var toolFiles = PluginToolCatalog.ListPluginFiles(StartHost.PluginDir);
+            Assert.Equal(toolFiles.Count, Plugins.Count);
+            foreach (var file in toolFiles)
+                Assert.Contains(Plugins.Keys.Cast<string>(), k => k.StartsWith(Path.GetFileNameWithoutExtension(file) + ","));
+            Assert.Contains(_host.HostUi.PrimaryPanel.SelectMany(p => p.Buttons), b => b.DisplayName == "Зиккурат");
+        }
+
+        [Fact]
+        public void ToolMenu_ListsThePlacedActionsThenSettings_AndARowRunsItsAction()
+        {
+            var button = _host.HostUi.PrimaryPanel.SelectMany(p => p.Buttons).Single(b => b.DisplayName == "Зиккурат");
+            _host.Ui(button.Trigger);
+            var menu = (ToolStripDropDown)StartHost.Field(_host.InitApp, "_openAssemblyMenu");
+            var rows = _host.Ui(() => menu.Items.Cast<ToolStripItem>().Where(i => !(i is ToolStripSeparator)).ToList());
+            var titles = rows.Select(r => r.Text).ToList();
+            var toolRows = Plugins.Values.Cast<IRengaPlugin>().SelectMany(p => p.Actions ?? new List<RengaAction>())
+                .Where(a => a.ActionMenu == ActionRengaMenu.ObnobexPluginMenu).Select(a => a.Title).ToList();
+            Assert.Equal(toolRows.OrderBy(t => t), titles.TakeWhile(t => t != "Настройки").OrderBy(t => t));
+            Assert.Contains("Настройки", titles);
+
+            _host.Ui(() => rows.Single(r => r.Text == "Настройки").PerformClick());
+            StartHost.WaitFor(() => _host.Ui(() => SettingsWindow() != null));
+        }
+
+        [Fact]
+        public void Broker_DeliversPostedMessagesToMatchingSubscribersOnTheUiThread()
+        {
+            var all = _host.Listen("test/http/#");
+            var exact = _host.Listen("test/http/a");
+            var other = _host.Listen("test/other");
+            Assert.Equal(HttpStatusCode.OK, Post("{\"Topic\":\"Test/HTTP/a\",\"Payload\":\"{\\\"x\\\":1}\"}", "application/json"));
+            StartHost.WaitFor(() => { lock (all) lock (exact) return all.Count == 1 && exact.Count == 1; });
+            Assert.Equal("test/http/a", all[0].Message.Topic);
+            Assert.Equal("{\"x\":1}", all[0].Message.Payload);
+            Assert.Equal(_host.UiThreadId, all[0].Thread);
+            Thread.Sleep(200);
+            Assert.Empty(other);
+        }
+
+        [Fact]
+        public void Broker_RejectsWrongRequestsAndTopics()
+        {
+            Assert.Equal(HttpStatusCode.UnsupportedMediaType, Post("{}", "text/plain"));
+            Assert.Equal(HttpStatusCode.BadRequest, Post("{not json", "application/json"));
+            using (var client = new HttpClient())
+                Assert.Equal(HttpStatusCode.MethodNotAllowed, client.GetAsync("http://localhost:8888/").Result.StatusCode);
+            Assert.Throws<ArgumentException>(() => _host.Broker.Publish(new Message("", "{}")));
+            Assert.Throws<ArgumentException>(() => _host.Broker.Publish(new Message("renga/#", "{}")));
+            Assert.Throws<ArgumentException>(() => _host.Broker.Subscribe("renga/#/x", m => { }));
+        }
+
+        [Fact]
+        public void HostEvents_ProjectViewAndJournalArePublished()
+        {
+            var events = _host.Listen("renga/event/#");
+            _host.Ui(() => _host.App.CloseProject(true));
+            _host.Ui(() => _host.App.OpenProject(_host.ProjectPath));
+            StartHost.WaitFor(() => Topics(events).Contains("renga/event/project/opened"));
+            Assert.Equal(new[] { "renga/event/project/before_close", "renga/event/project/closed", "renga/event/project/opened" },
+                Topics(events).Where(t => t.StartsWith("renga/event/project/")));
+            lock (events)
+                Assert.Equal(_host.ProjectPath, (string)JObject.Parse(events.Last(e => e.Message.Topic == "renga/event/project/opened").Message.Payload)["filePath"]);
+
+            _host.Ui(() => _host.App.ActivateView(Renga.ViewType.ViewType_Level));
+            StartHost.WaitFor(() => Topics(events).Contains("renga/event/view/changed"));
+
+            Thread.Sleep(500); // the journal watcher reads from the end of the file
+            _host.Ui(() =>
+            {
+                var project = _host.App.Project;
+                var operation = project.CreateOperation();
+                operation.Start();
+                project.Model.GetObjects().GetById(10).GetProperties().GetS(StartHost.MarkId.ToString()).SetStringValue("С-2");
+                operation.Apply();
+            });
+            StartHost.WaitFor(() => Topics(events).Contains("renga/event/navigator/journalrawdelta"));
+            lock (events)
+            {
+                var delta = JObject.Parse(events.First(e => e.Message.Topic == "renga/event/navigator/journalrawdelta").Message.Payload);
+                Assert.Contains(StartHost.WallUid.ToString(), delta["editedUniqueIds"].Values<string>());
+                Assert.Contains(StartHost.MarkId.ToString(), delta["editedPropertyIds"].Values<string>());
+            }
+        }
+
+        [Fact]
+        public void SettingsWindow_AnswersSavesResetsAndEnsuresTheWorksetProperty()
+        {
+            var changed = _host.Listen("renga/settings/changed");
+            _host.Ui(() => _host.InitApp.GetType().GetMethod("OpenHostSettingsWindow", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(_host.InitApp, null));
+            StartHost.WaitFor(() => _host.Ui(() => SettingsWindow() != null));
+
+            Send("{\"action\":\"requestHostSettings\"}");
+            StartHost.WaitFor(() => Log().Contains("applyHostSettings"));
+
+            Send("{\"action\":\"saveHostSettings\",\"experimental\":{\"hoverTooltipEnabled\":true,\"hoverTooltipPropertyIds\":[\"" + StartHost.MarkId + "\"]}}");
+            StartHost.WaitFor(() => { lock (changed) return changed.Count > 0; });
+            var settings = Configuration<HostSharedSettings>.Instance;
+            Assert.True(settings.ConfigObject.Experimental.HoverTooltipEnabled);
+            Assert.Contains("\"HoverTooltipEnabled\": true", File.ReadAllText(PluginPaths.GetUserDataPath(ToolPackageConventions.GetHostSharedSettingsRelativePath())));
+
+            Send("{\"action\":\"resetHostSettings\"}");
+            StartHost.WaitFor(() => !Configuration<HostSharedSettings>.Instance.ConfigObject.Experimental.HoverTooltipEnabled);
+
+            Send("{\"action\":\"requestPropertyCatalog\"}");
+            StartHost.WaitFor(() => Log().Contains("applyPropertyCatalog") && Log().Contains("Марка"));
+
+            Send("{\"action\":\"ensureBuiltInWorksetProperty\"}");
+            StartHost.WaitFor(() => Log().Contains("onBuiltInWorksetPropertyResult"));
+            var pm = _host.Ui(() => _host.App.Project.PropertyManager);
+            Assert.True(Velveren.Import.Renga.App.IsBuiltInWorksetPropertyRegistered(pm));
+        }
+
+        [Fact]
+        public void ErrorStatistics_AtMostTwentyAnHour()
+        {
+            var logger = NLog.LogManager.GetLogger("RenteVo.StartTests");
+            for (int i = 0; i < 25; i++) logger.Error("test failure " + i);
+            var accumulator = StartHost.Field(_host.InitApp, "_dataAccumulator");
+            var buffer = (IEnumerable)StartHost.Field(accumulator, "_dataBuffer");
+            var actions = buffer.Cast<object>().Select(d => (string)d.GetType().GetProperty("PluginAction").GetValue(d)).ToList();
+            Assert.Equal(20, actions.Count(a => a == "LogError"));
+            Assert.Contains("LogErrorCap", actions);
+        }
+
+        private static HttpStatusCode Post(string body, string contentType)
+        {
+            using var client = new HttpClient();
+            return client.PostAsync("http://localhost:8888/", new StringContent(body, Encoding.UTF8, contentType)).Result.StatusCode;
+        }
+
+        private static List<string> Topics(List<(Message Message, int Thread)> events)
+        {
+            lock (events) return events.Select(e => e.Message.Topic).ToList();
+        }
+
+        private static Form SettingsWindow() =>
+            Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "HostSettingsWeb");
+
+        private Microsoft.Web.WebView2.WinForms.WebView2 Browser() =>
+            (Microsoft.Web.WebView2.WinForms.WebView2)_host.Ui(() => StartHost.Field(SettingsWindow(), "webView2"));
+
+        private void Send(string json) => _host.Ui(() => Browser().SendFromPage(json));
+
+        private string Log() => _host.Ui(() => ((TextBox)StartHost.Field(Browser(), "_log")).Text);
+    }
+}
