@@ -20,6 +20,8 @@ namespace StartTests
         public readonly object InitApp;
         public readonly bool Initialized;
         public int UiThreadId;
+        public readonly string ServerDir;
+        private readonly System.Diagnostics.Process _server;
         private Control _ui;
 
         public StartHost()
@@ -41,6 +43,11 @@ namespace StartTests
                           properties = new[] { new { guid = MarkId, name = "Марка", type = "String", value = "С-1" } } },
                 },
             }));
+            // The local server stand-in (stubs/Server), where the seed settings point
+            ServerDir = Path.Combine(VelverenTests.TestProject.Dir, "server");
+            _server = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono",
+                $"\"{Path.Combine(FindRoot(), "build", "server", "LocalServer.exe")}\" \"{ServerDir}\" 8790") { UseShellExecute = false });
+            WaitFor(() => { try { using var c = new HttpClient(); return c.GetAsync("http://127.0.0.1:8790/health").Result.IsSuccessStatusCode; } catch { return false; } }, 20000);
             var ready = new ManualResetEventSlim();
             var thread = new Thread(() =>
             {
@@ -103,6 +110,7 @@ namespace StartTests
         {
             Ui(() => ((Renga.IPlugin)InitApp).Stop());
             Ui(Application.ExitThread);
+            _server.Kill();
         }
 
         private static string FindRoot()
