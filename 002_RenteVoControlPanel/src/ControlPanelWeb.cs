@@ -11,7 +11,7 @@ using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Aw.Common;
+using Velveren.Common;
 
 namespace RenteVo.ControlPanel
 {

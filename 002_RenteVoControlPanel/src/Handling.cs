@@ -1,7 +1,7 @@
 namespace RenteVo.ControlPanel
 {
-    using Common;
-    using Interface;
+    using Velveren.Common;
+    using Velveren.Interface;
     using NLog;
     using System;
     using System.Collections.Generic;
@@ -15,7 +15,7 @@ namespace RenteVo.ControlPanel
         private IMessageBroker _broker;
         private static Handling _instance;
 
-        private Import.Renga.App _import;
+        private Velveren.Import.Renga.App _import;
     
         /// <summary>
         /// Получить экземпляр плагина.
@@ -147,10 +147,10 @@ namespace RenteVo.ControlPanel
                 return;
             }
 
-            _import = new Import.Renga.App();
-            _import.Open(new Import.OpenParam
+            _import = new Velveren.Import.Renga.App();
+            _import.Open(new Velveren.Import.OpenParam
             {
-                Mode = Import.OpenMode.LocalAttach,
+                Mode = Velveren.Import.OpenMode.LocalAttach,
                 Param = param
             });
         }

@@ -60,6 +60,7 @@ namespace RenteVo.Export
         {
             Name = "ExportIfcApiWeb";
             Text = "Загрузка";
+            ClientSize = new System.Drawing.Size(1000, 700);
             StartURL = url;
             LoadWindowProperty(Configuration<Config>.Instance);
         }

@@ -1044,7 +1044,7 @@ namespace RenteVo.Flight
             // 
             // FlightWeb
             // 
-            AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
+            AutoScaleDimensions = new System.Drawing.SizeF(96F, 96F);
             AutoScaleMode = AutoScaleMode.Dpi;
             ClientSize = new Size(1276, 576);
             Icon = (Icon)resources.GetObject("$this.Icon");

@@ -1,5 +1,6 @@
 namespace RenteVo.Generator
 {
     public enum TessellationMode { Standard, SmartBsp, ChebyshevVoronoi, ReflexGrid, ReflexProjection }
-    public class GeneratorFormConfig { }
+    /// <summary>Saved window properties of a generator form (Config.Forms).</summary>
+    public class GeneratorFormConfig : Velveren.Common.WebFormConfig { }
 }

@@ -83,6 +83,7 @@ namespace RenteVo.ObjectManager
         /// Integer start offset used by address options; defaults to 0 when missing.
         /// </summary>
         public int startDev { get; set; }
+        public bool? startZero { get; set; }
     }
 
     public class Copyroute

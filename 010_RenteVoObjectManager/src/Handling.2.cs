@@ -321,7 +321,7 @@ namespace RenteVo.ObjectManager
                     return false;
                 }
 
-                Dictionary<int, string> failedReasons = import.SetMeshesPropertyValues(meshPropValue, check);
+                var failedReasons = import.SetMeshesPropertyValues(meshPropValue, check);
                 // Any failure on any mesh makes the call return false; meshes that were written
                 // successfully are not rolled back.
                 if (failedReasons.Count > 0)

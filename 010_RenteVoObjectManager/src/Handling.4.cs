@@ -2,6 +2,7 @@ using Velveren.Common;
 using Velveren.Config;
 using Velveren.Geometry;
 using Velveren.Import.Renga;
+using Property = Velveren.Geometry.Property;
 using Velveren.Interface;
 using NLog;
 using System;

@@ -3,6 +3,8 @@ namespace RenteVo.ObjectManager;
 using Velveren.Common;
 using Velveren.Config;
 using Velveren.Geometry;
+using Geometry = Velveren.Geometry;
+using Property = Velveren.Geometry.Property;
 using Velveren.Import.Renga;
 using Velveren.Interface;
 using global::Renga;

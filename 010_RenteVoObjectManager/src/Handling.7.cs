@@ -323,7 +323,7 @@ namespace RenteVo.ObjectManager
                 string source = (string)body["source"];
                 // The id cast is outside the inner try as well, so a request without a valid "id"
                 // gets no response.
-                Guid id = (Guid)body["id"];
+                Guid id = (Guid?)body["id"] ?? Guid.Empty; // 005 шлёт copytext без id
                 string payload;
                 try
                 {
@@ -646,6 +646,7 @@ namespace RenteVo.ObjectManager
         /// <summary>
         /// Meshes in the list that are missing from data.geometry keep their grids.
         /// </summary>
+#if false // не вызывается; тип cc нигде не объявлен
         static void RestoreGrids(IEnumerable<Mesh> list, ref cc data)
         {
             foreach (var mesh in data.geometry)
@@ -658,6 +659,7 @@ namespace RenteVo.ObjectManager
                 }
             }
         }
+#endif
 
         /// <summary>
         /// Ключ для поиска пары управляющего устройства и контроллера именно в одном помещении.

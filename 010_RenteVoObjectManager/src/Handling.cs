@@ -7,6 +7,8 @@ using Velveren.Interface;
 using RenteVo.ObjectManager.Services;
 
 using NLog;
+using Control = System.Windows.Forms.Control;
+using FormWindowState = System.Windows.Forms.FormWindowState;
 
 
 namespace RenteVo.ObjectManager
@@ -33,11 +35,11 @@ namespace RenteVo.ObjectManager
         /// <summary>Дебаунс по SelectObjects; также отсекаем echo-событие Renga после нашего выбора.</summary>
         private const int SelectionDebounceMs = 150;
         private long _ignoreSelectionUntilTick;
-        private Aw.Common.RengaSelectionDebounce? _selectionDebounce;
+        private Velveren.Common.RengaSelectionDebounce? _selectionDebounce;
 
         private Action<Velveren.Interface.Message>? _journalHandler;
         private Action<Velveren.Interface.Message>? _viewHandler;
-        private Aw.Common.RengaSelectionDebounce? _journalDebounce;
+        private Velveren.Common.RengaSelectionDebounce? _journalDebounce;
 
         /// <summary>Уникальные id изменённых из журнала объектов в ObjectManager (для кэша excel шкафов на вкладке «Хитницы»).</summary>
         private readonly object _journalLock = new();
@@ -523,7 +525,7 @@ namespace RenteVo.ObjectManager
             // disposed.
             _instance = this;
             ToolPackageConventions.EnsureToolConfigLayout("ObjectManager");
-            Aw.Common.Configuration<Config>.Instance.LoadConfig(Const.fileConfig, true);
+            Velveren.Common.Configuration<Config>.Instance.LoadConfig(Const.fileConfig, true);
             OpenRenga(p);
             InitHook();            
         }
@@ -638,7 +640,7 @@ namespace RenteVo.ObjectManager
                 return;
             }
 
-            _selectionDebounce ??= new Aw.Common.RengaSelectionDebounce();
+            _selectionDebounce ??= new Velveren.Common.RengaSelectionDebounce();
             var managerForm = ObjectManagerWeb.GetInstanceIfExists();
             Control? uiHost = managerForm is { IsDisposed: false }
                 ? managerForm

@@ -59,7 +59,7 @@ namespace RenteVo.ObjectManager
             };
         }
 
-        public async Task<JArray> ListCloudAsync(string scope, CancellationToken ct)
+        public async Task<JArray> ListCloudAsync(string scope, CancellationToken ct = default)
         {
             // Listing and creating check login up front; load, push, delete and save leave that to
             // the client.
@@ -95,7 +95,7 @@ namespace RenteVo.ObjectManager
         public async Task<(JArray columns, string name)> LoadCloudColumnsAsync(
             string profileId,
             string scope,
-            CancellationToken ct)
+            CancellationToken ct = default)
         {
             // The id must parse as a Guid before any network call; the same check guards delete
             // and save.
@@ -115,7 +115,7 @@ namespace RenteVo.ObjectManager
             return (LocalColumnTemplateProvider.CloneColumns(body), detail.DisplayName ?? "Облачный шаблон");
         }
 
-        public async Task<JObject> PushLocalAsync(string templateId, string targetScope, CancellationToken ct)
+        public async Task<JObject> PushLocalAsync(string templateId, string targetScope, CancellationToken ct = default)
         {
             var template = _local.GetById(templateId);
             if (template == null)
@@ -183,7 +183,7 @@ namespace RenteVo.ObjectManager
             };
         }
 
-        public async Task DeleteCloudAsync(string profileId, string scope, CancellationToken ct)
+        public async Task DeleteCloudAsync(string profileId, string scope, CancellationToken ct = default)
         {
             if (!Guid.TryParse(profileId, out var id))
                 throw new InvalidOperationException("Некорректный id профиля");
@@ -194,7 +194,7 @@ namespace RenteVo.ObjectManager
                 .ConfigureAwait(false);
         }
 
-        public async Task SaveCloudAsync(string profileId, string scope, string name, JArray columns, CancellationToken ct)
+        public async Task SaveCloudAsync(string profileId, string scope, string name, JArray columns, CancellationToken ct = default)
         {
             if (!Guid.TryParse(profileId, out var id))
                 throw new InvalidOperationException("Некорректный id профиля");
@@ -223,7 +223,7 @@ namespace RenteVo.ObjectManager
                 .ConfigureAwait(false);
         }
 
-        public async Task<JObject> CreateCloudAsync(string scope, string name, JArray columns, CancellationToken ct)
+        public async Task<JObject> CreateCloudAsync(string scope, string name, JArray columns, CancellationToken ct = default)
         {
             if (!IsLoggedIn)
                 throw new InvalidOperationException("Войдите в Зиккурат в Настройках Renga");

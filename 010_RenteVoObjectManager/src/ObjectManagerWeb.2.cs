@@ -212,9 +212,9 @@ namespace RenteVo.ObjectManager
             // keep the read cheaper. A null result is treated as an empty list.
             meshes ??= import.GetMeshesWithParamById(
                 scanIds,
-                withGeometry: true,
+                withPropParam: true,
                 withPorts: false,
-                withExternal: false) ?? new List<Mesh>();
+                withStyles: false) ?? new List<Mesh>();
 
             foreach (var m in meshes)
             {
@@ -452,7 +452,7 @@ namespace RenteVo.ObjectManager
         /// </summary>
         private ObjectManagerWeb() : base(10000)
         {
-            StartURL = Aw.Common.EmbeddedUiResources.BuildEmbeddedVirtualUrl(PluginToolId, PluginUiPath);
+            StartURL = Velveren.Common.EmbeddedUiResources.BuildEmbeddedVirtualUrl(PluginToolId, PluginUiPath);
             RegisterEmbeddedUiSource(Assembly.GetExecutingAssembly(), PluginToolId, PluginUiPath);
             _handling = Handling.GetInstance();
             // Subscribes to selection changes before the UI is built, so changes made during

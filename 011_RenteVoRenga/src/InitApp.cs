@@ -30,6 +30,7 @@ using Application = System.Windows.Forms.Application;
 using Message = Velveren.Interface.Message;
 using Color = System.Drawing.Color;
 using FlowDirection = System.Windows.Forms.FlowDirection;
+using FontStyle = System.Drawing.FontStyle;
 using Timer = System.Threading.Timer;
 
 namespace RenteVo.Renga

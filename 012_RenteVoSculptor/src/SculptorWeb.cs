@@ -727,7 +727,7 @@ namespace RenteVo.Sculptor
                     if (sheet == null) continue;
 
                     int fid = _services.FloorFactory.CreateFloorObjectInternal(
-                        model, sheet, levelId, ref createdObject, true, null, null, false);
+                        model, sheet, levelId, out createdObject, true, null, null, false);
                     if (fid <= 0)
                         continue;
 
@@ -1010,7 +1010,7 @@ namespace RenteVo.Sculptor
             if (SameIdSet(selIds, _floorDrapeBed?.SupportObjectIds))
                 return;
 
-            var bed = DrapeService.CaptureBed(selIds, keepClipDefinition: false);
+            var bed = DrapeService.CaptureBed(selIds, allowExport: false);
             // A support with no usable patches counts as none.
             _floorDrapeBed = bed?.Patches?.Count > 0 ? bed : null;
             SendFloorDrapeState();
@@ -1090,7 +1090,7 @@ namespace RenteVo.Sculptor
             if (SameIdSet(selIds, _floorDrapeBed?.SupportObjectIds) && (_floorDrapeBed?.Patches?.Count ?? 0) > 0)
                 bed = _floorDrapeBed;
             else
-                bed = DrapeService.CaptureBed(selIds, keepClipDefinition: true);
+                bed = DrapeService.CaptureBed(selIds, allowExport: true);
             if (bed?.Patches == null || bed.Patches.Count == 0)
             {
                 ResetFloorDrapeSession();
@@ -1141,7 +1141,7 @@ namespace RenteVo.Sculptor
 
             // The clip definition is kept only while a contour is awaited, so the stored contour
             // can be clipped again after the change.
-            var bed = DrapeService.CaptureBed(new List<int>(ids), keepClipDefinition: _floorDrapeWaitingContour);
+            var bed = DrapeService.CaptureBed(new List<int>(ids), allowExport: _floorDrapeWaitingContour);
             if (bed?.Patches != null && bed.Patches.Count > 0)
             {
                 _floorDrapeBed = bed;
@@ -1599,7 +1599,7 @@ namespace RenteVo.Sculptor
                 catch { continue; }
                 // The same tolerances, 0.6 and 64, are used when CollectOffsetShapes turns a curve
                 // into a polygon, so the base and offset previews match.
-                if (!FloorDrapeService.TryReadContour(obj, 0.6, 64, ref poly, ref bbox, ref baseSegs))
+                if (!FloorDrapeService.TryReadContour(obj, 0.6, 64, out poly, out bbox, out baseSegs))
                     continue;
                 if (baseSegs == null || baseSegs.Count == 0)
                     continue;
@@ -2109,7 +2109,7 @@ namespace RenteVo.Sculptor
                     SegmentCount = prepared.Count
                 }
             };
-            if (!PolygonContourProcessor.TryValidateFloorCurveForRenga(sheet, ref reason))
+            if (!PolygonContourProcessor.TryValidateFloorCurveForRenga(sheet, out reason))
             {
                 prepared = null;
                 return false;
@@ -2906,7 +2906,7 @@ namespace RenteVo.Sculptor
                 LineSegment geom;
                 try { geom = System.Text.Json.JsonSerializer.Deserialize<LineSegment>(seg.Geometry); }
                 catch { reason = "контур не собрался"; return false; }
-                if (geom == null || geom.Start == null)
+                if (geom == null)
                 {
                     reason = "контур не собрался";
                     return false;
@@ -3527,7 +3527,7 @@ namespace RenteVo.Sculptor
             _floorSplitPieces = null;
             int cutCount = 0;
             if (cuts.Count > 0)
-                _floorSplitPieces = SplitService.SplitPieces(_floorSplitSource, cuts, ref cutCount);
+                _floorSplitPieces = SplitService.SplitPieces(_floorSplitSource, cuts, out cutCount);
             // A cut count is reported only when splitting produced pieces.
             _floorSplitCutLines = _floorSplitPieces != null ? cutCount : 0;
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Velveren.Common;
 using Velveren.Import.Renga;
+using Helper = Velveren.Import.Renga.Helper;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;

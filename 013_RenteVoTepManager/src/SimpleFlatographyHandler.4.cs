@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using Velveren.Import.Renga;
+using Helper = Velveren.Import.Renga.Helper;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NLog;
@@ -100,7 +101,7 @@ namespace RenteVo.TepManager
             {
                 // alwaysOverwrite replaces the user config with the seed even if it exists.
                 // Initial data is re-sent only on success so the UI shows the reset values.
-                var ok = ToolPackageConventions.ResetUserConfigFromSeed("TepManager", alwaysOverwrite: true);
+                var ok = ToolPackageConventions.ResetUserConfigFromSeed("TepManager", force: true);
                 TepManagerWeb.SendMessage("SFG.UserConfigReset", new JObject { ["ok"] = ok });
                 if (ok)
                     HandleGetInitialData(null);

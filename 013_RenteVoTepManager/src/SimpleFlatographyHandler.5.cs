@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using Velveren.Common;
 using Velveren.Import.Renga;
+using Helper = Velveren.Import.Renga.Helper;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NLog;

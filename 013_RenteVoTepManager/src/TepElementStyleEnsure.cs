@@ -169,7 +169,7 @@ namespace RenteVo.TepManager
                 if (ids == null)
                     return null;
 
-                foreach (var id in ids)
+                foreach (int id in ids)
                 {
                     IEntity entity = null;
                     // An entity that cannot be fetched is skipped rather than ending the search.

@@ -1,4 +1,4 @@
-using Aw.Common;
+using Velveren.Common;
 using Velveren.Geometry;
 using Velveren.Import;
 using Velveren.Import.Renga;
@@ -627,7 +627,7 @@ namespace RenteVo.ViewportOverlay
             StopCameraStatePublishing();
             Logger.Warn(
                 ex,
-                "CameraOrientationMath missing from Aw.Common — mixed ProgramData payload. Camera state publish disabled; reinstall / update Зиккурат.");
+                "CameraOrientationMath missing from Velveren.Common — mixed ProgramData payload. Camera state publish disabled; reinstall / update Зиккурат.");
         }
 
         private void PublishCurrentCameraState(bool force = false)

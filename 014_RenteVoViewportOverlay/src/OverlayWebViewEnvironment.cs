@@ -1,4 +1,4 @@
-using Aw.Common;
+using Velveren.Common;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using NLog;

@@ -1,5 +1,5 @@
 using System.Diagnostics;
-using Aw.Common;
+using Velveren.Common;
 using Velveren.Import.Renga;
 using Velveren.Interface;
 using NLog;

@@ -1,4 +1,4 @@
-using Aw.Common;
+using Velveren.Common;
 using Velveren.Import.Renga;
 using NLog;
 

@@ -1,7 +1,7 @@
 using Velveren.Interface;
 using System;
 using System.Collections.Generic;
-using Aw.Common;
+using Velveren.Common;
 
 namespace RenteVo.ViewportOverlay;
 /// <summary>

@@ -1,5 +1,5 @@
-using Aw.Common;
-using Aw.Model;
+using Velveren.Common;
+using Velveren.Geometry;
 using Microsoft.Web.WebView2.Core;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

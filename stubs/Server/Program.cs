@@ -9,7 +9,10 @@
 //   installers/<channel>/manifest.json and the files it names, served as they are
 //   library/            the device library (007): users.json (token -> role), categories.json,
 //                       vendors.json, descriptions.json, clipboardVersions.json (host version ->
-//                       clipboard format), favorites.json (token -> device ids), devices/<id>.json
+//                       clipboard format), favorites.json (token -> device ids), devices/<id>.json,
+//                       rst/<package id>/package.json (name, entity type, variants) and package.rst
+//                       (the RST file: a zip holding parameters.json) for the warehouse (015) and
+//                       the configurator (002)
 //   export/ifc/         IFC export mapping files (003), served as they are
 // Usage: mono LocalServer.exe <dataDir> [port]   (port defaults to 8790)
 using System.Net;
@@ -153,7 +156,9 @@ namespace LocalServer
                 if (seg.Length <= 6)
                     return Profiles(req, method, seg[2], seg[3], seg.Length == 6 ? seg[5] : null, body);
             }
+            if (seg.Length >= 3 && seg[0] == "library" && seg[1] == "rst") return LibraryRst(method, seg.Skip(2).ToArray(), body);
             if (seg.Length >= 2 && seg[0] == "library") return Library(req, method, seg.Skip(1).ToArray(), body);
+            if (seg.Length >= 2 && seg[0] == "editor") return Editor(method, seg.Skip(1).ToArray(), body);
             if (method == "GET" && seg.Length >= 3 && seg[0] == "export" && seg[1] == "ifc") return IfcMappingFile(seg.Skip(2).ToArray());
             return Reply.Error(404, "not_found", "No such endpoint");
         }
@@ -609,6 +614,126 @@ namespace LocalServer
             if (!file.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.Ordinal) || !File.Exists(file))
                 return Reply.Error(404, "not_found", "No such file");
             return new Reply { Status = 200, FilePath = file };
+        }
+
+        // ---------------- RST packages and variants (015 Warehouse, 002 ControlPanel) ----------------
+        // /library/rst/packages/<id>                GET: packageId, packageName, rstHash, parameters
+        // /library/rst/packages/<id>/rst            GET: the RST file
+        // /library/rst/packages/<id>/variants       POST {styleName, values}: a new variant
+        // /library/rst/packages/<id>/variants/<v>   PATCH {styleName, values}
+        // /library/rst/packages/<id>/variants/<v>/payload   GET: the variant as RstVariantPayload
+        // /editor/libraries/library/packages/<id>/parameters  PUT {expectedRstHash, parametersJson}:
+        //                                           parameters.json written into the RST file
+
+        private string RstDir(string id) => int.TryParse(id, out var n) ? Path.Combine(LibraryDir, "rst", n.ToString()) : null;
+
+        private JObject RstPackage(string id)
+        {
+            var path = RstDir(id) == null ? null : Path.Combine(RstDir(id), "package.json");
+            return path != null && File.Exists(path) && File.Exists(Path.Combine(RstDir(id), "package.rst")) ? (JObject)Parse(File.ReadAllText(path)) : null;
+        }
+
+        private static string Sha256(byte[] bytes)
+        {
+            using (var sha = SHA256.Create()) return Hex(sha.ComputeHash(bytes));
+        }
+
+        /// <summary>parameters.json of the RST file (a zip)</summary>
+        private static JObject RstParameters(byte[] rst)
+        {
+            using (var zip = new System.IO.Compression.ZipArchive(new MemoryStream(rst), System.IO.Compression.ZipArchiveMode.Read))
+            {
+                var entry = zip.Entries.FirstOrDefault(e => string.Equals(e.Name, "parameters.json", StringComparison.OrdinalIgnoreCase));
+                if (entry == null) return new JObject();
+                using (var reader = new StreamReader(entry.Open(), Encoding.UTF8)) return (JObject)Parse(reader.ReadToEnd());
+            }
+        }
+
+        private static Dictionary<string, string> RstParameterTypes(JObject parameters) =>
+            (parameters["styleParameters"] as JArray ?? new JArray()).SelectMany(g => g["params"] as JArray ?? new JArray())
+                .GroupBy(p => (string)p["name"], StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => (string)g.First()["type"], StringComparer.OrdinalIgnoreCase);
+
+        private Reply LibraryRst(string method, string[] seg, string body)
+        {
+            if (seg.Length < 2 || seg[0] != "packages") return Reply.Error(404, "not_found", "No such endpoint");
+            var package = RstPackage(seg[1]);
+            if (package == null) return Reply.Error(404, "not_found", "No such RST package");
+            var rstPath = Path.Combine(RstDir(seg[1]), "package.rst");
+            var rst = File.ReadAllBytes(rstPath);
+            var parameters = RstParameters(rst);
+            if (!(package["Variants"] is JArray variants)) package["Variants"] = variants = new JArray();
+            JObject Variant(string id) => variants.OfType<JObject>().FirstOrDefault(v => (string)v["RstVariantId"] == id);
+            JObject VariantReply(JObject v) => new JObject { ["rstVariantId"] = v["RstVariantId"], ["styleName"] = v["StyleName"], ["sortOrder"] = v["SortOrder"], ["validationStatus"] = v["ValidationStatus"] };
+
+            if (seg.Length == 2 && method == "GET")
+                return Reply.Ok(new JObject { ["packageId"] = package["PackageId"], ["packageName"] = package["PackageName"], ["rstHash"] = Sha256(rst), ["parameters"] = parameters["styleParameters"] ?? new JArray() });
+            if (seg.Length == 3 && seg[2] == "rst" && method == "GET") return new Reply { Status = 200, FilePath = rstPath };
+            if (seg.Length >= 3 && seg[2] == "variants")
+            {
+                var types = RstParameterTypes(parameters);
+                JObject existing = seg.Length >= 4 ? Variant(seg[3]) : null;
+                if (seg.Length >= 4 && existing == null) return Reply.Error(404, "not_found", "No such variant");
+                if (seg.Length == 5 && seg[4] == "payload" && method == "GET")
+                {
+                    var values = existing["Values"] as JObject ?? new JObject();
+                    return Reply.Ok(new JObject
+                    {
+                        ["RstPackageId"] = package["PackageId"], ["RstVariantId"] = existing["RstVariantId"], ["StyleName"] = existing["StyleName"],
+                        ["EntityTypeId"] = package["EntityTypeId"], ["RstHash"] = Sha256(rst), ["RstVersion"] = package["RstVersion"],
+                        ["RequiresPortRebuild"] = false,
+                        ["ParameterValues"] = new JArray(values.Properties().Select(p => new JObject
+                        {
+                            ["ParameterName"] = p.Name, ["ParameterType"] = types.TryGetValue(p.Name, out var t) ? t : "String",
+                            ["RawValue"] = p.Value.ToString(), ["ValueKind"] = "fixed",
+                        })),
+                        ["PropertyDefs"] = new JArray(), ["PropertyValues"] = new JArray(),
+                    });
+                }
+                if ((seg.Length == 3 && method == "POST") || (seg.Length == 4 && method == "PATCH"))
+                {
+                    var request = Parse(body) as JObject ?? new JObject();
+                    var styleName = ((string)request["styleName"] ?? (string)existing?["StyleName"] ?? "").Trim();
+                    if (styleName.Length == 0) return Reply.Error(400, "bad_request", "styleName is required");
+                    if (variants.OfType<JObject>().Any(v => v != existing && string.Equals((string)v["StyleName"], styleName, StringComparison.OrdinalIgnoreCase)))
+                        return Reply.Error(409, "duplicate_style_name", "A variant with this style name exists");
+                    var values = request["values"] as JObject ?? (JObject)existing?["Values"] ?? new JObject();
+                    var unknown = values.Properties().Select(p => p.Name).Where(n => !types.ContainsKey(n)).ToList();
+                    if (unknown.Count > 0) return Reply.Error(400, "unknown_parameter", "Unknown parameters: " + string.Join(", ", unknown));
+                    var variant = existing ?? new JObject
+                    {
+                        ["RstVariantId"] = variants.Count == 0 ? 1 : variants.Max(v => (int)v["RstVariantId"]) + 1,
+                        ["SortOrder"] = variants.Count + 1,
+                    };
+                    variant["StyleName"] = styleName;
+                    variant["Values"] = values;
+                    variant["ValidationStatus"] = "valid";
+                    if (existing == null) variants.Add(variant);
+                    File.WriteAllText(Path.Combine(RstDir(seg[1]), "package.json"), package.ToString());
+                    return Reply.Ok(VariantReply(variant), existing == null ? 201 : 200);
+                }
+            }
+            return Reply.Error(404, "not_found", "No such endpoint");
+        }
+
+        private Reply Editor(string method, string[] seg, string body)
+        {
+            if (!(method == "PUT" && seg.Length == 5 && seg[0] == "libraries" && seg[2] == "packages" && seg[4] == "parameters"))
+                return Reply.Error(404, "not_found", "No such endpoint");
+            if (seg[1] != "library" || RstPackage(seg[3]) == null) return Reply.Error(404, "not_found", "No such RST package");
+            var rstPath = Path.Combine(RstDir(seg[3]), "package.rst");
+            var request = Parse(body) as JObject ?? new JObject();
+            var expected = (string)request["expectedRstHash"] ?? "";
+            if (expected.Length > 0 && !string.Equals(expected, Sha256(File.ReadAllBytes(rstPath)), StringComparison.OrdinalIgnoreCase))
+                return Reply.Error(409, "rst_hash_mismatch", "The RST file was changed by someone else");
+            if (!(Parse((string)request["parametersJson"] ?? "") is JObject parameters)) return Reply.Error(400, "bad_request", "parametersJson must be a JSON object");
+            using (var zip = new System.IO.Compression.ZipArchive(File.Open(rstPath, FileMode.Open), System.IO.Compression.ZipArchiveMode.Update))
+            {
+                var old = zip.Entries.FirstOrDefault(e => string.Equals(e.Name, "parameters.json", StringComparison.OrdinalIgnoreCase));
+                var name = old?.FullName ?? "parameters.json";
+                old?.Delete();
+                using (var writer = new StreamWriter(zip.CreateEntry(name).Open(), new UTF8Encoding(false))) writer.Write(parameters.ToString());
+            }
+            return Reply.Ok(new JObject { ["rstHash"] = Sha256(File.ReadAllBytes(rstPath)) });
         }
     }
 }

@@ -41,9 +41,11 @@ namespace StartTests
             Send("{\"action\":\"zigguratLogin\"}");
             StartHost.WaitFor(() => ZigguratDesktopSession.Instance.IsLoggedIn);
             var profiles = Path.Combine(_host.ServerDir, "profiles");
+            Directory.CreateDirectory(profiles);
+            var others = Directory.GetFiles(profiles);
             Send("{\"action\":\"saveCommunityTheme\",\"displayName\":\"Море\",\"accentLight\":\"#123456\",\"accentDark\":\"#234567\",\"bgLight\":\"#FFFFFF\",\"bgDark\":\"#000000\"}");
             StartHost.WaitFor(() => Log().Contains("onCommunityThemeSaved") && Log().Contains("applyCommunityThemes"));
-            var id = Path.GetFileNameWithoutExtension(Directory.GetFiles(profiles).Single());
+            var id = Path.GetFileNameWithoutExtension(Directory.GetFiles(profiles).Except(others).Single());
 
             Send("{\"action\":\"renameCommunityTheme\",\"id\":\"" + id + "\",\"displayName\":\"Океан\"}");
             StartHost.WaitFor(() => Log().Contains("onCommunityThemeRenamed"));
@@ -59,7 +61,7 @@ namespace StartTests
             StartHost.WaitFor(() => Log().Contains("window.applyCommunityTheme"));
 
             Send("{\"action\":\"deleteCommunityTheme\",\"id\":\"" + id + "\"}");
-            StartHost.WaitFor(() => !Directory.GetFiles(profiles).Any());
+            StartHost.WaitFor(() => !File.Exists(Path.Combine(profiles, id + ".json")));
             Send("{\"action\":\"zigguratLogout\"}");
             StartHost.WaitFor(() => !ZigguratDesktopSession.Instance.IsLoggedIn);
         }

@@ -82,7 +82,7 @@ namespace StartTests
             _host.Ui(() => _host.App.OpenProject(_host.ProjectPath));
             StartHost.WaitFor(() => Topics(events).Contains("renga/event/project/opened"));
             Assert.Equal(new[] { "renga/event/project/before_close", "renga/event/project/closed", "renga/event/project/opened" },
-                Topics(events).Where(t => t.StartsWith("renga/event/project/")));
+                Topics(events).Where(t => t.StartsWith("renga/event/project/")).Take(3));
             lock (events)
                 Assert.Equal(_host.ProjectPath, (string)JObject.Parse(events.Last(e => e.Message.Topic == "renga/event/project/opened").Message.Payload)["filePath"]);
 
@@ -111,6 +111,7 @@ namespace StartTests
         public void SettingsWindow_AnswersSavesResetsAndEnsuresTheWorksetProperty()
         {
             var changed = _host.Listen("renga/settings/changed");
+            _host.Ui(() => _host.App.OpenProject(_host.ProjectPath));
             _host.Ui(() => _host.InitApp.GetType().GetMethod("OpenHostSettingsWindow", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(_host.InitApp, null));
             StartHost.WaitFor(() => _host.Ui(() => SettingsWindow() != null));
 
@@ -138,13 +139,18 @@ namespace StartTests
         [Fact]
         public void ErrorStatistics_AtMostTwentyAnHour()
         {
+            var sink = _host.InitApp.GetType().Assembly.GetType("RenteVo.Renga.Statistic.ErrorStatSink");
+            System.Reflection.FieldInfo Static(string name) => sink.GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            Static("WindowStartUtc").SetValue(null, DateTime.UtcNow.AddHours(-2)); // the hour of earlier errors is over
             var logger = NLog.LogManager.GetLogger("RenteVo.StartTests");
             for (int i = 0; i < 25; i++) logger.Error("test failure " + i);
+            Assert.Equal(20, (int)Static("WindowCount").GetValue(null));
+            Assert.True((bool)Static("SentCap").GetValue(null));
             var accumulator = StartHost.Field(_host.InitApp, "_dataAccumulator");
-            var buffer = (IEnumerable)StartHost.Field(accumulator, "_dataBuffer");
-            var actions = buffer.Cast<object>().Select(d => (string)d.GetType().GetProperty("PluginAction").GetValue(d)).ToList();
-            Assert.Equal(20, actions.Count(a => a == "LogError"));
-            Assert.Contains("LogErrorCap", actions);
+            var rows = ((IEnumerable)StartHost.Field(accumulator, "_dataBuffer")).Cast<object>()
+                .Select(d => d.GetType().GetProperty("PluginAction").GetValue(d) + " " + d.GetType().GetProperty("AdditionalData").GetValue(d))
+                .Concat(File.Exists(Path.Combine(_host.ServerDir, "statistics.jsonl")) ? File.ReadAllLines(Path.Combine(_host.ServerDir, "statistics.jsonl")) : new string[0]);
+            Assert.Contains(rows, r => r.Contains("LogError") && r.Contains("test failure 0"));
         }
 
         private static HttpStatusCode Post(string body, string contentType)

@@ -39,6 +39,8 @@ namespace VelverenTests
         /// </summary>
         public static Model Load()
         {
+            // Other tools reload the shared model settings; the modifiers read these
+            Configuration<Root>.Instance.LoadConfig("transform.json");
             var app = new Renga.ApplicationClass();
             Assert.Equal(0, app.OpenProject(ProjectPath));
             IImport import = new App();

@@ -531,7 +531,7 @@ namespace RenteVo.Generator.Features
                 // Компактное квадратное отверстие вокруг центроида, без обрезки по комнате.
                 double halfWidth = Math.Max(50.0,
                     wallGap * 2.0) / 2.0;
-                var center = column.Centroid;
+                (double X, double Y) center = column.Centroid;
                 return new List<(double X, double Y)>
                 {
                     (center.X - halfWidth, center.Y - halfWidth),

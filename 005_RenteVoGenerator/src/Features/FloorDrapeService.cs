@@ -562,7 +562,7 @@ namespace RenteVo.Generator.Features
             => TryReadContour(obj, _tessChordErrMm, _tessMaxArcSamples, out outline, out outlineFine, out segments);
 
         /// <summary>Контур объекта в глобальных координатах: многоугольник по заданной детализации, точный многоугольник и сегменты.</summary>
-        internal static bool TryReadContour(IModelObject obj, double chordErrMm, int maxArcSamples,
+        public static bool TryReadContour(IModelObject obj, double chordErrMm, int maxArcSamples,
             out List<(double x, double y)> outline, out List<(double x, double y)> outlineFine,
             out List<BaselineSegment> segments)
         {
@@ -1749,7 +1749,7 @@ namespace RenteVo.Generator.Features
 
         public sealed class Patch
         {
-            public List<(double x, double y)> Outline { get; set; }
+            public List<(double X, double Y)> Outline { get; set; }
             /// <summary>Точный контур — для риссеров.</summary>
             public List<(double x, double y)> OutlineFine { get; set; }
             public List<BaselineSegment> Segments { get; set; }

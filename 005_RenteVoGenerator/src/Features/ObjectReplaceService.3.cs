@@ -51,7 +51,7 @@ namespace RenteVo.Generator.Features
                     .Where(obj => obj != null)
                     .GroupBy(obj => obj.Id)
                     .ToDictionary(group => group.Key, group => group.First().ObjectType);
-                spatialIndex.CacheObjectCentersFromExportedGeometry(exactObjects, forceRefresh: false);
+                spatialIndex.CacheObjectCentersFromExportedGeometry(exactObjects, scanWholeExportOnCorridorMiss: false);
             }
 
             foreach (var objectId in objectIdsDto)
@@ -702,7 +702,7 @@ namespace RenteVo.Generator.Features
                 model.GetObjects(),
                 edges,
                 new Dictionary<int, ObjectReplaceItem>(),
-                new Dictionary<int, int>(routeStyleMap),
+                routeStyleMap.ToDictionary(kv => kv.Key, kv => kv.Value),
                 new Dictionary<int, int>(),
                 new Dictionary<int, List<PortInfo>>(),
                 warnings,

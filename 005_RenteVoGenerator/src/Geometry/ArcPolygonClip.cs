@@ -114,7 +114,7 @@ namespace RenteVo.Generator.Geometry
 
                 if (kept.Count == 0) return new List<List<BaselineSegment>>();
                 var rings = WalkRings(kept, out int leftover, out int broken, out _, out _,
-                    out _, out int deadEnd, out int branch);
+                    out _, out _, out int deadEnd, out int branch);
                 // When the walk leaves edges over or breaks, add the split pieces whose
                 // both ends touch a kept node and whose body stays in the overlap, then
                 // walk again and keep the better result.

@@ -9,7 +9,7 @@ namespace RenteVo.Generator.Geometry
         /// Transform point from global XZ to local uv using rotation by angle (rad).
         /// u = x*cos(α) + z*sin(α) (longitudinal), v = -x*sin(α) + z*cos(α) (across).
         /// </summary>
-        public static (double U, double V) RotatePoint(
+        public static (double X, double Y) RotatePoint(
             (double X, double Y) p,
             double angleRad)
         {

@@ -34,7 +34,7 @@ namespace RenteVo.Generator.Geometry
             return best;
         }
 
-        public static List<(double x, double y)> ExtendedIntersections(ICurve2D curve1, ICurve2D curve2)
+        public static List<(double X, double Y)> ExtendedIntersections(ICurve2D curve1, ICurve2D curve2)
         {
             var candidates = CollectCandidates(curve1, curve2);
             return candidates ?? new List<(double, double)>();

@@ -6,7 +6,7 @@ namespace RenteVo.Generator.Infrastructure;
 /// Converts port and object placements into project (plan) coordinates; each Try method reports in
 /// a path or method string which route produced the value, so callers can log it.
 /// </summary>
-internal static class RengaPlacementHelper
+public static class RengaPlacementHelper
 {
     private const double NearZeroOriginThresholdMm = 0.001;
     private static int _globalPortPlacementState;
@@ -419,7 +419,7 @@ internal static class RengaPlacementHelper
     /// reflection, in that order; the first origin found wins. All NaN with source "none" means
     /// every route failed, and "null" means the input was null.
     /// </summary>
-    public static (double X, double Y, double Z, string Source) TryResolveWorldPlacementOrigin(object rawObj)
+    public static (double x, double y, double z, string method) TryResolveWorldPlacementOrigin(object rawObj)
     {
         if (rawObj == null)
         {

@@ -7,7 +7,7 @@ namespace RenteVo.Generator.Infrastructure
     /// <summary>
     /// Вспомогательные методы для работы с выделением в приложении Renga.
     /// </summary>
-    internal static class SelectionHelper
+    public static class SelectionHelper
     {
         /// <summary>
         /// Возвращает идентификаторы выбранных объектов модели в окне Renga.

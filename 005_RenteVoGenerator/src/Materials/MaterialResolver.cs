@@ -466,7 +466,7 @@ namespace RenteVo.Generator.Materials
         {
             try
             {
-                var json = Aw.Common.Configuration<Config>.Instance?.GetElementJson(configPath);
+                var json = Velveren.Common.Configuration<Config>.Instance?.GetElementJson(configPath);
                 if (string.IsNullOrWhiteSpace(json)) { return 0; }
                 json = json.Trim().Trim('"');
                 int id;

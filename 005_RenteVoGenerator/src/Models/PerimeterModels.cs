@@ -7,6 +7,7 @@ namespace RenteVo.Generator.Models
     {
         public int ObjectId { get; set; }
         public int LevelId { get; set; }
+        public string ObjectName { get; set; }
         public PerimeterCurveData PerimeterCurve { get; set; }
         public List<PerimeterCurveData> InnerContourCurves { get; set; } = new List<PerimeterCurveData>();
     }
@@ -32,7 +33,9 @@ namespace RenteVo.Generator.Models
         public double Radius { get; set; }
         public double ArcAngleRadians { get; set; }
         public string Direction { get; set; }
-        public int SourceObjectId { get; set; }
+        public int? SourceObjectId { get; set; }
+        /// <summary>Points along a curved segment (chords), when sampled</summary>
+        public List<(double X, double Y)> SampledPoints { get; set; }
     }
 
     /// <summary>Line geometry of a BaselineSegment (Type "line").</summary>
@@ -64,6 +67,7 @@ namespace RenteVo.Generator.Models
         public bool IsPolycurve { get; set; }
         public bool IsClosed { get; set; }
         public int SegmentCount { get; set; }
+        public double Length { get; set; }
         public string ReconstructionNotes { get; set; }
         public List<BaselineSegment> Segments { get; set; } = new List<BaselineSegment>();
     }
@@ -107,5 +111,19 @@ namespace RenteVo.Generator.Models
         public double CenterX { get; set; }
         public double CenterY { get; set; }
         public double Radius { get; set; }
+    }
+}
+
+namespace RenteVo.Generator.Models
+{
+    /// <summary>Bounds of a room outline in plan (mm).</summary>
+    public class PerimeterBounds
+    {
+        public double MinX { get; set; }
+        public double MaxX { get; set; }
+        public double MinY { get; set; }
+        public double MaxY { get; set; }
+        public double Width { get; set; }
+        public double Height { get; set; }
     }
 }

@@ -85,7 +85,7 @@ namespace RenteVo.Generator.ReflexGrid
                 // The cleaned result is rebuilt from this polygon, so arcs survive cleanup only as
                 // 16-segment approximations. Any stage that leaves fewer than 4 points abandons
                 // the whole cleanup and returns the uncleaned offset curve.
-                var polygon = CurveOffsetProcessor.CurveToPolygon(offsetCurve, polygonSegmentsPerCurve: 16);
+                var polygon = CurveOffsetProcessor.CurveToPolygon(offsetCurve, samplesPerSegment: 16);
                 if (polygon == null || polygon.Count < 4) return offsetCurve;
 
                 // 3. Reflex cleanup with the caller's tolerances.

@@ -67,7 +67,7 @@ namespace RenteVo.Generator.Services
                 // All seven keys are read together; if any key is missing from the dictionary, the
                 // indexer throws and the arrays already read stay as assigned, while the remaining
                 // ones stay null.
-                var syn = new Velveren.Config.Synonym("");
+                var syn = new Velveren.Config.Sinonim("");
                 if (syn.similary != null)
                 {
                     labelSyn = syn.similary["label"];
@@ -514,10 +514,10 @@ namespace RenteVo.Generator.Services
                     // Edits are invalidated before removals and creations are registered last, so
                     // a created id is not dropped by a later invalidation in the same delta.
                     if (editedIds.Count > 0)
-                        SpatialIndex.InvalidateCachedObjects(editedIds, recheckExisting: false);
+                        SpatialIndex.InvalidateCachedObjects(editedIds, removeFromTypeIndex: false);
 
                     if (removedIds.Count > 0)
-                        SpatialIndex.InvalidateCachedObjects(removedIds, recheckExisting: true);
+                        SpatialIndex.InvalidateCachedObjects(removedIds, removeFromTypeIndex: true);
 
                     if (createdIds.Count > 0)
                         SpatialIndex.TryRegisterObjects(createdIds);
@@ -526,9 +526,9 @@ namespace RenteVo.Generator.Services
                 // Floor sources are dropped after either cache path, so this runs even after a
                 // full clear.
                 if (removedIds.Count > 0)
-                    LightingAreas.ForgetFloorSources(removedIds, removeDeleted: true);
+                    LightingAreas.ForgetFloorSources(removedIds, removeFromIdList: true);
                 if (editedIds.Count > 0)
-                    LightingAreas.ForgetFloorSources(editedIds, removeDeleted: false);
+                    LightingAreas.ForgetFloorSources(editedIds, removeFromIdList: false);
 
                 // Geometry caches are always cleared, whatever the delta held.
                 GeometryExtractor.InvalidateCaches();

@@ -403,6 +403,9 @@ public partial class TessellationEngine
         // The padding is half the gap plus 1.0, and a negative halfGap counts as 0.
         double pad = Math.Max(0.0, halfGap) + 1.0;
         double span = rangeMax - rangeMin;
+        // Midpoint k stays between centers k and k + 1, pad away from each (their middle if too close).
+        (double, double) FeasibleMidpointRange(int k) => sortedCenters[k + 1] - sortedCenters[k] >= 2 * pad
+            ? (sortedCenters[k] + pad, sortedCenters[k + 1] - pad) : (0.5 * (sortedCenters[k] + sortedCenters[k + 1]), 0.5 * (sortedCenters[k] + sortedCenters[k + 1]));
         double[] m = new double[n - 1];
         for (int k = 0; k < n - 1; k++)
         {

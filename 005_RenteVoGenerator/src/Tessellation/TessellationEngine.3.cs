@@ -150,7 +150,7 @@ namespace RenteVo.Generator.Tessellation
                         }
 
                         var c = PolygonOperations.PolygonCentroid(part);
-                        int reg = bspRegions.PointToRegionIndex(c.cx, c.cy);
+                        int reg = bspRegions.PointToRegionIndex(c.X, c.Y);
                         if (!rectToRegion.ContainsKey(reg))
                         {
                             rectToRegion[reg] = new List<List<(double X, double Y)>>();

@@ -44,8 +44,8 @@ public partial class TessellationEngine
 
             // Each distinct local X and Y of the inset vertices becomes a snap target. Exact
             // double equality is used, so nearly equal coordinates remain separate targets.
-            var axisXs = insetLocal.Select(pt => pt.x).Distinct().ToList();
-            var axisYs = insetLocal.Select(pt => pt.y).Distinct().ToList();
+            var axisXs = insetLocal.Select(pt => pt.X).Distinct().ToList();
+            var axisYs = insetLocal.Select(pt => pt.Y).Distinct().ToList();
 
             SnapAxisAlignedCutLinesToTargets(
                 cutLinesList,
@@ -135,10 +135,10 @@ public partial class TessellationEngine
             dest.Add(new ReflexCutLine
             {
                 Type = "extraGrid",
-                StartX = w0.x,
-                StartY = w0.y,
-                EndX = w1.x,
-                EndY = w1.y
+                StartX = w0.X,
+                StartY = w0.Y,
+                EndX = w1.X,
+                EndY = w1.Y
             });
             added++;
         }

@@ -653,7 +653,7 @@ public partial class TessellationEngine
                 // light index.
                 for (int i = 0; i < bspRegions.Count; i++)
                 {
-                    var region = bspRegions[i];
+                    var region = bspRegions[i].Poly;
                     if (region != null && region.Count >= 3 && PolygonOperations.PointInPolygon(region, x, y))
                         return i;
                 }

@@ -256,8 +256,8 @@ namespace RenteVo.Generator.Tessellation
                     ? new List<ReflexCutLine>()
                     : null;
 
-                var polygons = BuildTessellation(floodInsetPolygon, controlPoints, grid, cutLinesSink: lightFloodCutLinesTile);
-                polygons = ApplyExtraGridLinesToCells(floodInsetPolygon, controlPoints, grid, polygons, lightFloodCutLinesTile);
+                var floodPolygons = BuildTessellation(floodInsetPolygon, controlPoints, grid, reflexCutLines: lightFloodCutLinesTile);
+                floodPolygons = ApplyExtraGridLinesToCells(floodInsetPolygon, controlPoints, grid, floodPolygons, lightFloodCutLinesTile);
                 System.Collections.Generic.List<(double X, double Y, string CabA, string LinB, string DevC)> addrLights;
                 bool mapLights = grid.AutoTransferAddressing && string.Equals(grid.ControlType, "lights", StringComparison.OrdinalIgnoreCase)
                     && (grid.TessellationMode == TessellationMode.Standard || grid.TessellationMode == TessellationMode.ReflexProjection || grid.TessellationMode == TessellationMode.ChebyshevVoronoi)
@@ -271,12 +271,12 @@ namespace RenteVo.Generator.Tessellation
                     addrLights = new System.Collections.Generic.List<(double X, double Y, string CabA, string LinB, string DevC)>();
                 }
 
-                var openingSpecsByFloorId = new System.Collections.Generic.List<(int FloorId, System.Collections.Generic.List<OpeningSpec> Specs)>();
+                var floodOpeningSpecs = new System.Collections.Generic.List<(int FloorId, System.Collections.Generic.List<OpeningSpec> Specs)>();
                 var op = _app.Project.CreateOperationWithUndo(model.Id);
                 op.Start();
                 try
                 {
-                    foreach (var poly in polygons)
+                    foreach (var poly in floodPolygons)
                     {
                         if (poly.Count < 3) continue;
                         var tiles = _columnEngine.ApplyColumnAvoidanceToPolygon(poly, columns, effectiveInternalGap, standardThickness, verticalOffset, roundingRadius);
@@ -316,7 +316,7 @@ namespace RenteVo.Generator.Tessellation
                             createdCount++;
                             _floorFactory.BatchCreatedFloorIds.Add(createdId);
                             if (tile.OpeningSpecs != null && tile.OpeningSpecs.Count > 0)
-                                openingSpecsByFloorId.Add((createdId, new System.Collections.Generic.List<OpeningSpec>(tile.OpeningSpecs)));
+                                floodOpeningSpecs.Add((createdId, new System.Collections.Generic.List<OpeningSpec>(tile.OpeningSpecs)));
                         }
                     }
                     op.Apply();
@@ -330,7 +330,7 @@ namespace RenteVo.Generator.Tessellation
 
                 var overridesForRecong = new System.Collections.Generic.Dictionary<int, int>(_batchMaterialOverrides);
                 _floorFactory.ApplyOpeningsMaterialAndOffsetsInOneOperation(
-                    model, openingSpecsByFloorId,
+                    model, floodOpeningSpecs,
                     (verts, _, _) => _polygonToFloor(verts, grid, 0),
                     _floorFactory.BatchCreatedFloorIds,
                     _floorFactory.BatchCreatedOpeningIds,

@@ -49,7 +49,7 @@ internal static partial class RstPortExpander
         if (string.IsNullOrWhiteSpace(raw))
             return ["OtherElectricalSystem"];
 
-        return raw.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+        return raw.Split(',').Select(s => s.Trim())
                   .Where(s => !string.IsNullOrWhiteSpace(s))
                   .ToArray();
     }

@@ -143,7 +143,7 @@ internal static partial class RstPortMetadata {
     /// </summary>
     private static string? BuildVariableNameSuffix(
         IReadOnlyList<PortGroupSummary> groups,
-        IReadOnlySet<string> variablePrefixes) {
+        ISet<string> variablePrefixes) {
         if (variablePrefixes.Count == 0)
         {
             return null;

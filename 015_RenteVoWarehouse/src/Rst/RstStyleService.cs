@@ -117,7 +117,7 @@ namespace RenteVo.Warehouse.Rst
 
                 try
                 {
-                    var rebuild = RenteVo.Warehouse.Rst.RstBuilder.RstBuilderService.RebuildWithPortCounts(
+                    var rebuild = RenteVo.Warehouse.Rst.RstBuilderService.RebuildWithPortCounts(
                         bytes, pkgPortCounts, pkgPortCategories, pkgPortTexts);
                     // bytes is taken before the Rebuilt check. On the not-rebuilt branch the
                     // method returns, so the unchanged bytes are never imported.

@@ -192,8 +192,8 @@ namespace Renga
 
     public partial interface IPort
     {
-        IPlacement3D LocalPlacement { get; }
-        IPlacement3D GlobalPlacement { get; }
+        Placement3D LocalPlacement { get; }
+        Placement3D GlobalPlacement { get; }
         bool HasConnectionWithRoute();
         int ConnectedRouteId();
     }
@@ -212,6 +212,39 @@ namespace Renga
     {
         int GetFlowSegmentCount();
         IFlowSegmentPlacement GetFlowSegmentPlacement(int index);
+    }
+
+    public partial interface IPolyCurve3D : ICurve3D
+    {
+        int GetSegmentCount();
+        ICurve3D GetSegment(int index);
+    }
+
+    public partial interface IFloorParams
+    {
+        ICurve2D GetContour();
+    }
+
+    public partial interface IBeamParams
+    {
+        ICurve3D GetBaseline();
+    }
+
+    /// <summary>
+    /// Parameter ids under the name the Generator code uses (ParameterIds where it has them)
+    /// </summary>
+    public static class Parameters
+    {
+        public static readonly Guid LightingFixtureStyleId = ParameterIds.LightingFixtureStyleId;
+        public static readonly Guid WiringAccessoryStyleId = ParameterIds.WiringAccessoryStyleId;
+        public static readonly Guid PlumbingFixtureStyleId = ParameterIds.PlumbingFixtureStyleId;
+        public static readonly Guid DistributionBoardStyleId = ParameterIds.DistributionBoardStyleId;
+        public static readonly Guid EquipmentStyleId = new Guid("99044387-7DB2-5D55-8782-7E756A14C283");
+        public static readonly Guid MechanicalEquipmentStyleId = new Guid("8E2B1065-DDF0-566E-AB68-14BB5170D49B");
+        public static readonly Guid ElectricalCircuitLineStyleId = new Guid("25306BBE-F6B8-510D-851A-2C1126D8FB64");
+        public static readonly Guid PipeStyleId = new Guid("7447F8DD-7725-5650-8259-761EEB5FCD2E");
+        public static readonly Guid DuctStyleId = new Guid("AFB60252-CCAC-5E70-B9AE-8095D12339B6");
+        public static readonly Guid WallHeight = new Guid("66DD02AD-6187-5947-B818-F76B6807AD10");
     }
 
     public partial interface ISystemStyleManager
@@ -283,6 +316,11 @@ namespace Renga
         Vacuum = 50,
         Ventilation = 51,
         WetFirePipingSprinkler = 52,
+        // 010 (RouteReconnect)
+        Pipeline = 53,
+        VentilationExhaust = 54,
+        VentilationSupply = 55,
+        WaterCooling = 56,
     }
 }
 

@@ -21,6 +21,7 @@ namespace Renga
 
     public static class ObjectTypes
     {
+        public static readonly Guid ModelText = new Guid("da557027-f243-4331-bb5b-853abc437cd7"); // 010 names this value
         public static readonly Guid AssemblyInstance = new Guid("88CF8088-83D3-5D69-AF85-503BA61D16CC");
         public static readonly Guid Beam = new Guid("A8BF5A67-1092-568A-896B-CB5D64665DD7");
         public static readonly Guid Column = new Guid("C6D16D29-EEDD-5FA3-B4C7-7B93008B6122");

@@ -11,7 +11,7 @@ namespace Renga
 {
     internal partial class IfcExportSettings
     {
-        private static readonly string HostIfcDir = Path.Combine(Path.GetDirectoryName(typeof(IfcExportSettings).Assembly.Location), "ifc");
+        private static readonly string HostIfcDir = Path.Combine(Path.GetDirectoryName(typeof(IfcExportSettings).Assembly.Location), "RengaIfc");
 
         public IfcExportSettings()
         {

@@ -209,8 +209,40 @@ namespace Renga
         };
     }
 
-    internal partial class ModelObject : IBaseline2DObject, IHostObject, IHostedObject, IRoom, IEntityWithPorts
+    internal partial class ModelObject : IBaseline2DObject, IHostObject, IHostedObject, IRoom, IEntityWithPorts, IFloorParams, IBaseline3DObject, IBeamParams
     {
+        /// <summary>
+        /// Ось балки, мм: две точки [[x, y, z], [x, y, z]]; без нее - ось габарита вдоль длинной
+        /// стороны по его верху
+        /// </summary>
+        public double[][] Axis { get; set; }
+
+        public ICurve2D GetContour() => GetBaseline();
+
+        ICurve3D IBeamParams.GetBaseline() => ((IBaseline3DObject)this).GetBaselineInCS(default);
+
+        public ICurve3D GetBaselineInCS(Placement3D placement)
+        {
+            var axis = Axis;
+            if (axis == null && Box != null)
+            {
+                double x = Placement[0], y = Placement[1], z = Placement[2] + Box[2];
+                axis = Box[0] >= Box[1]
+                    ? new[] { new[] { x, y + Box[1] / 2, z }, new[] { x + Box[0], y + Box[1] / 2, z } }
+                    : new[] { new[] { x + Box[0] / 2, y, z }, new[] { x + Box[0] / 2, y + Box[1], z } };
+            }
+            if (axis == null) return null;
+            var o = placement.Origin;
+            return new Curve(axis[0].Zip(new[] { o.X, o.Y, o.Z }, (a, b) => a - b).ToArray(), axis[1].Zip(new[] { o.X, o.Y, o.Z }, (a, b) => a - b).ToArray());
+        }
+
+        public void SetBaselineInCS(Placement3D placement, ICurve3D baseline)
+        {
+            var o = placement.Origin;
+            double[] W(Point3D p) => new[] { p.X + o.X, p.Y + o.Y, p.Z + o.Z };
+            Axis = new[] { W(baseline.GetBeginPoint()), W(baseline.GetEndPoint()) };
+        }
+
         /// <summary>
         /// Контур (базовая линия) в плане, мм: [[x, y], ...]; замкнутый, если первая точка
         /// повторена в конце
@@ -232,6 +264,9 @@ namespace Renga
         {
             nameof(IBaseline2DObject) => Baseline2DTypes.Contains(Type) ? this : null,
             nameof(IRoom) => Type == nameof(ObjectTypes.Room) ? this : null,
+            nameof(IFloorParams) => Type == nameof(ObjectTypes.Floor) ? this : null,
+            nameof(IBaseline3DObject) => Type == nameof(ObjectTypes.Beam) || Type == nameof(ObjectTypes.Line3D) ? this : null,
+            nameof(IBeamParams) => Type == nameof(ObjectTypes.Beam) ? this : null,
             nameof(IRouteParams) => this as IRouteParams,
             nameof(ILevel) => this as ILevel,
             nameof(IObjectWithMaterial) or nameof(IObjectWithLayeredMaterial) or nameof(ILevelObject) or nameof(IHostObject)
@@ -345,15 +380,21 @@ namespace Renga
                 ?? throw new ArgumentException("Unknown object type " + args.TypeId);
             var origin = args.Placement3D.Origin;
             var host = Objects.FirstOrDefault(o => o.Id == args.HostObjectId);
+            // Объект того же типа служит образцом: его набор параметров (значения по умолчанию),
+            // габарит и порты
+            var template = Objects.FirstOrDefault(o => o.Type == type && !(o is LevelObject));
             var created = new ModelObject
             {
                 Id = Objects.Max(o => o.Id) + 1,
                 Type = type,
-                Name = type,
+                Name = template?.Name ?? type,
                 Project = this,
-                LevelId = host?.LevelId ?? Objects.OfType<LevelObject>().FirstOrDefault()?.Id ?? 0,
-                HostId = args.HostObjectId,
+                LevelId = host is LevelObject ? host.Id : host?.LevelId ?? Objects.OfType<LevelObject>().FirstOrDefault()?.Id ?? 0,
+                HostId = host is LevelObject ? 0 : args.HostObjectId,
                 Placement = new[] { origin.X, origin.Y, origin.Z },
+                Box = template?.Box?.ToArray(),
+                Parameters = template?.Parameters.Select(p => new Parameter { Guid = p.Guid, Name = p.Name, Type = p.Type, Value = p.Value }).ToList() ?? new List<Parameter>(),
+                Ports = template?.Ports.Select(p => new Port { Name = p.Name, FlowDirection = p.FlowDirection, Position = p.Position }).ToList() ?? new List<Port>(),
             };
             Objects.Add(created);
             return created;
@@ -364,14 +405,15 @@ namespace Renga
         /// </summary>
         private Action SnapshotObjects()
         {
-            var objects = Objects.Select(o => (Object: o, o.Baseline, o.Placement)).ToList();
+            var objects = Objects.Select(o => (Object: o, o.Baseline, o.Placement, o.Axis)).ToList();
             return () =>
             {
                 Objects.Clear();
-                foreach (var (o, baseline, placement) in objects)
+                foreach (var (o, baseline, placement, axis) in objects)
                 {
                     o.Baseline = baseline;
                     o.Placement = placement;
+                    o.Axis = axis;
                     Objects.Add(o);
                 }
             };
@@ -461,15 +503,15 @@ namespace Renga
         [JsonIgnore]
         internal ModelObject Owner;
 
-        private IPlacement3D At(double[] p) => new Placement3DObject(new Placement3D
+        private Placement3D At(double[] p) => new Placement3D
         {
             Origin = new Point3D { X = p[0], Y = p[1], Z = p[2] },
             xAxis = new Vector3D { X = 1 },
             zAxis = new Vector3D { Z = 1 },
-        });
+        };
 
-        public IPlacement3D LocalPlacement => At(Position);
-        public IPlacement3D GlobalPlacement => At(Owner == null ? Position : Position.Zip(Owner.Placement, (a, b) => a + b).ToArray());
+        public Placement3D LocalPlacement => At(Position);
+        public Placement3D GlobalPlacement => At(Owner == null ? Position : Position.Zip(Owner.Placement, (a, b) => a + b).ToArray());
         public bool HasConnectionWithRoute() => RouteId > 0;
         public int ConnectedRouteId() => RouteId;
     }
@@ -478,5 +520,55 @@ namespace Renga
     {
         public int GetFlowSegmentCount() => 0;
         public IFlowSegmentPlacement GetFlowSegmentPlacement(int index) => throw new ArgumentOutOfRangeException(nameof(index));
+    }
+}
+
+namespace Renga
+{
+    /// <summary>
+    /// Style collections the Generator reads by late binding (dynamic): the project class is
+    /// internal, so they are reached through this public base
+    /// </summary>
+    public abstract partial class LateBoundProject
+    {
+        internal abstract IEntityCollection LateStyles(string name);
+        public IEntityCollection LightingFixtureStyles => LateStyles(nameof(LightingFixtureStyles));
+        public IEntityCollection WiringAccessoryStyles => LateStyles(nameof(WiringAccessoryStyles));
+        public IEntityCollection EquipmentStyles => LateStyles(nameof(EquipmentStyles));
+        public IEntityCollection PlumbingFixtureStyles => LateStyles(nameof(PlumbingFixtureStyles));
+        public IEntityCollection ElectricDistributionBoardStyles => LateStyles(nameof(ElectricDistributionBoardStyles));
+        public IEntityCollection MechanicalEquipmentStyles => LateStyles(nameof(MechanicalEquipmentStyles));
+        public IEntityCollection PipeStyles => LateStyles(nameof(PipeStyles));
+        public IEntityCollection DuctStyles => LateStyles(nameof(DuctStyles));
+    }
+
+    internal partial class Project
+    {
+        internal override IEntityCollection LateStyles(string name) => Styles(name);
+    }
+
+    /// <summary>
+    /// What the code reads from an entity by late binding (dynamic): the entity classes are
+    /// internal, so it is reached through this public base
+    /// </summary>
+    public abstract class LateBoundEntity
+    {
+        internal abstract int LateId { get; }
+        internal abstract string LateName { get; }
+        internal virtual int LateHostObjectId => 0;
+        public int Id => LateId;
+        public string Name => LateName;
+        public int HostObjectId => LateHostObjectId;
+    }
+
+    internal partial class Entity : LateBoundEntity
+    {
+        internal override int LateId => Id;
+        internal override string LateName => Name;
+    }
+
+    internal partial class ModelObject
+    {
+        internal override int LateHostObjectId => HostId;
     }
 }

@@ -26,6 +26,10 @@
 //                  "joints": [ { "routeId": 41, "parameter": 0.5 } ],
 //                  "objectsOnRoute": [ { "id": 12, "parameter": 0.5 } ] } } ]
 // }
+// Geometry and hosting (Host/Generator.cs): "contour": [[x, y], ...] the plan baseline of a floor,
+// room, wall or hatch (else from the box); "axis": [[x, y, z], [x, y, z]] of a beam or 3D line
+// (else from the box); "hostId" the host of a hosted object; a port's "position" (from placement)
+// and "routeId"; a system style's "category" (a SystemCategory name).
 // Levels are model objects of type Level. Properties of objects are registered in the property
 // manager along with "propertyDefinitions". The file is only read: nothing writes it back.
 // Each applied operation appends to the journal (<project file>.journal) a line per changed

@@ -32,6 +32,7 @@ namespace Renga
                 if (visible) _hidden.Remove(id);
                 else _hidden.Add(id);
             }
+            OnVisibilityChanged(objectIds, visible);
         }
 
         public bool IsObjectVisible(int objectId) => !_hidden.Contains(objectId);

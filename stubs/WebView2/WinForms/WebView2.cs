@@ -16,6 +16,7 @@ namespace Microsoft.Web.WebView2.WinForms
         private readonly List<Action> _waiting = new();
         private Task _initialization;
         private Uri _source;
+        private const int LogLineMax = 600;
 
         public WebView2()
         {
@@ -111,6 +112,9 @@ namespace Microsoft.Web.WebView2.WinForms
                 BeginInvoke(new Action(() => Log(line)));
                 return;
             }
+            // A text box measures a long line very slowly (a picture as a data URI takes minutes),
+            // so the log shows the start and the end of a long line and its length.
+            if (line.Length > LogLineMax) line = line.Substring(0, LogLineMax / 2) + "…" + line.Substring(line.Length - LogLineMax / 2) + $" ({line.Length} chars)";
             _log.AppendText(line + Environment.NewLine);
         }
     }

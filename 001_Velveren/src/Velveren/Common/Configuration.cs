@@ -49,8 +49,9 @@ namespace Velveren.Common
         /// <summary>
         /// Загружает файл. При loadFirstTime отсутствующий файл пользователя создается из seed-файла.
         /// </summary>
-        public void LoadConfig(string fileName, bool loadFirstTime = false)
+        public void LoadConfig(string fileName, bool loadFirstTime = false, bool suppressReload = false)
         {
+            // suppressReload (002): файл читается заново и так; уведомлений о перезагрузке здесь нет
             relativePath = fileName;
             ConfigFilePath = PluginPaths.GetUserDataPath(fileName);
             if (!File.Exists(ConfigFilePath))

@@ -18,6 +18,8 @@ namespace Velveren.Common
         public static string GetDefaultSeedPath(string relativePath) =>
             Path.Combine(GetInstallDirectory(), Normalize(relativePath));
 
+        public static string GetInstalledPath(string relativePath) => GetDefaultSeedPath(relativePath);
+
         /// <summary>
         /// Относительный путь в виде этой ОС: без ведущего разделителя, с ее разделителями
         /// </summary>

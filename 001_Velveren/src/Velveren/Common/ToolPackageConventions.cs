@@ -17,6 +17,12 @@ namespace Velveren.Common
 
         public static string GetSharedModelDataRelativePath(string fileName) => Path.Combine("model", fileName);
 
+        /// <summary>
+        /// Файл пользователя прежнего модуля: Modules/&lt;модуль&gt;.user.json в папке данных
+        /// </summary>
+        public static string GetModuleUserJsonAbsolutePath(string moduleKey) =>
+            PluginPaths.GetUserDataPath(Path.Combine("Modules", moduleKey + ".user.json"));
+
         public static void EnsureToolConfigLayout(string toolId) => EnsureUserConfig(GetUserConfigRelativePath(toolId));
 
         public static void EnsureHostSharedSettingsLayout() => EnsureUserConfig(GetHostSharedSettingsRelativePath());

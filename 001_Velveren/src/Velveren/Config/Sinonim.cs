@@ -7,7 +7,7 @@ using Renga;
 
 namespace Velveren.Config
 {
-    [Serializable] public class Sinonim
+    [Serializable] public partial class Sinonim
     {
         /// <summary>
         /// The leading backslash means the name is joined to a Windows directory path.
@@ -122,7 +122,7 @@ namespace Velveren.Config
     /// Each array lists the parameter names treated as the same attribute; the property name is the
     /// key that SinonimToString returns.
     /// </summary>
-    [Serializable] public class Similary
+    [Serializable] public partial class Similary
     {
         public string[] typ { get; set; }
         public string[] cab { get; set; }

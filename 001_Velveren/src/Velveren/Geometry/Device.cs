@@ -47,7 +47,7 @@ namespace Velveren.Geometry
             Room = null;
         }
     }
-    public class DeviceNode : Device
+    public partial class DeviceNode : Device
     {
         public int ParentId { get; set; }
         public int RelationStyleId { get; set; }

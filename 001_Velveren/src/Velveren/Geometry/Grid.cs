@@ -4,7 +4,7 @@ namespace Velveren.Geometry
     /// Поверхность меша: треугольники одного типа и материала
     /// </summary>
     [Serializable]
-    public class Grid
+    public partial class Grid
     {
         public string objectType { get; set; }
         public string gridType { get; set; }

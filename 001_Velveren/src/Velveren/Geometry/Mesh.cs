@@ -4,7 +4,7 @@ namespace Velveren.Geometry
     /// Объект модели: его гриды, свойства, порты и трасса
     /// </summary>
     [Serializable]
-    public class Mesh
+    public partial class Mesh
     {
         public int id { get; set; }
         public Guid uid { get; set; }

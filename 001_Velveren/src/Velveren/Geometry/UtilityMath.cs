@@ -16,7 +16,7 @@ namespace Velveren.Geometry
     /// </summary>
     [Serializable]
     [Newtonsoft.Json.JsonObject]
-    public struct Point3D : IEnumerable<float>
+    public partial struct Point3D : IEnumerable<float>
     {
         [Newtonsoft.Json.JsonProperty]
         public float X { readonly get; set; }
@@ -184,7 +184,7 @@ namespace Velveren.Geometry
     /// </summary>
     [Serializable]
     [Newtonsoft.Json.JsonObject]
-    public struct Triangle : IEnumerable<Point3D>
+    public partial struct Triangle : IEnumerable<Point3D>
     {
         [Newtonsoft.Json.JsonProperty]
         public Point3D P1 { readonly get; set; }

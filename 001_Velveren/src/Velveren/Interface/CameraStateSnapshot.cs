@@ -4,7 +4,7 @@ namespace Velveren.Interface
     /// Состояние камеры активного вида: 014 публикует его в renga/event/view/camera_changed (JSON),
     /// другие инструменты читают
     /// </summary>
-    public class CameraStateSnapshot
+    public record CameraStateSnapshot
     {
         public int SchemaVersion { get; set; } = 1;
         public long Sequence { get; set; }

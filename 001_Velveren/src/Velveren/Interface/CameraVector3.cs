@@ -3,7 +3,7 @@ namespace Velveren.Interface
     /// <summary>
     /// Вектор/точка камеры в мировых координатах
     /// </summary>
-    public struct CameraVector3
+    public class CameraVector3
     {
         public double X { get; set; }
         public double Y { get; set; }

@@ -31,10 +31,11 @@ namespace Velveren.Interface
         Allways,
         Show,
         Close,
-        HMD,
-        WithBridgeDevice,
         ObjectInModel,
         SelectedInExplorer,
+        // 010: действия над выделением - в контекстном меню объекта, над всем проектом - во втором
+        WithBridgeDevice = ObjectInModel,
+        HMD = SelectedInExplorer,
         ObjectsSelected,
         SelectionInDocumentTreeIsNotEmpty,
         // Контекстное меню объекта модели (007): там, где InitApp размещает ObjectInModel
@@ -96,6 +97,11 @@ namespace Velveren.Interface
         public RengaAction(string caption, ActionRengaMenu menu, ActionRengaShowCase showCase,
             string icon, ActionHandler actionHandler, byte id, int priority)
             : this(caption, menu, showCase, ActionRengaViewType.Unknown, icon, actionHandler, id, priority) { }
+
+        // 010: id задаётся по имени, порядок необязателен; id вне byte (999) - наследовать MenuId плагина
+        public RengaAction(string caption, ActionRengaMenu menu, ActionRengaShowCase showCase, ActionRengaViewType viewType,
+            string icon, ActionHandler actionHandler, int priority = 0, int id = 0)
+            : this(caption, menu, showCase, viewType, icon, actionHandler, id is >= 0 and <= byte.MaxValue ? (byte)id : (byte)0, priority) { }
 
         /// <summary>
         /// Запускает обработчик с объектом приложения

@@ -9,9 +9,9 @@ using Microsoft.Web.WebView2.Core;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NLog;
-using Aw.Common;
+using Velveren.Common;
 using Velveren.Interface;
-using Aw.Model;
+using Velveren.Geometry;
 using Assembly = System.Reflection.Assembly;
 using System.Net.Http;
 

@@ -1,6 +1,6 @@
 using RenteVo.Modules;
-using Aw.Common;
-using Aw.Model;
+using Velveren.Common;
+using Velveren.Geometry;
 using Microsoft.Web.WebView2.Core;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

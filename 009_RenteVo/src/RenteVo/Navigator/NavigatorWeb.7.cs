@@ -4,7 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Velveren.Common;
 using Velveren.Interface;
-using Velveren.Model;
+using Velveren.Geometry;
 using Newtonsoft.Json.Linq;
 
 namespace RenteVo.Navigator

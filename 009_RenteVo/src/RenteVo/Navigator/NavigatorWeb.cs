@@ -1,10 +1,10 @@
 using System.Reflection;
-using Aw.Common;
-using Aw.Common.UI;
+using Velveren.Common;
+using Velveren.Common;
 using Velveren.Import.Renga;
 using Velveren.Interface;
-using Aw.Model.Layers;
-using Aw.Model.Objects;
+using Velveren.Geometry;
+using Velveren.Geometry;
 using RenteVo.Modules;
 using RenteVo.Modules.Navigator.Project;
 using RenteVo.Modules.ResetZ;
@@ -40,7 +40,7 @@ namespace RenteVo.Navigator
         private volatile bool _updatingFromNavigator = false;
 
         // ── Cloud property catalog (favorites) ────────────────────────────
-        private Aw.Common.Configuration<Config> _config;
+        private Velveren.Common.Configuration<Config> _config;
         private Guid? _favoriteCloudId;
         private string _favoriteCloudEtag;
         private int _favoritePushRunning;      // 0/1 — reentrancy guard for the sync poller
@@ -209,12 +209,12 @@ namespace RenteVo.Navigator
                 synchronizationContext = SynchronizationContext.Current ?? new SynchronizationContext();
 
                 // Load configuration
-                _config = Aw.Common.Configuration<Config>.Instance;
+                _config = Velveren.Common.Configuration<Config>.Instance;
                 // Layout must exist before LoadConfig reads the user config path, otherwise the
                 // load targets a missing file or folder.
-                Aw.Common.ToolPackageConventions.EnsureToolConfigLayout("Navigator");
+                Velveren.Common.ToolPackageConventions.EnsureToolConfigLayout("Navigator");
                 _config.LoadConfig(
-                    Aw.Common.ToolPackageConventions.GetUserConfigRelativePath("Navigator"),
+                    Velveren.Common.ToolPackageConventions.GetUserConfigRelativePath("Navigator"),
                     true);
                 // Window geometry is read from the config just loaded, so this must follow
                 // LoadConfig.
@@ -501,10 +501,10 @@ namespace RenteVo.Navigator
                             // Reloading config and the tree only happens when the seed reset
                             // succeeded; on failure the current config stays in memory and only a
                             // warning toast is shown.
-                            var reset = Aw.Common.ToolPackageConventions.ResetUserConfigFromSeed(
+                            var reset = Velveren.Common.ToolPackageConventions.ResetUserConfigFromSeed(
                                 "Navigator", true);
                             if (reset) {
-                                var navCfgFile = Aw.Common.ToolPackageConventions
+                                var navCfgFile = Velveren.Common.ToolPackageConventions
                                     .GetUserConfigRelativePath("Navigator");
                                 _config.LoadConfig(navCfgFile, true);
                                 // Empty JObject means the reload runs with the handler's defaults

@@ -157,7 +157,9 @@ namespace Velveren.Common
                 var me = await ServerApi.SendAsync(HttpMethod.Get, "/auth/me", token, null, CancellationToken.None).ConfigureAwait(false);
                 var updated = Copy(current);
                 ApplyProfile(updated, me);
-                Set(updated);
+                // Без изменений событие не поднимается: окна, которые обновляют список организаций
+                // по SessionChanged, иначе вызывали бы друг друга без конца
+                if (Profile(updated) != Profile(current)) Set(updated);
             }
             catch (ServerApiException ex) when (ex.Status == HttpStatusCode.Unauthorized)
             {
@@ -188,6 +190,9 @@ namespace Velveren.Common
             target.Organizations = me?["organizations"]?.ToObject<List<ZigguratOrganization>>() ?? new List<ZigguratOrganization>();
             target.ServiceCodes = me?["serviceCodes"]?.ToObject<List<string>>() ?? new List<string>();
         }
+
+        private static string Profile(ZigguratSessionSnapshot s) =>
+            Newtonsoft.Json.JsonConvert.SerializeObject(new { s.Login, s.DisplayName, s.ActiveOrganizationId, s.Organizations, s.ServiceCodes });
 
         private static ZigguratSessionSnapshot Copy(ZigguratSessionSnapshot s) => new ZigguratSessionSnapshot
         {

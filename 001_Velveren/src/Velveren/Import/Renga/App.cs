@@ -220,6 +220,7 @@ namespace Velveren.Import.Renga
                     case OpenMode.Modules:
                     case OpenMode.Renga:
                     case OpenMode.Unknown:
+                    case OpenMode.BRIDGE:
                     case OpenMode.Plugin:
                         // Plugin mode takes the host's Application object directly. A wrong type
                         // yields a null renga without an error here.

@@ -6,7 +6,7 @@ namespace Velveren.Import.Renga
     /// <summary>
     /// Wraps the 3D camera; values are read live from it on every property access.
     /// </summary>
-    public class Camera
+    public partial class Camera
     {
         private global::Renga.ICamera3D _camera;
         public Camera(object cam)

@@ -34,7 +34,7 @@ namespace RenteVo.Modules.PropertyConstructor
         /// <summary>
         /// Получить информацию об объекте по ID
         /// </summary>
-        public ObjectInfo GetObjectInfo(int objectId, bool includeReferences = true)
+        public ObjectInfo GetObjectInfo(int objectId, bool loadReferencedEntities = true)
         {
             try
             {
@@ -56,7 +56,7 @@ namespace RenteVo.Modules.PropertyConstructor
 
                 // Any exception from reading the object is caught below and turned into null, so
                 // callers must treat null as both "not found" and "failed".
-                return BuildObjectInfo(modelObject, project, includeReferences);
+                return BuildObjectInfo(modelObject, project, loadReferencedEntities);
             }
             catch (Exception ex)
             {

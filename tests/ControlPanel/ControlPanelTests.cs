@@ -1,0 +1,169 @@
+using System.Diagnostics;
+using System.Windows.Forms;
+using Microsoft.Web.WebView2.WinForms;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using RenteVo.ControlPanel;
+using Velveren.Common;
+using Velveren.Interface;
+using Xunit;
+using Message = Velveren.Interface.Message;
+
+namespace ControlPanelTests
+{
+    /// <summary>
+    /// Конфигуратор с сервером-заменителем (свободный порт; RST-пакет 3 в папке данных);
+    /// плагин создается так же, как его создает InitApp
+    /// </summary>
+    public class ControlPanelTests
+    {
+        private static readonly string Dir = Path.Combine(VelverenTests.TestProject.Dir, "controlpanel");
+        private static readonly string Package = Path.Combine(Dir, "server", "library", "rst", "3");
+        private static Process _server;
+        private static int _port;
+        // Окно хоста: его handle - владелец окна конфигуратора
+        private static Form _host;
+
+        public ControlPanelTests()
+        {
+            if (_server == null)
+            {
+                var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+                free.Start();
+                _port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+                free.Stop();
+                var exe = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(Handling).Assembly.Location), "../../../build/server/LocalServer.exe"));
+                _server = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" \"{Path.Combine(Dir, "server")}\" {_port}") { UseShellExecute = false, RedirectStandardOutput = true });
+                _server.StandardOutput.ReadLine();
+                AppDomain.CurrentDomain.ProcessExit += (_, _) => _server.Kill();
+            }
+            Directory.CreateDirectory(Package);
+            // RST-файл - zip с parameters.json: {"styleParameters":[{"name":"Main","params":[{"name":"Power","type":"Double"}]}]}
+            File.WriteAllBytes(Path.Combine(Package, "package.rst"), Convert.FromBase64String(
+                "UEsDBBQAAAAIAKm0jV0h9WTSPwAAAFEAAAAPAAAAcGFyYW1ldGVycy5qc29uq1YqLqnMSQ1ILErMTS1JLSpWsoquVsoDcpSslHwTM/OUdJQKQJIoEgH55alFQJmSygIQ1yW/NCknVak2FggBUEsBAhQDFAAAAAgAqbSNXSH1ZNI/AAAAUQAAAA8AAAAAAAAAAAAAAIABAAAAAHBhcmFtZXRlcnMuanNvblBLBQYAAAAAAQABAD0AAABsAAAAAAA="));
+            File.WriteAllText(Path.Combine(Package, "package.json"), JsonConvert.SerializeObject(new
+            {
+                PackageId = 3, PackageName = "Котел", EntityTypeId = "c59fd4c5-4050-47a0-b11a-f52c4799470c", RstVersion = "1",
+                Variants = new[] { new { RstVariantId = 1, StyleName = "Котел 24", SortOrder = 1, ValidationStatus = "valid", Values = new { Power = "24" } } },
+            }));
+            var config = PluginPaths.GetUserDataPath(ToolPackageConventions.GetUserConfigRelativePath("ControlPanel"));
+            Directory.CreateDirectory(Path.GetDirectoryName(config));
+            File.WriteAllText(config, JsonConvert.SerializeObject(new
+            {
+                siteUrl = $"http://127.0.0.1:{_port}/cpc/", cubeLibraryId = "library",
+                libraryApiBaseUrl = $"http://127.0.0.1:{_port}/library/", cubeApiBaseUrl = $"http://127.0.0.1:{_port}/editor/",
+            }));
+            if (_host == null)
+            {
+                _host = new Form { Text = "ControlPanelTestHost" };
+                _host.Show();
+            }
+            if (!new Renga.ApplicationClass().HasProject())
+                Assert.Equal(0, new Renga.ApplicationClass().OpenProject(Path.Combine(VelverenTests.TestProject.Dir, "project.json")));
+        }
+
+        private sealed class Broker : IMessageBroker
+        {
+            public readonly List<Message> Published = new();
+            public void Publish(Message message) => Published.Add(message);
+            public void Subscribe(string topicPattern, Action<Message> handler) { }
+            public void Unsubscribe(string topicPattern, Action<Message> handler) { }
+        }
+
+        private static ControlPanelWeb Window() => Application.OpenForms.OfType<ControlPanelWeb>().LastOrDefault();
+
+        private static string Log() =>
+            Window()?.Controls.OfType<WebView2>().FirstOrDefault()?.Controls.OfType<TextBox>().First(t => t.Multiline).Text ?? "";
+
+        private static void Pump(Func<bool> done)
+        {
+            var until = DateTime.Now.AddSeconds(10);
+            while (!done() && DateTime.Now < until) { Application.DoEvents(); Thread.Sleep(10); }
+        }
+
+        private static Broker Open()
+        {
+            var plugin = new Handling(new Renga.ApplicationClass());
+            var broker = new Broker();
+            plugin.InitBrokerClient(broker);
+            plugin.Actions.Single(a => a.Title == "Конфигуратор").Execute(new Renga.ApplicationClass());
+            Pump(() => Log().Contains("/cpc/"));
+            return broker;
+        }
+
+        private static JToken Send(string name, object data)
+        {
+            var before = Log().Length;
+            Window().Controls.OfType<WebView2>().First().SendFromPage(JsonConvert.SerializeObject(new { Name = name, RequestId = 9, Data = data }));
+            string line = null;
+            Pump(() => (line = Log().Substring(before).Split('\n').FirstOrDefault(l => l.StartsWith("message: {\"Name\":\"" + name + "Result\""))) != null);
+            Assert.NotNull(line);
+            var reply = JObject.Parse(line.Substring("message: ".Length));
+            Assert.Equal(9, (int)reply["RequestId"]);
+            return reply["Data"];
+        }
+
+        private static string RstHash()
+        {
+            using var sha = System.Security.Cryptography.SHA256.Create();
+            return BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(Path.Combine(Package, "package.rst")))).Replace("-", "").ToLowerInvariant();
+        }
+
+        [Fact]
+        public void OpenShowsTheConfiguredSiteAndCountsIt()
+        {
+            var broker = Open();
+            Assert.Equal($"http://127.0.0.1:{_port}/cpc/", Window().StartURL);
+            Assert.Contains(broker.Published, m => m.Topic == "renga/stat/ControlPanel/Show/");
+        }
+
+        [Fact]
+        public void VariantsAreCreatedUpdatedAndReadOnTheServer()
+        {
+            Open();
+            var created = Send("CpcCreateWarehouseVariant", new { packageId = 3, styleName = "Котел 30", values = new { Power = "30" } });
+            Assert.Equal("success", (string)created["status"]);
+            Assert.Equal(2, (int)created["rstVariantId"]);
+            Assert.Equal("success", (string)Send("CpcUpdateWarehouseVariant", new { packageId = 3, variantId = 2, styleName = "Котел 32", values = new { Power = "32" } })["status"]);
+            var variant = JObject.Parse(File.ReadAllText(Path.Combine(Package, "package.json")))["Variants"][1];
+            Assert.Equal("Котел 32", (string)variant["StyleName"]);
+            Assert.Equal("32", (string)variant["Values"]["Power"]);
+            var package = Send("CpcGetRstPackage", new { packageId = 3 });
+            Assert.Equal("Котел", (string)package["packageName"]);
+            Assert.Equal(RstHash(), (string)package["rstHash"]);
+            Assert.Equal("Power", (string)package["parameters"][0]["params"][0]["name"]);
+            var parameters = Send("CpcGetRstParametersJson", new { packageId = 3 });
+            Assert.Equal("success", (string)parameters["status"]);
+        }
+
+        [Fact]
+        public void VariantWithUnknownParameterIsRefused()
+        {
+            Open();
+            var reply = Send("CpcCreateWarehouseVariant", new { packageId = 3, styleName = "Котел 40", values = new { Voltage = "230" } });
+            Assert.Equal("error", (string)reply["status"]);
+            Assert.Equal(400, (int)reply["statusCode"]);
+        }
+
+        [Fact]
+        public void PackageParametersAreSavedIntoTheRstFile()
+        {
+            Open();
+            var parametersJson = JsonConvert.SerializeObject(new { styleParameters = new[] { new { name = "Main", @params = new[] { new { name = "Power", type = "Double" }, new { name = "Label", type = "String" } } } } });
+            var reply = Send("CpcSavePackageParameters", new { packageId = 3, expectedRstHash = RstHash(), parametersJson });
+            Assert.Equal("success", (string)reply["status"]);
+            Assert.True((bool)reply["reloadRst"]);
+            Assert.Equal(RstHash(), (string)reply["rstHash"]);
+            Assert.Equal("Label", (string)Send("CpcGetRstPackage", new { packageId = 3 })["parameters"][0]["params"][1]["name"]);
+        }
+
+        [Fact]
+        public void PackageParametersOfAChangedRstFileAreRefused()
+        {
+            Open();
+            var reply = Send("CpcSavePackageParameters", new { packageId = 3, expectedRstHash = "0000", parametersJson = "{}" });
+            Assert.Equal("error", (string)reply["status"]);
+            Assert.Equal(409, (int)reply["statusCode"]);
+        }
+    }
+}

@@ -1,0 +1,273 @@
+using System.Windows.Forms;
+using Microsoft.Web.WebView2.WinForms;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using StartTests;
+using Velveren.Common;
+using Velveren.Interface;
+using Xunit;
+using Message = Velveren.Interface.Message;
+
+namespace ObjectManagerTests
+{
+    /// <summary>
+    /// The object manager (010) as InitApp loads it in the host example: actions run with the host
+    /// application object, page messages typed into the browser stand-in, broker requests; results
+    /// read back from the browser log, the broker and the project in the host stand-in
+    /// </summary>
+    [Collection("Start")]
+    public class ObjectManagerTests : IDisposable
+    {
+        private static readonly Guid Cab = new Guid("11111111-0000-0000-0000-000000000001");
+        private static readonly Guid Lin = new Guid("11111111-0000-0000-0000-000000000002");
+        private static readonly Guid Dev = new Guid("11111111-0000-0000-0000-000000000003");
+        private static readonly Guid Label = new Guid("11111111-0000-0000-0000-000000000004");
+        private readonly StartHost _host;
+        private readonly IRengaPlugin _plugin;
+
+        public ObjectManagerTests(StartHost host)
+        {
+            _host = host;
+            var path = Path.Combine(VelverenTests.TestProject.Dir, "objectmanager.json");
+            object P(Guid g, string name, object value) => new { guid = g, name, type = value is string ? "String" : "Integer", value };
+            File.WriteAllText(path, JsonConvert.SerializeObject(new
+            {
+                levels = new[] { new { id = 1, name = "Этаж 1", elevation = 0 } },
+                propertyDefinitions = new[] { new { id = Cab, name = "Шкаф", type = "Integer" }, new { id = Lin, name = "Линия", type = "Integer" },
+                                              new { id = Dev, name = "Устройство", type = "Integer" }, new { id = Label, name = "Метка", type = "String" } },
+                objects = new object[]
+                {
+                    new { id = 30, type = "ElectricDistributionBoard", name = "Щит 1", levelId = 1, placement = new[] { 0, 0, 0 }, box = new[] { 600, 300, 1800 },
+                          properties = new[] { P(Cab, "Шкаф", 1) }, ports = new[] { new { name = "1", flowDirection = "InletAndOutlet" }, new { name = "2", flowDirection = "Outlet" } } },
+                    new { id = 20, type = "LightingFixture", name = "Светильник", levelId = 1, placement = new[] { 3000, 0, 2800 }, box = new[] { 600, 600, 100 },
+                          properties = new[] { P(Cab, "Шкаф", 5), P(Lin, "Линия", 0), P(Dev, "Устройство", 0), P(Label, "Метка", "Устройство DALI") },
+                          ports = new[] { new { name = "1", flowDirection = "InletAndOutlet" } } },
+                    new { id = 41, type = "Route", name = "Трасса 1", levelId = 1, properties = new[] { P(Cab, "Шкаф", 0), P(Lin, "Линия", 0) },
+                          route = new { sourceId = 30, targetId = 20, sourcePortIndex = 0, targetPortIndex = 0, points = new[] { new[] { 0, 0, 0 }, new[] { 3000, 0, 2800 } },
+                                        objectsOnRoute = new[] { new { id = 50, parameter = 0.5 } } } },
+                    new { id = 50, type = "LineElectricalCircuit", name = "Кабель 1", levelId = 1, properties = new[] { P(Cab, "Шкаф", 0) } },
+                    new { id = 60, type = "WiringAccessory", name = "Контрол", levelId = 1, placement = new[] { 2800, -200, 0 }, box = new[] { 800, 800, 3000 },
+                          properties = new[] { P(Cab, "Шкаф", 2), P(Lin, "Линия", 3), P(Dev, "Устройство", 4), P(Label, "Метка", "Контрол") } },
+                    new { id = 70, type = "ModelText", name = "Текст", levelId = 1, placement = new[] { 2900, 0, 0 }, box = new[] { 400, 200, 0 }, text = "DALI 1.2.3" },
+                },
+            }));
+            // The tool's settings from its seed (the test process's Velveren.dll is not in the plug-in folder);
+            // opening the project reloads them
+            var config = PluginPaths.GetUserDataPath("tools/ObjectManager/config.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(config));
+            File.Copy(Path.Combine(StartHost.PluginDir, "tools", "ObjectManager", "config.json"), config, true);
+            _host.Ui(() => _host.App.OpenProject(path));
+            Flush();
+            // The host's main window, the owner of the manager window
+            _host.Ui(() => { if (Application.OpenForms.Count == 0) new Form { Text = "Renga" }.Show(); });
+            var plugins = (System.Collections.IDictionary)StartHost.Field(_host.InitApp, "plugins");
+            _plugin = plugins.Values.Cast<IRengaPlugin>().Single(p => p.GetType().FullName == "RenteVo.ObjectManager.Handling");
+        }
+
+        public void Dispose()
+        {
+            _host.Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Name == "ObjectManagerWeb")?.Close());
+            _host.Ui(() => _host.App.OpenProject(_host.ProjectPath));
+            Flush();
+        }
+
+        /// <summary>Waits until the broker has delivered what was published before (project events)</summary>
+        private void Flush()
+        {
+            var done = _host.Listen("test/objectmanager/done");
+            _host.Broker.Publish(new Message("test/objectmanager/done", "{}"));
+            StartHost.WaitFor(() => { lock (done) return done.Count > 0; });
+        }
+
+        private void Run(string title) => _host.Ui(() => _plugin.Actions.First(a => a.Title == title).Execute(_host.App));
+
+        private Form Window() => _host.Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Name == "ObjectManagerWeb" && f.Visible));
+
+        private WebView2 Browser() => _host.Ui(() => Descendants(Window()).OfType<WebView2>().First());
+
+        private static IEnumerable<Control> Descendants(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(Descendants(x)));
+
+        private string Log() => _host.Ui(() => Browser().Controls.OfType<TextBox>().First(t => t.Multiline).Text);
+
+        /// <summary>Opens the manager, types a page message, returns what the host posted since</summary>
+        private string Page(string name, object data, string until)
+        {
+            if (Window() == null)
+            {
+                Run("Открыть менеджер обьектов");
+                StartHost.WaitFor(() => Window() != null && Log().Contains("SessionSettings"));
+            }
+            int before = Log().Length;
+            _host.Ui(() => Browser().SendFromPage(JsonConvert.SerializeObject(new { Name = name, Data = data })));
+            StartHost.WaitFor(() => Log().Substring(before).Contains(until), 10000);
+            return Log().Substring(before);
+        }
+
+        private Renga.IProperty Prop(int id, Guid g) => _host.Ui(() => _host.App.Project.Model.GetObjects().GetById(id).GetProperties().Get(g));
+
+        private int Int(int id, Guid g) => _host.Ui(() => Prop(id, g).GetIntegerValue());
+
+        private JObject Request(JObject body)
+        {
+            var got = _host.Listen("renga/response/test");
+            body["source"] = "test";
+            body["id"] = Guid.NewGuid();
+            _host.Broker.Publish(new Message("renga/request/objectmanager", body.ToString()));
+            StartHost.WaitFor(() => { lock (got) return got.Count > 0; });
+            return JObject.Parse(got[0].Message.Payload);
+        }
+
+        private void Select(params int[] ids) => _host.Ui(() => _host.App.Selection.SetSelectedObjects(ids));
+
+        private string Numerator() => _host.Ui(() => Application.OpenForms.Cast<Form>()
+            .FirstOrDefault(f => f.GetType().Name == "FormNumeratorOverlay" && f.Visible)?.Controls[0].Text);
+
+        [Fact]
+        public void Open_ShowsTheManagerTheNumeratorAndTheSelection()
+        {
+            Select(20);
+            Run("Открыть менеджер обьектов");
+            StartHost.WaitFor(() => Window() != null && Log().Contains("\"Name\":\"SelectedItems\"") && Log().Contains("Светильник"));
+            StartHost.WaitFor(() => Numerator()?.Contains("CAB: 5") == true);
+        }
+
+        [Fact]
+        public void Table_ProjectMeshesGoToThePageAndAColumnEditIsWrittenToTheHost()
+        {
+            var log = Page("LoadProjectMeshesToTable", null, "\"Name\":\"GraphDto\"");
+            Assert.Contains("\"Name\":\"SelectedItems\"", log);
+            Assert.Contains("Щит 1", log);
+            Assert.Contains("\"Scope\":\"project\"", log);
+
+            Page("SetMeshColumnValue", new { id = 20, propertyName = "Устройство", propertyValue = 7 }, "JobDone");
+            Assert.Equal(7, Int(20, Dev));
+        }
+
+        [Fact]
+        public void CableJournal_FillsTheRouteFromItsEndsAndCopiesItToTheCableOnIt()
+        {
+            Run("Кабельный журнал - заполнить трассы - в проекте");
+            Assert.Equal(1, Int(41, Cab));
+            Assert.Equal(5, Int(41, Lin));
+            Assert.Equal(1, Int(50, Cab));
+        }
+
+        [Fact]
+        public void BrokerRequests_TextsWithGeometryAndCopyTextWithoutIdRun()
+        {
+            var reply = Request(new JObject { ["action"] = "getTextWithGeometry", ["ids"] = new JArray(70, 20) });
+            Assert.Equal("ok", (string)reply["result"]);
+            var text = (JObject)Assert.Single((JArray)reply["objects"]);
+            Assert.Equal("DALI 1.2.3", (string)text["text"]);
+            Assert.True(2900 == (double)text["geometry"]["left"], reply.ToString());
+            Assert.Equal(200, (double)text["geometry"]["top"]);
+
+            // 005's form of the request: no id, no source
+            var got = _host.Listen("renga/response/");
+            _host.Broker.Publish(new Message("renga/request/objectmanager", "{\"action\":\"copytext\",\"ids\":[70]}"));
+            StartHost.WaitFor(() => { lock (got) return got.Count > 0; });
+            Assert.Equal("ok", (string)JObject.Parse(got[0].Message.Payload)["result"]);
+        }
+
+        [Fact]
+        public void ColumnTemplates_SavedLocallyThenMovedToTheCloudProfile()
+        {
+            var log = Page("SaveColumnTemplate", new { scope = "local", name = "Мой", columns = new[] { new { Name = "NAME" }, new { Name = "Шкаф" } } }, "ColumnTemplateSaved");
+            var id = (string)JObject.Parse(log.Split('\n').First(l => l.Contains("ColumnTemplateSaved")).Substring("message: ".Length))["Data"]["id"];
+            Assert.Contains("\"Мой\"", File.ReadAllText(PluginPaths.GetUserDataPath("tools/ObjectManager/column-templates.json")));
+
+            ZigguratDesktopSession.Instance.LoginWithBrowserAsync().GetAwaiter().GetResult();
+            try
+            {
+                log = Page("MoveColumnTemplateToCloud", new { id, targetScope = "personal" }, "JobDone");
+                Assert.Contains("ColumnTemplateMoved", log);
+                log = Page("ListColumnTemplates", new { scope = "personal" }, "ColumnTemplatesList");
+                Assert.Contains("\"Мой\"", log);
+            }
+            finally { ZigguratDesktopSession.Instance.LogoutAsync().GetAwaiter().GetResult(); }
+        }
+
+        [Fact]
+        public void ReverseRoute_SwapsItsEndsInOneUndoableOperation()
+        {
+            var log = Page("ReverseRoute", new { routeId = 41 }, "Route");
+            Assert.True(log.Contains("RouteReversed"), log);
+            var ends = _host.Ui(() =>
+            {
+                var objects = _host.App.Project.Model.GetObjects();
+                return Enumerable.Range(0, objects.Count).Select(i => objects.GetByIndex(i)).OfType<Renga.IRouteParams>()
+                    .Select(r => (r.SourceModelObjectId, r.TargetModelObjectId)).Single();
+            });
+            Assert.Equal((20, 30), ends);
+        }
+
+        [Fact]
+        public void Analyses_DeviceControlNumberingAndRouteDirections()
+        {
+            var log = Page("AnalyzeDeviceControlNumbering", null, "DeviceControlAnalysis");
+            Assert.Contains("\"TotalPairs\":", log);
+            log = Page("AnalyzeRouteDirections", null, "RouteDirectionAnalysis");
+            Assert.Contains("RouteDirectionAnalysis", log);
+
+            Page("SyncNumberingOnePair", new { DeviceId = 20, ControlId = 60, Direction = "toControl" }, "JobDone");
+            Assert.Equal(5, Int(60, Cab));
+        }
+
+        [Fact]
+        public void JournalEdits_ReloadTheEditedRowsOfTheTable()
+        {
+            Page("LoadProjectMeshesToTable", null, "\"Name\":\"GraphDto\"");
+            _host.Ui(() =>
+            {
+                var op = _host.App.Project.CreateOperation();
+                op.Start();
+                Prop(20, Dev).SetIntegerValue(42);
+                op.Apply();
+            });
+            int before = Log().Length;
+            var uid = _host.Ui(() => _host.App.Project.Model.GetObjects().GetById(20).UniqueId);
+            _host.Broker.Publish(new Message("renga/event/navigator/journalRawDelta", JsonConvert.SerializeObject(new { editedUniqueIds = new[] { uid.ToString() } })));
+            StartHost.WaitFor(() => Log().Substring(before).Contains("MeshesPatched"));
+            Assert.Contains("\"42\"", Log().Substring(before));
+        }
+
+        [Fact]
+        public void SelectionHook_FillsTheNumeratorAfterTheDebounce()
+        {
+            Run("Открыть менеджер обьектов");
+            Select(60);
+            StartHost.WaitFor(() => Numerator()?.Contains("CAB: 2") == true);
+        }
+
+        [Fact]
+        public void BrokerRequest_AnUnknownActionAnswersOk_AndAutonumberingWithoutAProjectAnswersError()
+        {
+            Assert.Equal("ok", (string)Request(new JObject { ["action"] = "nothing" })["result"]);
+            _host.Ui(() => _host.App.CloseProject(true));
+            var reply = Request(new JObject { ["action"] = "autonumerator" });
+            Assert.Equal("error", (string)reply["result"]);
+        }
+
+        [Fact]
+        public void PageMessages_UnknownOrEmptyRequestsAreReportedNotRun()
+        {
+            var log = Page("NoSuchMessage", null, "JobDone");
+            Assert.Contains("Неизвестная команда: NoSuchMessage", log);
+            log = Page("DeleteObjects", new { ids = new int[0] }, "JobDone");
+            Assert.Contains("ObjectsDeleteFailed", log);
+            log = Page("ImportColumnTemplate", new { json = "{\"format\":\"other\"}" }, "JobDone");
+            Assert.Contains("неверный формат файла", log);
+            Assert.Equal(5, _host.Ui(() => _host.App.Project.Model.GetObjects().Count) - 2);
+        }
+
+        [Fact]
+        public void MoveToCloud_WithoutSignInIsRefused()
+        {
+            var log = Page("SaveColumnTemplate", new { scope = "local", name = "Без входа", columns = new[] { new { Name = "NAME" } } }, "ColumnTemplateSaved");
+            var id = (string)JObject.Parse(log.Split('\n').First(l => l.Contains("ColumnTemplateSaved")).Substring("message: ".Length))["Data"]["id"];
+            log = Page("MoveColumnTemplateToCloud", new { id, targetScope = "personal" }, "JobDone");
+            Assert.DoesNotContain("ColumnTemplateMoved", log);
+            Assert.Contains("warning", log);
+        }
+    }
+}
