@@ -22,14 +22,14 @@ namespace StartTests
         public void SignIn_LoginAndLogoutAnswerTheSessionAndPublishItsChange()
         {
             var changed = _host.Listen("ziggurat/session/changed");
-            OpenSettings();
-            var mark = Log().Length;
-            Send("{\"action\":\"zigguratLogin\"}");
-            StartHost.WaitFor(() => Log().Substring(mark).Contains("applyZigguratSession({\"loggedIn\":true"));
+            _host.OpenSettings();
+            var mark = _host.SettingsLog().Length;
+            _host.SendToSettings("{\"action\":\"zigguratLogin\"}");
+            StartHost.WaitFor(() => _host.SettingsLog().Substring(mark).Contains("applyZigguratSession({\"loggedIn\":true"));
             StartHost.WaitFor(() => { lock (changed) return changed.Count == 1; });
-            mark = Log().Length;
-            Send("{\"action\":\"zigguratLogout\"}");
-            StartHost.WaitFor(() => Log().Substring(mark).Contains("applyZigguratSession({\"loggedIn\":false"));
+            mark = _host.SettingsLog().Length;
+            _host.SendToSettings("{\"action\":\"zigguratLogout\"}");
+            StartHost.WaitFor(() => _host.SettingsLog().Substring(mark).Contains("applyZigguratSession({\"loggedIn\":false"));
             StartHost.WaitFor(() => { lock (changed) return changed.Count == 2; });
             Assert.False(ZigguratDesktopSession.Instance.IsLoggedIn);
         }
@@ -37,32 +37,32 @@ namespace StartTests
         [Fact]
         public void CommunityThemes_AreStoredOnTheServer()
         {
-            OpenSettings();
-            Send("{\"action\":\"zigguratLogin\"}");
+            _host.OpenSettings();
+            _host.SendToSettings("{\"action\":\"zigguratLogin\"}");
             StartHost.WaitFor(() => ZigguratDesktopSession.Instance.IsLoggedIn);
             var profiles = Path.Combine(_host.ServerDir, "profiles");
             Directory.CreateDirectory(profiles);
             var others = Directory.GetFiles(profiles);
-            Send("{\"action\":\"saveCommunityTheme\",\"displayName\":\"Море\",\"accentLight\":\"#123456\",\"accentDark\":\"#234567\",\"bgLight\":\"#FFFFFF\",\"bgDark\":\"#000000\"}");
-            StartHost.WaitFor(() => Log().Contains("onCommunityThemeSaved") && Log().Contains("applyCommunityThemes"));
+            _host.SendToSettings("{\"action\":\"saveCommunityTheme\",\"displayName\":\"Море\",\"accentLight\":\"#123456\",\"accentDark\":\"#234567\",\"bgLight\":\"#FFFFFF\",\"bgDark\":\"#000000\"}");
+            StartHost.WaitFor(() => _host.SettingsLog().Contains("onCommunityThemeSaved") && _host.SettingsLog().Contains("applyCommunityThemes"));
             var id = Path.GetFileNameWithoutExtension(Directory.GetFiles(profiles).Except(others).Single());
 
-            Send("{\"action\":\"renameCommunityTheme\",\"id\":\"" + id + "\",\"displayName\":\"Океан\"}");
-            StartHost.WaitFor(() => Log().Contains("onCommunityThemeRenamed"));
-            Send("{\"action\":\"updateCommunityTheme\",\"id\":\"" + id + "\",\"accentLight\":\"#654321\",\"accentDark\":\"#234567\",\"bgLight\":\"#FFFFFF\",\"bgDark\":\"#000000\"}");
-            StartHost.WaitFor(() => Log().Contains("onCommunityThemeUpdated"));
+            _host.SendToSettings("{\"action\":\"renameCommunityTheme\",\"id\":\"" + id + "\",\"displayName\":\"Океан\"}");
+            StartHost.WaitFor(() => _host.SettingsLog().Contains("onCommunityThemeRenamed"));
+            _host.SendToSettings("{\"action\":\"updateCommunityTheme\",\"id\":\"" + id + "\",\"accentLight\":\"#654321\",\"accentDark\":\"#234567\",\"bgLight\":\"#FFFFFF\",\"bgDark\":\"#000000\"}");
+            StartHost.WaitFor(() => _host.SettingsLog().Contains("onCommunityThemeUpdated"));
             var stored = File.ReadAllText(Path.Combine(profiles, id + ".json"));
             Assert.Contains("Океан", stored);
             Assert.Contains("#654321", stored);
 
-            Send("{\"action\":\"loadCommunityThemeColors\",\"ids\":[\"" + id + "\"]}");
-            StartHost.WaitFor(() => Log().Contains("applyCommunityThemeColors") && Log().Split('\n').Last(l => l.Contains("applyCommunityThemeColors")).Contains("#654321"));
-            Send("{\"action\":\"applyCommunityTheme\",\"id\":\"" + id + "\"}");
-            StartHost.WaitFor(() => Log().Contains("window.applyCommunityTheme"));
+            _host.SendToSettings("{\"action\":\"loadCommunityThemeColors\",\"ids\":[\"" + id + "\"]}");
+            StartHost.WaitFor(() => _host.SettingsLog().Contains("applyCommunityThemeColors") && _host.SettingsLog().Split('\n').Last(l => l.Contains("applyCommunityThemeColors")).Contains("#654321"));
+            _host.SendToSettings("{\"action\":\"applyCommunityTheme\",\"id\":\"" + id + "\"}");
+            StartHost.WaitFor(() => _host.SettingsLog().Contains("window.applyCommunityTheme"));
 
-            Send("{\"action\":\"deleteCommunityTheme\",\"id\":\"" + id + "\"}");
+            _host.SendToSettings("{\"action\":\"deleteCommunityTheme\",\"id\":\"" + id + "\"}");
             StartHost.WaitFor(() => !File.Exists(Path.Combine(profiles, id + ".json")));
-            Send("{\"action\":\"zigguratLogout\"}");
+            _host.SendToSettings("{\"action\":\"zigguratLogout\"}");
             StartHost.WaitFor(() => !ZigguratDesktopSession.Instance.IsLoggedIn);
         }
 
@@ -82,30 +82,14 @@ namespace StartTests
         [Fact]
         public void UpdateChannel_IsSwitchedOnlyWhenConfirmed()
         {
-            OpenSettings();
+            _host.OpenSettings();
             var before = UpdateChannelStore.Read();
-            Send("{\"action\":\"switchUpdateChannel\",\"channel\":\"dev\"}");
-            StartHost.WaitFor(() => Log().Contains("onUpdateChannelSwitchResult({\"ok\":false"));
+            _host.SendToSettings("{\"action\":\"switchUpdateChannel\",\"channel\":\"dev\"}");
+            StartHost.WaitFor(() => _host.SettingsLog().Contains("onUpdateChannelSwitchResult({\"ok\":false"));
             Assert.Equal(before, UpdateChannelStore.Read());
-            Send("{\"action\":\"switchUpdateChannel\",\"channel\":\"dev\",\"confirmed\":true}");
-            StartHost.WaitFor(() => Log().Contains("onUpdateChannelSwitchResult({\"ok\":true,\"channel\":\"dev\""));
+            _host.SendToSettings("{\"action\":\"switchUpdateChannel\",\"channel\":\"dev\",\"confirmed\":true}");
+            StartHost.WaitFor(() => _host.SettingsLog().Contains("onUpdateChannelSwitchResult({\"ok\":true,\"channel\":\"dev\""));
             Assert.Equal("dev", UpdateChannelStore.Read());
         }
-
-        private void OpenSettings()
-        {
-            _host.Ui(() => _host.InitApp.GetType().GetMethod("OpenHostSettingsWindow", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(_host.InitApp, null));
-            StartHost.WaitFor(() => _host.Ui(() => Window() != null));
-        }
-
-        private static Form Window() =>
-            Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "HostSettingsWeb");
-
-        private Microsoft.Web.WebView2.WinForms.WebView2 Browser() =>
-            (Microsoft.Web.WebView2.WinForms.WebView2)_host.Ui(() => StartHost.Field(Window(), "webView2"));
-
-        private void Send(string json) => _host.Ui(() => Browser().SendFromPage(json));
-
-        private string Log() => _host.Ui(() => ((TextBox)StartHost.Field(Browser(), "_log")).Text);
     }
 }

@@ -106,6 +106,25 @@ namespace StartTests
             return got;
         }
 
+        /// <summary>
+        /// The settings window (the "Настройки" row), its browser stand-in's input line and log
+        /// </summary>
+        public void OpenSettings()
+        {
+            Ui(() => InitApp.GetType().GetMethod("OpenHostSettingsWindow", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(InitApp, null));
+            WaitFor(() => Ui(() => SettingsWindow() != null));
+        }
+
+        public static Form SettingsWindow() =>
+            Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "HostSettingsWeb");
+
+        private Microsoft.Web.WebView2.WinForms.WebView2 SettingsBrowser() =>
+            (Microsoft.Web.WebView2.WinForms.WebView2)Ui(() => Field(SettingsWindow(), "webView2"));
+
+        public void SendToSettings(string json) => Ui(() => SettingsBrowser().SendFromPage(json));
+
+        public string SettingsLog() => Ui(() => ((TextBox)Field(SettingsBrowser(), "_log")).Text);
+
         public void Dispose()
         {
             Ui(() => ((Renga.IPlugin)InitApp).Stop());

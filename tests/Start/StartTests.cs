@@ -44,7 +44,7 @@ namespace StartTests
             Assert.Contains("Настройки", titles);
 
             _host.Ui(() => rows.Single(r => r.Text == "Настройки").PerformClick());
-            StartHost.WaitFor(() => _host.Ui(() => SettingsWindow() != null));
+            StartHost.WaitFor(() => _host.Ui(() => StartHost.SettingsWindow() != null));
         }
 
         [Fact]
@@ -112,26 +112,25 @@ namespace StartTests
         {
             var changed = _host.Listen("renga/settings/changed");
             _host.Ui(() => _host.App.OpenProject(_host.ProjectPath));
-            _host.Ui(() => _host.InitApp.GetType().GetMethod("OpenHostSettingsWindow", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(_host.InitApp, null));
-            StartHost.WaitFor(() => _host.Ui(() => SettingsWindow() != null));
+            _host.OpenSettings();
 
-            Send("{\"action\":\"requestHostSettings\"}");
-            StartHost.WaitFor(() => Log().Contains("applyHostSettings"));
+            _host.SendToSettings("{\"action\":\"requestHostSettings\"}");
+            StartHost.WaitFor(() => _host.SettingsLog().Contains("applyHostSettings"));
 
-            Send("{\"action\":\"saveHostSettings\",\"experimental\":{\"hoverTooltipEnabled\":true,\"hoverTooltipPropertyIds\":[\"" + StartHost.MarkId + "\"]}}");
+            _host.SendToSettings("{\"action\":\"saveHostSettings\",\"experimental\":{\"hoverTooltipEnabled\":true,\"hoverTooltipPropertyIds\":[\"" + StartHost.MarkId + "\"]}}");
             StartHost.WaitFor(() => { lock (changed) return changed.Count > 0; });
             var settings = Configuration<HostSharedSettings>.Instance;
             Assert.True(settings.ConfigObject.Experimental.HoverTooltipEnabled);
             Assert.Contains("\"HoverTooltipEnabled\": true", File.ReadAllText(PluginPaths.GetUserDataPath(ToolPackageConventions.GetHostSharedSettingsRelativePath())));
 
-            Send("{\"action\":\"resetHostSettings\"}");
+            _host.SendToSettings("{\"action\":\"resetHostSettings\"}");
             StartHost.WaitFor(() => !Configuration<HostSharedSettings>.Instance.ConfigObject.Experimental.HoverTooltipEnabled);
 
-            Send("{\"action\":\"requestPropertyCatalog\"}");
-            StartHost.WaitFor(() => Log().Contains("applyPropertyCatalog") && Log().Contains("Марка"));
+            _host.SendToSettings("{\"action\":\"requestPropertyCatalog\"}");
+            StartHost.WaitFor(() => _host.SettingsLog().Contains("applyPropertyCatalog") && _host.SettingsLog().Contains("Марка"));
 
-            Send("{\"action\":\"ensureBuiltInWorksetProperty\"}");
-            StartHost.WaitFor(() => Log().Contains("onBuiltInWorksetPropertyResult"));
+            _host.SendToSettings("{\"action\":\"ensureBuiltInWorksetProperty\"}");
+            StartHost.WaitFor(() => _host.SettingsLog().Contains("onBuiltInWorksetPropertyResult"));
             var pm = _host.Ui(() => _host.App.Project.PropertyManager);
             Assert.True(Velveren.Import.Renga.App.IsBuiltInWorksetPropertyRegistered(pm));
         }
@@ -163,15 +162,5 @@ namespace StartTests
         {
             lock (events) return events.Select(e => e.Message.Topic).ToList();
         }
-
-        private static Form SettingsWindow() =>
-            Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "HostSettingsWeb");
-
-        private Microsoft.Web.WebView2.WinForms.WebView2 Browser() =>
-            (Microsoft.Web.WebView2.WinForms.WebView2)_host.Ui(() => StartHost.Field(SettingsWindow(), "webView2"));
-
-        private void Send(string json) => _host.Ui(() => Browser().SendFromPage(json));
-
-        private string Log() => _host.Ui(() => ((TextBox)StartHost.Field(Browser(), "_log")).Text);
     }
 }
