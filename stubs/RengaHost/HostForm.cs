@@ -56,6 +56,8 @@ namespace RengaHost
             foreach (var m in _ui.Messages)
                 AddMessage(m);
             FormClosed += (s, e) => _ui.MessageShown -= OnMessageShown;
+            // The application's Quit closes the host
+            Renga.ApplicationClass.QuitRequested += (s, e) => BeginInvoke(new Action(Close));
 
             var right = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal };
             right.Panel1.Controls.Add(Group("Project objects", _objects, refresh, view));

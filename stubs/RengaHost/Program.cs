@@ -19,6 +19,9 @@ namespace RengaHost
             }
             var pluginFolder = Path.GetFullPath(args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "plugin"));
 
+            // A program the plug-ins start by name (explorer.exe) is looked for in the host's folder first, as Windows does
+            Environment.SetEnvironmentVariable("PATH", AppDomain.CurrentDomain.BaseDirectory + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+
             var app = new Renga.ApplicationClass();
             var status = app.OpenProject(Path.GetFullPath(args[0]));
             if (status != 0)

@@ -1,4 +1,5 @@
 using System.Windows.Forms;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Velveren.Common;
 using Velveren.Interface;
@@ -80,16 +81,43 @@ namespace StartTests
         }
 
         [Fact]
-        public void UpdateChannel_IsSwitchedOnlyWhenConfirmed()
+        public void UpdateChannel_SwitchWhenConfirmedDownloadsChecksAndSchedulesTheHostsRestart()
         {
-            _host.OpenSettings();
-            var before = UpdateChannelStore.Read();
-            _host.SendToSettings("{\"action\":\"switchUpdateChannel\",\"channel\":\"dev\"}");
-            StartHost.WaitFor(() => _host.SettingsLog().Contains("onUpdateChannelSwitchResult({\"ok\":false"));
-            Assert.Equal(before, UpdateChannelStore.Read());
-            _host.SendToSettings("{\"action\":\"switchUpdateChannel\",\"channel\":\"dev\",\"confirmed\":true}");
-            StartHost.WaitFor(() => _host.SettingsLog().Contains("onUpdateChannelSwitchResult({\"ok\":true,\"channel\":\"dev\""));
-            Assert.Equal("dev", UpdateChannelStore.Read());
+            var installers = Path.Combine(_host.ServerDir, "installers", "stable");
+            Directory.CreateDirectory(installers);
+            var zip = Path.Combine(installers, "plugin-1.1.0.zip");
+            UpdateTests.UpdateTests.WritePayloadZip(zip, "1.1.0");
+            File.WriteAllText(Path.Combine(installers, "manifest.json"), JsonConvert.SerializeObject(new
+            {
+                channel = "stable", productVersion = "1.1.0",
+                artifacts = new[] { new { file = "plugin-1.1.0.zip", sha256 = UpdateTests.UpdateTests.Sha256(zip), kind = "zip" } },
+            }));
+            var versionFile = Path.Combine(PluginPaths.GetInstallDirectory(), PayloadVersionStore.VersionFileName);
+            var flags = Path.Combine(Path.GetTempPath(), "Ziqqurat");
+            var waiter = Path.Combine(flags, "update-waiter.sh");
+            File.Delete(waiter);
+            File.WriteAllText(versionFile, "1.0.0-dev.1");
+            try
+            {
+                UpdateChannelStore.TrySet("dev", out _);
+                _host.OpenSettings();
+                _host.SendToSettings("{\"action\":\"switchUpdateChannel\",\"channel\":\"stable\"}");
+                StartHost.WaitFor(() => _host.SettingsLog().Contains("onUpdateChannelSwitchResult({\"ok\":false,\"channel\":\"dev\""));
+                Assert.Equal("dev", UpdateChannelStore.Read());
+                _host.SendToSettings("{\"action\":\"switchUpdateChannel\",\"channel\":\"stable\",\"confirmed\":true}");
+                StartHost.WaitFor(() => StartHost.ProcessesWith(waiter).Any(), 20000);
+                var downloaded = Path.Combine(flags, "plugin-1.1.0.zip");
+                Assert.Equal(UpdateTests.UpdateTests.Sha256(zip), UpdateTests.UpdateTests.Sha256(downloaded));
+                Assert.Contains(downloaded, File.ReadAllText(waiter));
+                Assert.False(_host.Ui(() => _host.App.HasProject())); // the host was asked to quit
+                Assert.Equal("stable", UpdateChannelStore.Read());
+            }
+            finally
+            {
+                StartHost.Kill(StartHost.ProcessesWith(waiter));
+                File.Delete(versionFile);
+                _host.Ui(() => _host.App.OpenProject(_host.ProjectPath));
+            }
         }
     }
 }

@@ -43,6 +43,8 @@ namespace StartTests
                           properties = new[] { new { guid = MarkId, name = "Марка", type = "String", value = "С-1" } } },
                 },
             }));
+            // The host example's folder first in PATH (explorer.exe), as RengaHost sets it
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(FindRoot(), "build", "host") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             // The local server stand-in (stubs/Server), where the seed settings point
             ServerDir = Path.Combine(VelverenTests.TestProject.Dir, "server");
             _server = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono",
@@ -97,6 +99,22 @@ namespace StartTests
         }
 
         /// <summary>
+        /// The processes whose command line holds every part (programs the plug-ins start)
+        /// </summary>
+        public static List<int> ProcessesWith(params string[] parts) =>
+            Directory.GetDirectories("/proc").Select(d => int.TryParse(Path.GetFileName(d), out var id) ? id : 0).Where(id =>
+            {
+                try { return id > 0 && parts.All(File.ReadAllText($"/proc/{id}/cmdline").Replace('\0', ' ').Contains); }
+                catch (IOException) { return false; }
+            }).ToList();
+
+        public static void Kill(IEnumerable<int> pids)
+        {
+            foreach (var pid in pids)
+                try { System.Diagnostics.Process.GetProcessById(pid).Kill(); } catch (ArgumentException) { }
+        }
+
+        /// <summary>
         /// Collects the broker messages of a topic pattern, with the thread each arrived on
         /// </summary>
         public List<(Message Message, int Thread)> Listen(string pattern)
@@ -132,7 +150,7 @@ namespace StartTests
             _server.Kill();
         }
 
-        private static string FindRoot()
+        public static string FindRoot()
         {
             var dir = Path.GetDirectoryName(typeof(StartHost).Assembly.Location);
             while (dir != null && !File.Exists(Path.Combine(dir, "RengaPlugin.sln"))) dir = Path.GetDirectoryName(dir);

@@ -133,6 +133,12 @@ namespace StartTests
             StartHost.WaitFor(() => _host.SettingsLog().Contains("onBuiltInWorksetPropertyResult"));
             var pm = _host.Ui(() => _host.App.Project.PropertyManager);
             Assert.True(Velveren.Import.Renga.App.IsBuiltInWorksetPropertyRegistered(pm));
+
+            // The file manager (stubs/Explorer) opens the log's folder with the log selected
+            Assert.True(File.Exists(PluginLogLevel.LogFilePath));
+            _host.SendToSettings("{\"action\":\"openPluginLog\"}");
+            StartHost.WaitFor(() => StartHost.ProcessesWith("explorer.exe", "/select," + PluginLogLevel.LogFilePath).Any());
+            StartHost.Kill(StartHost.ProcessesWith("explorer.exe"));
         }
 
         [Fact]

@@ -67,7 +67,13 @@ namespace Renga
         {
             CloseProject(true);
             _visible = false;
+            QuitRequested?.Invoke(this, EventArgs.Empty);
         }
+
+        /// <summary>
+        /// The host program (stubs/RengaHost) ends itself on this
+        /// </summary>
+        public static event EventHandler QuitRequested;
 
         public bool Visible { get => _visible; set => _visible = value; }
 

@@ -96,7 +96,7 @@ namespace Velveren.Import.Renga
                     "fi",
                     $"cd {Quote(Environment.CurrentDirectory)} && exec {commandLine}",
                     ""));
-                System.Diagnostics.Process.Start(new ProcessStartInfo("/bin/sh", Quote(script)) { UseShellExecute = false });
+                System.Diagnostics.Process.Start(new ProcessStartInfo("/bin/sh", $"\"{script}\"") { UseShellExecute = false });
                 if (arnCloseNoArnExit) renga.Quit();
                 return true;
             }
