@@ -104,6 +104,15 @@ namespace StartTests
                 _host.SendToSettings("{\"action\":\"switchUpdateChannel\",\"channel\":\"stable\"}");
                 StartHost.WaitFor(() => _host.SettingsLog().Contains("onUpdateChannelSwitchResult({\"ok\":false,\"channel\":\"dev\""));
                 Assert.Equal("dev", UpdateChannelStore.Read());
+                // A file whose checksum is not the catalogue's is not installed
+                var bytes = File.ReadAllBytes(zip);
+                File.AppendAllText(zip, " ");
+                _host.SendToSettings("{\"action\":\"switchUpdateChannel\",\"channel\":\"stable\",\"confirmed\":true}");
+                StartHost.WaitFor(() => _host.HostUi.Messages.Any(m => m.Text.Contains("Контрольная сумма")), 20000);
+                Assert.Empty(StartHost.ProcessesWith(waiter));
+                File.WriteAllBytes(zip, bytes);
+
+                UpdateChannelStore.TrySet("dev", out _);
                 _host.SendToSettings("{\"action\":\"switchUpdateChannel\",\"channel\":\"stable\",\"confirmed\":true}");
                 StartHost.WaitFor(() => StartHost.ProcessesWith(waiter).Any(), 20000);
                 var downloaded = Path.Combine(flags, "plugin-1.1.0.zip");
