@@ -157,6 +157,50 @@ namespace ControlPanelTests
             Assert.Equal("Label", (string)Send("CpcGetRstPackage", new { packageId = 3 })["parameters"][0]["params"][1]["name"]);
         }
 
+        /// <summary>Шина, передающая сообщения подписчикам (конфигуратор и склад)</summary>
+        private sealed class RoutingBroker : IMessageBroker
+        {
+            private readonly Dictionary<string, Action<Message>> _handlers = new();
+            public void Publish(Message message)
+            {
+                Action<Message> handler;
+                lock (_handlers) _handlers.TryGetValue(message.Topic, out handler);
+                handler?.Invoke(message);
+            }
+            public void Subscribe(string topicPattern, Action<Message> handler) { lock (_handlers) _handlers[topicPattern] = handler; }
+            public void Unsubscribe(string topicPattern, Action<Message> handler) { lock (_handlers) _handlers.Remove(topicPattern); }
+        }
+
+        [Fact]
+        public void InsertedVariantIsAppliedByTheWarehouseInTheHost()
+        {
+            var warehouseConfig = PluginPaths.GetUserDataPath(ToolPackageConventions.GetUserConfigRelativePath("Warehouse"));
+            Directory.CreateDirectory(Path.GetDirectoryName(warehouseConfig));
+            File.WriteAllText(warehouseConfig, JsonConvert.SerializeObject(new
+            {
+                Libraries = new[] { new { Id = "warehouse", Title = "Склад", Url = $"http://127.0.0.1:{_port}/warehouse/catalog/", ApiUrl = $"http://127.0.0.1:{_port}/library/", MenuId = 1 } },
+            }));
+            var broker = new RoutingBroker();
+            var warehouse = new RenteVo.Warehouse.Handling(new Renga.ApplicationClass());
+            warehouse.InitBrokerClient(broker);
+            var plugin = new Handling(new Renga.ApplicationClass());
+            plugin.InitBrokerClient(broker);
+            plugin.Actions.Single(a => a.Title == "Конфигуратор").Execute(new Renga.ApplicationClass());
+            Pump(() => Log().Contains("/cpc/"));
+            var reply = Send("CpcInsertWarehouseVariant", new { packageId = 3, variantId = 1, isDefaultLibrary = true });
+            Assert.Equal("success", (string)reply["status"]);
+            Assert.Equal("Котел 24", (string)reply["styleName"]);
+            Assert.Null(reply["warnings"]);
+            var project = new Renga.ApplicationClass().Project;
+            var styles = (Renga.IEntityCollection)project.GetType().GetProperty("LightingFixtureStyles").GetValue(project);
+            var style = styles.GetById((int)reply["styleId"]);
+            Assert.Equal("Котел 24", style.Name);
+            var power = ((Renga.IParameterContainer)style).GetIds();
+            Assert.Contains(Enumerable.Range(0, power.Count).Select(i => ((Renga.IParameterContainer)style).Get(power.Get(i))),
+                p => p.Definition.Name == "Power" && p.GetDoubleValue() == 24);
+            warehouse.Dispose();
+        }
+
         [Fact]
         public void PackageParametersOfAChangedRstFileAreRefused()
         {

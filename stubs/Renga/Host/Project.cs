@@ -144,8 +144,7 @@ namespace Renga
         public IEntityCollection SystemStyles => Styles(nameof(SystemStyles));
         public IEntityCollection Assemblies => Styles(nameof(Assemblies));
 
-        private IEntityCollection Styles(string name) =>
-            new Items<Entity>(_file.Styles.TryGetValue(name, out var styles) ? styles : new List<Entity>());
+        private IEntityCollection Styles(string name) => new StyleCollection(this, name);
 
         /// <summary>
         /// Цвет объекта: его материал, базовый слой многослойного материала или серый по умолчанию
