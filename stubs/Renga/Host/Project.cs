@@ -32,8 +32,9 @@
 // and "routeId"; a system style's "category" (a SystemCategory name).
 // Levels are model objects of type Level. Properties of objects are registered in the property
 // manager along with "propertyDefinitions". The file is only read: nothing writes it back.
-// Each applied operation appends to the journal (<project file>.journal) a line per changed
-// object and property: "Edited Object <uniqueId>", "Edited Property <propertyId>".
+// Each applied operation appends to the journal (<project file>.journal) a line per removed, created
+// and changed object and per changed property: "Removed Object <uniqueId>", "Created Object <uniqueId>",
+// "Edited Object <uniqueId>", "Edited Property <propertyId>".
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -200,14 +201,15 @@ namespace Renga
             }
 
             /// <summary>
-            /// Пишет в журнал измененные объекты и свойства
+            /// Пишет в журнал удаленные, созданные и измененные объекты и свойства
             /// </summary>
             public void Apply()
             {
                 _project._activeOperation = null;
-                var lines = new List<string>();
+                var lines = _before.Keys.Where(o => !_project.Objects.Contains(o)).Select(o => "Removed Object " + o.UniqueId).ToList();
                 foreach (var after in Values())
                 {
+                    if (!_before.ContainsKey(after.Key)) lines.Add("Created Object " + after.Key.UniqueId);
                     var before = _before.TryGetValue(after.Key, out var known) ? known : new Dictionary<Guid, object>();
                     var changed = after.Value.Where(kv => !before.TryGetValue(kv.Key, out var v) || !Equals(v, kv.Value)).Select(kv => kv.Key).ToList();
                     if (changed.Count == 0) continue;

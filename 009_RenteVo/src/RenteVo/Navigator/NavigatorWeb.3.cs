@@ -68,7 +68,7 @@ public partial class NavigatorWeb : WebForm
             // An empty result publishes no request and only reports a warning status to the page.
             if (modelIds.Count == 0)
             {
-                SendMessageToWebView("Status", new { message = "No objects to change pinned", severity = "warning" });
+                SendMessageToWebView("Status", new { message = "No objects to change pinned", messageType = "warning" });
                 return;
             }
 
@@ -489,7 +489,7 @@ public partial class NavigatorWeb : WebForm
                 synchronizationContext?.Post(_ =>
                 {
                     if (IsDisposed || ActiveCoreWebView2 == null) return;
-                    SendMessageToWebView("Status", new { message = text, severity });
+                    SendMessageToWebView("Status", new { message = text, messageType = severity });
                 }, null);
             }
             catch (Exception ex)
@@ -529,7 +529,7 @@ public partial class NavigatorWeb : WebForm
                 synchronizationContext?.Post(_ =>
                 {
                     if (IsDisposed || ActiveCoreWebView2 == null) return;
-                    SendMessageToWebView("Status", new { message = text, severity });
+                    SendMessageToWebView("Status", new { message = text, messageType = severity });
                 }, null);
             }
             catch (Exception ex)

@@ -94,19 +94,10 @@ namespace RenteVo.Navigator
 
         /// <summary>
         /// Value tuples are immutable, so each hit is replaced by a whole new tuple with only
-        /// Visible changed. Ids that are not in the dictionary are ignored.
+        /// Hidden changed. Ids that are not in the dictionary are ignored.
         /// </summary>
         private static void PatchResolvedNavigatorVisibility(
-            Dictionary<int, (
-                string UniqueId,
-                string Level,
-                double Thickness,
-                string CategoryUniqueId,
-                bool Visible,
-                bool SelectAttached,
-                string Name,
-                string CategoryName,
-                string[] GroupPath)> resolved,
+            Dictionary<int, (string Name, string Level, double Z, string Category, bool IsPinned, bool Hidden, string GroupKey, (string GroupNamePath, string[] PathComponents) GroupPath)> resolved,
             IReadOnlyList<int> showedIds,
             IReadOnlyList<int> hiddenIds)
         {
@@ -121,16 +112,7 @@ namespace RenteVo.Navigator
                 {
                     if (resolved.TryGetValue(id, out var item))
                     {
-                        resolved[id] = (
-                            item.UniqueId,
-                            item.Level,
-                            item.Thickness,
-                            item.CategoryUniqueId,
-                            true,
-                            item.SelectAttached,
-                            item.Name,
-                            item.CategoryName,
-                            item.GroupPath);
+                        resolved[id] = (item.Name, item.Level, item.Z, item.Category, item.IsPinned, false, item.GroupKey, item.GroupPath);
                     }
                 }
             }
@@ -143,16 +125,7 @@ namespace RenteVo.Navigator
                 {
                     if (resolved.TryGetValue(id, out var item))
                     {
-                        resolved[id] = (
-                            item.UniqueId,
-                            item.Level,
-                            item.Thickness,
-                            item.CategoryUniqueId,
-                            false,
-                            item.SelectAttached,
-                            item.Name,
-                            item.CategoryName,
-                            item.GroupPath);
+                        resolved[id] = (item.Name, item.Level, item.Z, item.Category, item.IsPinned, true, item.GroupKey, item.GroupPath);
                     }
                 }
             }
@@ -271,7 +244,7 @@ namespace RenteVo.Navigator
                         // The payload is an anonymous object, so its tree property is read
                         // dynamically; a null payload or a null tree becomes an empty array, and
                         // the web page always gets an array.
-                        SendMessageToWebView("TreeObjectsAdded", new { tree = (object)((dynamic)treePayload)?.tree ?? Array.Empty<object>(), affectedIds = addedIds.ToList() });
+                        SendMessageToWebView("TreeObjectsAdded", new { tree = (object)((dynamic)treePayload)?.treeData ?? Array.Empty<object>(), affectedIds = addedIds.ToList() });
                         sw7?.Stop();
                         webMs += sw7?.ElapsedMilliseconds ?? 0;
                     }
@@ -387,19 +360,19 @@ namespace RenteVo.Navigator
         /// always compared. Null and empty strings are treated as equal.
         /// </summary>
         private static bool SameTreePlacement(
-            (string UniqueId, string Level, double Thickness, string CategoryUniqueId, bool Visible, bool SelectAttached, string Name, string CategoryName, string[] GroupPath) current,
-            (string UniqueId, string Level, double Thickness, string CategoryUniqueId, bool Visible, bool SelectAttached, string Name, string CategoryName, string[] GroupPath) next,
+            (string Name, string Level, double Z, string Category, bool IsPinned, bool Hidden, string GroupKey, (string GroupNamePath, string[] PathComponents) GroupPath) current,
+            (string Name, string Level, double Z, string Category, bool IsPinned, bool Hidden, string GroupKey, (string GroupNamePath, string[] PathComponents) GroupPath) next,
             bool groupByLevel, bool groupByCategory)
         {
             if (groupByLevel && !string.Equals(current.Level ?? "", next.Level ?? "", StringComparison.Ordinal))
             {
                 return false;
             }
-            if (groupByCategory && !string.Equals(current.CategoryUniqueId ?? "", next.CategoryUniqueId ?? "", StringComparison.Ordinal))
+            if (groupByCategory && !string.Equals(current.Category ?? "", next.Category ?? "", StringComparison.Ordinal))
             {
                 return false;
             }
-            return GroupPathEquals(current.GroupPath, next.GroupPath);
+            return GroupPathEquals(current.GroupPath.PathComponents, next.GroupPath.PathComponents);
         }
 
         private static bool GroupPathEquals(string[] current, string[] next)
@@ -840,7 +813,7 @@ namespace RenteVo.Navigator
             {
                 // The payload is read by reflection because it may be an anonymous type; any
                 // failure is only logged so stamping never breaks the tree.
-                var tree = payload.GetType().GetProperty("tree")?.GetValue(payload);
+                var tree = payload.GetType().GetProperty("treeData")?.GetValue(payload);
                 StampLevelMetrics(tree);
             }
             catch (Exception ex)

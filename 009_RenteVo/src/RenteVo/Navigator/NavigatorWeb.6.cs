@@ -42,7 +42,7 @@ namespace RenteVo.Navigator
 
                 if (string.IsNullOrWhiteSpace(id) || fromScope != "personal" || (toScope != "org" && toScope != "community"))
                 {
-                    SendMessageToWebView("GroupingTemplateError", new { error = "Перемещение доступно из личного в организацию или сообщество" });
+                    SendMessageToWebView("GroupingTemplateError", new { message = "Перемещение доступно из личного в организацию или сообщество" });
                     return;
                 }
 
@@ -66,7 +66,7 @@ namespace RenteVo.Navigator
             catch (Exception ex)
             {
                 _logger.Error(ex, "MoveCloudGroupingTemplate");
-                SendMessageToWebView("GroupingTemplateError", new { error = ex.Message });
+                SendMessageToWebView("GroupingTemplateError", new { message = ex.Message });
             }
         }
 
@@ -80,7 +80,7 @@ namespace RenteVo.Navigator
 
                 if (!IsValidTemplateId(id) || !NavigatorCloudSettingsHelper.IsCloudSource(toScope))
                 {
-                    SendMessageToWebView("GroupingTemplateError", new { error = "Некорректный шаблон или источник" });
+                    SendMessageToWebView("GroupingTemplateError", new { message = "Некорректный шаблон или источник" });
                     return;
                 }
 
@@ -89,7 +89,7 @@ namespace RenteVo.Navigator
                 // uploaded and local config is left untouched.
                 if (!(templates[id] is JObject template))
                 {
-                    SendMessageToWebView("GroupingTemplateError", new { error = "Локальный шаблон не найден" });
+                    SendMessageToWebView("GroupingTemplateError", new { message = "Локальный шаблон не найден" });
                     return;
                 }
 
@@ -135,7 +135,7 @@ namespace RenteVo.Navigator
             catch (Exception ex)
             {
                 _logger.Error(ex, "MoveLocalGroupingTemplateToCloud");
-                SendMessageToWebView("GroupingTemplateError", new { error = ex.Message });
+                SendMessageToWebView("GroupingTemplateError", new { message = ex.Message });
             }
         }
 
@@ -149,7 +149,7 @@ namespace RenteVo.Navigator
 
                 if (string.IsNullOrWhiteSpace(id) || !NavigatorCloudSettingsHelper.IsCloudSource(fromScope))
                 {
-                    SendMessageToWebView("GroupingTemplateError", new { error = "Некорректный шаблон или источник" });
+                    SendMessageToWebView("GroupingTemplateError", new { message = "Некорректный шаблон или источник" });
                     return;
                 }
 
@@ -160,7 +160,7 @@ namespace RenteVo.Navigator
                 string localId = MakeUniqueLocalTemplateId(id, templates);
                 if (localId == null)
                 {
-                    SendMessageToWebView("GroupingTemplateError", new { error = "Не удалось подобрать id локального шаблона" });
+                    SendMessageToWebView("GroupingTemplateError", new { message = "Не удалось подобрать id локального шаблона" });
                     return;
                 }
 
@@ -207,7 +207,7 @@ namespace RenteVo.Navigator
             catch (Exception ex)
             {
                 _logger.Error(ex, "PullCloudGroupingTemplateToLocal");
-                SendMessageToWebView("GroupingTemplateError", new { error = ex.Message });
+                SendMessageToWebView("GroupingTemplateError", new { message = ex.Message });
             }
         }
     }

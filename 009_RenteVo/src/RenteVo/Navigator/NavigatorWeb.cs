@@ -6,7 +6,6 @@ using Velveren.Interface;
 using Velveren.Geometry;
 using Velveren.Geometry;
 using RenteVo.Modules;
-using RenteVo.Modules.Navigator.Project;
 using RenteVo.Modules.ResetZ;
 using Microsoft.Web.WebView2.Core;
 using Newtonsoft.Json;
@@ -599,7 +598,7 @@ namespace RenteVo.Navigator
             {
                 _logger?.Error(ex, "Error handling PageLoaded");
                 // The exception message goes straight to the UI status line.
-                SendMessageToWebView("Status", new { text = $"Error: {ex.Message}", status = "error" });
+                SendMessageToWebView("Status", new { message = $"Error: {ex.Message}", messageType = "error" });
             }
         }
 
@@ -708,7 +707,7 @@ namespace RenteVo.Navigator
             catch (Exception ex)
             {
                 _logger?.Error(ex, "Error clearing Navigator tree");
-                SendMessageToWebView("Status", new { text = $"Error clearing tree: {ex.Message}", status = "error" });
+                SendMessageToWebView("Status", new { message = $"Error clearing tree: {ex.Message}", messageType = "error" });
             }
         }
     }
