@@ -154,6 +154,7 @@ public class SimpleBroker : IMessageBroker, IDisposable
 
     public void Unsubscribe(string topicPattern, Action<Message> handler)
     {
+        topicPattern = topicPattern.ToLower();
         if ( logger.IsDebugEnabled )
             logger.Debug($"Отписка от топика {topicPattern}");
         

@@ -58,8 +58,16 @@ namespace StartTests
             Assert.Equal("test/http/a", all[0].Message.Topic);
             Assert.Equal("{\"x\":1}", all[0].Message.Payload);
             Assert.Equal(_host.UiThreadId, all[0].Thread);
+            // A handler subscribed and unsubscribed under a name with capitals gets nothing
+            var unsubscribed = new List<Message>();
+            Action<Message> handler = m => { lock (unsubscribed) unsubscribed.Add(m); };
+            _host.Broker.Subscribe("test/http/Gone", handler);
+            _host.Broker.Unsubscribe("test/http/Gone", handler);
+            Assert.Equal(HttpStatusCode.OK, Post("{\"Topic\":\"test/http/gone\",\"Payload\":\"{}\"}", "application/json"));
+            StartHost.WaitFor(() => { lock (all) return all.Count == 2; });
             Thread.Sleep(200);
             Assert.Empty(other);
+            Assert.Empty(unsubscribed);
         }
 
         [Fact]
