@@ -152,6 +152,11 @@ namespace RenteVo.ObjectManager
                 return pairs;
 
             List<Mesh> meshes = scopeMeshes as List<Mesh> ?? scopeMeshes.ToList();
+            // Mesh.objects - группы: у объекта его группа, у уровня группы объектов модели
+            foreach (var m in meshes.Where(m => m.type != "level"))
+                m.objects = new[] { GetMeshPropertyBySynonym(m, "grp"), GetMeshPropertyBySynonym(m, "objgrp") }.Where(g => g != "").Take(1).Cast<object>().ToList();
+            foreach (var m in meshes.Where(m => m.type == "level"))
+                m.objects = meshes.Where(o => o.type != "level").SelectMany(o => o.objects).Distinct().ToList();
             // Elevation is parsed with the current culture and no fallback, so a value that does
             // not parse throws here, unlike TryReadFloat used for the selection scope.
             List<Level> levels = meshes

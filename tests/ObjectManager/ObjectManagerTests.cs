@@ -22,6 +22,8 @@ namespace ObjectManagerTests
         private static readonly Guid Lin = new Guid("11111111-0000-0000-0000-000000000002");
         private static readonly Guid Dev = new Guid("11111111-0000-0000-0000-000000000003");
         private static readonly Guid Label = new Guid("11111111-0000-0000-0000-000000000004");
+        private static readonly Guid Group = new Guid("11111111-0000-0000-0000-000000000005");
+        private static readonly Guid ObjType = new Guid("11111111-0000-0000-0000-000000000006");
         private readonly StartHost _host;
         private readonly IRengaPlugin _plugin;
 
@@ -33,6 +35,7 @@ namespace ObjectManagerTests
             File.WriteAllText(path, JsonConvert.SerializeObject(new
             {
                 levels = new[] { new { id = 1, name = "Этаж 1", elevation = 0 } },
+                drawings = new[] { new { id = 500, name = "Лист 1" } },
                 propertyDefinitions = new[] { new { id = Cab, name = "Шкаф", type = "Integer" }, new { id = Lin, name = "Линия", type = "Integer" },
                                               new { id = Dev, name = "Устройство", type = "Integer" }, new { id = Label, name = "Метка", type = "String" } },
                 objects = new object[]
@@ -40,14 +43,19 @@ namespace ObjectManagerTests
                     new { id = 30, type = "ElectricDistributionBoard", name = "Щит 1", levelId = 1, placement = new[] { 0, 0, 0 }, box = new[] { 600, 300, 1800 },
                           properties = new[] { P(Cab, "Шкаф", 1) }, ports = new[] { new { name = "1", flowDirection = "InletAndOutlet" }, new { name = "2", flowDirection = "Outlet" } } },
                     new { id = 20, type = "LightingFixture", name = "Светильник", levelId = 1, placement = new[] { 3000, 0, 2800 }, box = new[] { 600, 600, 100 },
-                          properties = new[] { P(Cab, "Шкаф", 5), P(Lin, "Линия", 0), P(Dev, "Устройство", 0), P(Label, "Метка", "Устройство DALI") },
-                          ports = new[] { new { name = "1", flowDirection = "InletAndOutlet" } } },
+                          properties = new[] { P(Cab, "Шкаф", 5), P(Lin, "Линия", 0), P(Dev, "Устройство", 0), P(Label, "Метка", "Устройство DALI"), P(Group, "Группа", "Г1") },
+                          ports = new[] { new { name = "1", flowDirection = "InletAndOutlet" }, new { name = "2", flowDirection = "Outlet" } } },
+                    new { id = 21, type = "LightingFixture", name = "Светильник", levelId = 1, placement = new[] { 6000, 0, 2800 }, box = new[] { 600, 600, 100 },
+                          properties = new[] { P(Cab, "Шкаф", 1), P(Lin, "Линия", 1), P(Dev, "Устройство", 7) }, ports = new[] { new { name = "1", flowDirection = "InletAndOutlet" } } },
                     new { id = 41, type = "Route", name = "Трасса 1", levelId = 1, properties = new[] { P(Cab, "Шкаф", 0), P(Lin, "Линия", 0) },
                           route = new { sourceId = 30, targetId = 20, sourcePortIndex = 0, targetPortIndex = 0, points = new[] { new[] { 0, 0, 0 }, new[] { 3000, 0, 2800 } },
                                         objectsOnRoute = new[] { new { id = 50, parameter = 0.5 } } } },
+                    new { id = 42, type = "Route", name = "Трасса 2", levelId = 1, properties = new[] { P(Cab, "Шкаф", 0), P(Lin, "Линия", 0) },
+                          route = new { sourceId = 20, targetId = 21, sourcePortIndex = 1, targetPortIndex = 0, points = new[] { new[] { 3000, 0, 2800 }, new[] { 6000, 0, 2800 } } } },
                     new { id = 50, type = "LineElectricalCircuit", name = "Кабель 1", levelId = 1, properties = new[] { P(Cab, "Шкаф", 0) } },
                     new { id = 60, type = "WiringAccessory", name = "Контрол", levelId = 1, placement = new[] { 2800, -200, 0 }, box = new[] { 800, 800, 3000 },
-                          properties = new[] { P(Cab, "Шкаф", 2), P(Lin, "Линия", 3), P(Dev, "Устройство", 4), P(Label, "Метка", "Контрол") } },
+                          properties = new[] { P(Cab, "Шкаф", 2), P(Lin, "Линия", 3), P(Dev, "Устройство", 4), P(Label, "Метка", "Контрол"),
+                                              P(Group, "Группа", "Г1"), P(ObjType, "Тип объекта", "Контроллер DALI") } },
                     new { id = 70, type = "ModelText", name = "Текст", levelId = 1, placement = new[] { 2900, 0, 0 }, box = new[] { 400, 200, 0 }, text = "DALI 1.2.3" },
                 },
             }));
@@ -144,12 +152,21 @@ namespace ObjectManagerTests
         }
 
         [Fact]
-        public void CableJournal_FillsTheRouteFromItsEndsAndCopiesItToTheCableOnIt()
+        public void ProjectActions_CableJournalAutonumberingAndDeviceToControlCopy()
         {
             Run("Кабельный журнал - заполнить трассы - в проекте");
             Assert.Equal(1, Int(41, Cab));
             Assert.Equal(5, Int(41, Lin));
             Assert.Equal(1, Int(50, Cab));
+
+            // The line from the board's port "1": the board's cabinet, line 1, devices 1 and 2 along it
+            Run("Автонумерация устройств в проекте");
+            Assert.Equal((1, 1, 1), (Int(20, Cab), Int(20, Lin), Int(20, Dev)));
+            Assert.Equal(2, Int(21, Dev));
+
+            // The control of the same group whose outline holds the device takes its numbers
+            Run("Передать свойства устройства -> контролы в проекте");
+            Assert.Equal((1, 1, 1), (Int(60, Cab), Int(60, Lin), Int(60, Dev)));
         }
 
         [Fact]
@@ -196,7 +213,7 @@ namespace ObjectManagerTests
             {
                 var objects = _host.App.Project.Model.GetObjects();
                 return Enumerable.Range(0, objects.Count).Select(i => objects.GetByIndex(i)).OfType<Renga.IRouteParams>()
-                    .Select(r => (r.SourceModelObjectId, r.TargetModelObjectId)).Single();
+                    .Select(r => (r.SourceModelObjectId, r.TargetModelObjectId)).Single(r => r.SourceModelObjectId == 30 || r.TargetModelObjectId == 30);
             });
             Assert.Equal((20, 30), ends);
         }
@@ -211,6 +228,19 @@ namespace ObjectManagerTests
 
             Page("SyncNumberingOnePair", new { DeviceId = 20, ControlId = 60, Direction = "toControl" }, "JobDone");
             Assert.Equal(5, Int(60, Cab));
+
+            // The schema of cabinet 1 (board 30) on the drawing the active view shows
+            _host.Ui(() => _host.App.ActivateView(Renga.ViewType.ViewType_Drawing));
+            log = Page("GenerateSchemaOnDrawing", new { CabinetId = 30 }, "SchemaGenerated");
+            Assert.Contains("\"Success\":true", log);
+            var texts = _host.Ui(() =>
+            {
+                var objects = ((Renga.IModel)_host.App.Project.Drawings2.GetByIndex(0)).GetObjects();
+                return Enumerable.Range(0, objects.Count).Select(i => objects.GetByIndex(i)).OfType<Renga.ITextObject>()
+                    .Select(t => t.GetRichTextDocument()).Where(d => d.ParagraphCount > 0).Select(d => d.GetParagraph(0).GetToken(0).Text).ToList();
+            });
+            Assert.Contains("DALI 1.1", texts);
+            Assert.Contains("Щит 1 №1", texts);
         }
 
         [Fact]
@@ -232,11 +262,20 @@ namespace ObjectManagerTests
         }
 
         [Fact]
-        public void SelectionHook_FillsTheNumeratorAfterTheDebounce()
+        public void SelectionHookAndHotkeys_FillTheNumeratorAndSendSetNextToThePage()
         {
             Run("Открыть менеджер обьектов");
             Select(60);
             StartHost.WaitFor(() => Numerator()?.Contains("CAB: 2") == true);
+
+            // Ctrl+F2 (the seed's SetDev) pressed in the host's window
+            StartHost.WaitFor(() => Log().Contains("SessionSettings"));
+            int before = Log().Length;
+            var host = _host.Ui(() => { var f = Application.OpenForms[0]; f.Activate(); f.Focus(); return f.Handle; });
+            X11.Press(host, X11.ControlL, 0);
+            X11.Press(host, X11.F2, X11.ControlMask);
+            StartHost.WaitFor(() => Log().Substring(before).Contains("\"Name\":\"ButtonClick\",\"Data\":\"setNext\""));
+            X11.Release(host, X11.ControlL);
         }
 
         [Fact]
@@ -257,7 +296,7 @@ namespace ObjectManagerTests
             Assert.Contains("ObjectsDeleteFailed", log);
             log = Page("ImportColumnTemplate", new { json = "{\"format\":\"other\"}" }, "JobDone");
             Assert.Contains("неверный формат файла", log);
-            Assert.Equal(5, _host.Ui(() => _host.App.Project.Model.GetObjects().Count) - 2);
+            Assert.Equal(7, _host.Ui(() => _host.App.Project.Model.GetObjects().Count) - 2);
         }
 
         [Fact]
@@ -269,5 +308,42 @@ namespace ObjectManagerTests
             Assert.DoesNotContain("ColumnTemplateMoved", log);
             Assert.Contains("warning", log);
         }
+
+    }
+
+    /// <summary>Key events sent through the X server to a window, as a keyboard gives them</summary>
+    internal static class X11
+    {
+        public const ulong ControlL = 0xffe3, F2 = 0xffbf;
+        public const uint ControlMask = 4;
+
+        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Size = 192)]
+        private struct XKeyEvent
+        {
+            public int type; public IntPtr serial; public int send_event; public IntPtr display, window, root, subwindow, time;
+            public int x, y, x_root, y_root; public uint state, keycode; public int same_screen;
+        }
+
+        [System.Runtime.InteropServices.DllImport("libX11.so.6")] private static extern IntPtr XOpenDisplay(IntPtr name);
+        [System.Runtime.InteropServices.DllImport("libX11.so.6")] private static extern IntPtr XDefaultRootWindow(IntPtr display);
+        [System.Runtime.InteropServices.DllImport("libX11.so.6")] private static extern byte XKeysymToKeycode(IntPtr display, UIntPtr keysym);
+        [System.Runtime.InteropServices.DllImport("libX11.so.6")] private static extern int XSendEvent(IntPtr display, IntPtr window, bool propagate, IntPtr mask, ref XKeyEvent e);
+        [System.Runtime.InteropServices.DllImport("libX11.so.6")] private static extern int XFlush(IntPtr display);
+
+        private static readonly IntPtr Display = XOpenDisplay(IntPtr.Zero);
+
+        private static void Send(IntPtr window, ulong keysym, uint state, bool down)
+        {
+            var e = new XKeyEvent
+            {
+                type = down ? 2 : 3, display = Display, window = window, root = XDefaultRootWindow(Display), state = state,
+                keycode = XKeysymToKeycode(Display, (UIntPtr)keysym), same_screen = 1,
+            };
+            XSendEvent(Display, window, true, IntPtr.Zero, ref e);
+            XFlush(Display);
+        }
+
+        public static void Press(IntPtr window, ulong keysym, uint state) => Send(window, keysym, state, true);
+        public static void Release(IntPtr window, ulong keysym) => Send(window, keysym, 0, false);
     }
 }

@@ -1,5 +1,8 @@
 // Stand-in for the host: text objects (type ModelText, field "text" of the project file, one
-// paragraph per line) with their rectangle (from the box, in the object's placement).
+// paragraph per line) with their rectangle (from the box, in the object's placement); drawings
+// (field "drawings" of the project file: [{ "id": 500, "name": "Лист 1" }]), each a model of its own
+// where operations create drawing texts and references to DXF files, and the drawing view that
+// shows the first drawing (ViewType_Drawing, see Views.cs).
 
 namespace Renga
 {
@@ -70,10 +73,103 @@ namespace Renga
         public Placement2D Placement2D { get; set; }
     }
 
+    internal partial class ProjectFile
+    {
+        public List<Drawing> Drawings { get; set; } = new List<Drawing>();
+    }
+
     internal partial class Project
     {
-        // В файле проекта этого формата чертежей нет
-        public IEntityCollection Drawings2 => new Items<Entity>(new List<Entity>());
+        public List<Drawing> DrawingList => _file.Drawings.Select(d => { d.Project = this; return d; }).ToList();
+
+        public IEntityCollection Drawings2 => new Items<Drawing>(DrawingList);
+
+        /// <summary>Снимок объектов чертежей для отката операции</summary>
+        private Action SnapshotDrawings()
+        {
+            var lists = _file.Drawings.Select(d => (Drawing: d, Objects: d.Objects.ToList())).ToList();
+            return () =>
+            {
+                foreach (var (d, objects) in lists) { d.Objects.Clear(); d.Objects.AddRange(objects); }
+            };
+        }
+    }
+
+    /// <summary>
+    /// Чертёж: сущность проекта и модель, в которой (только внутри операции проекта) создаются
+    /// тексты и ссылки на DXF-файлы
+    /// </summary>
+    internal partial class Drawing : Entity, IModel
+    {
+        public static readonly Guid TextTypeId = new Guid("688cce66-411f-44a2-a5cc-149bdde3169c");
+        public static readonly Guid ReferenceTypeId = new Guid("939595f1-a6a7-4ee7-9a54-27950f209e92");
+
+        [Newtonsoft.Json.JsonIgnore] internal Project Project;
+        [Newtonsoft.Json.JsonIgnore] public List<ModelObject> Objects { get; } = new List<ModelObject>();
+
+        Guid IModel.Id => ((IEntity)this).UniqueId;
+        public IModelObjectCollection GetObjects() => new Items<ModelObject>(Objects);
+        public INewEntityArgs CreateNewEntityArgs() => new NewEntityArgs();
+
+        public IModelObject CreateObject(INewEntityArgs args)
+        {
+            if (Project == null || !Project.HasActiveOperation()) throw new InvalidOperationException("CreateObject outside an operation");
+            if (args.TypeId != TextTypeId && args.TypeId != ReferenceTypeId) throw new ArgumentException("Unknown drawing object type " + args.TypeId);
+            if (args.TypeId == ReferenceTypeId && (string.IsNullOrEmpty(args.FilePath) || !File.Exists(args.FilePath) || new FileInfo(args.FilePath).Length == 0))
+                throw new FileNotFoundException("CreateObject: DXF file missing or empty", args.FilePath);
+            var created = new DrawingObject
+            {
+                Id = Objects.Select(o => o.Id).DefaultIfEmpty(Id).Max() + 1,
+                TypeId = args.TypeId,
+                Type = args.TypeId == TextTypeId ? "DrawingText" : "DrawingReference",
+                Name = args.TypeId == TextTypeId ? "Текст" : Path.GetFileNameWithoutExtension(args.FilePath),
+                FilePath = args.TypeId == ReferenceTypeId ? args.FilePath : null,
+                Placement2D = args.Placement2D,
+                Placement = new[] { args.Placement2D.Origin.X, args.Placement2D.Origin.Y, 0 },
+                Project = Project,
+            };
+            Objects.Add(created);
+            return created;
+        }
+
+        public void DeleteObjectById(int id)
+        {
+            if (Project == null || !Project.HasActiveOperation()) throw new InvalidOperationException("DeleteObjectById outside an operation");
+            Objects.RemoveAll(o => o.Id == id);
+        }
+
+        public int GetIdFromUniqueIdS(string uniqueId) => Objects.FirstOrDefault(o => o.UniqueId.ToString() == uniqueId)?.Id ?? 0;
+        public string GetUniqueIdFromIdS(int id) => Objects.FirstOrDefault(o => o.Id == id)?.UniqueId.ToString() ?? "";
+    }
+
+    /// <summary>Объект чертежа: текст (rich text объекта) или ссылка на DXF-файл с размещением и масштабом</summary>
+    internal class DrawingObject : ModelObject, IModelObject
+    {
+        public Guid TypeId { get; set; }
+        public string FilePath { get; set; }
+        public Placement2D Placement2D { get; set; }
+        Guid IModelObject.ObjectType => TypeId;
+    }
+
+    /// <summary>Вид чертежа: показывает первый чертёж проекта</summary>
+    internal sealed class DrawingView : ModelView, IModelView
+    {
+        private readonly int _id;
+        private readonly int _drawingId;
+
+        private DrawingView(Project project, int id, int drawingId) : base(project)
+        {
+            _id = id;
+            _drawingId = drawingId;
+        }
+
+        int IView.Id => _id;
+        ViewType IView.Type => ViewType.ViewType_Drawing;
+        int IModelView.RepresentedEntityId => _drawingId;
+
+        /// <summary>Вид чертежа, если выбран тип ViewType_Drawing и в проекте есть чертёж; иначе null</summary>
+        internal static IView For(Project project, ViewType type, int id) =>
+            type == ViewType.ViewType_Drawing && project.DrawingList.Count > 0 ? new DrawingView(project, id, project.DrawingList[0].Id) : null;
     }
 }
 

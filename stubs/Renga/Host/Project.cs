@@ -30,6 +30,7 @@
 // room, wall or hatch (else from the box); "axis": [[x, y, z], [x, y, z]] of a beam or 3D line
 // (else from the box); "hostId" the host of a hosted object; a port's "position" (from placement)
 // and "routeId"; a system style's "category" (a SystemCategory name).
+// Drawings (Host/ObjectManager.cs): "drawings": [ { "id": 500, "name": "Лист 1" } ].
 // Levels are model objects of type Level. Properties of objects are registered in the property
 // manager along with "propertyDefinitions". The file is only read: nothing writes it back.
 // Each applied operation appends to the journal (<project file>.journal) a line per removed, created
@@ -167,7 +168,7 @@ namespace Renga
             var lists = entities.SelectMany(e => new[] { e.Parameters, e.Properties }).Select(l => (List: l, Items: l.ToList())).ToList();
             var values = lists.SelectMany(l => l.Items).Select(p => (Parameter: p, p.Value)).ToList();
             var definitions = _file.PropertyDefinitions.Select(d => (Definition: d, Expressions: d.Expressions.ToList())).ToList();
-            var objects = SnapshotObjects();
+            var objects = SnapshotObjects() + SnapshotDrawings();
             return () =>
             {
                 objects();
