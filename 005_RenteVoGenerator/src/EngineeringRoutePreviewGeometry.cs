@@ -4,7 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using Renga;
-using Velveren.Common.EngineeringRouteConnectorSelection;
+using static Velveren.Common.EngineeringRouteConnectorSelection;
 using RenteVo.Generator.Infrastructure;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -1,4 +1,4 @@
-using Aw.Common;
+using Velveren.Common;
 using RenteVo.Generator.Infrastructure;
 using Newtonsoft.Json.Linq;
 using Renga;
@@ -8,7 +8,7 @@ using System.Linq;
 
 namespace RenteVo.Generator
 {
-    public partial class GeneratorWeb : Aw.Common.WebForm
+    public partial class GeneratorWeb : Velveren.Common.WebForm
     {
         private sealed partial class gk
         {
@@ -89,7 +89,7 @@ namespace RenteVo.Generator
                     throw new InvalidOperationException("Не найден стиль распайки. Выберите стиль распайки вручную и повторите команду.");
                 }
 
-                dynamic branchConnector = GetEngineeringObjectConnector(project);
+                dynamic branchConnector = Features.EngineeringRouteTwoPortHelper.GetEngineeringObjectConnector(project);
                 var branchParameters = CreateEngineeringConnectionParameters(bxm, branchConnector, branchCategory, heightMm, offsetMm, considerEnclosingStructures, lineStyleId);
                 // A copy, so branch messages do not reach the shared list. Only the success result
                 // carries them.
@@ -219,8 +219,9 @@ namespace RenteVo.Generator
 
                 // Half extent of the junction measured across the trunk, from its exported bounds.
                 // It is 300 mm when bounds are unavailable.
-                var branchEntityHalf = TryResolveExportedGeometryBounds(project, junctionObjectId, out var branchJunctionMinX, out var branchJunctionMinY, out var branchJunctionMinZ, out var branchJunctionMaxX, out var branchJunctionMaxY, out var branchJunctionMaxZ, branchExportedObjects)
-                    ? EngineeringRouteConnectorSelection.ComputePerpendicularHalfExtent(branchJunctionMinX, branchJunctionMinY, branchJunctionMinZ, branchJunctionMaxX, branchJunctionMaxY, branchJunctionMaxZ, trunkDir.dx, trunkDir.dy)
+                var branchJunctionBounds = TryResolveExportedGeometryBounds(project, junctionObjectId, branchExportedObjects);
+                var branchEntityHalf = branchJunctionBounds.ok
+                    ? EngineeringRouteConnectorSelection.ComputePerpendicularHalfExtent(branchJunctionBounds.minX, branchJunctionBounds.minY, 0, branchJunctionBounds.maxX, branchJunctionBounds.maxY, 0, trunkDir.dx, trunkDir.dy)
                     : 300d;
 
                 (double X, double Y) trunkSidePt = EngineeringRouteConnectorSelection.ChooseSplicePlacementAtRowEdge(
@@ -536,7 +537,7 @@ namespace RenteVo.Generator
                 // use.
                 void ConnectBranchEngineeringObjects(int fromId, int fromPort, int toId, int toPort, string stepLabel)
                 {
-                    if (!connectedPairsInOperation.Add(NormalizeObjectPair(fromId, toId)))
+                    if (!connectedPairsInOperation.Add(RengaPortRouteHelper.NormalizeObjectPair(fromId, toId)))
                     {
                         return;
                     }
@@ -620,7 +621,7 @@ namespace RenteVo.Generator
                 var pendingHops = new List<(int, int)>(hops.Count);
                 foreach (var hop in hops)
                 {
-                    if (hop.Item1 > 0 && hop.Item2 > 0 && TryFindRouteBetweenObjects(modelObjects, hop.Item1, hop.Item2, out int existingRouteId))
+                    if (hop.Item1 > 0 && hop.Item2 > 0 && RengaPortRouteHelper.TryFindRouteBetweenObjects(modelObjects, hop.Item1, hop.Item2, out int existingRouteId))
                     {
                         _logger.Info("EngineeringRouteConnector.Chain skip existing hop {0}->{1} route={2}", hop.Item1, hop.Item2, existingRouteId);
                     }

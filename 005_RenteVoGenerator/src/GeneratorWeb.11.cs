@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Renga;
 using NLog;
-using Aw.Common;
+using Velveren.Common;
 using RenteVo.Generator.Infrastructure;
 
 namespace RenteVo.Generator
@@ -194,7 +194,7 @@ namespace RenteVo.Generator
                 // A repeated pair within one operation is skipped silently, before the port check,
                 // so a second step between the same two objects never throws even when its ports
                 // are missing. The pair is normalised, so A→B and B→A count as the same link.
-                if (!connectedPairsInOperation.Add(NormalizeObjectPair(fromId, toId)))
+                if (!connectedPairsInOperation.Add(RengaPortRouteHelper.NormalizeObjectPair(fromId, toId)))
                 {
                     return;
                 }

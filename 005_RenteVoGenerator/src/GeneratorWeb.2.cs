@@ -245,7 +245,7 @@ namespace RenteVo.Generator
                         // The cells become one outer contour, and any holes are dropped. A closed
                         // result needs at least four points, first equal to last, so anything
                         // shorter keeps the original cells.
-                        var merged = PolygonOperations.MergePolygonsToSingleOuterContour(outers, bridgeWidthMm: 20.0, minEdgeMm: 2.0, arcSegments: 32, targetAxisRad: mergeAxis, aggregationArtifactMm: null);
+                        var merged = PolygonOperations.MergePolygonsToSingleOuterContour(outers, microCloseMaxMm: 2.0, bridgePaddingMm: 20.0, maxIterations: 32, axisRad: mergeAxis, log: null);
                         merged = PolygonOperations.EnsureClosedCopy(merged);
                         if (merged != null && merged.Count >= 4)
                         {
@@ -271,7 +271,7 @@ namespace RenteVo.Generator
                             // This repeats the merge above so the centroid comes from all cells.
                             // With a single cell that merge was skipped, and if it failed this
                             // uses the unmerged cells.
-                            var _mergeForRoom = PolygonOperations.MergePolygonsToSingleOuterContour(_allZonesOuters, bridgeWidthMm: 20.0, minEdgeMm: 2.0, arcSegments: 32, targetAxisRad: _axisForRoom, aggregationArtifactMm: null);
+                            var _mergeForRoom = PolygonOperations.MergePolygonsToSingleOuterContour(_allZonesOuters, microCloseMaxMm: 2.0, bridgePaddingMm: 20.0, maxIterations: 32, axisRad: _axisForRoom, log: null);
                             _mergeForRoom = PolygonOperations.EnsureClosedCopy(_mergeForRoom);
                             if (_mergeForRoom != null && _mergeForRoom.Count >= 4)
                             {

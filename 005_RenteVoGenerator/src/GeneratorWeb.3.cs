@@ -1,4 +1,4 @@
-using Aw.Common;
+using Velveren.Common;
 using RenteVo.Generator.Geometry;
 using Microsoft.Web.WebView2.Core;
 using System;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Renga;
-using Aw.Common;
+using Velveren.Common;
 using RenteVo.Generator.Infrastructure;
 
 namespace RenteVo.Generator

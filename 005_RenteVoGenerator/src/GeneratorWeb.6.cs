@@ -1,4 +1,4 @@
-using Aw.Common;
+using Velveren.Common;
 using Newtonsoft.Json.Linq;
 using Renga;
 using System;
@@ -134,8 +134,8 @@ namespace RenteVo.Generator
                     {
                         dynamic begin = curve.GetBeginPoint();
                         dynamic end = curve.GetEndPoint();
-                        if (double.IsFinite(begin.X) && double.IsFinite(begin.Y) &&
-                            double.IsFinite(end.X) && double.IsFinite(end.Y) &&
+                        if (double.IsFinite((double)begin.X) && double.IsFinite((double)begin.Y) &&
+                            double.IsFinite((double)end.X) && double.IsFinite((double)end.Y) &&
                             (Math.Abs(begin.X - end.X) >= 1e-06 ||
                              Math.Abs(begin.Y - end.Y) >= 1e-06))
                         {

@@ -1,11 +1,10 @@
 using System;
 using System.Collections.Generic;
-using Aw.Common;
-using Aw.Common.EngineeringRouteConnectorSelection;
+using Velveren.Common;
+using static Velveren.Common.EngineeringRouteConnectorSelection;
 using Renga;
 using Velveren.Interface;
 using Newtonsoft.Json;
-using Aw.Common.Generator;
 
 namespace RenteVo.Generator
 {
@@ -131,8 +130,8 @@ namespace RenteVo.Generator
             // Sums of squared plan distances compare the two ways the chain's outer ends could
             // pair with source and target; no square root is needed because only the ordering
             // matters.
-            double noFlip = DistanceSquared(firstStart, sourcePoint) + DistanceSquared(lastEnd, targetPoint);
-            double swapped = DistanceSquared(firstStart, targetPoint) + DistanceSquared(lastEnd, sourcePoint);
+            double noFlip = Infrastructure.AddressingTransferHelper.DistanceSquared(firstStart, sourcePoint) + Infrastructure.AddressingTransferHelper.DistanceSquared(lastEnd, targetPoint);
+            double swapped = Infrastructure.AddressingTransferHelper.DistanceSquared(firstStart, targetPoint) + Infrastructure.AddressingTransferHelper.DistanceSquared(lastEnd, sourcePoint);
 
             // Flip only when the swapped pairing is shorter by more than 1e-6, so a tie or a
             // near-tie keeps the given order. For example, with source (0,0), target (10,0), first

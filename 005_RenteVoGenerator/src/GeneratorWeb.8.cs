@@ -8,7 +8,7 @@ namespace RenteVo.Generator
     using Newtonsoft.Json;
 
 
-    public partial class GeneratorWeb : Common.WebForm
+    public partial class GeneratorWeb : Velveren.Common.WebForm
     {
         /// <summary>
         /// Геометрический центр по вершинам сеток объекта (MeshCount / GridCount / VertexCount).
@@ -49,7 +49,7 @@ namespace RenteVo.Generator
                             var vx = grid.GetVertex(vi);
                             // A vertex with a non-finite X or Y is skipped completely, so its Z is
                             // not used either.
-                            if (!double.IsFinite(vx.X) || !double.IsFinite(vx.Y))
+                            if (!double.IsFinite((double)vx.X) || !double.IsFinite((double)vx.Y))
                                 continue;
 
                             minX = Math.Min(minX, vx.X);
@@ -60,7 +60,7 @@ namespace RenteVo.Generator
 
                             // Z is tracked only for vertices already accepted for X and Y, so cz
                             // may be NaN while cx and cy are valid.
-                            if (double.IsFinite(vx.Z))
+                            if (double.IsFinite((double)vx.Z))
                             {
                                 zMin = Math.Min(zMin, vx.Z);
                                 zMax = Math.Max(zMax, vx.Z);

@@ -1,10 +1,6 @@
-using Aw.Common;
-using Aw.Common.QuantizedPolygon;
-using Aw.Model;
-using Aw.Model.Contract;
-using Aw.Model.Contract.Extensions;
+using Velveren.Common;
+using Velveren.Geometry;
 using RenteVo.Generator.Models;
-using RenteVo.Generator.Runtime;
 using RenteVo.Generator.Services;
 using Clipper2Lib;
 using Microsoft.Web.WebView2.Core;

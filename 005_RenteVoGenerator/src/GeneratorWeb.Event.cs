@@ -240,9 +240,10 @@ namespace RenteVo.Generator
                 }
                 else
                 {
-                    AppendEngineeringRouteStyleCollection(electricalLineStylesCollection, "electrical");
-                    AppendEngineeringRouteStyleCollection(pipeStylesCollection, "pipe");
-                    AppendEngineeringRouteStyleCollection(ductStylesCollection, "duct");
+                    var lineStyleSetup = new ConnectorSetupState { electricalLineStyles = electricalLineStyles, owner = this };
+                    lineStyleSetup.AddLineStyles(electricalLineStylesCollection, "electrical");
+                    lineStyleSetup.AddLineStyles(pipeStylesCollection, "pipe");
+                    lineStyleSetup.AddLineStyles(ductStylesCollection, "duct");
 
                     // The first electrical line style is taken only when nothing is configured and
                     // nothing is picked yet. If the list is empty, lineStyleId stays 0.
@@ -844,13 +845,13 @@ namespace RenteVo.Generator
                                 firstDaliOutgoingPortIndexByObject[id] = i;
                             }
                         }
-                        int[] portAvailableSystems = ReadPortAvailableSystemCategories(port);
+                        int[] portAvailableSystems = Features.EngineeringRouteTwoPortHelper.ReadPortAvailableSystemCategories(port);
                         objectPorts.Add(new
                         {
                             index = i,
                             name = string.IsNullOrWhiteSpace(port.Name) ? "Порт " + i.ToString() : port.Name,
                             direction = port.FlowDirection.ToString(),
-                            directionLabel = ToPortDirectionLabel(port.FlowDirection),
+                            directionLabel = Features.EngineeringRouteTwoPortHelper.ToPortDirectionLabel(port.FlowDirection),
                             occupied = occupied,
                             occupiedLabel = occupied ? "занят" : string.Empty,
                             routeable = universal || Velveren.Common.EngineeringRouteConnectorSelection.IsControlLinePortName(port.Name ?? string.Empty),
@@ -1499,7 +1500,7 @@ namespace RenteVo.Generator
                                     port.FlowDirection.ToString(),
                                     occupied,
                                     universal,
-                                    ReadPortAvailableSystemCategories(port)));
+                                    Features.EngineeringRouteTwoPortHelper.ReadPortAvailableSystemCategories(port)));
                             }
                             chainPortSnapshotByObject[chainId] = refreshedPorts;
                         }

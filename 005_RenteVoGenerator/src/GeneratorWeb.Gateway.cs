@@ -2,10 +2,7 @@ using System.Runtime.CompilerServices;
 using RenteVo.Generator.Geometry;
 using RenteVo.Generator.Models;
 using RenteVo.Generator.Services;
-using RenteVo.Generator.Utils;
-using Aw.Common;
-using Aw.Common.Controls;
-using Aw.Common.Icons;
+using Velveren.Common;
 using Renga;
 using Microsoft.Win32;
 using System;
@@ -17,7 +14,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NLog;
 using Microsoft.Web.WebView2.Core;
-using static RenteVo.Generator.Utils.UiHelpers;
 
 namespace RenteVo.Generator
 {
@@ -40,7 +36,7 @@ namespace RenteVo.Generator
 
             try
             {
-                var navContext = GetFloorNavigationTarget(useSticky: true);
+                var navContext = GetFloorNavigationTarget(allowStickyLevel: true);
                 // Without selected walls, a level id is required, because every later level path
                 // dereferences LevelId.Value.
                 if (navContext == null || (!navContext.UsesSelectedWalls && !navContext.LevelId.HasValue))
@@ -261,14 +257,14 @@ namespace RenteVo.Generator
                                 nativePolygon = PolygonOperations.MergeCollinearEdges(nativePolygon, tolerance: 0.12);
                                 nativePolygon = PolygonOperations.SimplifyPolygon(
                                     nativePolygon,
-                                    segmentTol: 50.0,
-                                    angleTol: 0.0,
-                                    cornerTol: 50.0);
+                                    epsilon: 50.0,
+                                    minArea: 0.0,
+                                    minVertexDistance: 50.0);
                             }
                             // SimplifyPolygon may return null or fewer points, so the count is
                             // checked again before removing self-intersections.
                             if (nativePolygon != null && nativePolygon.Count >= 4)
-                                nativePolygon = PolygonOperations.RemoveSelfIntersections(nativePolygon, excludeLastPoint: true);
+                                nativePolygon = PolygonOperations.RemoveSelfIntersections(nativePolygon);
                             LogTimedDebugStage(sw, ref last, "FloorPreviewStage", "FallbackRoundingApplied",
                                 $"polygon={nativePolygon?.Count ?? 0} segments={nativeSegments?.Count ?? 0}");
                         }
@@ -289,12 +285,12 @@ namespace RenteVo.Generator
                 // The bounds and the reported width and height describe the final, possibly
                 // rounded, contour, not the walls themselves.
                 var polygonBounds = PolygonOperations.ComputeBounds(nativePolygon);
-                double width = polygonBounds.maxX - polygonBounds.minX;
-                double height = polygonBounds.maxY - polygonBounds.minY;
+                double width = polygonBounds.MaxX - polygonBounds.MinX;
+                double height = polygonBounds.MaxY - polygonBounds.MinY;
                 LogTimedDebugStage(sw, ref last, "FloorPreviewStage", "Bounds",
                     $"polygon={nativePolygon?.Count ?? 0} width={FormatDoubleLog(width)} height={FormatDoubleLog(height)} " +
-                    $"minX={FormatDoubleLog(polygonBounds.minX)} minY={FormatDoubleLog(polygonBounds.minY)} " +
-                    $"maxX={FormatDoubleLog(polygonBounds.maxX)} maxY={FormatDoubleLog(polygonBounds.maxY)}");
+                    $"minX={FormatDoubleLog(polygonBounds.MinX)} minY={FormatDoubleLog(polygonBounds.MinY)} " +
+                    $"maxX={FormatDoubleLog(polygonBounds.MaxX)} maxY={FormatDoubleLog(polygonBounds.MaxY)}");
 
                 // Convert to JS-friendly format
                 var jsPolygon = nativePolygon.Select(pt => new { x = pt.x, y = pt.y }).ToList();
@@ -305,9 +301,9 @@ namespace RenteVo.Generator
                 {
                     jsSegments = nativeSegments.Select(seg => new {
                         type = seg.Type,
-                        start = new { x = seg.Start.x, y = seg.Start.y },
-                        end = new { x = seg.End.x, y = seg.End.y },
-                        center = seg.Center != null ? new { x = seg.Center.Value.x, y = seg.Center.Value.y } : null,
+                        start = new { x = seg.Start.X, y = seg.Start.Y },
+                        end = new { x = seg.End.X, y = seg.End.Y },
+                        center = seg.Center != null ? new { x = seg.Center.Value.X, y = seg.Center.Value.Y } : null,
                         radius = seg.Radius,
                         angle = seg.Angle,
                         clockwise = seg.Clockwise
@@ -326,7 +322,7 @@ namespace RenteVo.Generator
                         var polyline = CurveOffsetProcessor.CurveToPolyline(curve, 12);
                         if (polyline != null && polyline.Count >= 2)
                         {
-                            wallLineList.Add(polyline.Select(pt => new { x = pt.x, y = pt.y }).ToList<object>());
+                            wallLineList.Add(polyline.Select(pt => new { x = pt.X, y = pt.Y }).ToList<object>());
                         }
                     }
                     jsWallLines = wallLineList;
@@ -341,7 +337,7 @@ namespace RenteVo.Generator
                         var polyline = CurveOffsetProcessor.CurveToPolyline(curve, 12);
                         if (polyline != null && polyline.Count >= 2)
                         {
-                            wallLineList.Add(polyline.Select(pt => new { x = pt.x, y = pt.y }).ToList<object>());
+                            wallLineList.Add(polyline.Select(pt => new { x = pt.X, y = pt.Y }).ToList<object>());
                         }
                     }
                     jsProcessedWallLines = wallLineList;
@@ -372,10 +368,10 @@ namespace RenteVo.Generator
                         levelProjectName = levelName,
                         widthMm = width,
                         heightMm = height,
-                        minX = polygonBounds.minX,
-                        maxX = polygonBounds.maxX,
-                        minY = polygonBounds.minY,
-                        maxY = polygonBounds.maxY
+                        minX = polygonBounds.MinX,
+                        maxX = polygonBounds.MaxX,
+                        minY = polygonBounds.MinY,
+                        maxY = polygonBounds.MaxY
                     },
                     perimeter = jsPolygon,
                     wallLines = jsWallLines,

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using Aw.Common;
+using Velveren.Common;
 using RenteVo.Generator.Services;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -305,7 +305,7 @@ namespace RenteVo.Generator
                                 var sources = _services.LightingAreas.CollectSourcesFromObjectIds(
                                     mergeLaIds,
                                     _services.ContypeSynonyms,
-                                    defaultHeightKind: "L");
+                                    requiredToken: null);
                                 LogMergeStage("CollectSourcesFromObjectIds", $"sources={sources?.Count ?? 0}");
                                 // An outline needs at least 3 points to form a polygon. Anything
                                 // shorter is reported as no outline.
@@ -654,7 +654,7 @@ namespace RenteVo.Generator
                         {
                             // The user config is recreated from the tool's seed package. force is
                             // set to true.
-                            bool success = Aw.Common.ToolPackageConventions.ResetUserConfigFromSeed("Generator", force: true);
+                            bool success = Velveren.Common.ToolPackageConventions.ResetUserConfigFromSeed("Generator", force: true);
                             if (success)
                             {
                                 // Re-snapshot пользовательского Original.json (зеркало

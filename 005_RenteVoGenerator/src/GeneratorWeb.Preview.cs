@@ -12,7 +12,7 @@ using RenteVo.Generator.Services;
 
 namespace RenteVo.Generator
 {
-    public partial class GeneratorWeb : Aw.Common.WebForm
+    public partial class GeneratorWeb : Velveren.Common.WebForm
     {
         #region Методы отправки данных в webView
 
@@ -447,13 +447,13 @@ namespace RenteVo.Generator
                         if (preview.PreUnionCells != null && preview.PreUnionCells.Count > 0)
                         {
                             preUnionPayload = preview.PreUnionCells
-                                .Select(c => c.Select(t => (object)new { x = t.X, y = t.Y }).ToList())
+                                .Select(c => c.Select(t => (object)new { x = t.x, y = t.y }).ToList())
                                 .ToList();
                         }
                         if (preview.Columns != null && preview.Columns.Count > 0)
                         {
                             columnsPayload = preview.Columns
-                                .Select(c => c.Select(t => (object)new { x = t.X, y = t.Y }).ToList())
+                                .Select(c => c.Select(t => (object)new { x = t.x, y = t.y }).ToList())
                                 .ToList();
                         }
                         if (preview.CutLines != null && preview.CutLines.Count > 0)
@@ -493,7 +493,7 @@ namespace RenteVo.Generator
                         if (preview.OriginalColumns is { Count: > 0 })
                         {
                             originalColumnsPayload = preview.OriginalColumns
-                                .Select(c => c.Select(t => (object)new { x = t.X, y = t.Y }).ToList())
+                                .Select(c => c.Select(t => (object)new { x = t.x, y = t.y }).ToList())
                                 .ToList();
                         }
 
@@ -505,7 +505,7 @@ namespace RenteVo.Generator
                             {
                                 zoneId = t.ZoneId,
                                 address = t.Address,
-                                outline = t.Outline?.Select(v => (object)new { x = v.X, y = v.Y }).ToList(),
+                                outline = t.Outline?.Select(v => (object)new { x = v.x, y = v.y }).ToList(),
                                 bbox = t.Bbox?.Select(v => (object)new { x = v.X, y = v.Y }).ToList(),
                                 x = t.X,
                                 y = t.Y
@@ -576,7 +576,7 @@ namespace RenteVo.Generator
                             roomPerimeter,
                             _services.AddrSynonyms);
                         lightsCountForPayload = lightsRich?.Count ?? 0;
-                        detectionPointsForPayload = lightsRich?.Select(t => (t.X, t.Y)).ToList();
+                        detectionPointsForPayload = lightsRich?.Select(t => (t.x, t.y)).ToList();
                         lightDetectionTripletsForPayload = lightsRich;
                     }
                     // Lights are sent only when lightFlood is on. Otherwise lightsPayload stays
@@ -666,7 +666,7 @@ namespace RenteVo.Generator
                     var collapsedSegments = PolygonOperations.CollapseMicroStepsInPerimeterSegments(
                         roomPerimeter.PerimeterCurve.Segments,
                         maxStepMm: 2.0,
-                        maxHeadingDiffDeg: 0.1,
+                        angleTolerance: 0.1 * Math.PI / 180.0,
                         out var microCollapses);
                     if (_logger.IsDebugEnabled)
                     {

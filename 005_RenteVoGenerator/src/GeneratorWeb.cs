@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using Aw.Common;
+using Velveren.Common;
 using Velveren.Interface;
 using RenteVo.Generator.Geometry;
 using RenteVo.Generator.Models;
@@ -12,7 +12,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NLog;
 using Renga;
-using RengaMarshaling;
 
 namespace RenteVo.Generator
 {
@@ -359,9 +358,9 @@ namespace RenteVo.Generator
             {
                 union = PolygonOperations.MergeParallelEdges(
                     union,
-                    maxDistance: smoothTolerance,
-                    minAngleThreshold: 0.1,
-                    onlyOrthogonal: false);
+                    maxStep: smoothTolerance,
+                    angleTolerance: 0.1,
+                    useRAG: false);
                 _logger.Debug($"BuildFloorContourFromWalls: After merging parallel edges (tolerance {smoothTolerance}mm), contour has {union?.Count ?? 0} points");
             }
 
@@ -377,7 +376,7 @@ namespace RenteVo.Generator
             // Only the largest-area piece is kept.
             if (union != null && union.Count >= 4)
             {
-                union = PolygonOperations.RemoveSelfIntersections(union, keepLargestArea: true);
+                union = PolygonOperations.RemoveSelfIntersections(union);
             }
 
             return union;
@@ -388,14 +387,13 @@ namespace RenteVo.Generator
         /// share one builder and differ only in requireWalls and in the label used for logging.
         /// </summary>
         private (
-            Renga.ICurve2D contourCurve,
-            List<(double, double)> spacerVertices,
-            List<CurveOffsetProcessor.PreviewSegment> offsetPreviewSegments,
-            List<Renga.ICurve2D> offsetSourceCurves,
-            List<Renga.ICurve2D> spacerSourceCurves,
-            List<(double, double)> offsetOriginalPoints,
-            List<(double, double)> offsetModifiedPoints,
-            ValueTuple<List<(double, double)>> contourNodeSnapshot) BuildFloorContourCurveFromWalls(
+            List<(double x, double y)> polygon,
+            List<CurveOffsetProcessor.PreviewSegment> segments,
+            List<Renga.ICurve2D> processedCurves,
+            List<Renga.ICurve2D> boundaryCurves,
+            List<(double x, double y)> originalPolygon,
+            List<(double x, double y)> simplifiedPolygon,
+            List<(double x, double y)> gaps) BuildFloorContourCurveFromWalls(
             int levelId,
             double offset,
             double roundingRadius = 0.0,
@@ -422,14 +420,13 @@ namespace RenteVo.Generator
         }
 
         private (
-            Renga.ICurve2D contourCurve,
-            List<(double, double)> spacerVertices,
-            List<CurveOffsetProcessor.PreviewSegment> offsetPreviewSegments,
-            List<Renga.ICurve2D> offsetSourceCurves,
-            List<Renga.ICurve2D> spacerSourceCurves,
-            List<(double, double)> offsetOriginalPoints,
-            List<(double, double)> offsetModifiedPoints,
-            ValueTuple<List<(double, double)>> contourNodeSnapshot) BuildFloorContourCurveFromSelectedWalls(
+            List<(double x, double y)> polygon,
+            List<CurveOffsetProcessor.PreviewSegment> segments,
+            List<Renga.ICurve2D> processedCurves,
+            List<Renga.ICurve2D> boundaryCurves,
+            List<(double x, double y)> originalPolygon,
+            List<(double x, double y)> simplifiedPolygon,
+            List<(double x, double y)> gaps) BuildFloorContourCurveFromSelectedWalls(
             IReadOnlyCollection<int> wallIds,
             double offset,
             double roundingRadius = 0.0,

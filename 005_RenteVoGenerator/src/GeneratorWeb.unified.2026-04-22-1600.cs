@@ -1,6 +1,6 @@
 using Velveren.Common;
 using Velveren.Import.Renga;
-using Velveren.Model;
+using Velveren.Geometry;
 using RenteVo.Generator.Extraction;
 using RenteVo.Generator.Infrastructure;
 using Newtonsoft.Json.Linq;

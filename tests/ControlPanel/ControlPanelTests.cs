@@ -118,6 +118,30 @@ namespace ControlPanelTests
         }
 
         [Fact]
+        public void WithoutSiteUrlAMessageIsShownAndNothingOpens()
+        {
+            File.WriteAllText(PluginPaths.GetUserDataPath(ToolPackageConventions.GetUserConfigRelativePath("ControlPanel")), "{}");
+            // Окно конфигуратора одно на процесс: окно прошлого теста закрыто совсем
+            Window()?.Dispose();
+            // Окно сообщения модально: его закрывает таймер в потоке UI (окно конфигуратора - не модальное)
+            string caption = null;
+            var timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Tick += (_, _) =>
+            {
+                var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal);
+                if (box == null) return;
+                timer.Stop();
+                caption = box.Text;
+                box.Close();
+            };
+            timer.Start();
+            new Handling(new Renga.ApplicationClass()).Actions.Single(a => a.Title == "Конфигуратор").Execute(new Renga.ApplicationClass());
+            timer.Dispose();
+            Assert.Equal("Конфигуратор", caption);
+            Assert.Null(Window());
+        }
+
+        [Fact]
         public void VariantsAreCreatedUpdatedAndReadOnTheServer()
         {
             Open();

@@ -22,6 +22,10 @@ namespace GeneratorTests
         public GeneratorTests(StartHost host)
         {
             _host = host;
+            // The tool's seed settings beside the tests' Velveren.dll, as the plug-in folder has them
+            var seed = Velveren.Common.PluginPaths.GetDefaultSeedPath(Velveren.Common.ToolPackageConventions.GetUserConfigRelativePath("Generator"));
+            Directory.CreateDirectory(Path.GetDirectoryName(seed));
+            File.Copy(Path.Combine(StartHost.PluginDir, "..", "..", "005_RenteVoGenerator", "seed", "config.json"), seed, true);
             _path = Path.Combine(VelverenTests.TestProject.Dir, "generator.json");
             File.WriteAllText(_path, JsonConvert.SerializeObject(new
             {
@@ -58,7 +62,10 @@ namespace GeneratorTests
 
         private static Form Window(string typeName) => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == typeName);
 
-        private Velveren.Common.WebForm Form() => _host.Ui(() => Window("ObjectReplaceWeb") as Velveren.Common.WebForm);
+        // The window the helpers below talk to
+        private string _window = "ObjectReplaceWeb";
+
+        private Velveren.Common.WebForm Form() => _host.Ui(() => Window(_window) as Velveren.Common.WebForm);
 
         /// <summary>Presses the tool-menu row under the host's "Зиккурат" button</summary>
         private void Press(string row)
@@ -122,6 +129,92 @@ namespace GeneratorTests
         }
 
         private Renga.IModelObject Object(int id) => _host.App.Project.Model.GetObjects().GetById(id);
+
+        private List<Renga.IModelObject> Objects(Guid type)
+        {
+            var all = _host.App.Project.Model.GetObjects();
+            return Enumerable.Range(0, all.Count).Select(all.GetByIndex).Where(o => o.ObjectType == type).ToList();
+        }
+
+        // The generator window's project: a 6 x 4 m room with walls, two fixtures with DALI ports
+        // and two light (L) floors in it, a floor style
+        private void OpenGeneratorProject(string hostVersion = "8.12")
+        {
+            var path = Path.Combine(VelverenTests.TestProject.Dir, "generator-window.json");
+            object Wall(int id, int[] a, int[] b) => new { id, type = "Wall", name = "Стена " + id, levelId = 1, contour = new[] { a, b }, box = new[] { 100, 200, 3000 } };
+            object Fixture(int id, int x) => new
+            {
+                id, type = "LightingFixture", name = "Светильник DALI " + id, levelId = 1, placement = new[] { x, 1700, 2700 }, box = new[] { 600, 600, 100 },
+                ports = new[] { new { name = "DALI вход", flowDirection = "Inlet" }, new { name = "DALI выход", flowDirection = "Outlet" } },
+            };
+            object Line(int id, int[] a, int[] b) => new { id, type = "Line3D", name = "Линия " + id, levelId = 1, axis = new[] { new[] { a[0], a[1], 2700 }, new[] { b[0], b[1], 2700 } } };
+            object LightFloor(int id, int x) => new
+            {
+                id, type = "Floor", name = "L " + id, levelId = 1, contour = new[] { new[] { x, 1000 }, new[] { x + 2000, 1000 }, new[] { x + 2000, 3000 }, new[] { x, 3000 } },
+                box = new[] { 2000, 2000, 4 }, properties = new[] { new { guid = Contype, name = "Тип подключения", type = "String", value = "L" } },
+            };
+            File.WriteAllText(path, JsonConvert.SerializeObject(new
+            {
+                hostVersion,
+                levels = new[] { new { id = 1, name = "Этаж 1", elevation = 0 } },
+                materials = new[] { new { id = 1, name = "Бетон" } },
+                layeredMaterials = new[]
+                {
+                    new { id = 1, name = "Пол 50", group = "Floor", baseLayerIndex = 0, layers = new[] { new { materialId = 1, thickness = 50 } } },
+                    new { id = 2, name = "L 4", group = "Floor", baseLayerIndex = 0, layers = new[] { new { materialId = 1, thickness = 4 } } },
+                },
+                styles = new Dictionary<string, object> { ["LightingFixtureStyles"] = new[] { new { id = 1, name = "Светильник DALI" } } },
+                propertyDefinitions = new[] { new { id = Contype, name = "Тип подключения", type = "String" } },
+                objects = new object[]
+                {
+                    new { id = 30, type = "Room", name = "Помещение 1", levelId = 1, contour = new[] { new[] { 0, 0 }, new[] { 6000, 0 }, new[] { 6000, 4000 }, new[] { 0, 4000 } }, box = new[] { 6000, 4000, 3000 } },
+                    new { id = 35, type = "Room", name = "Помещение 2", levelId = 1, contour = new[] { new[] { 6000, 0 }, new[] { 9000, 0 }, new[] { 9000, 4000 }, new[] { 6000, 4000 } }, box = new[] { 3000, 4000, 3000 } },
+                    Wall(31, new[] { 0, 0 }, new[] { 6000, 0 }), Wall(32, new[] { 6000, 0 }, new[] { 6000, 4000 }),
+                    Wall(33, new[] { 6000, 4000 }, new[] { 0, 4000 }), Wall(34, new[] { 0, 4000 }, new[] { 0, 0 }),
+                    Fixture(20, 1200), Fixture(21, 4200),
+                    LightFloor(40, 500), LightFloor(41, 2500),
+                    // A square of 3D lines, the outline of a fixture to place
+                    Line(50, new[] { 2800, 3300 }, new[] { 3200, 3300 }), Line(51, new[] { 3200, 3300 }, new[] { 3200, 3700 }),
+                    Line(52, new[] { 3200, 3700 }, new[] { 2800, 3700 }), Line(53, new[] { 2800, 3700 }, new[] { 2800, 3300 }),
+                    new { id = 54, type = "ModelText", name = "Номер", levelId = 1, placement = new[] { 2900, 3400, 2700 }, box = new[] { 200, 100, 0 }, text = "DALI 1.2.3" },
+                },
+            }));
+            _host.Ui(() => _host.App.OpenProject(path));
+        }
+
+        internal const string Contype = "5b0e7a61-3c2d-4e8f-9a1b-2c3d4e5f6a70";
+
+        /// <summary>Opens the generator window ("Генератор") on its project with the objects selected</summary>
+        private void OpenGenerator(params int[] selected) => OpenGeneratorOn("8.12", selected);
+
+        private void OpenGeneratorOn(string hostVersion, params int[] selected)
+        {
+            OpenGeneratorProject(hostVersion);
+            _window = "GeneratorWeb";
+            _host.Ui(() => _host.App.Selection.SetSelectedObjects(selected));
+            Press("Генератор");
+            StartHost.WaitFor(() => Form() != null && _host.Ui(() => Form().ActiveCoreWebView2 != null));
+            Tap();
+        }
+
+        /// <summary>The page's message and the window's first answer of that name (before JobDone)</summary>
+        private JToken Ask(string name, object data, string reply) => Send(name, data, reply);
+
+        /// <summary>Data of every message of that name posted since the last Send</summary>
+        private List<JToken> Replies(string name)
+        {
+            List<string> lines;
+            lock (Posted) lines = Posted.Skip(_logMark).ToList();
+            return lines.Where(l => l.StartsWith("message: ")).Select(l => JObject.Parse(l.Substring("message: ".Length)))
+                .Where(m => (string)m["Name"] == name).Select(m => m["Data"] ?? new JObject()).ToList();
+        }
+
+        /// <summary>Sends the message and waits for a toast with the text</summary>
+        private void SendExpectingToast(string name, object data, string text)
+        {
+            Send(name, data, "JobDone");
+            StartHost.WaitFor(() => Replies("Toast").Any(t => t.ToString().Contains(text)));
+        }
 
         [Fact]
         public void Start_BothActionsInTheToolMenu_AndReplaceWindowOpensWithStatistic()
@@ -216,6 +309,166 @@ namespace GeneratorTests
             JToken state = null;
             StartHost.WaitFor(() => (state = Reply("ObjectReplaceState")) != null && (int)state["objectId"] == 21);
             Assert.Equal("Светильник Б", (string)state["styleName"]);
+        }
+
+        // ---- The generator window (issue 14) ----
+
+        [Fact]
+        public void Generator_Open_PageLoadedSendsParametersAndFloorStyles()
+        {
+            OpenGenerator(30);
+            var parameters = Ask("PageLoaded", new { }, "InitialParameters");
+            Assert.Equal(300, (double)parameters["parameters"]["Controls"]["WallGap"]);
+            var styles = Reply("FloorStylesSetup");
+            Assert.Equal(new[] { "L 4", "Пол 50" }, styles["styles"].Select(t => (string)t["name"]));
+            lock (Posted) _logMark = Posted.Count;
+            _host.Ui(() => ((Microsoft.Web.WebView2.WinForms.WebView2)StartHost.Field(Form(), "webView2")).SendFromPage(JsonConvert.SerializeObject(new { Name = "GetFloorStyles", Data = new { } })));
+            StartHost.WaitFor(() => Reply("FloorStylesSetup") != null);
+        }
+
+        // The control grid the preview and the create work on: one row, two columns around the two fixtures
+        private static object Grid(string surfaces = "control") => new
+        {
+            surfacesType = surfaces, navigationType = "room", controlType = "lights", rows = 1, cols = 2, wallGap = 300, gap = 200, materialId = 1,
+            tessellationMode = "Standard"
+        };
+
+        [Fact]
+        public void Generator_Preview_AnswersTheRoomsCells_AndSelectionPreviewsAgain()
+        {
+            OpenGenerator(30);
+            var preview = Send("Preview", Grid(), "PreviewData");
+            Assert.Equal(30, (int)preview["roomData"]["objectId"]);
+            Assert.Equal(2, preview["cells"].Count());
+            // The stored parameters drive the preview that follows a new selection
+            Send("PreviewParamsChanged", Grid("location"), "JobDone");
+            lock (Posted) _logMark = Posted.Count;
+            _host.Ui(() => _host.App.Selection.SetSelectedObjects(new[] { 35 }));
+            StartHost.WaitFor(() => Replies("PreviewData").Any(r => (int?)r["roomData"]?["objectId"] == 35));
+        }
+
+        [Fact]
+        public void Generator_Create_MakesTheFloorsWithStatistic_AndUndoTakesThemBack()
+        {
+            OpenGenerator(30);
+            var stats = _host.Listen("renga/stat/Generator/#");
+            SendExpectingToast("Create", Grid("location"), "Создано: 1");
+            var floor = Objects(Renga.ObjectTypes.Floor).Single(o => o.Id != 40 && o.Id != 41);
+            StartHost.WaitFor(() => { lock (stats) return stats.Any(m => m.Message.Topic.StartsWith("renga/stat/generator/create")); });
+            SendExpectingToast("Undo", new { }, "Отменено");
+            Assert.Null(Object(floor.Id));
+        }
+
+        [Fact]
+        public void Generator_CreateFromCells_MakesAControlFloorPerCell()
+        {
+            OpenGenerator(30);
+            var cells = Send("Preview", Grid(), "PreviewData")["cells"];
+            var data = JObject.FromObject(Grid());
+            data["cells"] = cells;
+            SendExpectingToast("CreateFromCells", data, "Создано: 2");
+            Assert.Equal(4, Objects(Renga.ObjectTypes.Floor).Count);
+        }
+
+        [Fact]
+        public void Generator_GridFromLights_AnswersRowsAndColumnsAndAPreview()
+        {
+            OpenGenerator(30);
+            var grid = Send("CalcGridFromLights", new { controlType = "lights", surfacesType = "control", rows = 4, cols = 4 }, "UpdateParams");
+            Assert.Equal(1, (int)grid["rows"]);
+            Assert.Equal(2, (int)grid["cols"]);
+            StartHost.WaitFor(() => Reply("PreviewData") != null);
+        }
+
+        [Fact]
+        public void Generator_MergeLightingSources_AnswersTheMergedOutline()
+        {
+            OpenGenerator(30);
+            var merged = Send("MergeLightingSources", new { requestId = 3, ids = new[] { 40, 41 } }, "MergedLightingArea");
+            Assert.Equal(3, (int)merged["requestId"]);
+            var xs = merged["outline"].Select(p => (double)p["x"]).ToList();
+            Assert.Equal(500, xs.Min(), 1);
+            Assert.Equal(4500, xs.Max(), 1);
+        }
+
+        [Fact]
+        public void Generator_Engineering_SetupSurfaceAndRouteBetweenTheFixtures()
+        {
+            OpenGenerator(40);
+            Assert.Contains("routes", Send("GetEngineeringSetup", new { }, "EngineeringLightsSetup")["supportedControlTypes"].Select(t => (string)t));
+            Send("SelectEngineeringSurface", new { }, "EngineeringSurfaceSelectionState");
+            StartHost.WaitFor(() => Replies("EngineeringSurfaceSelectionState").Any(r => (int)r["floorId"] == 40));
+            var result = Send("CreateEngineeringRoute", new { sourceObjectId = 20, sourcePortIndex = 1, targetMode = "device", targetObjectId = 21, targetPortIndex = 0, systemCategory = 22 },
+                "EngineeringRouteCreateResult");
+            int routeId = (int)result["createdConnectorIds"].Single();
+            var route = (Renga.IRouteParams)Object(routeId).GetInterfaceByName("IRouteParams");
+            Assert.Equal(new[] { 20, 21 }, new[] { route.SourceModelObjectId, route.TargetModelObjectId });
+        }
+
+        [Fact]
+        public void Generator_Engineering_LightsInTheLinesOutline_AndRouteOptionsAndPreviewOfTheSelection()
+        {
+            OpenGenerator(50, 51, 52, 53, 54);
+            var copyText = _host.Listen("renga/request/objectmanager");
+            SendExpectingToast("CreateEngineeringLights", new { levelId = 1, lightingFixtureStyleId = 1 }, "Создан светильник");
+            // The text among the lines goes to the object manager to be copied
+            StartHost.WaitFor(() => { lock (copyText) return copyText.Any(m => m.Message.Payload.Contains("copytext") && m.Message.Payload.Contains("54")); });
+            var placed = Objects(Renga.ObjectTypes.LightingFixture).Single(o => o.Id != 20 && o.Id != 21);
+            Assert.True(_host.Ui(() => ((Renga.ILevelObject)placed.GetInterfaceByName("ILevelObject")).GetPlacement().Origin.X) is var x && x > 2800 && x < 3200);
+            // In the routes mode a selection of devices answers the route options
+            _host.Ui(() => _host.App.Selection.SetSelectedObjects(new[] { 20, 21 }));
+            Send("PreviewParamsChanged", new { surfacesType = "engineering", engineeringSubType = "routes" }, "JobDone");
+            StartHost.WaitFor(() => Replies("EngineeringRouteConnectorSetup").Any(r => r["setup"]["objects"].Count() == 2));
+            var preview = Send("Preview", new { surfacesType = "engineering", engineeringSubType = "routes", sourceObjectId = 20, sourcePortIndex = 1, targetObjectId = 21, targetPortIndex = 0 }, "PreviewData");
+            Assert.Equal(21, (int)preview["data"]["End"]["ObjectId"]);
+            Send("PreviewParamsChanged", Grid(), "JobDone");
+        }
+
+        [Fact]
+        public void Generator_Cells_MergeTransferAndReapply()
+        {
+            OpenGenerator(30);
+            var preview = Send("Preview", Grid(), "PreviewData");
+            var cells = preview["cells"];
+            var merged = Send("ApplyMergeCells", new { cells, indices = new[] { 0, 1 }, gap = 200 }, "MergeCellsResult");
+            Assert.Single(merged["cells"]);
+            var reapplied = Send("ReapplyParamsToCells", new { cells, previousGap = 200, gap = 400 }, "ReapplyParamsResult");
+            Assert.Equal(2, reapplied["cells"].Count());
+            var transfer = Send("ApplyTransfer", new { cells, preUnionCells = preview["preUnionCells"], targetIdx = 0, preUnionIndices = new[] { 1 }, gap = 200 }, "TransferResult");
+            Assert.NotNull(transfer["cells"]);
+        }
+
+        [Fact]
+        public void Generator_Settings_SaveResetAndResetAll()
+        {
+            OpenGenerator(30);
+            Send("SaveParameter", new { path = "Parameters.Controls.WallGap", value = 450 }, "JobDone");
+            Assert.Equal(450, (double)Send("PageLoaded", new { }, "InitialParameters")["parameters"]["Controls"]["WallGap"]);
+            Assert.True((bool)Send("ResetParameter", new { path = "Parameters.Controls.WallGap" }, "ParameterReset")["success"], "ResetParameter");
+            Assert.Equal(300, (double)Reply("InitialParameters")["parameters"]["Controls"]["WallGap"]);
+            Send("SaveParameter", new { path = "Parameters.Controls.Gap", value = 10 }, "JobDone");
+            Assert.True((bool)Send("ResetAllParameters", new { }, "ParametersReset")["success"], "ResetAllParameters");
+            Assert.Equal(200, (double)Reply("InitialParameters")["parameters"]["Controls"]["Gap"]);
+            Assert.True((bool)Send("ResetToolConfig", new { }, "ToolConfigReset")["success"], "ResetToolConfig");
+        }
+
+        [Fact]
+        public void Generator_Other_StatusInspectAndCameraReset()
+        {
+            OpenGenerator(30);
+            Assert.Contains("Привет", Send("Status", new { header = "Генератор", status = "info", message = new[] { "Привет" } }, "Toast").ToString());
+            Assert.Equal("Помещение 1", (string)Send("DebugInspect", new { }, "DebugInspectResult")["Name"]);
+            var camera = _host.Listen("renga/request/view/#");
+            Send("ResetCameraOrientation", new { }, "JobDone");
+            StartHost.WaitFor(() => { lock (camera) return camera.Any(m => m.Message.Topic == "renga/request/view/camera_reset_world_up"); });
+        }
+            [Fact]
+        public void Generator_ControlModes_OnAHostBefore812_CreateNothing_NavigationStillDoes()
+        {
+            OpenGeneratorOn("8.4", 30);
+            SendExpectingToast("Create", Grid(), "8.12");
+            Assert.Equal(2, Objects(Renga.ObjectTypes.Floor).Count);
+            SendExpectingToast("Create", Grid("location"), "Создано: 1");
         }
     }
 }

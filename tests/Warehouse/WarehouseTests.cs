@@ -134,13 +134,50 @@ namespace WarehouseTests
         }
 
         [Fact]
-        public void ClosingSavesWindowSizeInLibraryConfig()
+        public void SessionReachesThePageRefreshResetsTheProfileAndClosingSavesSizeAndZoom()
         {
+            var session = ZigguratDesktopSession.Instance;
             var plugin = Open();
+            // После загрузки страницы ей переданы токены сессии хоста
+            Pump(() => Log().Contains(session.Snapshot.AccessToken));
+            Assert.Contains("localStorage.setItem('ziqqurat.accessToken'", Log());
+            Assert.Contains(session.Snapshot.AccessToken, Log());
+            // Вход, выполненный страницей каталога, становится входом хоста; выход страницы - выходом хоста
+            using (var http = new System.Net.Http.HttpClient())
+            {
+                var tokens = JObject.Parse(http.PostAsync($"http://127.0.0.1:{_port}/auth/desktop/login", new System.Net.Http.StringContent("{}")).Result.Content.ReadAsStringAsync().Result);
+                Window().Controls.OfType<WebView2>().First().SendFromPage(JsonConvert.SerializeObject(new { Name = "ZigguratCatalogSessionSync", Data = new { accessToken = (string)tokens["accessToken"], refreshToken = (string)tokens["refreshToken"] } }));
+                Pump(() => session.Snapshot.AccessToken == (string)tokens["accessToken"]);
+                Assert.Equal((string)tokens["accessToken"], session.Snapshot.AccessToken);
+            }
+            Window().Controls.OfType<WebView2>().First().SendFromPage("{\"Name\":\"ZigguratCatalogLogout\"}");
+            Pump(() => !session.IsLoggedIn);
+            Assert.False(session.IsLoggedIn);
+            session.LoginWithBrowserAsync().GetAwaiter().GetResult();
+            // Обновление каталога: окно закрыто, профиль WebView2 удален, каталог открыт заново
+            var old = Window();
+            var profileFile = Path.Combine(WebView2PluginEnvironment.GetUserDataFolder("warehouse"), "cache.bin");
+            File.WriteAllText(profileFile, "");
+            old.Controls.OfType<WebView2>().First().SendFromPage("{\"Name\":\"RefreshCatalog\"}");
+            Pump(() => Window() != null && Window() != old && Log().Contains("warehouse/catalog"));
+            Assert.True(old.IsDisposed);
+            Assert.False(File.Exists(profileFile));
+            Assert.Equal($"http://127.0.0.1:{_port}/warehouse/catalog/", Window().StartURL);
+            // Сброс настроек: файл пользователя - снова seed-файл из папки инструмента
+            var seed = PluginPaths.GetDefaultSeedPath(ToolPackageConventions.GetUserConfigRelativePath("Warehouse"));
+            Directory.CreateDirectory(Path.GetDirectoryName(seed));
+            File.Copy(Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(Handling).Assembly.Location), "../../../build/plugin/tools/Warehouse/config.json")), seed, true);
+            var toast = SendLong("{\"Name\":\"ResetToolConfig\"}", "Toast");
+            Assert.Contains("\"Status\":\"success\"", toast);
+            var config = PluginPaths.GetUserDataPath(ToolPackageConventions.GetUserConfigRelativePath("Warehouse"));
+            Assert.Equal(File.ReadAllText(seed), File.ReadAllText(config));
+            // Закрытие сохраняет размер окна и масштаб страницы в настройках библиотеки
             Window().Width = 900;
+            Window().Controls.OfType<WebView2>().First().ZoomFactor = 1.25;
             Window().Close();
-            var config = JObject.Parse(File.ReadAllText(PluginPaths.GetUserDataPath(ToolPackageConventions.GetUserConfigRelativePath("Warehouse"))));
-            Assert.Equal(900, (int)config["Libraries"][0]["Width"]);
+            var library = JObject.Parse(File.ReadAllText(config))["Libraries"][0];
+            Assert.Equal(900, (int)library["Width"]);
+            Assert.Equal(1.25, (double)library["Zoom"]);
             plugin.Dispose();
         }
 
@@ -248,15 +285,27 @@ namespace WarehouseTests
         private static object Payload(string styleName) => new
         {
             RstPackageId = 3, RstVariantId = 1, StyleName = styleName, EntityTypeId = LightingFixture, RstHash = "abc123",
-            ParameterValues = new[] { new { ParameterName = "Power", ParameterType = "Double", RawValue = "24", ValueKind = "fixed" } },
+            ParameterValues = new[] { new { ParameterName = "Power", ParameterType = "Double", RawValue = "", ValueKind = "range", ValueMeta = new { Min = 10, Max = 40, Step = 1 } } },
         };
 
         [Fact]
         public void RstStyleIsAppliedInTheHostAndCapturedFromTheSelection()
         {
             var plugin = Open();
+            // Power - диапазон: значение вводится в модальном окне RstRangeDialog (в потоке UI)
+            var timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Tick += (_, _) =>
+            {
+                var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Параметры стиля");
+                if (dialog == null) return;
+                timer.Stop();
+                dialog.Controls[0].Controls.OfType<NumericUpDown>().Single().Value = 24;
+                ((Button)dialog.AcceptButton).PerformClick();
+            };
+            timer.Start();
             var apply = JsonConvert.SerializeObject(new { Name = "RstStyleApply", RequestId = 6, Data = new { PackageId = 3, VariantId = 1, Payload = Payload("Котел 24"), RstBinBase64 = Rst } });
             var applied = Send(apply, "RstStyleApplyResult")["Data"];
+            timer.Dispose();
             Assert.Equal("success", (string)applied["status"]);
             Assert.Equal(1, (int)applied["styleId"]);
             // Объект 20 - стиля 1 (параметр стиля светильника)

@@ -28,6 +28,7 @@ namespace RenteVo.Generator.BIM
         }
 
         public List<int> BatchCreatedFloorIds { get; } = new List<int>();
+        private readonly List<int> _lastCreationIds = new List<int>();
         public List<int> BatchCreatedOpeningIds { get; } = new List<int>();
         /// <summary>Material applied to the next batch (0 = keep the style's)</summary>
         public int PendingMaterialId { get; set; }
@@ -35,6 +36,42 @@ namespace RenteVo.Generator.BIM
         public Dictionary<int, int> PendingMaterialOverrides { get; set; } = new Dictionary<int, int>();
         /// <summary>Set when a batch's material and offsets were already applied</summary>
         public bool PostProcessingAlreadyApplied { get; set; }
+
+        /// <summary>
+        /// Takes back the last creation, its floors and openings and the material pass applied to
+        /// them: they are deleted in one operation and the batch lists are emptied. False when the
+        /// batch is empty or nothing could be deleted.
+        /// </summary>
+        public bool UndoTwoSteps()
+        {
+            var model = _app?.Project?.Model;
+            var ids = BatchCreatedOpeningIds.Concat(BatchCreatedFloorIds).Concat(_lastCreationIds).Distinct().ToList();
+            if (model == null || ids.Count == 0) return false;
+            var objects = model.GetObjects();
+            var op = _app.Project.CreateOperation();
+            op.Start();
+            int deleted = 0;
+            try
+            {
+                foreach (var id in ids)
+                {
+                    if (objects.GetById(id) == null) continue;
+                    model.DeleteObjectById(id);
+                    deleted++;
+                }
+                op.Apply();
+            }
+            catch (Exception ex)
+            {
+                Logger.Warn(ex, "UndoTwoSteps failed");
+                op.Rollback();
+                return false;
+            }
+            BatchCreatedFloorIds.Clear();
+            BatchCreatedOpeningIds.Clear();
+            _lastCreationIds.Clear();
+            return deleted > 0;
+        }
 
         public void ResetPendingNoMaterialFallback()
         {
@@ -136,6 +173,11 @@ namespace RenteVo.Generator.BIM
                     if (fp.MaterialId > 0) SetParam(pc, MaterialParameterIds.StyleLayeredMaterial, fp.MaterialId);
                 }
                 op?.Apply();
+                // The first floor of a creation (its callers empty the batch lists before) starts
+                // the list UndoTwoSteps takes back; the batch lists themselves are emptied by cache
+                // revalidation too.
+                if (BatchCreatedFloorIds.Count == 0 && BatchCreatedOpeningIds.Count == 0) _lastCreationIds.Clear();
+                _lastCreationIds.Add(floorObject.Id);
                 return floorObject.Id;
             }
             catch (Exception ex)

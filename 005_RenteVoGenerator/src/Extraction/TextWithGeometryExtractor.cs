@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Renga;
-using Aw.Transfer;
+using Velveren.Transfer;
 
 namespace RenteVo.Generator.Extraction
 {

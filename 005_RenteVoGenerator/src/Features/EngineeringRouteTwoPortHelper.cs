@@ -21,7 +21,7 @@ internal static class EngineeringRouteTwoPortHelper
 
     private static readonly NLog.Logger Logger = LogManager.GetCurrentClassLogger();
 
-    private enum ConnectionGroup
+    internal enum ConnectionGroup
     {
         Electrical,
         Pipe,
@@ -414,7 +414,7 @@ internal static class EngineeringRouteTwoPortHelper
     /// Grouping is by raw enum value: 14–19 map to duct, 2–13 to pipe, and everything else,
     /// including 0, 1 and values above 19, to electrical.
     /// </summary>
-    private static ConnectionGroup ResolveGroup(Renga.SystemCategory category)
+    internal static ConnectionGroup ResolveGroup(Renga.SystemCategory category)
     {
         var value = (int)category;
         if (value >= 14 && value <= 19)
@@ -435,7 +435,7 @@ internal static class EngineeringRouteTwoPortHelper
     /// binder and COM failures are rethrown as InvalidOperationException so TryCreate reports one
     /// kind of message.
     /// </summary>
-    private static dynamic GetEngineeringObjectConnector(Renga.IProject project)
+    internal static dynamic GetEngineeringObjectConnector(Renga.IProject project)
     {
         try
         {
@@ -462,7 +462,7 @@ internal static class EngineeringRouteTwoPortHelper
     /// Pipe and duct settings apply the same height, offset and enclosing flag to both main and
     /// branch runs; a line style is added only when its id is positive.
     /// </summary>
-    private static dynamic CreateConnectionParameters(
+    internal static dynamic CreateConnectionParameters(
         dynamic connector,
         SystemCategory category,
         double heightMm,
@@ -526,7 +526,7 @@ internal static class EngineeringRouteTwoPortHelper
         }
     }
 
-    private static SystemCategory InvokeConnection(
+    internal static SystemCategory InvokeConnection(
         Renga.IApplication app,
         dynamic connector,
         dynamic parameters,
@@ -610,7 +610,7 @@ internal static class EngineeringRouteTwoPortHelper
     /// Does nothing if an operation is already open. Failures are only logged and rolled back, so a
     /// missing style never turns a created route into a reported failure.
     /// </summary>
-    private static void AssignSystemStyle(
+    internal static void AssignSystemStyle(
         Renga.IProject project,
         Renga.IModel model,
         int routeId,

@@ -42,16 +42,37 @@ namespace RenteVo.Generator.Features
             _labelSynonyms = labelSynonyms ?? new string[0];
         }
 
+        // Within a preview scope each room's accessories are read from the model once.
+        private Dictionary<int, List<DetectedControlPoint>> _previewDetections;
+
+        public void BeginPreviewScope() => _previewDetections = new Dictionary<int, List<DetectedControlPoint>>();
+
+        public void EndPreviewScope() => _previewDetections = null;
+
         /// <summary>Wiring accessories inside the room with their label property (synonym names).</summary>
-        public List<DetectedControlPoint> DetectWiringAccessoriesWithMetadata(RoomPerimeterData room) =>
-            _index.CollectModelObjectsInsideRoom(room, EntityTypes.WiringAccessory)
-                .Select(d => new DetectedControlPoint
+        public List<DetectedControlPoint> DetectWiringAccessoriesWithMetadata(RoomPerimeterData room)
+        {
+            if (_previewDetections != null && room != null && _previewDetections.TryGetValue(room.ObjectId, out var cached))
+                return cached;
+            var detected = _index.CollectModelObjectsInsideRoom(room, EntityTypes.WiringAccessory)
+                .Select(d =>
                 {
-                    X = d.x,
-                    Y = d.y,
-                    Label = RengaPropertyHelper.TryGetPropertyValueBySynonymNames(d.obj.GetProperties(), _labelSynonyms),
+                    var label = RengaPropertyHelper.TryGetPropertyValueBySynonymNames(d.obj.GetProperties(), _labelSynonyms);
+                    return new DetectedControlPoint
+                    {
+                        X = d.x,
+                        Y = d.y,
+                        Label = label,
+                        Id = d.obj.Id,
+                        SourceType = "WiringAccessory",
+                        TypeName = d.obj.Name,
+                        NormalizedAddressLabel = label?.Trim().ToUpperInvariant(),
+                    };
                 })
                 .ToList();
+            if (_previewDetections != null && room != null) _previewDetections[room.ObjectId] = detected;
+            return detected;
+        }
 
         /// <summary>Cells around the room's accessories, as floors; returns how many were made.</summary>
         public int CreateSensorControls(RoomPerimeterData room, FloorGridParameters grid)

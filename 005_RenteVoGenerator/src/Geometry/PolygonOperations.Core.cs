@@ -533,4 +533,51 @@ public static partial class PolygonOperations
         }
         return EnsureClosedCopy(pts, EnsureClosedToleranceLoose, 3);
     }
+
+    /// <summary>
+    /// Douglas-Peucker with tolerance epsilon on the ring, then vertices closer than
+    /// minVertexDistance to the previous kept one are dropped; null when fewer than 3 corners or
+    /// less than minArea remain. The result is closed.
+    /// </summary>
+    public static List<(double X, double Y)> SimplifyPolygon(List<(double X, double Y)> poly, double epsilon, double minArea, double minVertexDistance)
+    {
+        if (poly == null || poly.Count < 4) return poly;
+        var open = EnsureClosedCopy(poly);
+        open.RemoveAt(open.Count - 1);
+        if (open.Count < 3) return poly;
+        var pts = Clipper.SimplifyPath(new PathD(open.Select(p => new PointD(p.X, p.Y))), Math.Max(0, epsilon), true)
+            .Select(p => (p.x, p.y)).ToList();
+        if (minVertexDistance > 0 && pts.Count > 3)
+        {
+            var kept = new List<(double X, double Y)> { pts[0] };
+            foreach (var p in pts.Skip(1))
+                if (DistanceBetweenPoints(kept[kept.Count - 1], p) >= minVertexDistance) kept.Add(p);
+            if (kept.Count >= 3 && DistanceBetweenPoints(kept[kept.Count - 1], kept[0]) < minVertexDistance) kept.RemoveAt(kept.Count - 1);
+            if (kept.Count >= 3) pts = kept;
+        }
+        if (pts.Count < 3) return null;
+        var result = EnsureClosedCopy(pts);
+        return PolygonAreaAbsolute(result) < minArea ? null : result;
+    }
+
+    /// <summary>
+    /// Removes notches (and bumps) narrower than maxNotchWidth: a morphological closing then opening
+    /// by half the width; corners sharper than minAngleThreshold (rad) that the clean-up leaves are
+    /// merged by MergeCollinearEdges.
+    /// </summary>
+    public static List<(double X, double Y)> RemoveSmallNotches(List<(double X, double Y)> poly, double maxNotchWidth, double minAngleThreshold)
+    {
+        if (poly == null || poly.Count < 4 || maxNotchWidth <= 0) return poly;
+        var cleaned = RemoveSmallProtrusionsRecessions(poly, maxNotchWidth, maxNotchWidth, 0.5);
+        if (cleaned == null || cleaned.Count < 4) return poly;
+        return MergeCollinearEdges(EnsureClosedCopy(cleaned), Math.Max(0, minAngleThreshold));
+    }
+
+    /// <summary>The outline with rounded corners replaced by the sharp corners of its sides (the outline itself when none are found).</summary>
+    public static List<(double X, double Y)> RecoverOriginalCorners(List<(double x, double y)> outline)
+    {
+        var poly = outline?.Select(p => (p.x, p.y)).ToList() ?? new List<(double, double)>();
+        var sharp = RecoverSharpContour(poly);
+        return sharp.Success ? sharp.Polygon : poly.Select(p => (X: p.Item1, Y: p.Item2)).ToList();
+    }
 }

@@ -130,7 +130,7 @@ namespace RenteVo.Generator.Infrastructure
         }
 
         /// <summary>Вычислить квадрат расстояния между двумя точками в плане.</summary>
-        private static double DistanceSquared((double X, double Y) a, (double X, double Y) b)
+        internal static double DistanceSquared((double X, double Y) a, (double X, double Y) b)
         {
             double dx = a.X - b.X;
             double dy = a.Y - b.Y;

@@ -585,7 +585,7 @@ namespace RenteVo.Generator.Infrastructure
                links.Add(link);
           }
 
-          private static (int, int) NormalizeObjectPair(int objectA, int objectB)
+          internal static (int, int) NormalizeObjectPair(int objectA, int objectB)
           {
                // Orders the pair so the smaller id comes first; (9, 4) and (4, 9) both become (4,
                // 9) and are stored once in the pair set.

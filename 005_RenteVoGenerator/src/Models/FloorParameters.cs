@@ -304,6 +304,12 @@ namespace RenteVo.Generator.Models
         public double Y { get; init; }
         public string? Label { get; init; }
         public string? Designation { get; init; }
+        public int Id { get; init; }
+        public string? SourceType { get; init; }
+        public string? ClassSubject { get; init; }
+        public string? ClassSubjectRaw { get; init; }
+        public string? TypeName { get; init; }
+        public string? NormalizedAddressLabel { get; init; }
     }
 
     public class SensorTileControl
@@ -414,5 +420,11 @@ namespace RenteVo.Generator.Models
         /// it, including with null.
         /// </summary>
         public List<List<(double x, double y)>> Openings { get; init; } = new();
+
+        public string ZoneId { get; init; }
+        public string Address { get; init; }
+        public List<(double X, double Y)> Bbox { get; init; }
+        public double X => CenterX;
+        public double Y => CenterY;
     }
 }

@@ -94,6 +94,35 @@ namespace RenteVo.Generator.Models
         public double StartY { get; set; }
         public double EndX { get; set; }
         public double EndY { get; set; }
+
+        /// <summary>Where the cut starts (the reflex corner or light it comes from).</summary>
+        public (double X, double Y) SourcePoint => (StartX, StartY);
+
+        public double Length => System.Math.Sqrt((EndX - StartX) * (EndX - StartX) + (EndY - StartY) * (EndY - StartY));
+
+        /// <summary>A cut that runs along a wall, not through the room.</summary>
+        public bool IsWall => string.Equals(Type, "wall", System.StringComparison.OrdinalIgnoreCase);
+
+        /// <summary>The outward direction of a wall cut (set by the tessellation where it knows it).</summary>
+        public (double OutX, double OutY)? ExteriorDirection { get; set; }
+
+        /// <summary>The cut as a projection from its source along its direction to its far end.</summary>
+        public ReflexCutProjection Projection
+        {
+            get
+            {
+                double len = Length;
+                var normal = len > 1e-9 ? ((EndX - StartX) / len, (EndY - StartY) / len) : (0d, 0d);
+                return new ReflexCutProjection { Normal = normal, SourcePoint = SourcePoint, Foot = (EndX, EndY) };
+            }
+        }
+    }
+
+    public class ReflexCutProjection
+    {
+        public (double X, double Y) Normal { get; set; }
+        public (double X, double Y) SourcePoint { get; set; }
+        public (double X, double Y) Foot { get; set; }
     }
 
     /// <summary>Floor slab settings (mm; MaterialId 0 = style default).</summary>
@@ -111,6 +140,12 @@ namespace RenteVo.Generator.Models
         public double CenterX { get; set; }
         public double CenterY { get; set; }
         public double Radius { get; set; }
+        public string ZoneId { get; set; }
+        public string Address { get; set; }
+        public (double X, double Y) Center => (CenterX, CenterY);
+        /// <summary>The circle's overlaps with the tiles, and its outline rings.</summary>
+        public List<List<(double X, double Y)>> Intersections { get; set; }
+        public List<List<(double X, double Y)>> Rings { get; set; }
     }
 }
 

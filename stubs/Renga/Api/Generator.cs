@@ -60,6 +60,7 @@ namespace Renga
     public partial interface IApplication
     {
         IMath Math { get; }
+        string LastError { get; set; }
     }
 
     public partial interface IModelObject
@@ -182,6 +183,8 @@ namespace Renga
         double MaxParameter { get; }
         Point3D GetPointOn(double parameter);
         object GetInterfaceByName(string name);
+        double GetLength();
+        double PointProjection(ref Point3D point);
     }
 
     public partial interface IArc3D

@@ -79,7 +79,7 @@ namespace Renga
 
         public IIfcExportSettings CreateIfcExportSettings() => new IfcExportSettings();
 
-        public ProductVersion Version => new ProductVersion { Major = 8, Minor = 4 };
+        public ProductVersion Version => HostVersion();
     }
 
     /// <summary>

@@ -2,6 +2,8 @@
 // length along the curve) and the math factory that makes them, placements, the 2D baselines of
 // floors, rooms and walls (from the project file's "contour" [[x,y],...] or the object's box),
 // room regions, hosted objects, object creation and the operation with undo that removes them again.
+// The project file's optional "hostVersion" ("8.12") is the version the application reports while
+// the project is open (else 8.4), for the jobs that need a newer host.
 using Newtonsoft.Json;
 
 namespace Renga
@@ -10,6 +12,13 @@ namespace Renga
     {
         private static readonly MathClass _math = new MathClass();
         public IMath Math => _math;
+
+        /// <summary>The version of the open project's "hostVersion", else 8.4</summary>
+        private static ProductVersion HostVersion()
+        {
+            var parts = (_project?.HostVersion ?? "8.4").Split('.');
+            return new ProductVersion { Major = int.Parse(parts[0]), Minor = parts.Length > 1 ? int.Parse(parts[1]) : 0 };
+        }
     }
 
     internal partial class MathClass : IMath
@@ -449,6 +458,16 @@ namespace Renga
         public SystemCategory SystemCategory => Enum.TryParse(_entity.Category, out SystemCategory c) ? c : SystemCategory.Undefined;
     }
 
+    internal partial class ProjectFile
+    {
+        public string HostVersion { get; set; }
+    }
+
+    internal partial class Project
+    {
+        public string HostVersion => _file.HostVersion;
+    }
+
     internal partial class Project : ISystemStyleManager
     {
         public ISystemStyleManager SystemStyleManager => this;
@@ -491,6 +510,17 @@ namespace Renga
 
         // Отрезок не дуга: интерфейса IArc3D у него нет
         public object GetInterfaceByName(string name) => null;
+
+        public double GetLength() => Math.Sqrt(Enumerable.Range(0, 3).Sum(i => (_end[i] - _begin[i]) * (_end[i] - _begin[i])));
+
+        /// <summary>Параметр ближайшей к точке точки отрезка (0..1)</summary>
+        public double PointProjection(ref Point3D point)
+        {
+            var d = Enumerable.Range(0, 3).Select(i => _end[i] - _begin[i]).ToArray();
+            var p = new[] { point.X - _begin[0], point.Y - _begin[1], point.Z - _begin[2] };
+            double l2 = d.Sum(v => v * v);
+            return l2 < 1e-12 ? 0 : Math.Max(0, Math.Min(1, Enumerable.Range(0, 3).Sum(i => p[i] * d[i]) / l2));
+        }
     }
 
     internal partial class Port
