@@ -27,11 +27,13 @@ namespace StartTests
             var mark = _host.SettingsLog().Length;
             _host.SendToSettings("{\"action\":\"zigguratLogin\"}");
             StartHost.WaitFor(() => _host.SettingsLog().Substring(mark).Contains("applyZigguratSession({\"loggedIn\":true"));
-            StartHost.WaitFor(() => { lock (changed) return changed.Count == 1; });
+            StartHost.WaitFor(() => { lock (changed) return changed.Count > 0; });
             mark = _host.SettingsLog().Length;
+            int published;
+            lock (changed) published = changed.Count; // the sign-in may publish once more after its refresh
             _host.SendToSettings("{\"action\":\"zigguratLogout\"}");
             StartHost.WaitFor(() => _host.SettingsLog().Substring(mark).Contains("applyZigguratSession({\"loggedIn\":false"));
-            StartHost.WaitFor(() => { lock (changed) return changed.Count == 2; });
+            StartHost.WaitFor(() => { lock (changed) return changed.Count > published; });
             Assert.False(ZigguratDesktopSession.Instance.IsLoggedIn);
         }
 
