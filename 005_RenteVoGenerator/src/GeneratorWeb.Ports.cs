@@ -279,7 +279,7 @@ namespace RenteVo.Generator
             var project = _rengaApp?.Project;
             var result = RengaPortRouteHelper.MergePortRouteDataForObjects(
                 modelObjects, objectIds, processedObjectIds, occupiedPortIndexesByObject, null, connectedRoutePairs,
-                (objectId, routeId, portIndex, otherObjectId, route, isSource) =>
+                (routeId, objectId, portIndex, otherObjectId, route, isSource) =>
                 {
                     if (!routeLinksByObject.TryGetValue(objectId, out var links))
                         routeLinksByObject[objectId] = links = new List<(int, int, int, int, SystemCategory?, bool)>();

@@ -138,7 +138,7 @@ namespace GeneratorTests
 
         // The generator window's project: a 6 x 4 m room with walls, two fixtures with DALI ports
         // and two light (L) floors in it, a floor style
-        private void OpenGeneratorProject(string hostVersion = "8.12")
+        private void OpenGeneratorProject(string hostVersion = "8.12", params object[] more)
         {
             var path = Path.Combine(VelverenTests.TestProject.Dir, "generator-window.json");
             object Wall(int id, int[] a, int[] b) => new { id, type = "Wall", name = "Стена " + id, levelId = 1, contour = new[] { a, b }, box = new[] { 100, 200, 3000 } };
@@ -163,7 +163,11 @@ namespace GeneratorTests
                     new { id = 1, name = "Пол 50", group = "Floor", baseLayerIndex = 0, layers = new[] { new { materialId = 1, thickness = 50 } } },
                     new { id = 2, name = "L 4", group = "Floor", baseLayerIndex = 0, layers = new[] { new { materialId = 1, thickness = 4 } } },
                 },
-                styles = new Dictionary<string, object> { ["LightingFixtureStyles"] = new[] { new { id = 1, name = "Светильник DALI" } } },
+                styles = new Dictionary<string, object>
+                {
+                    ["LightingFixtureStyles"] = new[] { new { id = 1, name = "Светильник DALI" } },
+                    ["WiringAccessoryStyles"] = new[] { new { id = 1, name = "Распаечная коробка DALI" } },
+                },
                 propertyDefinitions = new[] { new { id = Contype, name = "Тип подключения", type = "String" } },
                 objects = new object[]
                 {
@@ -177,7 +181,7 @@ namespace GeneratorTests
                     Line(50, new[] { 2800, 3300 }, new[] { 3200, 3300 }), Line(51, new[] { 3200, 3300 }, new[] { 3200, 3700 }),
                     Line(52, new[] { 3200, 3700 }, new[] { 2800, 3700 }), Line(53, new[] { 2800, 3700 }, new[] { 2800, 3300 }),
                     new { id = 54, type = "ModelText", name = "Номер", levelId = 1, placement = new[] { 2900, 3400, 2700 }, box = new[] { 200, 100, 0 }, text = "DALI 1.2.3" },
-                },
+                }.Concat(more).ToArray(),
             }));
             _host.Ui(() => _host.App.OpenProject(path));
         }
@@ -187,9 +191,11 @@ namespace GeneratorTests
         /// <summary>Opens the generator window ("Генератор") on its project with the objects selected</summary>
         private void OpenGenerator(params int[] selected) => OpenGeneratorOn("8.12", selected);
 
-        private void OpenGeneratorOn(string hostVersion, params int[] selected)
+        private void OpenGeneratorOn(string hostVersion, params int[] selected) => OpenGeneratorWith(hostVersion, new object[0], selected);
+
+        private void OpenGeneratorWith(string hostVersion, object[] more, int[] selected)
         {
-            OpenGeneratorProject(hostVersion);
+            OpenGeneratorProject(hostVersion, more);
             _window = "GeneratorWeb";
             _host.Ui(() => _host.App.Selection.SetSelectedObjects(selected));
             Press("Генератор");
@@ -403,6 +409,66 @@ namespace GeneratorTests
             int routeId = (int)result["createdConnectorIds"].Single();
             var route = (Renga.IRouteParams)Object(routeId).GetInterfaceByName("IRouteParams");
             Assert.Equal(new[] { 20, 21 }, new[] { route.SourceModelObjectId, route.TargetModelObjectId });
+        }
+
+        // A DALI line beyond the rooms: fixtures on the beam 60, a splice of the project to copy (106)
+        private static object DaliDevice(int id, int x, int y = 6000, int inRoute = 0, int outRoute = 0) => new
+        {
+            id, type = "LightingFixture", name = "Светильник DALI " + id, levelId = 1, hostId = 60, placement = new[] { x, y, 2700 }, box = new[] { 600, 600, 100 },
+            ports = new[] { new { name = "DALI вход", flowDirection = "Inlet", routeId = inRoute }, new { name = "DALI выход", flowDirection = "Outlet", routeId = outRoute } },
+        };
+
+        private static readonly object DaliBeam = new { id = 60, type = "Beam", name = "Балка 60", levelId = 1, placement = new[] { 0, 5900, 2800 }, box = new[] { 9000, 200, 400 } };
+
+        private static object DaliRoute(int id, int from, int to) => new
+        {
+            id, type = "Route", name = "DALI " + id, levelId = 1, route = new { sourceId = from, targetId = to, sourcePortIndex = 1, targetPortIndex = 0 },
+        };
+
+        /// <summary>Switches the window to the routes mode and selects the objects in the host</summary>
+        private void SelectInRoutesMode(params int[] ids)
+        {
+            Send("PreviewParamsChanged", new { surfacesType = "engineering", engineeringSubType = "routes" }, "JobDone");
+            _host.Ui(() => _host.App.Selection.SetSelectedObjects(ids));
+        }
+
+        [Fact]
+        public void Generator_Engineering_ALargeSelectionWaitsForTheConfirmation_ThenAnswersTheRouteOptions()
+        {
+            var ids = Enumerable.Range(200, 41).ToArray();
+            OpenGeneratorWith("8.12", ids.Select(id => DaliDevice(id, 200 * (id - 200), 9000)).Append(DaliBeam).ToArray(), new int[0]);
+            SelectInRoutesMode(ids);
+            StartHost.WaitFor(() => Reply("EngineeringRouteAnalysisConfirm") != null);
+            Assert.Equal(41, (int)Reply("EngineeringRouteAnalysisConfirm")["count"]);
+            Assert.Empty(Replies("EngineeringRouteConnectorSetup"));
+            var setup = Send("ConfirmEngineeringRouteAnalysis", new { }, "EngineeringRouteConnectorSetup");
+            Assert.Equal(41, setup["setup"]["objects"].Count());
+            Send("PreviewParamsChanged", Grid(), "JobDone");
+        }
+
+        [Fact]
+        public void Generator_Engineering_BranchFromAnOccupiedFixture_MakesASpliceOnItsBeam()
+        {
+            // 101 -> 102 -> 103 wired; 102 (all its ports taken) with the new 104, 105 selected
+            OpenGeneratorWith("8.12", new[]
+            {
+                DaliBeam, DaliDevice(101, 1000, outRoute: 110), DaliDevice(102, 2500, inRoute: 110, outRoute: 111), DaliDevice(103, 4000, inRoute: 111),
+                DaliDevice(104, 2500, 7500), DaliDevice(105, 4000, 7500), DaliRoute(110, 101, 102), DaliRoute(111, 102, 103),
+                new { id = 106, type = "WiringAccessory", name = "Распайка DALI", levelId = 1, hostId = 60, placement = new[] { 500, 6000, 2700 }, box = new[] { 100, 100, 50 },
+                      ports = new[] { new { name = "DALI вход", flowDirection = "Inlet" }, new { name = "DALI выход 1", flowDirection = "Outlet" }, new { name = "DALI выход 2", flowDirection = "Outlet" } } },
+            }, new int[0]);
+            SelectInRoutesMode(102, 104, 105);
+            JToken setup = null;
+            StartHost.WaitFor(() => (setup = Replies("EngineeringRouteConnectorSetup").LastOrDefault()?["setup"]) != null);
+            Assert.Equal("branch-junction", (string)setup["selectedAlgorithm"]);
+            var result = Send("CreateEngineeringRoute", new { chainMode = "branch-junction", branchJunction = setup["branchPlanLog"], systemCategory = 22 }, "EngineeringRouteCreateResult");
+            Send("PreviewParamsChanged", Grid(), "JobDone");
+            var splice = Objects(Renga.ObjectTypes.WiringAccessory).Single(o => o.Id != 106);
+            Assert.Equal(60, ((Renga.IHostedObject)splice.GetInterfaceByName("IHostedObject")).HostObjectId);
+            var routes = Objects(Renga.ObjectTypes.Route).Select(o => (Renga.IRouteParams)o.GetInterfaceByName("IRouteParams"))
+                .Select(r => (r.SourceModelObjectId, r.TargetModelObjectId)).OrderBy(r => r).ToList();
+            Assert.Equal(new[] { (101, splice.Id), (102, 103), (104, 105), (splice.Id, 102), (splice.Id, 104) }, routes);
+            Assert.Equal(5, result["createdConnectorIds"].Count());
         }
 
         [Fact]

@@ -482,6 +482,8 @@ namespace Renga
         {
             if (_activeOperation == null) throw new InvalidOperationException("DeleteObjectById outside an operation");
             Objects.RemoveAll(o => o.Id == id);
+            // A removed route frees the ports it was connected to
+            foreach (var port in Objects.SelectMany(o => o.Ports).Where(p => p.RouteId == id)) port.RouteId = 0;
         }
 
         public int GetIdFromUniqueIdS(string uniqueId) =>
