@@ -19,24 +19,14 @@ namespace ControlPanelTests
     {
         private static readonly string Dir = Path.Combine(VelverenTests.TestProject.Dir, "controlpanel");
         private static readonly string Package = Path.Combine(Dir, "server", "library", "rst", "3");
-        private static Process _server;
         private static int _port;
         // Окно хоста: его handle - владелец окна конфигуратора
         private static Form _host;
 
         public ControlPanelTests()
         {
-            if (_server == null)
-            {
-                var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-                free.Start();
-                _port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
-                free.Stop();
-                var exe = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(Handling).Assembly.Location), "../../../build/server/LocalServer.exe"));
-                _server = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" \"{Path.Combine(Dir, "server")}\" {_port}") { UseShellExecute = false, RedirectStandardOutput = true });
-                _server.StandardOutput.ReadLine();
-                AppDomain.CurrentDomain.ProcessExit += (_, _) => _server.Kill();
-            }
+            if (_port == 0)
+                _port = StartTests.StartHost.StartOwnServer(Path.Combine(Dir, "server"));
             Directory.CreateDirectory(Package);
             // RST-файл - zip с parameters.json: {"styleParameters":[{"name":"Main","params":[{"name":"Power","type":"Double"}]}]}
             File.WriteAllBytes(Path.Combine(Package, "package.rst"), Convert.FromBase64String(

@@ -22,7 +22,6 @@ namespace FlightTests
         private static readonly Broker Bus = new Broker();
         private static Form _host;
         private static Handling _plugin;
-        private static Process _server;
         private static int _port;
 
         private const string WallUid = "6a1e2f0c-1a2b-4c3d-8e9f-000000000010";
@@ -355,22 +354,8 @@ namespace FlightTests
         /// <summary>Сервер-заменитель на свободном порту, вход его пользователя</summary>
         private static void SignIn()
         {
-            if (_server == null)
-            {
-                var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-                free.Start();
-                _port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
-                free.Stop();
-                var data = Path.Combine(VelverenTests.TestProject.Dir, "flight-server");
-                _server = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(Root, "build", "server", "LocalServer.exe")}\" \"{data}\" {_port}")
-                    { UseShellExecute = false, RedirectStandardOutput = true });
-                // The server writes a line when it listens, then one per request
-                var listening = new ManualResetEventSlim();
-                _server.OutputDataReceived += (_, _) => listening.Set();
-                _server.BeginOutputReadLine();
-                listening.Wait(20000);
-                AppDomain.CurrentDomain.ProcessExit += (_, _) => _server.Kill();
-            }
+            if (_port == 0)
+                _port = StartTests.StartHost.StartOwnServer(Path.Combine(VelverenTests.TestProject.Dir, "flight-server"));
             File.WriteAllText(PluginPaths.GetUserDataPath(CloudSettings.FileName), JsonConvert.SerializeObject(new { publicOrigin = $"http://127.0.0.1:{_port}" }));
             Configuration<CloudSettings>.Instance.LoadConfig(CloudSettings.FileName);
             ZigguratDesktopSession.Instance.LoginWithBrowserAsync().GetAwaiter().GetResult();

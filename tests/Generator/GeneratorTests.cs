@@ -92,17 +92,7 @@ namespace GeneratorTests
         private static readonly List<string> Posted = new List<string>();
 
         /// <summary>Taps the browser stand-in's log of the window once, to keep its lines whole</summary>
-        private void Tap()
-        {
-            var core = _host.Ui(() => Form().ActiveCoreWebView2);
-            var field = core.GetType().GetField("_log", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-            var log = (Action<string>)field.GetValue(core);
-            if (log.Target is TapMark) return;
-            var mark = new TapMark();
-            field.SetValue(core, (Action<string>)(line => { mark.Touch(); lock (Posted) Posted.Add(line); log(line); }));
-        }
-
-        private sealed class TapMark { public void Touch() { } }
+        private void Tap() => StartHost.TapPosted(_host.Ui(() => Form().ActiveCoreWebView2), Posted);
 
         private JToken Send(string name, object data, string reply, int ms = 10000)
         {

@@ -73,17 +73,7 @@ namespace NavigatorTests
             var menu = (ToolStripDropDown)StartHost.Field(_host.InitApp, "_openAssemblyMenu");
             _host.Ui(() => menu.Items.Cast<ToolStripItem>().Single(i => i.Text == "Навигатор").PerformClick());
             StartHost.WaitFor(() => Form() != null && _host.Ui(() => Form().ActiveCoreWebView2 != null));
-            var core = _host.Ui(() => Form().ActiveCoreWebView2);
-            var field = core.GetType().GetField("_log", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-            var log = (Action<string>)field.GetValue(core);
-            if (!(log.Target is Tap)) field.SetValue(core, (Action<string>)new Tap(log).Add);
-        }
-
-        private sealed class Tap
-        {
-            private readonly Action<string> _log;
-            public Tap(Action<string> log) => _log = log;
-            public void Add(string line) { lock (Posted) Posted.Add(line); _log(line); }
+            StartHost.TapPosted(_host.Ui(() => Form().ActiveCoreWebView2), Posted);
         }
 
         /// <summary>Sends a page message and waits for the reply named reply (null - does not wait)</summary>

@@ -64,18 +64,7 @@ namespace SculptorTests
                 _host.Ui(() => menu.Items.Cast<ToolStripItem>().Single(i => i.Text == "Скульптор").PerformClick());
             }
             StartHost.WaitFor(() => Form() != null && _host.Ui(() => Form().ActiveCoreWebView2 != null));
-            // Keeps the posted lines whole (the stand-in's visible log shortens long ones)
-            var core = _host.Ui(() => Form().ActiveCoreWebView2);
-            var field = core.GetType().GetField("_log", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-            var log = (Action<string>)field.GetValue(core);
-            if (!(log.Target is Tap)) field.SetValue(core, (Action<string>)new Tap(log).Add);
-        }
-
-        private sealed class Tap
-        {
-            private readonly Action<string> _log;
-            public Tap(Action<string> log) => _log = log;
-            public void Add(string line) { lock (Posted) Posted.Add(line); _log(line); }
+            StartHost.TapPosted(_host.Ui(() => Form().ActiveCoreWebView2), Posted);
         }
 
         private JToken Send(string name, object data, string reply, int ms = 15000)

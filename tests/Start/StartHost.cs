@@ -115,6 +115,45 @@ namespace StartTests
         }
 
         /// <summary>
+        /// A server stand-in of a test class's own, on a free port; it ends with the test process
+        /// </summary>
+        public static int StartOwnServer(string dataDir)
+        {
+            var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            free.Start();
+            var port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            var server = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono",
+                $"\"{Path.Combine(FindRoot(), "build", "server", "LocalServer.exe")}\" \"{dataDir}\" {port}") { UseShellExecute = false, RedirectStandardOutput = true });
+            // The server writes a line when it listens, then one per request (read on, so its pipe never fills)
+            var listening = new ManualResetEventSlim();
+            server.OutputDataReceived += (_, _) => listening.Set();
+            server.BeginOutputReadLine();
+            listening.Wait(20000);
+            AppDomain.CurrentDomain.ProcessExit += (_, _) => server.Kill();
+            return port;
+        }
+
+        /// <summary>
+        /// Keeps whole what the browser stand-in of a tool window posts (its visible log shortens
+        /// long lines): each line also goes to posted; once for each browser
+        /// </summary>
+        public static void TapPosted(object core, List<string> posted)
+        {
+            var field = core.GetType().GetField("_log", BindingFlags.Instance | BindingFlags.NonPublic);
+            var log = (Action<string>)field.GetValue(core);
+            if (log.Target is PostedTap) return;
+            field.SetValue(core, (Action<string>)new PostedTap { Log = log, Posted = posted }.Add);
+        }
+
+        private sealed class PostedTap
+        {
+            public Action<string> Log;
+            public List<string> Posted;
+            public void Add(string line) { lock (Posted) Posted.Add(line); Log(line); }
+        }
+
+        /// <summary>
         /// Collects the broker messages of a topic pattern, with the thread each arrived on
         /// </summary>
         public List<(Message Message, int Thread)> Listen(string pattern)

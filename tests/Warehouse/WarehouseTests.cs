@@ -24,22 +24,14 @@ namespace WarehouseTests
         private static readonly string Library = Path.Combine(Dir, "server", "library");
         // RST-файл - zip с parameters.json: {"styleParameters":[{"name":"Main","params":[{"name":"Power","type":"Double"}]}]}
         private const string Rst = "UEsDBBQAAAAIAKm0jV0h9WTSPwAAAFEAAAAPAAAAcGFyYW1ldGVycy5qc29uq1YqLqnMSQ1ILErMTS1JLSpWsoquVsoDcpSslHwTM/OUdJQKQJIoEgH55alFQJmSygIQ1yW/NCknVak2FggBUEsBAhQDFAAAAAgAqbSNXSH1ZNI/AAAAUQAAAA8AAAAAAAAAAAAAAIABAAAAAHBhcmFtZXRlcnMuanNvblBLBQYAAAAAAQABAD0AAABsAAAAAAA=";
-        private static Process _server;
         private static int _port;
 
         public WarehouseTests()
         {
-            if (_server == null)
+            if (_port == 0)
             {
                 // Сервер-заменитель (свободный порт): вход хоста и REST склада
-                var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-                free.Start();
-                _port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
-                free.Stop();
-                var exe = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(Handling).Assembly.Location), "../../../build/server/LocalServer.exe"));
-                _server = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" \"{Path.Combine(Dir, "server")}\" {_port}") { UseShellExecute = false, RedirectStandardOutput = true });
-                _server.StandardOutput.ReadLine();
-                AppDomain.CurrentDomain.ProcessExit += (_, _) => _server.Kill();
+                _port = StartTests.StartHost.StartOwnServer(Path.Combine(Dir, "server"));
                 File.WriteAllText(PluginPaths.GetUserDataPath(CloudSettings.FileName), JsonConvert.SerializeObject(new { publicOrigin = $"http://127.0.0.1:{_port}" }));
                 Configuration<CloudSettings>.Instance.LoadConfig(CloudSettings.FileName);
                 ZigguratDesktopSession.Instance.LoginWithBrowserAsync().GetAwaiter().GetResult();
