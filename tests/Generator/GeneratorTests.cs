@@ -67,15 +67,7 @@ namespace GeneratorTests
 
         private Velveren.Common.WebForm Form() => _host.Ui(() => Window(_window) as Velveren.Common.WebForm);
 
-        /// <summary>Presses the tool-menu row under the host's "Зиккурат" button</summary>
-        private void Press(string row)
-        {
-            _host.Ui(() => { if (Application.OpenForms.Count == 0) new Form { Text = "Renga" }.Show(); });
-            var button = _host.HostUi.PrimaryPanel.SelectMany(p => p.Buttons).Single(b => b.DisplayName == "Зиккурат");
-            _host.Ui(button.Trigger);
-            var menu = (ToolStripDropDown)StartHost.Field(_host.InitApp, "_openAssemblyMenu");
-            _host.Ui(() => menu.Items.Cast<ToolStripItem>().Single(i => i.Text == row).PerformClick());
-        }
+        private void Press(string row) => _host.PressToolMenuRow(row);
 
         /// <summary>Selects the objects and opens the window, which loads the selection</summary>
         private void OpenReplaceWindow(params int[] selected)

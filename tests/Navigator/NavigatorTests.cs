@@ -67,11 +67,7 @@ namespace NavigatorTests
 
         private void Open()
         {
-            _host.Ui(() => { if (Application.OpenForms.Count == 0) new Form { Text = "Renga" }.Show(); });
-            var button = _host.HostUi.PrimaryPanel.SelectMany(p => p.Buttons).Single(b => b.DisplayName == "Зиккурат");
-            _host.Ui(button.Trigger);
-            var menu = (ToolStripDropDown)StartHost.Field(_host.InitApp, "_openAssemblyMenu");
-            _host.Ui(() => menu.Items.Cast<ToolStripItem>().Single(i => i.Text == "Навигатор").PerformClick());
+            _host.PressToolMenuRow("Навигатор");
             StartHost.WaitFor(() => Form() != null && _host.Ui(() => Form().ActiveCoreWebView2 != null));
             StartHost.TapPosted(_host.Ui(() => Form().ActiveCoreWebView2), Posted);
         }

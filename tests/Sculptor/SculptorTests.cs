@@ -56,13 +56,7 @@ namespace SculptorTests
         {
             _host.Ui(() => _host.App.Selection.SetSelectedObjects(selected));
             if (Form() == null || !_host.Ui(() => Form().Visible))
-            {
-                _host.Ui(() => { if (Application.OpenForms.Count == 0) new Form { Text = "Renga" }.Show(); });
-                var button = _host.HostUi.PrimaryPanel.SelectMany(p => p.Buttons).Single(b => b.DisplayName == "Зиккурат");
-                _host.Ui(button.Trigger);
-                var menu = (ToolStripDropDown)StartHost.Field(_host.InitApp, "_openAssemblyMenu");
-                _host.Ui(() => menu.Items.Cast<ToolStripItem>().Single(i => i.Text == "Скульптор").PerformClick());
-            }
+                _host.PressToolMenuRow("Скульптор");
             StartHost.WaitFor(() => Form() != null && _host.Ui(() => Form().ActiveCoreWebView2 != null));
             StartHost.TapPosted(_host.Ui(() => Form().ActiveCoreWebView2), Posted);
         }

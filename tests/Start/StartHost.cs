@@ -115,6 +115,19 @@ namespace StartTests
         }
 
         /// <summary>
+        /// Presses a row of the tool menu under the host's "Зиккурат" button, over the host's main
+        /// window (the window tool windows are shown over)
+        /// </summary>
+        public void PressToolMenuRow(string row)
+        {
+            Ui(() => { if (Application.OpenForms.Count == 0) new Form { Text = "Renga" }.Show(); });
+            var button = HostUi.PrimaryPanel.SelectMany(p => p.Buttons).Single(b => b.DisplayName == "Зиккурат");
+            Ui(button.Trigger);
+            var menu = (ToolStripDropDown)Field(InitApp, "_openAssemblyMenu");
+            Ui(() => menu.Items.Cast<ToolStripItem>().Single(i => i.Text == row).PerformClick());
+        }
+
+        /// <summary>
         /// A server stand-in of a test class's own, on a free port; it ends with the test process
         /// </summary>
         public static int StartOwnServer(string dataDir)

@@ -64,14 +64,7 @@ namespace TepManagerTests
             else
                 _host.Ui(() => _host.App.OpenProject(path));
             if (Form() == null)
-            {
-                // The host's main window, which the tool window is shown over
-                _host.Ui(() => { if (Application.OpenForms.Count == 0) new Form { Text = "Renga" }.Show(); });
-                var button = _host.HostUi.PrimaryPanel.SelectMany(p => p.Buttons).Single(b => b.DisplayName == "Зиккурат");
-                _host.Ui(button.Trigger);
-                var menu = (ToolStripDropDown)StartHost.Field(_host.InitApp, "_openAssemblyMenu");
-                _host.Ui(() => menu.Items.Cast<ToolStripItem>().Single(i => i.Text == "Менеджер ТЭП").PerformClick());
-            }
+                _host.PressToolMenuRow("Менеджер ТЭП");
             StartHost.WaitFor(() => Form() != null && _host.Ui(() => Form().ActiveCoreWebView2 != null));
             // What the host posts to the page, line by line (the control's log box keeps only its
             // first 32767 characters)
