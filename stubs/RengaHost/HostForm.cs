@@ -1,5 +1,6 @@
 // Stand-in for the host's window: the buttons of the panels the plug-in filled, its context-menu
-// items, the project's objects (selecting rows sets the host selection) and the message boxes.
+// items, the project's objects (selecting rows sets the host selection), the opening of another
+// project file (the host's File > Open) and the message boxes.
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -47,6 +48,16 @@ namespace RengaHost
             view.SelectedItem = _app.ActiveView?.Type.ToString();
             view.SelectedIndexChanged += (s, e) => _app.ActivateView((Renga.ViewType)Enum.Parse(typeof(Renga.ViewType), (string)view.SelectedItem));
             FillObjects();
+            // Another project file, as the host's File > Open: the open project closes, the chosen one opens
+            var open = new Button { Text = "Open project...", Dock = DockStyle.Top };
+            open.Click += (s, e) =>
+            {
+                using var dialog = new OpenFileDialog { Filter = "Project files (*.json)|*.json" };
+                if (dialog.ShowDialog(this) != DialogResult.OK || _app.OpenProject(dialog.FileName) != 0) return;
+                Text = "RengaHost - " + _app.Project.FilePath;
+                view.SelectedItem = _app.ActiveView.Type.ToString();
+                FillObjects();
+            };
 
             _messages = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true };
             _messages.Columns.Add("Icon", 70);
@@ -60,7 +71,7 @@ namespace RengaHost
             Renga.ApplicationClass.QuitRequested += (s, e) => BeginInvoke(new Action(Close));
 
             var right = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal };
-            right.Panel1.Controls.Add(Group("Project objects", _objects, refresh, view));
+            right.Panel1.Controls.Add(Group("Project objects", _objects, refresh, view, open));
             right.Panel2.Controls.Add(Group("Message boxes", _messages));
             var main = new SplitContainer { Dock = DockStyle.Fill };
             main.Panel1.Controls.Add(Group("Panels and context menus", _commands));

@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Net;
+using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
@@ -116,6 +117,39 @@ namespace StartTests
         }
 
         [Fact]
+        public void HostWindow_OpenProjectButton_ClosesTheProjectAndOpensTheChosenFile()
+        {
+            var events = _host.Listen("renga/event/project/#");
+            var second = Path.Combine(Path.GetDirectoryName(_host.ProjectPath), "second.json");
+            File.Copy(_host.ProjectPath, second, true);
+            var hostForm = Assembly.LoadFrom(Path.Combine(StartHost.FindRoot(), "build", "host", "RengaHost.exe")).GetType("RengaHost.HostForm");
+            var window = _host.Ui(() => (Form)Activator.CreateInstance(hostForm, _host.App));
+            try
+            {
+                _host.Ui(window.Show);
+                // The file dialog is modal: the button is pressed from the window's queue, the dialog filled in once it shows
+                _host.Ui(() => window.BeginInvoke(new Action(All(window).OfType<Button>().Single(b => b.Text == "Open project...").PerformClick)));
+                StartHost.WaitFor(() => _host.Ui(() => Application.OpenForms.Cast<Form>().Any(f => f.Text == "Open")));
+                _host.Ui(() =>
+                {
+                    var dialog = Application.OpenForms.Cast<Form>().Single(f => f.Text == "Open");
+                    All(dialog).OfType<ComboBox>().Single(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = second;
+                    All(dialog).OfType<Button>().Single(b => b.Text == "Open").PerformClick();
+                });
+                StartHost.WaitFor(() => Topics(events).Contains("renga/event/project/opened"));
+                Assert.Equal(new[] { "renga/event/project/before_close", "renga/event/project/closed", "renga/event/project/opened" }, Topics(events));
+                lock (events)
+                    Assert.Equal(second, (string)JObject.Parse(events.Last().Message.Payload)["filePath"]);
+                Assert.Equal("RengaHost - " + second, _host.Ui(() => window.Text));
+            }
+            finally
+            {
+                _host.Ui(window.Close);
+                _host.Ui(() => _host.App.OpenProject(_host.ProjectPath));
+            }
+        }
+
+        [Fact]
         public void SettingsWindow_AnswersSavesResetsAndEnsuresTheWorksetProperty()
         {
             var changed = _host.Listen("renga/settings/changed");
@@ -171,6 +205,9 @@ namespace StartTests
             using var client = new HttpClient();
             return client.PostAsync("http://localhost:8888/", new StringContent(body, Encoding.UTF8, contentType)).Result.StatusCode;
         }
+
+        private static IEnumerable<Control> All(Control control) =>
+            control.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
 
         private static List<string> Topics(List<(Message Message, int Thread)> events)
         {
