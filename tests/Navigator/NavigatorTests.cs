@@ -294,7 +294,7 @@ namespace NavigatorTests
         }
 
         [Fact]
-        public void CloudTemplates_SavedListedAppliedMovedAndPulled()
+        public void CloudTemplates_SavedListedAppliedKeptOnRestartMovedAndPulled()
         {
             ZigguratDesktopSession.Instance.LoginWithBrowserAsync().GetAwaiter().GetResult();
             try
@@ -308,6 +308,10 @@ namespace NavigatorTests
                 Assert.Contains(id, Wait("CloudGroupingTemplates")["templates"].Select(t => (string)t["id"]));
                 Assert.Contains(id, Send("ListCloudGroupingTemplates", new { scope = "personal", isDrawingMode = false }, "CloudGroupingTemplates")["templates"].Select(t => (string)t["id"]));
                 Assert.Equal("Облачный", (string)Send("ApplyCloudGroupingTemplate", new { id, scope = "personal", isDrawingMode = false }, "CloudGroupingTemplateApplied")["displayName"]);
+                // A new window (a restart) groups its tree by the active template, fetched by its id
+                _host.Ui(() => Form().Dispose());
+                Open();
+                Assert.Equal(new[] { "Column", "Wall" }, Nodes(Tree()).Where(n => (string)n["type"] == "category").Select(n => (string)n["name"]).OrderBy(n => n));
                 var copy = (string)Send("DuplicateCloudGroupingTemplate", new { id, scope = "personal", isDrawingMode = false }, "CloudGroupingTemplateDuplicated")["id"];
 
                 var moved = Send("MoveCloudGroupingTemplate", new { id = copy, fromScope = "personal", toScope = "community", isDrawingMode = false }, "CloudGroupingTemplateMoved");

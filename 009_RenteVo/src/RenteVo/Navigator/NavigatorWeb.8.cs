@@ -243,12 +243,19 @@ namespace RenteVo.Navigator
 
         /// <summary>
         /// Local source: the requested or active local template; cloud source: the body of the
-        /// applied cloud template (none applied yet - the defaults)
+        /// active cloud template, fetched and kept as Apply keeps it when only its id is known
+        /// (after a restart or a move); no active template - the defaults
         /// </summary>
         private (string TemplateId, NavigatorGroupingConfig Config) ResolveActiveGroupingConfig(bool isDrawingView, string groupingTemplateId = null)
         {
             if (IsCloudGroupingSource())
-                return (GetActiveCloudTemplateId(isDrawingView), NavigatorGroupingConfigLoader.FromTemplate(_activeCloudTemplateBody));
+            {
+                var cloudId = GetActiveCloudTemplateId(isDrawingView);
+                if (_activeCloudTemplateBody == null && !string.IsNullOrWhiteSpace(cloudId))
+                    (_activeCloudTemplateBody, _, _activeCloudTemplateEtag, _activeCloudTemplateOwnerLogin) =
+                        _cloudSync.GetCloudAsync(cloudId, _groupingTemplateSource, CancellationToken.None).GetAwaiter().GetResult();
+                return (cloudId, NavigatorGroupingConfigLoader.FromTemplate(_activeCloudTemplateBody));
+            }
             var id = NavigatorGroupingConfigLoader.GetActiveTemplateId(_config, isDrawingView, groupingTemplateId);
             return (id, NavigatorGroupingConfigLoader.FromTemplate(id == null ? null : GetTemplatesJObject(isDrawingView)[id] as JObject));
         }
