@@ -388,13 +388,15 @@ namespace RenteVo.Export
                 case "ResetToolConfig":
                     try
                     {
-                        // After a successful reset the config is reloaded and the geometry check
+                        // After a successful reset the config and the cached form fields (which
+                        // closing the window writes back) are reloaded and the geometry check
                         // is queued again. It only reruns if the page has reloaded since the last
                         // check, because _ifcSettingsChecked stays set.
                         var ok = ToolPackageConventions.ResetUserConfigFromSeed(InstallConventions.ExportPackageId, force: true);
                         if (ok)
                         {
                             _config.LoadConfig(ToolPackageConventions.GetUserConfigRelativePath(InstallConventions.ExportPackageId));
+                            LoadCachedFormStateFromConfig();
                         }
                         SendMessageToast("Экспорт", ok ? "success" : "warning", new List<string> { ok ? "Настройки сброшены" : "Не удалось сбросить настройки" });
                         if (ok)

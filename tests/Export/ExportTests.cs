@@ -289,6 +289,20 @@ namespace ExportTests
         }
 
         [Fact]
+        public void ResetToolConfig_StaysWhenTheWindowCloses()
+        {
+            var form = OpenExport();
+            Post(form, "{\"Name\":\"PersistIfcExportPath\",\"Data\":{\"Path\":\"/tmp/b.ifc\",\"ExportMode\":2,\"HideRooms\":false}}");
+            Send(form, "{\"Name\":\"ResetToolConfig\"}", "Toast");
+            _host.Ui(form.Close);
+            // Closing also ends the plug-in's project-event subscription (Handling.Dispose); the other tests need it
+            Plugin.InitBrokerClient(_host.Broker);
+            Assert.Equal("", (string)Config()["ifcFilePath"]);
+            Assert.Equal(1, (int)Config()["ifcExportMode"]);
+            Assert.True((bool)Config()["ifcHideRooms"]);
+        }
+
+        [Fact]
         public void UploadWindow_OpensTheProjectsAddressAndServesThePagesRequests()
         {
             File.Delete(ProjectPath + ".zq.json");
