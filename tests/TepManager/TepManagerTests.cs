@@ -252,9 +252,12 @@ namespace TepManagerTests
             Send("SFG.SelectGroupRooms", new { roomIds = new[] { 23, 24 } }, "JobDone");
             Wait(() => Selected().SequenceEqual(new[] { 23, 24 }));
             Send("SFG.SelectRoom", new { roomId = 25 }, "JobDone");
-            Wait(() => Selected().Contains(25));
+            Wait(() => Selected().SequenceEqual(new[] { 23, 24, 25 }));
+            // A second click on a selected room deselects it
+            Send("SFG.SelectRoom", new { roomId = 25 }, "JobDone");
+            Wait(() => Selected().SequenceEqual(new[] { 23, 24 }));
             Send("SFG.SelectCube", new { objectId = 30 }, "JobDone");
-            Wait(() => Selected().Contains(30));
+            Wait(() => Selected().SequenceEqual(new[] { 30 }));
 
             Send("SFG.StartSelectionWatch", new { }, "SFG.SelectionContext");
             _logMark = _posted.Count;

@@ -5,7 +5,7 @@ namespace Velveren.Import.Renga
 {
     /// <summary>
     /// Члены App для инструментов «Модули» (008), «Навигатор» (009) и др.: окно хоста, сообщения,
-    /// объекты модели, стили по имени коллекции, выделение с добавлением
+    /// объекты модели, стили по имени коллекции, выделение списком id
     /// </summary>
     public partial class App
     {
@@ -36,9 +36,9 @@ namespace Velveren.Import.Renga
         }
 
         /// <summary>
-        /// Выделяет объекты; addToSelection - добавляет их к текущему выделению
+        /// Выделяет ровно объекты ids (выделение хоста заменяется). addToSelection здесь ничего не
+        /// меняет: вызывающие передают true, а id, добавляемые к выделению, сами включают в ids
         /// </summary>
-        public bool SelectObject(List<int> ids, bool addToSelection) =>
-            SelectObject(addToSelection ? GetSelectedObjects().Union(ids).ToList() : ids);
+        public bool SelectObject(List<int> ids, bool addToSelection) => SelectObject(ids);
     }
 }
