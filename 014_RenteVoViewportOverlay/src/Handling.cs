@@ -2583,6 +2583,10 @@ namespace RenteVo.ViewportOverlay
             InvokeOnStyleBar(bar, () => bar.PushState(state));
         }
 
+        // Id панели (VisualStyleCatalog) - значение VisualStyle хоста; App ведет стили своим кодом
+        // (1 - одноцветный, 2 - цветной, 3 - текстуры, 4 - каркас): здесь код App по id панели
+        private static readonly byte[] AppStyleCodeByStyleId = { 0, 4, 1, 2, 3 };
+
         private object BuildVisualStyleState()
         {
             var styles = VisualStyleCatalog.Styles.Select(s => new { id = s.Id, label = s.Label, icon = s.IconKey })
@@ -2601,7 +2605,7 @@ namespace RenteVo.ViewportOverlay
                     mode = "view",
                     layout,
                     theme,
-                    selectedStyleIds = new[] { viewStyleId },
+                    selectedStyleIds = new[] { Array.IndexOf(AppStyleCodeByStyleId, viewStyleId) },
                     styles,
                 };
             }
@@ -2612,7 +2616,7 @@ namespace RenteVo.ViewportOverlay
                 mode = "selection",
                 layout,
                 theme,
-                selectedStyleIds = uniqueStyleIds.Select(b => (int)b).ToArray(),
+                selectedStyleIds = uniqueStyleIds.Select(b => Array.IndexOf(AppStyleCodeByStyleId, b)).ToArray(),
                 styles,
             };
         }
@@ -2627,9 +2631,9 @@ namespace RenteVo.ViewportOverlay
                 // The same rule as the state: without a selection the style is applied to the
                 // view, otherwise to the selected objects' meshes.
                 if (selectedIds == null || selectedIds.Count == 0)
-                    _import.SetActiveViewVisualStyle(styleId);
+                    _import.SetActiveViewVisualStyle(AppStyleCodeByStyleId[styleId]);
                 else
-                    _import.MeshChangeVisualStyle(selectedIds, styleId);
+                    _import.MeshChangeVisualStyle(selectedIds, AppStyleCodeByStyleId[styleId]);
                 PushStyleBarStateToOverlay();
             }
             catch (Exception ex)

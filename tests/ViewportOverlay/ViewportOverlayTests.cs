@@ -184,15 +184,25 @@ namespace ViewportOverlayTests
         }
 
         [Fact]
-        public void StyleBar_AppliesToTheViewOrTheSelection()
+        public void StyleBar_AppliesAndShowsTheStyleItNames()
         {
-            Send("FormVisualStyleBar", "StyleBarApply", new { styleId = 4 });
-            StartHost.WaitFor(() => _host.Ui(() => ModelView().VisualStyle) == Renga.VisualStyle.VisualStyle_Wireframe);
-
-            Select(10);
-            Send("FormVisualStyleBar", "StyleBarApply", new { styleId = 3 });
-            StartHost.WaitFor(() => _host.Ui(() => ModelView().GetObjectVisualStyle(10)) == Renga.VisualStyle.VisualStyle_Textured);
-            Assert.Equal(Renga.VisualStyle.VisualStyle_Wireframe, _host.Ui(() => ModelView().GetObjectVisualStyle(11)));
+            var posted = new List<string>();
+            var browser = Browser("FormVisualStyleBar");
+            StartHost.WaitFor(() => _host.Ui(() => browser.CoreWebView2 != null));
+            StartHost.TapPosted(_host.Ui(() => browser.CoreWebView2), posted);
+            JToken State() { lock (posted) return posted.Where(l => l.Contains("\"StyleBarState\"")).Select(l => JObject.Parse(l.Substring("message: ".Length))["Data"]).LastOrDefault(); }
+            // The bar's ids are the host's VisualStyle values: without a selection the view takes the
+            // style (object 10 shows it), with object 10 selected only the object does
+            foreach (var selected in new[] { new int[0], new[] { 10 } })
+            {
+                Select(selected);
+                foreach (var style in new[] { 1, 2, 3, 4 })
+                {
+                    Send("FormVisualStyleBar", "StyleBarApply", new { styleId = style });
+                    StartHost.WaitFor(() => _host.Ui(() => (int)ModelView().VisualStyle == (selected.Length == 0 ? style : 4) && (int)ModelView().GetObjectVisualStyle(10) == style)
+                        && State()?["selectedStyleIds"]?.ToString(Formatting.None) == "[" + style + "]");
+                }
+            }
         }
 
         private object PluginHandling()
