@@ -78,15 +78,20 @@ namespace ModulesTests
 
         private string Value(int id, string property) => Object(id).GetProperties().GetS(property)?.GetStringValue();
 
-        /// <summary>The page's message; the reply is the log line "message: {"Name":reply,...}" (long ones are cut short in the log)</summary>
+        private static readonly List<string> Posted = new List<string>();
+
+        /// <summary>The page's message; the reply is the posted line "message: {"Name":reply,...}", kept whole by the tap</summary>
         private string SendRaw(string name, object data, string reply)
         {
             if (_host.Ui(Web) == null || !_host.Ui(() => Web().Visible)) Run("Модули");
-            var before = Log().Length;
+            StartHost.WaitFor(() => _host.Ui(() => ((WebForm)Web()).ActiveCoreWebView2) != null);
+            StartHost.TapPosted(_host.Ui(() => ((WebForm)Web()).ActiveCoreWebView2), Posted);
+            int before;
+            lock (Posted) before = Posted.Count;
             var browser = Browser();
             _host.Ui(() => browser.GetType().GetMethod("SendFromPage").Invoke(browser, new object[] { JsonConvert.SerializeObject(new { Name = name, Data = data }) }));
             string line = null;
-            StartHost.WaitFor(() => (line = Log().Substring(before).Split('\n').FirstOrDefault(l => l.StartsWith("message: {\"Name\":\"" + reply + "\""))) != null);
+            StartHost.WaitFor(() => { lock (Posted) return (line = Posted.Skip(before).FirstOrDefault(l => l.StartsWith("message: {\"Name\":\"" + reply + "\""))) != null; });
             return line;
         }
 

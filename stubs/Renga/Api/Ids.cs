@@ -64,6 +64,7 @@ namespace Renga
         public static Guid DistributionBoardStyleId { get; } = new Guid("B9FCB948-6CD4-5BF4-8FF2-4AF573053116");
         public static Guid DoorStyleId { get; } = new Guid("47741502-7C10-5168-A906-672B8F6DA9E8");
         public static Guid LayeredMaterialStyleId { get; } = new Guid("BF4A2884-0DE2-530B-928A-EC171FCB4FEC");
+        public static Guid LevelId { get; } = new Guid("B2B0153A-9492-5FBF-8AE0-C36D5371EC2F");
         public static Guid LightingFixtureStyleId { get; } = new Guid("A91F2497-D7DC-5EB7-B87A-908A6E447A77");
         public static Guid LineElectricalCircuitStyleId { get; } = new Guid("DF38B2E0-BB72-5E7B-83F2-EC6A382DC425");
         public static Guid MaterialStyleId { get; } = new Guid("8F0154BC-1C25-58DE-950F-EBC54F454905");

@@ -19,9 +19,14 @@ namespace Renga
 
         private static Parameter Find(List<Parameter> list, Guid id) => list.FirstOrDefault(p => p.Guid == id);
 
-        IGuidCollection IParameterContainer.GetIds() => new Items<Guid>(Parameters.Select(p => p.Guid));
-        IParameter IParameterContainer.GetS(string id) => Find(Parameters, Guid.Parse(id));
-        IParameter IParameterContainer.Get(Guid id) => Find(Parameters, id);
+        /// <summary>
+        /// Параметры, которые видит код (у объекта на уровне ещё "LevelId")
+        /// </summary>
+        protected virtual List<Parameter> HostParameters => Parameters;
+
+        IGuidCollection IParameterContainer.GetIds() => new Items<Guid>(HostParameters.Select(p => p.Guid));
+        IParameter IParameterContainer.GetS(string id) => Find(HostParameters, Guid.Parse(id));
+        IParameter IParameterContainer.Get(Guid id) => Find(HostParameters, id);
 
         IGuidCollection IPropertyContainer.GetIds() => new Items<Guid>(Properties.Select(p => p.Guid));
         IProperty IPropertyContainer.GetS(string propertyId) => Find(Properties, Guid.Parse(propertyId));
@@ -132,6 +137,9 @@ namespace Renga
         internal Project Project;
 
         public Guid ObjectType => (Guid)typeof(ObjectTypes).GetField(Type).GetValue(null);
+        // Объект, размещённый на уровне, несёт параметр хоста "LevelId" с id своего уровня
+        protected override List<Parameter> HostParameters => LevelId == 0 || this is LevelObject ? Parameters
+            : Parameters.Append(new Parameter { Guid = ParameterIds.LevelId, Name = "LevelId", Type = "Int", Value = LevelId }).ToList();
         public IPropertyContainer GetProperties() => this;
         public IParameterContainer GetParameters() => this;
         public IQuantityContainer GetQuantities() => this;

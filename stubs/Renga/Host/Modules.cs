@@ -16,7 +16,7 @@ namespace Renga
             return property;
         }
 
-        bool IParameterContainer.Contains(Guid parameterId) => Parameters.Any(p => p.Guid == parameterId);
+        bool IParameterContainer.Contains(Guid parameterId) => HostParameters.Any(p => p.Guid == parameterId);
     }
 
     internal partial class Parameter
