@@ -39,7 +39,7 @@ namespace RenteVo.ObjectManager
             {
                 // Passing null to GetMeshesWithParamById requests all objects. Only meshes of type
                 // "route" are kept as sources.
-                List<Mesh> routes = import.GetMeshesWithParamById(hasExplicitIds ? ids : null)
+                List<Mesh> routes = import.GetMeshesWithParamById(hasExplicitIds ? ids : null, true)
                     .Where(m => m.type == "route")
                     .ToList();
 
@@ -84,7 +84,7 @@ namespace RenteVo.ObjectManager
                         continue;
                     }
 
-                    List<Mesh> electricalLines = import.GetMeshesWithParamById(electricalLineIds.ToList());
+                    List<Mesh> electricalLines = import.GetMeshesWithParamById(electricalLineIds.ToList(), true);
                     foreach (Mesh line in electricalLines)
                     {
                         if (line.properties == null)

@@ -598,12 +598,9 @@ namespace RenteVo.ObjectManager
             List<Mesh> meshes;
             if (isSelectionInitiated && ids != null && ids.Count > 0)
             {
-                var resolved = import.GetMeshesWithParamById(
-                    ids.Where(i => i > 0).Distinct().ToList(), true);
-                bool hasPair = resolved.Any(MeshIsDaliDevice) && resolved.Any(MeshIsControl);
-                // When the selection lacks both sides of a pair, the lookup scope is widened so
-                // each selected object can still find its partner.
-                meshes = hasPair ? resolved : BuildPairLookupScopeForSelection(ids);
+                // The lookup scope holds the levels and the partners of the selection, so each
+                // selected object finds its pair whether or not the partner is selected too.
+                meshes = BuildPairLookupScopeForSelection(ids);
             }
             else
             {

@@ -24,21 +24,14 @@ namespace ObjectManagerTests
         private static readonly Guid Label = new Guid("11111111-0000-0000-0000-000000000004");
         private static readonly Guid Group = new Guid("11111111-0000-0000-0000-000000000005");
         private static readonly Guid ObjType = new Guid("11111111-0000-0000-0000-000000000006");
+        private static readonly Guid Category = new Guid("11111111-0000-0000-0000-000000000007");
         private readonly StartHost _host;
         private readonly IRengaPlugin _plugin;
 
         public ObjectManagerTests(StartHost host)
         {
             _host = host;
-            var path = Path.Combine(VelverenTests.TestProject.Dir, "objectmanager.json");
-            object P(Guid g, string name, object value) => new { guid = g, name, type = value is string ? "String" : "Integer", value };
-            File.WriteAllText(path, JsonConvert.SerializeObject(new
-            {
-                levels = new[] { new { id = 1, name = "Этаж 1", elevation = 0 } },
-                drawings = new[] { new { id = 500, name = "Лист 1" } },
-                propertyDefinitions = new[] { new { id = Cab, name = "Шкаф", type = "Integer" }, new { id = Lin, name = "Линия", type = "Integer" },
-                                              new { id = Dev, name = "Устройство", type = "Integer" }, new { id = Label, name = "Метка", type = "String" } },
-                objects = new object[]
+            var path = WriteProject("objectmanager.json", new object[]
                 {
                     new { id = 30, type = "ElectricDistributionBoard", name = "Щит 1", levelId = 1, placement = new[] { 0, 0, 0 }, box = new[] { 600, 300, 1800 },
                           properties = new[] { P(Cab, "Шкаф", 1) }, ports = new[] { new { name = "1", flowDirection = "InletAndOutlet" }, new { name = "2", flowDirection = "Outlet" } } },
@@ -57,8 +50,7 @@ namespace ObjectManagerTests
                           properties = new[] { P(Cab, "Шкаф", 2), P(Lin, "Линия", 3), P(Dev, "Устройство", 4), P(Label, "Метка", "Контрол"),
                                               P(Group, "Группа", "Г1"), P(ObjType, "Тип объекта", "Контроллер DALI") } },
                     new { id = 70, type = "ModelText", name = "Текст", levelId = 1, placement = new[] { 2900, 0, 0 }, box = new[] { 400, 200, 0 }, text = "DALI 1.2.3" },
-                },
-            }));
+                });
             // The tool's settings from its seed (the test process's Velveren.dll is not in the plug-in folder);
             // opening the project reloads them
             var config = PluginPaths.GetUserDataPath("tools/ObjectManager/config.json");
@@ -70,6 +62,52 @@ namespace ObjectManagerTests
             _host.Ui(() => { if (Application.OpenForms.Count == 0) new Form { Text = "Renga" }.Show(); });
             var plugins = (System.Collections.IDictionary)StartHost.Field(_host.InitApp, "plugins");
             _plugin = plugins.Values.Cast<IRengaPlugin>().Single(p => p.GetType().FullName == "RenteVo.ObjectManager.Handling");
+        }
+
+        private static object P(Guid g, string name, object value) => new { guid = g, name, type = value is string ? "String" : "Integer", value };
+
+        /// <summary>A project file of one level (elevation 0) and one drawing with the objects given</summary>
+        private static string WriteProject(string name, object[] objects)
+        {
+            var path = Path.Combine(VelverenTests.TestProject.Dir, name);
+            File.WriteAllText(path, JsonConvert.SerializeObject(new
+            {
+                levels = new[] { new { id = 1, name = "Этаж 1", elevation = 0 } },
+                drawings = new[] { new { id = 500, name = "Лист 1" } },
+                propertyDefinitions = new[] { new { id = Cab, name = "Шкаф", type = "Integer" }, new { id = Lin, name = "Линия", type = "Integer" },
+                                              new { id = Dev, name = "Устройство", type = "Integer" }, new { id = Label, name = "Метка", type = "String" } },
+                objects,
+            }));
+            return path;
+        }
+
+        /// <summary>
+        /// Opens a project of its own: a board whose line holds one fixture (a device of group Г1 in its control's
+        /// outline), the board's route to it numbered and carrying a cable, and an electrical line of group Г1
+        /// outlining the fixture
+        /// </summary>
+        private void OpenLoneFixture()
+        {
+            var path = WriteProject("objectmanager-lone.json", new object[]
+            {
+                new { id = 30, type = "ElectricDistributionBoard", name = "Щит 1", levelId = 1, placement = new[] { 0, 0, 0 }, box = new[] { 600, 300, 1800 },
+                      properties = new[] { P(Cab, "Шкаф", 1) }, ports = new[] { new { name = "1", flowDirection = "InletAndOutlet" } } },
+                new { id = 20, type = "LightingFixture", name = "Светильник", levelId = 1, placement = new[] { 3000, 0, 2800 }, box = new[] { 600, 600, 100 },
+                      properties = new[] { P(Cab, "Шкаф", 5), P(Lin, "Линия", 6), P(Dev, "Устройство", 7), P(Label, "Метка", "Устройство DALI"),
+                                          P(Group, "Группа", "Г1"), P(Category, "Категория", "Устройство") },
+                      ports = new[] { new { name = "1", flowDirection = "InletAndOutlet" } } },
+                new { id = 41, type = "Route", name = "Трасса 1", levelId = 1, properties = new[] { P(Cab, "Шкаф", 3), P(Lin, "Линия", 4), P(Dev, "Устройство", 9) },
+                      route = new { sourceId = 30, targetId = 20, sourcePortIndex = 0, targetPortIndex = 0, points = new[] { new[] { 0, 0, 0 }, new[] { 3000, 0, 2800 } },
+                                    objectsOnRoute = new[] { new { id = 50, parameter = 0.5 } } } },
+                new { id = 50, type = "LineElectricalCircuit", name = "Кабель 1", levelId = 1, properties = new[] { P(Cab, "Шкаф", 0), P(Lin, "Линия", 0), P(Dev, "Устройство", 0) } },
+                new { id = 60, type = "WiringAccessory", name = "Контрол", levelId = 1, placement = new[] { 2800, -200, 0 }, box = new[] { 800, 800, 3000 },
+                      properties = new[] { P(Cab, "Шкаф", 2), P(Lin, "Линия", 3), P(Dev, "Устройство", 4), P(Label, "Метка", "Контрол"),
+                                          P(Group, "Группа", "Г1"), P(ObjType, "Тип объекта", "Контроллер DALI") } },
+                new { id = 61, type = "LineElectricalCircuit", name = "Контур", levelId = 1, placement = new[] { 2900, -100, 2700 }, box = new[] { 800, 800, 300 },
+                      properties = new[] { P(Cab, "Шкаф", 9), P(Lin, "Линия", 9), P(Dev, "Устройство", 9), P(Group, "Группа", "Г1") } },
+            });
+            _host.Ui(() => _host.App.OpenProject(path));
+            Flush();
         }
 
         public void Dispose()
@@ -125,7 +163,13 @@ namespace ObjectManagerTests
             return JObject.Parse(got[0].Message.Payload);
         }
 
-        private void Select(params int[] ids) => _host.Ui(() => _host.App.Selection.SetSelectedObjects(ids));
+        /// <summary>Selects in the host and waits until the tool has taken the selection (after its debounce)</summary>
+        private void Select(params int[] ids)
+        {
+            _host.Ui(() => _host.App.Selection.SetSelectedObjects(ids));
+            var current = (IEnumerable<int>)_plugin.GetType().GetField("currentIds").GetValue(_plugin);
+            StartHost.WaitFor(() => _host.Ui(() => current.OrderBy(i => i).SequenceEqual(ids.OrderBy(i => i))));
+        }
 
         private string Numerator() => _host.Ui(() => Application.OpenForms.Cast<Form>()
             .FirstOrDefault(f => f.GetType().Name == "FormNumeratorOverlay" && f.Visible)?.Controls[0].Text);
@@ -309,6 +353,50 @@ namespace ObjectManagerTests
             Assert.Contains("warning", log);
         }
 
+        [Fact]
+        public void CopyNumberingFromRoutes_TheRoutesCabinetLineAndDeviceGoToItsCable()
+        {
+            OpenLoneFixture();
+            Run("Перенести CAB/LIN/DEV с трасс на линии электросети — в проекте");
+            Assert.Equal((3, 4, 9), (Int(50, Cab), Int(50, Lin), Int(50, Dev)));
+        }
+
+        [Fact]
+        public void NumberingAnalysis_ListsTheDeviceAndTheElectricalLineOutliningItWithOtherNumbers()
+        {
+            OpenLoneFixture();
+            var log = Page("AnalyzeDeviceControlNumbering", null, "DeviceControlAnalysis");
+            Assert.Contains("\"TotalPairs\":1,\"Mismatches\":[{\"DeviceId\":20,", log);
+            Assert.Contains("\"ControlId\":61,", log);
+        }
+
+        [Fact]
+        public void CopyOnASelection_TheDeviceAloneGivesItsControlItsNumbers_AndASelectedPairTakesTheControls()
+        {
+            OpenLoneFixture();
+            Select(20);
+            Run("Передать свойства устройства -> контролы");
+            Assert.Equal((5, 6, 7), (Int(60, Cab), Int(60, Lin), Int(60, Dev)));
+
+            _host.Ui(() =>
+            {
+                var op = _host.App.Project.CreateOperation();
+                op.Start();
+                Prop(60, Dev).SetIntegerValue(8);
+                op.Apply();
+            });
+            Select(20, 60);
+            Run("Передать свойства контролов -> устройства");
+            Assert.Equal(8, Int(20, Dev));
+        }
+
+        [Fact]
+        public void ProjectAutonumbering_NumbersAFixtureAloneOnItsBoardsLine()
+        {
+            OpenLoneFixture();
+            Run("Автонумерация устройств в проекте");
+            Assert.Equal((1, 1, 1), (Int(20, Cab), Int(20, Lin), Int(20, Dev)));
+        }
     }
 
     /// <summary>Key events sent through the X server to a window, as a keyboard gives them</summary>

@@ -1353,7 +1353,7 @@ namespace Velveren.Import.Renga
                 foreach (var (targetId, targetSourcePortIdex, targetPortIdex) in routes.Where(p => p.SourceId == board.id).Select(p => (p.TargetId, p.SourcePortIndex, portNames: board.ports[p.SourcePortIndex].IndexByName)).ToList())
                 {
                     var route = GetRoutesDown(routes, targetId);
-                    var devices = GetMeshesWithParamById(route.SelectMany(route => new int[] { route.SourceId, route.TargetId }).Distinct().ToList(), true, true);
+                    var devices = GetMeshesWithParamById(route.SelectMany(route => new int[] { route.SourceId, route.TargetId }).Prepend(targetId).Distinct().ToList(), true, true);
                     DeviceTree dt = new DeviceTree(devices,
                         route,
                         (mesh) => orderFields.Select(orderField => mesh.properties.SingleOrDefault(p => p.Name == orderField).Value?.ToString()).ToList()); // лямбда для получения ключа
@@ -1456,6 +1456,7 @@ namespace Velveren.Import.Renga
             {
                 routes = GetRoutes(null);
             }
+            Similary similary = withPropParam ? new Sinonim().similary : null;
             try
             {
                 IModelObjectCollection mos = renga.Project.Model.GetObjects();
@@ -1491,6 +1492,9 @@ namespace Velveren.Import.Renga
                             {
                                 mesh.properties.Add(new Velveren.Geometry.Property { Id = p.Guid, Name = p.Name, Value = p.Value, Source = "Parameter" });
                             }
+                            // Категория - значение свойства категории (синонимы cat), слой - значение свойства типа (синонимы typ)
+                            mesh.category = mesh.properties.FirstOrDefault(p => similary.cat.Contains(p.Name)).Value?.ToString() ?? "";
+                            mesh.layerName = mesh.properties.FirstOrDefault(p => similary.typ.Contains(p.Name)).Value?.ToString() ?? "";
                         }
 
                         if (withPorts)
