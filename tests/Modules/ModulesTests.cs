@@ -103,12 +103,8 @@ namespace ModulesTests
             var stats = _host.Listen("renga/stat/modules/#");
             Run("Модули");
             StartHost.WaitFor(() => { lock (stats) return stats.Any(s => s.Message.Topic == "renga/stat/modules/show/"); });
-            // The visible modules with their HTML fragments, in their order (the whole line, not the log's shortened one)
-            var posted = new List<string>();
-            StartHost.WaitFor(() => _host.Ui(() => ((WebForm)Web()).ActiveCoreWebView2 != null));
-            StartHost.TapPosted(_host.Ui(() => ((WebForm)Web()).ActiveCoreWebView2), posted);
-            SendRaw("PageLoaded", null, "ModulesList");
-            var list = JObject.Parse(posted.Last(l => l.StartsWith("message: {\"Name\":\"ModulesList\"")).Substring("message: ".Length))["Data"];
+            // The visible modules with their HTML fragments, in their order
+            var list = Send("PageLoaded", null, "ModulesList");
             Assert.Equal(new[] { "AutoNumbering", "Checks", "PropertyConstructor", "ResetZ" }, list.Select(m => (string)m["id"]));
 
             Send("ModulesTabActive", new { moduleId = "checks", moduleName = "Проверки" }, "JobDone");
