@@ -149,6 +149,7 @@ namespace GeneratorTests
                 {
                     ["LightingFixtureStyles"] = new[] { new { id = 1, name = "Светильник DALI" } },
                     ["WiringAccessoryStyles"] = new[] { new { id = 1, name = "Распаечная коробка DALI" } },
+                    ["ElectricalCircuitLineStyles"] = new[] { new { id = 1, name = "Линия DALI" } },
                 },
                 propertyDefinitions = new[] { new { id = Contype, name = "Тип подключения", type = "String" } },
                 objects = new object[]
@@ -467,6 +468,7 @@ namespace GeneratorTests
             _host.Ui(() => _host.App.Selection.SetSelectedObjects(new[] { 20, 21 }));
             Send("PreviewParamsChanged", new { surfacesType = "engineering", engineeringSubType = "routes" }, "JobDone");
             StartHost.WaitFor(() => Replies("EngineeringRouteConnectorSetup").Any(r => r["setup"]["objects"].Count() == 2));
+            Assert.Equal("Линия DALI", (string)Replies("EngineeringRouteConnectorSetup").First(r => r["setup"]["objects"].Count() == 2)["setup"]["electricalLineStyles"].Single()["Name"]);
             var preview = Send("Preview", new { surfacesType = "engineering", engineeringSubType = "routes", sourceObjectId = 20, sourcePortIndex = 1, targetObjectId = 21, targetPortIndex = 0 }, "PreviewData");
             Assert.Equal(21, (int)preview["data"]["End"]["ObjectId"]);
             Send("PreviewParamsChanged", Grid(), "JobDone");

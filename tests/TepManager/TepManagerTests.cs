@@ -336,22 +336,22 @@ namespace TepManagerTests
         }
 
         [Fact]
-        public void PresetProperties_AreValidatedAndTheMissingOnesRegistered()
+        public void PresetProperties_SavedInTheProjectAreCreatedInAProjectWithoutThem()
         {
-            const string missing = "5e0c3d44-7a1b-4c2d-9e8f-123456789abc";
-            var saved = (string)Send("SFG.SavePreset", With(Settings(), new { name = "Новые свойства" }), "SFG.PresetSaved")["preset"]["id"];
-            var envelope = JObject.Parse((string)Send("SFG.ExportPreset", new { presetId = saved }, "SFG.PresetExported")["json"]);
-            envelope["preset"]["settings"]["WriteRoomUsagePropertyId"] = missing;
-            envelope["preset"]["propertyDefinitions"] = new JArray(JObject.FromObject(new { guid = missing, name = "Вид помещения (новое)", type = 2, @enum = "",
-                categories = new { ObjectTypes = new JObject { ["room"] = "" } } }));
-            var id = (string)Send("SFG.ImportPreset", new { json = envelope.ToString() }, "SFG.PresetImported")["preset"]["id"];
-            var item = Send("SFG.ValidatePresetProperties", new { presetId = id }, "SFG.PresetPropertyHealth")["items"].First(i => (string)i["id"] == missing);
+            // The preset saved here carries the definitions of the properties its settings name;
+            // the other project has a room and none of them
+            var id = (string)Send("SFG.SavePreset", With(Settings(), new { name = "Новые свойства" }), "SFG.PresetSaved")["preset"]["id"];
+            var other = Path.Combine(VelverenTests.TestProject.Dir, "tep-other.json");
+            File.WriteAllText(other, JsonConvert.SerializeObject(new { levels = new[] { new { id = 1, name = "Этаж 1", elevation = 0 } },
+                objects = new[] { new { id = 20, type = "Room", name = "Кухня", levelId = 1, placement = new[] { 0, 0, 0 }, box = new[] { 3000, 5000, 3000 } } } }));
+            _host.Ui(() => _host.App.OpenProject(other));
+            var item = Send("SFG.ValidatePresetProperties", new { presetId = id }, "SFG.PresetPropertyHealth")["items"].First(i => (string)i["id"] == Usage);
             Assert.True((bool)item["canCreate"]);
             Send("SFG.CreateMissingPresetProperties", new { presetId = id }, "SFG.PropertiesProvisioned");
             var pm = _host.Ui(() => _host.App.Project.PropertyManager);
-            Assert.Equal("Вид помещения (новое)", _host.Ui(() => pm.GetPropertyNameS(missing)));
-            Assert.True(_host.Ui(() => pm.IsPropertyAssignedToTypeS(missing, Renga.ObjectTypes.Room.ToString())));
-            Assert.Equal("ok", (string)Send("SFG.ValidatePresetProperties", new { presetId = id }, "SFG.PresetPropertyHealth")["items"].First(i => (string)i["id"] == missing)["status"]);
+            Assert.Equal(Usage.Substring(0, 8), _host.Ui(() => pm.GetPropertyNameS(Usage)));
+            Assert.True(_host.Ui(() => pm.IsPropertyAssignedToTypeS(Usage, Renga.ObjectTypes.Room.ToString())));
+            Assert.Equal("ok", (string)Send("SFG.ValidatePresetProperties", new { presetId = id }, "SFG.PresetPropertyHealth")["items"].First(i => (string)i["id"] == Usage)["status"]);
         }
 
         [Fact]

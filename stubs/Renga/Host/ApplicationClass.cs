@@ -85,7 +85,7 @@ namespace Renga
     /// <summary>
     /// Выделение объектов сессии; событие Changed - при смене набора id
     /// </summary>
-    internal partial class Selection : ISelection
+    public partial class Selection : ISelection
     {
         private int[] _ids = new int[0];
 
@@ -122,7 +122,7 @@ namespace Renga
         public void Dispose() => _selection.Changed -= OnChanged;
     }
 
-    internal partial class IfcExportSettings : IIfcExportSettings
+    public partial class IfcExportSettings : IIfcExportSettings
     {
         public string ValueMappingFilePath { get; set; } = "";
         public string EntityTypeMappingFilePath { get; set; } = "";

@@ -9,7 +9,7 @@ using Newtonsoft.Json.Linq;
 
 namespace Renga
 {
-    internal partial class IfcExportSettings
+    public partial class IfcExportSettings
     {
         private static readonly string HostIfcDir = Path.Combine(Path.GetDirectoryName(typeof(IfcExportSettings).Assembly.Location), "RengaIfc");
 
@@ -36,7 +36,7 @@ namespace Renga
         }
     }
 
-    internal partial class Project
+    public partial class Project
     {
         public int ExportObjectsToIfc(string fileName, bool overwrite, IIfcExportSettings settings, Array objectIds)
         {

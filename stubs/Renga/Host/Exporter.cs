@@ -5,7 +5,7 @@
 
 namespace Renga
 {
-    internal partial class DataExporter : IDataExporter
+    public partial class DataExporter : IDataExporter
     {
         private readonly List<ExportedObject> _objects;
         private readonly Project _project;
@@ -22,7 +22,7 @@ namespace Renga
             new Items<GridWithMaterial>(_objects.SelectMany(e => e.Grids.Select(g => new GridWithMaterial(g, _project.ColorOf(e.Source)))));
     }
 
-    internal partial class ExportedObject : IExportedObject3D, IMesh
+    public partial class ExportedObject : IExportedObject3D, IMesh
     {
         // Грани габарита: номера углов (бит 0 - X, бит 1 - Y, бит 2 - Z) против часовой стрелки
         // снаружи и нормаль; порядок: низ, верх, перед (-Y), зад (+Y), первый торец (-X), второй (+X)
@@ -73,7 +73,7 @@ namespace Renga
     /// <summary>
     /// Грань габарита: четыре вершины, два треугольника, нормаль в каждой вершине
     /// </summary>
-    internal partial class FaceGrid : IGrid
+    public partial class FaceGrid : IGrid
     {
         private readonly FloatPoint3D[] _vertices;
         private readonly FloatVector3D _normal;
@@ -94,7 +94,7 @@ namespace Renga
         public int GridType { get; }
     }
 
-    internal partial class GridWithMaterial : IGridWithMaterial, IGridMaterial
+    public partial class GridWithMaterial : IGridWithMaterial, IGridMaterial
     {
         public GridWithMaterial(IGrid grid, Color color)
         {

@@ -6,13 +6,13 @@ using System.Drawing;
 
 namespace Renga
 {
-    internal partial class ProjectFile
+    public partial class ProjectFile
     {
         /// <summary>The project's unique id ("uniqueId" of the project file); a new one when absent.</summary>
         public Guid? UniqueId { get; set; }
     }
 
-    internal partial class ModelView
+    public partial class ModelView
     {
         public VisualStyle VisualStyle { get; set; } = VisualStyle.VisualStyle_Color;
 

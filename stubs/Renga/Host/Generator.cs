@@ -21,7 +21,7 @@ namespace Renga
         }
     }
 
-    internal partial class MathClass : IMath
+    public partial class MathClass : IMath
     {
         public ICurve2D CreateLineSegment2D(Point2D start, Point2D end) => new LineSegment2D(start, end);
 
@@ -35,7 +35,7 @@ namespace Renga
     /// <summary>
     /// Кривая на плоскости; параметр - длина от начала (MinParameter = 0, MaxParameter = длина)
     /// </summary>
-    internal abstract partial class Curve2D : ICurve2D
+    public abstract partial class Curve2D : ICurve2D
     {
         public abstract Curve2DType Curve2DType { get; }
         public double MinParameter => 0;
@@ -70,7 +70,7 @@ namespace Renga
         internal static Point2D P(double x, double y) => new Point2D { X = x, Y = y };
     }
 
-    internal partial class LineSegment2D : Curve2D
+    public partial class LineSegment2D : Curve2D
     {
         private readonly Point2D _a, _b;
 
@@ -101,7 +101,7 @@ namespace Renga
         }
     }
 
-    internal partial class Arc2D : Curve2D, IArc2D
+    public partial class Arc2D : Curve2D, IArc2D
     {
         private readonly Point2D _center;
         private readonly double _radius, _startAngle, _sweep;
@@ -151,7 +151,7 @@ namespace Renga
             new Arc2D(_center, _radius + (_sweep > 0 ? -distance : distance), _startAngle, _sweep);
     }
 
-    internal partial class PolyCurve2D : Curve2D, IPolyCurve2D
+    public partial class PolyCurve2D : Curve2D, IPolyCurve2D
     {
         public PolyCurve2D(List<Curve2D> segments) => Segments = segments;
 
@@ -192,7 +192,7 @@ namespace Renga
             new PolyCurve2D(Segments.Select(s => (Curve2D)s.GetOffseted(distance)).ToList());
     }
 
-    internal partial class Placement3DObject : IPlacement3D
+    public partial class Placement3DObject : IPlacement3D
     {
         public Placement3DObject(Placement3D value) => Value = value;
 
@@ -218,7 +218,7 @@ namespace Renga
         };
     }
 
-    internal partial class ModelObject : IBaseline2DObject, IHostObject, IHostedObject, IRoom, IEntityWithPorts, IFloorParams, IBaseline3DObject, IBeamParams
+    public partial class ModelObject : IBaseline2DObject, IHostObject, IHostedObject, IRoom, IEntityWithPorts, IFloorParams, IBaseline3DObject, IBeamParams
     {
         /// <summary>
         /// Ось балки, мм: две точки [[x, y, z], [x, y, z]]; без нее - ось габарита вдоль длинной
@@ -353,7 +353,7 @@ namespace Renga
         }
     }
 
-    internal partial class RoomRegion : IRoomRegionDescription, IRegion2D
+    public partial class RoomRegion : IRoomRegionDescription, IRegion2D
     {
         private readonly ICurve2D _contour;
 
@@ -365,7 +365,7 @@ namespace Renga
         public ICurve2D GetContour(int index) => _contour;
     }
 
-    internal partial class NewEntityArgs : INewEntityArgs
+    public partial class NewEntityArgs : INewEntityArgs
     {
         public Guid TypeId { get; set; }
         public int StyleId { get; set; }
@@ -373,7 +373,7 @@ namespace Renga
         public Placement3D Placement3D { get; set; }
     }
 
-    internal partial class Project
+    public partial class Project
     {
         public IOperation CreateOperationWithUndo(Guid modelId) => CreateOperation();
 
@@ -432,7 +432,7 @@ namespace Renga
 
 namespace Renga
 {
-    internal partial class Entity
+    public partial class Entity
     {
         /// <summary>
         /// Категория системы у стилей систем (имя SystemCategory)
@@ -447,7 +447,7 @@ namespace Renga
         };
     }
 
-    internal partial class SystemStyle : ISystemStyle
+    public partial class SystemStyle : ISystemStyle
     {
         private readonly Entity _entity;
 
@@ -458,17 +458,17 @@ namespace Renga
         public SystemCategory SystemCategory => Enum.TryParse(_entity.Category, out SystemCategory c) ? c : SystemCategory.Undefined;
     }
 
-    internal partial class ProjectFile
+    public partial class ProjectFile
     {
         public string HostVersion { get; set; }
     }
 
-    internal partial class Project
+    public partial class Project
     {
         public string HostVersion => _file.HostVersion;
     }
 
-    internal partial class Project : ISystemStyleManager
+    public partial class Project : ISystemStyleManager
     {
         public ISystemStyleManager SystemStyleManager => this;
         Array ISystemStyleManager.GetIds() => SystemStyles.GetIds();
@@ -492,12 +492,12 @@ namespace Renga
         public string GetUniqueIdFromIdS(int id) => Objects.FirstOrDefault(o => o.Id == id)?.UniqueId.ToString() ?? "";
     }
 
-    internal partial class Items<T>
+    public partial class Items<T>
     {
         IEntity IEntityCollection.GetByIndex(int index) => (IEntity)this[index];
     }
 
-    internal partial class Curve
+    public partial class Curve
     {
         public Curve3DType Curve3DType => Curve3DType.Curve3DType_LineSegment3D;
         public double MinParameter => 0;
@@ -525,7 +525,7 @@ namespace Renga
         }
     }
 
-    internal partial class Port
+    public partial class Port
     {
         /// <summary>
         /// Точка порта относительно объекта, мм
@@ -548,59 +548,9 @@ namespace Renga
         public int ConnectedRouteId() => RouteId;
     }
 
-    internal partial class RouteObject
+    public partial class RouteObject
     {
         public int GetFlowSegmentCount() => 0;
         public IFlowSegmentPlacement GetFlowSegmentPlacement(int index) => throw new ArgumentOutOfRangeException(nameof(index));
-    }
-}
-
-namespace Renga
-{
-    /// <summary>
-    /// Style collections the Generator reads by late binding (dynamic): the project class is
-    /// internal, so they are reached through this public base
-    /// </summary>
-    public abstract partial class LateBoundProject
-    {
-        internal abstract IEntityCollection LateStyles(string name);
-        public IEntityCollection LightingFixtureStyles => LateStyles(nameof(LightingFixtureStyles));
-        public IEntityCollection WiringAccessoryStyles => LateStyles(nameof(WiringAccessoryStyles));
-        public IEntityCollection EquipmentStyles => LateStyles(nameof(EquipmentStyles));
-        public IEntityCollection PlumbingFixtureStyles => LateStyles(nameof(PlumbingFixtureStyles));
-        public IEntityCollection ElectricDistributionBoardStyles => LateStyles(nameof(ElectricDistributionBoardStyles));
-        public IEntityCollection MechanicalEquipmentStyles => LateStyles(nameof(MechanicalEquipmentStyles));
-        public IEntityCollection PipeStyles => LateStyles(nameof(PipeStyles));
-        public IEntityCollection DuctStyles => LateStyles(nameof(DuctStyles));
-    }
-
-    internal partial class Project
-    {
-        internal override IEntityCollection LateStyles(string name) => Styles(name);
-    }
-
-    /// <summary>
-    /// What the code reads from an entity by late binding (dynamic): the entity classes are
-    /// internal, so it is reached through this public base
-    /// </summary>
-    public abstract class LateBoundEntity
-    {
-        internal abstract int LateId { get; }
-        internal abstract string LateName { get; }
-        internal virtual int LateHostObjectId => 0;
-        public int Id => LateId;
-        public string Name => LateName;
-        public int HostObjectId => LateHostObjectId;
-    }
-
-    internal partial class Entity : LateBoundEntity
-    {
-        internal override int LateId => Id;
-        internal override string LateName => Name;
-    }
-
-    internal partial class ModelObject
-    {
-        internal override int LateHostObjectId => HostId;
     }
 }

@@ -10,7 +10,7 @@ namespace Renga
     /// <summary>
     /// Сущность проекта: id, имя, параметры и свойства (объект модели, стиль, материал)
     /// </summary>
-    internal partial class Entity : IEntity, IParameterContainer, IPropertyContainer
+    public partial class Entity : IEntity, IParameterContainer, IPropertyContainer
     {
         public int Id { get; set; }
         public string Name { get; set; }
@@ -33,7 +33,7 @@ namespace Renga
     /// Значение параметра или свойства. Type - имя ParameterValueType / PropertyType без префикса.
     /// Длины хранятся в мм, площади в м², объемы в м³, массы в кг, углы в градусах.
     /// </summary>
-    internal partial class Parameter : IParameter, IParameterDefinition, IProperty
+    public partial class Parameter : IParameter, IParameterDefinition, IProperty
     {
         public Guid Guid { get; set; }
         public string Name { get; set; }
@@ -111,7 +111,7 @@ namespace Renga
         public static T Parse<T>(string name) => (T)Enum.Parse(typeof(T), typeof(T).Name + "_" + (name ?? "Undefined"));
     }
 
-    internal partial class ModelObject : Entity, IModelObject, ILevelObject, IObjectWithMaterial, IObjectWithLayeredMaterial, IObjectWithPorts, IQuantityContainer
+    public partial class ModelObject : Entity, IModelObject, ILevelObject, IObjectWithMaterial, IObjectWithLayeredMaterial, IObjectWithPorts, IQuantityContainer
     {
         public Guid UniqueId { get; set; } = Guid.NewGuid();
         /// <summary>
@@ -152,7 +152,7 @@ namespace Renga
             Quantities.TryGetValue(QuantityName(id), out var value) ? new Quantity(QuantityName(id), value) : null;
     }
 
-    internal partial class LevelObject : ModelObject, ILevel
+    public partial class LevelObject : ModelObject, ILevel
     {
         public LevelObject() => Type = nameof(ObjectTypes.Level);
 
@@ -160,7 +160,7 @@ namespace Renga
         public string LevelName => Name;
     }
 
-    internal partial class RouteObject : ModelObject, IRouteParams
+    public partial class RouteObject : ModelObject, IRouteParams
     {
         public RouteData Route { get; set; } = new RouteData();
 
@@ -177,7 +177,7 @@ namespace Renga
         void IRouteParams._VtblGap1_2() { }
     }
 
-    internal partial class RouteData
+    public partial class RouteData
     {
         public int SourceId { get; set; }
         public int TargetId { get; set; }
@@ -189,13 +189,13 @@ namespace Renga
         public List<ObjectOnRoute> ObjectsOnRoute { get; set; } = new List<ObjectOnRoute>();
     }
 
-    internal partial class ObjectOnRoute : IObjectOnRoutePlacement
+    public partial class ObjectOnRoute : IObjectOnRoutePlacement
     {
         public int Id { get; set; }
         public double parameter { get; set; }
     }
 
-    internal partial class Curve : ICurve3D
+    public partial class Curve : ICurve3D
     {
         private readonly double[] _begin, _end;
 
@@ -210,7 +210,7 @@ namespace Renga
         public Point3D GetEndPoint() => Point(_end);
     }
 
-    internal partial class Port : IPort
+    public partial class Port : IPort
     {
         public string Name { get; set; }
         /// <summary>
@@ -226,7 +226,7 @@ namespace Renga
     /// <summary>
     /// Количество объекта; тип - по имени из QuantityIds
     /// </summary>
-    internal partial class Quantity : IQuantity
+    public partial class Quantity : IQuantity
     {
         private readonly string _name;
         private readonly double _value;
@@ -253,7 +253,7 @@ namespace Renga
         public double AsMass(MassUnit unit) => _value * Units.Mass(unit);
     }
 
-    internal partial class Material : Entity, IMaterial
+    public partial class Material : Entity, IMaterial
     {
         /// <summary>
         /// RGBA, 0..255
@@ -263,7 +263,7 @@ namespace Renga
         Color IMaterial.Color => new Color { Red = Color[0], Green = Color[1], Blue = Color[2], Alpha = Color[3] };
     }
 
-    internal partial class LayeredMaterial : Entity, ILayeredMaterial
+    public partial class LayeredMaterial : Entity, ILayeredMaterial
     {
         /// <summary>
         /// Имя LayeredMaterialGroup без префикса: Wall, Floor, Roof, Insulation
@@ -279,7 +279,7 @@ namespace Renga
     /// <summary>
     /// Слой многослойного материала; Id - номер слоя
     /// </summary>
-    internal partial class MaterialLayer : IMaterialLayer, ILayer
+    public partial class MaterialLayer : IMaterialLayer, ILayer
     {
         public int Id { get; set; }
         public int MaterialId { get; set; }
@@ -292,7 +292,7 @@ namespace Renga
     /// Один список служит всеми коллекциями хоста: каждый метод интерфейса отдает элемент по индексу
     /// или по id
     /// </summary>
-    internal partial class Items<T> : List<T>, IModelObjectCollection, IEntityCollection, IGuidCollection, ILayerCollection,
+    public partial class Items<T> : List<T>, IModelObjectCollection, IEntityCollection, IGuidCollection, ILayerCollection,
         IMaterialLayerCollection, IExportedObject3DCollection, IGridWithMaterialCollection
     {
         public Items(IEnumerable<T> items) : base(items) { }
@@ -300,7 +300,8 @@ namespace Renga
         private IEntity ById(int id) => this.OfType<IEntity>().FirstOrDefault(e => e.Id == id);
 
         public Array GetIds() => this.OfType<IEntity>().Select(e => e.Id).ToArray();
-        public IModelObject GetByIndex(int index) => (IModelObject)this[index];
+        public T GetByIndex(int index) => this[index];
+        IModelObject IModelObjectCollection.GetByIndex(int index) => (IModelObject)this[index];
         public IModelObject GetById(int id) => (IModelObject)ById(id);
         IEntity IEntityCollection.GetById(int Id) => ById(Id);
         Guid IGuidCollection.Get(int index) => (Guid)(object)this[index];

@@ -5,7 +5,7 @@ using System.Globalization;
 
 namespace Renga
 {
-    internal partial class Entity
+    public partial class Entity
     {
         bool IPropertyContainer.Contains(Guid propertyId) => Properties.Any(p => p.Guid == propertyId);
 
@@ -19,7 +19,7 @@ namespace Renga
         bool IParameterContainer.Contains(Guid parameterId) => Parameters.Any(p => p.Guid == parameterId);
     }
 
-    internal partial class Parameter
+    public partial class Parameter
     {
         /// <summary>
         /// Параметр только для чтения (поле "readOnly" файла проекта)
@@ -62,12 +62,12 @@ namespace Renga
         public void SetAngleValue(double value, AngleUnit unit) => Value = value;
     }
 
-    internal partial class Project
+    public partial class Project
     {
         internal PropertyDefinition Definition(Guid id) => ((PropertyManager)PropertyManager).Definition(id);
     }
 
-    internal partial class PropertyDefinition
+    public partial class PropertyDefinition
     {
         /// <summary>
         /// Выражение для типа объекта (ключи - Guid типа строкой в любом регистре)
@@ -76,7 +76,7 @@ namespace Renga
             Expressions.FirstOrDefault(e => Guid.TryParse(e.Key, out var type) && type == objectType).Value;
     }
 
-    internal partial class PropertyManager
+    public partial class PropertyManager
     {
         internal PropertyDefinition Definition(Guid id) => _definitions.FirstOrDefault(d => d.Id == id);
 
@@ -94,7 +94,7 @@ namespace Renga
         public string GetExpressionS(string propertyId, string objectType) => GetExpression(Guid.Parse(propertyId), Guid.Parse(objectType));
     }
 
-    internal partial class ModelObject
+    public partial class ModelObject
     {
         public string ObjectTypeS => ObjectType.ToString();
     }

@@ -6,7 +6,7 @@
 
 namespace Renga
 {
-    internal partial class ModelObject : ITextObject
+    public partial class ModelObject : ITextObject
     {
         public string Text { get; set; }
         private RichTextDocument _richText;
@@ -21,7 +21,7 @@ namespace Renga
         }
     }
 
-    internal class RichTextDocument : IRichTextDocument
+    public class RichTextDocument : IRichTextDocument
     {
         private readonly ModelObject _owner;
         private readonly List<RichTextParagraph> _paragraphs;
@@ -41,7 +41,7 @@ namespace Renga
         internal void Sync() => _owner.Text = string.Join("\n", _paragraphs.Select(p => string.Concat(p.Tokens.Select(t => t.Text))));
     }
 
-    internal class RichTextParagraph : IRichTextParagraph
+    public class RichTextParagraph : IRichTextParagraph
     {
         private readonly RichTextDocument _doc;
         internal readonly List<RichTextToken> Tokens;
@@ -56,29 +56,29 @@ namespace Renga
 
 namespace Renga
 {
-    internal partial class ModelView
+    public partial class ModelView
     {
         // Вид модели: чертёж он не показывает
         public int RepresentedEntityId => 0;
     }
 
-    internal partial class Entity
+    public partial class Entity
     {
         private readonly Guid _entityUniqueId = Guid.NewGuid();
         Guid IEntity.UniqueId => (this as ModelObject)?.UniqueId ?? _entityUniqueId;
     }
 
-    internal partial class NewEntityArgs
+    public partial class NewEntityArgs
     {
         public Placement2D Placement2D { get; set; }
     }
 
-    internal partial class ProjectFile
+    public partial class ProjectFile
     {
         public List<Drawing> Drawings { get; set; } = new List<Drawing>();
     }
 
-    internal partial class Project
+    public partial class Project
     {
         public List<Drawing> DrawingList => _file.Drawings.Select(d => { d.Project = this; return d; }).ToList();
 
@@ -99,7 +99,7 @@ namespace Renga
     /// Чертёж: сущность проекта и модель, в которой (только внутри операции проекта) создаются
     /// тексты и ссылки на DXF-файлы
     /// </summary>
-    internal partial class Drawing : Entity, IModel
+    public partial class Drawing : Entity, IModel
     {
         public static readonly Guid TextTypeId = new Guid("688cce66-411f-44a2-a5cc-149bdde3169c");
         public static readonly Guid ReferenceTypeId = new Guid("939595f1-a6a7-4ee7-9a54-27950f209e92");
@@ -143,7 +143,7 @@ namespace Renga
     }
 
     /// <summary>Объект чертежа: текст (rich text объекта) или ссылка на DXF-файл с размещением и масштабом</summary>
-    internal class DrawingObject : ModelObject, IModelObject
+    public class DrawingObject : ModelObject, IModelObject
     {
         public Guid TypeId { get; set; }
         public string FilePath { get; set; }
@@ -152,7 +152,7 @@ namespace Renga
     }
 
     /// <summary>Вид чертежа: показывает первый чертёж проекта</summary>
-    internal sealed class DrawingView : ModelView, IModelView
+    public sealed class DrawingView : ModelView, IModelView
     {
         private readonly int _id;
         private readonly int _drawingId;
@@ -175,18 +175,9 @@ namespace Renga
 
 namespace Renga
 {
-    /// <summary>
-    /// Члены проекта, которые код берёт позднним связыванием (dynamic): объявлены в открытом базовом
-    /// классе, потому что сам класс проекта внутренний
-    /// </summary>
-    public abstract partial class LateBoundProject
+    public partial class Project
     {
-        public abstract EngineeringObjectConnector EngineeringObjectConnector { get; }
-    }
-
-    internal partial class Project : LateBoundProject
-    {
-        public override EngineeringObjectConnector EngineeringObjectConnector => new EngineeringObjectConnector(this);
+        public EngineeringObjectConnector EngineeringObjectConnector => new EngineeringObjectConnector(this);
     }
 
     public partial class ApplicationClass

@@ -42,7 +42,7 @@ using Newtonsoft.Json.Linq;
 
 namespace Renga
 {
-    internal partial class ProjectFile
+    public partial class ProjectFile
     {
         public List<LevelObject> Levels { get; set; } = new List<LevelObject>();
         public List<Material> Materials { get; set; } = new List<Material>();
@@ -52,7 +52,7 @@ namespace Renga
         public List<JObject> Objects { get; set; } = new List<JObject>();
     }
 
-    internal partial class Project : IProject, IModel, IMaterialManager, ILayeredMaterialManager
+    public partial class Project : IProject, IModel, IMaterialManager, ILayeredMaterialManager
     {
         private readonly ProjectFile _file;
         private readonly PropertyManager _propertyManager;
@@ -73,7 +73,7 @@ namespace Renga
                 }
             _propertyManager = new PropertyManager(this, _file.PropertyDefinitions);
             foreach (var p in Objects.SelectMany(o => o.Properties).Where(p => !_file.PropertyDefinitions.Any(d => d.Id == p.Guid)))
-                _file.PropertyDefinitions.Add(new PropertyDefinition { Id = p.Guid, Name = p.Name, Type = p.Type });
+                _file.PropertyDefinitions.Add(new PropertyDefinition { Id = p.Guid, Name = p.Name, TypeName = p.Type });
         }
 
         /// <summary>
@@ -231,11 +231,16 @@ namespace Renga
     /// <summary>
     /// Зарегистрированное свойство проекта (оно же описание при регистрации)
     /// </summary>
-    internal partial class PropertyDefinition : IPropertyDescription
+    public partial class PropertyDefinition : IPropertyDescription
     {
         public Guid Id { get; set; }
         public string Name { get; set; }
-        public string Type { get; set; }
+        /// <summary>
+        /// Имя PropertyType без префикса (как в файле проекта)
+        /// </summary>
+        [JsonProperty("type")]
+        public string TypeName { get; set; }
+        public PropertyType Type => Units.Parse<PropertyType>(TypeName);
         public Array EnumerationItems { get; set; }
         /// <summary>
         /// Выражения по типам объектов (Guid типа строкой)
@@ -246,7 +251,7 @@ namespace Renga
         void IPropertyDescription._VtblGap1_2() { }
     }
 
-    internal partial class PropertyManager : IPropertyManager
+    public partial class PropertyManager : IPropertyManager
     {
         private readonly Project _project;
         private readonly List<PropertyDefinition> _definitions;
@@ -262,10 +267,10 @@ namespace Renga
         public int PropertyCount => _definitions.Count;
         public string GetPropertyIdS(int index) => _definitions[index].Id.ToString();
         public string GetPropertyNameS(string id) => Find(id)?.Name;
-        public PropertyType GetPropertyTypeS(string id) => (PropertyType)Enum.Parse(typeof(PropertyType), "PropertyType_" + Find(id).Type);
+        public PropertyType GetPropertyTypeS(string id) => Find(id).Type;
 
         public IPropertyDescription CreatePropertyDescription(string name, PropertyType type) =>
-            new PropertyDefinition { Name = name, Type = type.ToString().Replace("PropertyType_", "") };
+            new PropertyDefinition { Name = name, TypeName = type.ToString().Replace("PropertyType_", "") };
 
         public void RegisterProperty2(Guid id, IPropertyDescription description)
         {
@@ -285,7 +290,7 @@ namespace Renga
         {
             var definition = Find(propertyId);
             foreach (var o in _project.Objects.Where(o => o.ObjectType == Guid.Parse(objectType) && !o.Properties.Any(p => p.Guid == definition.Id)))
-                o.Properties.Add(new Parameter { Guid = definition.Id, Name = definition.Name, Type = definition.Type });
+                o.Properties.Add(new Parameter { Guid = definition.Id, Name = definition.Name, Type = definition.TypeName });
         }
 
         public void SetExpressionS(string propertyId, string objectType, string expression) => Find(propertyId).Expressions[objectType] = expression;

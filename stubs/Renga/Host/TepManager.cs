@@ -3,17 +3,17 @@
 // shape file (the style keeps the file and takes its name; its "EntityName" parameter renames it).
 namespace Renga
 {
-    internal partial class Parameter
+    public partial class Parameter
     {
         public void SetEnumerationValue(string value) => Value = value;
     }
 
-    internal partial class PropertyDefinition
+    public partial class PropertyDefinition
     {
         public Array GetEnumerationItems() => EnumerationItems;
     }
 
-    internal partial class PropertyManager
+    public partial class PropertyManager
     {
         /// <summary>
         /// Назначено: у типа есть выражение свойства или объекты типа несут свойство
@@ -29,12 +29,12 @@ namespace Renga
         public IPropertyDescription GetPropertyDescription2S(string propertyId) => GetPropertyDescription2(Guid.Parse(propertyId));
     }
 
-    internal partial class NewEntityArgs
+    public partial class NewEntityArgs
     {
         public string FilePath { get; set; }
     }
 
-    internal partial class Project
+    public partial class Project
     {
         /// <summary>
         /// Стили элементов: коллекция пишет новые стили в список проекта
@@ -50,7 +50,7 @@ namespace Renga
         }
     }
 
-    internal partial class Items<T>
+    public partial class Items<T>
     {
         /// <summary>
         /// Список проекта, в который Create добавляет сущность
@@ -84,7 +84,7 @@ namespace Renga
         }
     }
 
-    internal partial class Entity
+    public partial class Entity
     {
         string IEntity.Name => Parameters.FirstOrDefault(p => p.Guid == Items<Entity>.EntityNameParameterId)?.GetStringValue() ?? Name;
     }

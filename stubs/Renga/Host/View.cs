@@ -4,7 +4,7 @@
 
 namespace Renga
 {
-    internal partial class ModelView : IModelView, IView3DParams
+    public partial class ModelView : IModelView, IView3DParams
     {
         private readonly HashSet<int> _hidden = new HashSet<int>();
         private readonly Dictionary<int, VisualStyle> _styles = new Dictionary<int, VisualStyle>();
@@ -43,7 +43,7 @@ namespace Renga
         }
     }
 
-    internal partial class Camera3D : ICamera3D
+    public partial class Camera3D : ICamera3D
     {
         public FloatPoint3D Position { get; private set; }
         public FloatPoint3D FocusPoint { get; private set; }

@@ -3,12 +3,12 @@
 // of its model view are shown or hidden.
 namespace Renga
 {
-    internal partial class ModelObject
+    public partial class ModelObject
     {
         public bool Pinned { get; set; }
     }
 
-    internal partial class ModelView
+    public partial class ModelView
     {
         internal event Action<int[], int[]> VisibilityChanged;
 

@@ -19,7 +19,7 @@ namespace Renga
         }
     }
 
-    internal sealed partial class PlainView : IView
+    public sealed partial class PlainView : IView
     {
         public PlainView(ViewType type, int id)
         {

@@ -62,7 +62,7 @@ namespace Renga
         }
     }
 
-    internal partial class Project
+    public partial class Project
     {
         internal static JObject ToClipboard(ModelObject o)
         {
@@ -93,7 +93,7 @@ namespace Renga
                 if (!Objects.OfType<LevelObject>().Any(l => l.Id == o.LevelId))
                     o.LevelId = Objects.OfType<LevelObject>().FirstOrDefault()?.Id ?? 0;
                 foreach (var p in o.Properties.Where(p => !_file.PropertyDefinitions.Any(d => d.Id == p.Guid)))
-                    _file.PropertyDefinitions.Add(new PropertyDefinition { Id = p.Guid, Name = p.Name, Type = p.Type });
+                    _file.PropertyDefinitions.Add(new PropertyDefinition { Id = p.Guid, Name = p.Name, TypeName = p.Type });
                 Objects.Add(o);
                 ids.Add(o.Id);
             }
@@ -119,12 +119,12 @@ namespace Renga
         }
     }
 
-    internal partial class NewEntityArgs
+    public partial class NewEntityArgs
     {
         public int CategoryId { get; set; }
     }
 
-    internal partial class Entity
+    public partial class Entity
     {
         /// <summary>Параметры стилей категории (из parameters.json RST-файла)</summary>
         [JsonIgnore]
@@ -135,7 +135,7 @@ namespace Renga
     /// Справочник стилей или категорий проекта: Create добавляет категорию из RST-файла
     /// (FilePath) или стиль категории (CategoryId), только внутри операции
     /// </summary>
-    internal sealed class StyleCollection : Items<Entity>, IEntityCollection
+    public sealed class StyleCollection : Items<Entity>, IEntityCollection
     {
         private readonly Project _project;
         private readonly string _name;
