@@ -147,7 +147,7 @@ namespace GeneratorTests
                 },
                 styles = new Dictionary<string, object>
                 {
-                    ["LightingFixtureStyles"] = new[] { new { id = 1, name = "Светильник DALI" } },
+                    ["LightingFixtureStyles"] = new[] { new { id = 1, name = "Светильник DALI" }, new { id = 2, name = "Светильник DALI 2" } },
                     ["WiringAccessoryStyles"] = new[] { new { id = 1, name = "Распаечная коробка DALI" } },
                     ["ElectricalCircuitLineStyles"] = new[] { new { id = 1, name = "Линия DALI" } },
                 },
@@ -459,11 +459,12 @@ namespace GeneratorTests
         {
             OpenGenerator(50, 51, 52, 53, 54);
             var copyText = _host.Listen("renga/request/objectmanager");
-            SendExpectingToast("CreateEngineeringLights", new { levelId = 1, lightingFixtureStyleId = 1 }, "Создан светильник");
+            SendExpectingToast("CreateEngineeringLights", new { levelId = 1, lightingFixtureStyleId = 2 }, "Создан светильник");
             // The text among the lines goes to the object manager to be copied
             StartHost.WaitFor(() => { lock (copyText) return copyText.Any(m => m.Message.Payload.Contains("copytext") && m.Message.Payload.Contains("54")); });
             var placed = Objects(Renga.ObjectTypes.LightingFixture).Single(o => o.Id != 20 && o.Id != 21);
             Assert.True(_host.Ui(() => ((Renga.ILevelObject)placed.GetInterfaceByName("ILevelObject")).GetPlacement().Origin.X) is var x && x > 2800 && x < 3200);
+            Assert.Equal(2, _host.Ui(() => placed.GetParameters().Get(FixtureStyle).GetIntValue()));
             // In the routes mode a selection of devices answers the route options
             _host.Ui(() => _host.App.Selection.SetSelectedObjects(new[] { 20, 21 }));
             Send("PreviewParamsChanged", new { surfacesType = "engineering", engineeringSubType = "routes" }, "JobDone");

@@ -390,7 +390,7 @@ namespace Renga
             var origin = args.Placement3D.Origin;
             var host = Objects.FirstOrDefault(o => o.Id == args.HostObjectId);
             // Объект того же типа служит образцом: его набор параметров (значения по умолчанию),
-            // габарит и порты
+            // габарит и порты; тип, хост, точка вставки и стиль - из аргументов
             var template = Objects.FirstOrDefault(o => o.Type == type && !(o is LevelObject));
             var created = new ModelObject
             {
@@ -405,6 +405,13 @@ namespace Renga
                 Parameters = template?.Parameters.Select(p => new Parameter { Guid = p.Guid, Name = p.Name, Type = p.Type, Value = p.Value }).ToList() ?? new List<Parameter>(),
                 Ports = template?.Ports.Select(p => new Port { Name = p.Name, FlowDirection = p.FlowDirection, Position = p.Position }).ToList() ?? new List<Port>(),
             };
+            // Стиль пишет параметр стиля типа
+            if (args.StyleId > 0 && typeof(Parameters).GetField(type.Replace("ElectricDistributionBoard", "DistributionBoard") + "StyleId")?.GetValue(null) is Guid styleParameter)
+            {
+                var style = created.Parameters.FirstOrDefault(p => p.Guid == styleParameter);
+                if (style == null) created.Parameters.Add(style = new Parameter { Guid = styleParameter, Name = "StyleId", Type = "Int" });
+                style.Value = args.StyleId;
+            }
             Objects.Add(created);
             return created;
         }
