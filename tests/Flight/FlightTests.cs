@@ -186,6 +186,14 @@ namespace FlightTests
             var toCenter = new[] { 2200 - c[0], 2200 - c[1], 1500 - c[2] };
             var cross = new[] { dir[1] * toCenter[2] - dir[2] * toCenter[1], dir[2] * toCenter[0] - dir[0] * toCenter[2], dir[0] * toCenter[1] - dir[1] * toCenter[0] };
             Assert.True(cross.All(v => Math.Abs(v) < 1e-2 * dir.Sum(Math.Abs) * toCenter.Sum(Math.Abs)));
+            // Камера - вне колонны, и каждый угол колонны - в конусе вертикального угла обзора (радианы)
+            Assert.False(c[0] > 2000 && c[0] < 2400 && c[1] > 2000 && c[1] < 2400 && c[2] > 0 && c[2] < 3000);
+            var fov = Ui(() => Camera.FovVertical);
+            foreach (var x in new[] { 2000, 2400 }) foreach (var y in new[] { 2000, 2400 }) foreach (var z in new[] { 0, 3000 })
+            {
+                var v = new[] { x - c[0], y - c[1], z - c[2] };
+                Assert.True(v.Zip(dir, (a, b) => a * b).Sum() / Math.Sqrt(v.Sum(a => a * a) * dir.Sum(a => a * a)) > Math.Cos(fov / 2));
+            }
         }
 
         [Fact]

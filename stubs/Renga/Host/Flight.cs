@@ -30,7 +30,7 @@ namespace Renga
             var forward = Unit(V(cam.FocusPoint.X - eye[0], cam.FocusPoint.Y - eye[1], cam.FocusPoint.Z - eye[2]));
             var right = Unit(Cross(forward, V(cam.UpVector.X, cam.UpVector.Y, cam.UpVector.Z)));
             var up = Cross(right, forward);
-            var scale = height / 2.0 / Math.Tan(cam.FovVertical * Math.PI / 360);
+            var scale = height / 2.0 / Math.Tan(cam.FovVertical / 2);
             PointF? ToScreen(double[] p)
             {
                 var d = V(p[0] - eye[0], p[1] - eye[1], p[2] - eye[2]);

@@ -48,8 +48,9 @@ namespace Renga
         public FloatPoint3D Position { get; private set; }
         public FloatPoint3D FocusPoint { get; private set; }
         public FloatVector3D UpVector { get; private set; }
-        public double FovHorizontal => 60;
-        public double FovVertical => 40;
+        // Углы обзора в радианах (60° и 40°)
+        public double FovHorizontal => Math.PI / 3;
+        public double FovVertical => Math.PI * 2 / 9;
 
         public void LookAt(FloatPoint3D focusPoint_, FloatPoint3D position_, FloatVector3D upVector_)
         {
