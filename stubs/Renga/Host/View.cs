@@ -4,7 +4,7 @@
 
 namespace Renga
 {
-    internal partial class ModelView : IModelView, IView3DParams
+    public partial class ModelView : IModelView, IView3DParams
     {
         private readonly HashSet<int> _hidden = new HashSet<int>();
         private readonly Dictionary<int, VisualStyle> _styles = new Dictionary<int, VisualStyle>();
@@ -43,13 +43,14 @@ namespace Renga
         }
     }
 
-    internal partial class Camera3D : ICamera3D
+    public partial class Camera3D : ICamera3D
     {
         public FloatPoint3D Position { get; private set; }
         public FloatPoint3D FocusPoint { get; private set; }
         public FloatVector3D UpVector { get; private set; }
-        public double FovHorizontal => 60;
-        public double FovVertical => 40;
+        // Углы обзора в радианах (60° и 40°)
+        public double FovHorizontal => Math.PI / 3;
+        public double FovVertical => Math.PI * 2 / 9;
 
         public void LookAt(FloatPoint3D focusPoint_, FloatPoint3D position_, FloatVector3D upVector_)
         {
