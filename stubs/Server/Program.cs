@@ -3,11 +3,12 @@
 // in files of a data folder:
 //   server.json         the one local user (login, organizations, service codes), statistics key,
 //                       token lifetime; written with defaults on the first start
-//   sessions.json       signed-in sessions (tokens)
+//   sessions.json       signed-in sessions (tokens); POST auth/desktop swaps a session's bearer
+//                       for the site's session cookie
 //   profiles/<id>.json  cloud profiles
 //   statistics.jsonl    statistics rows, one per line
 //   installers/<channel>/manifest.json and the files it names, served as they are
-//   library/            the device library (007): users.json (token -> role), categories.json,
+//   library/            the device library (007): users.json (token or signed-in login -> role), categories.json,
 //                       vendors.json, descriptions.json, clipboardVersions.json (host version ->
 //                       clipboard format), favorites.json (token -> device ids), devices/<id>.json,
 //                       rst/<package id>/package.json (name, entity type, variants) and package.rst
@@ -15,6 +16,9 @@
 //                       the configurator (002)
 //   export/ifc/         IFC export mapping files (003), served as they are
 // Usage: mono LocalServer.exe <dataDir> [port]   (port defaults to 8790)
+// The data folder that ships with it (stubs/Server/data, laid out by the build in build/server-data)
+// holds a small library: the token of 007's seed settings and the local user, a category, a
+// vendor, two devices and the RST package 3 (its package.rst/ folder is zipped into the file).
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -48,6 +52,7 @@ namespace LocalServer
         public int Status;
         public JToken Json;
         public string FilePath;
+        public string Cookie;
 
         public static Reply Ok(JToken json, int status = 200) => new Reply { Status = status, Json = json };
 
@@ -116,6 +121,7 @@ namespace LocalServer
 
             var res = ctx.Response;
             res.StatusCode = reply.Status;
+            if (reply.Cookie != null) res.AppendHeader("Set-Cookie", reply.Cookie);
             byte[] bytes = null;
             if (reply.FilePath != null)
             {
@@ -144,6 +150,7 @@ namespace LocalServer
             if (method == "GET" && path == "health") return Reply.Ok(new JObject { ["ok"] = true });
             if (method == "POST" && path == "auth/desktop/login") return SignIn();
             if (method == "POST" && path == "auth/refresh") return Refresh(body);
+            if (method == "POST" && path == "auth/desktop") return SiteCookie(req);
             if (method == "GET" && path == "auth/me") return Me(req);
             if (method == "POST" && path == "auth/logout") return SignOut(req);
             if (method == "POST" && path == "statistic/stat/append") return StatAppend(req, body);
@@ -216,6 +223,11 @@ namespace LocalServer
                 ? (string)session["login"]
                 : null;
         }
+
+        /// <summary>The site's session cookie for a valid bearer: the session's access token</summary>
+        private Reply SiteCookie(HttpListenerRequest req) => Authenticate(req) == null
+            ? Reply.Error(401, "unauthorized", "Sign in first")
+            : new Reply { Status = 204, Cookie = $"ziqqurat_session={req.Headers["Authorization"].Substring(7).Trim()}; Path=/; HttpOnly" };
 
         private Reply Me(HttpListenerRequest req)
         {
@@ -419,7 +431,8 @@ namespace LocalServer
         }
 
         // ---------------- device library (007) ----------------
-        // Endpoints under /library/, the caller's token in "Authorization: Bearer <token>":
+        // Endpoints under /library/, the caller's token in "Authorization: Bearer <token>" (one of
+        // users.json, or a signed-in session's with the role users.json gives its login):
         //   GET role; GET categories | vendors | descriptions; GET clipboard-versions/<host version>;
         //   POST devices/search {categories, vendors, places, text, verClipboard} (place 1: favourites);
         //   GET devices/<id>; GET devices/<id>/clipboard?ver=<host version>&count=true|false
@@ -483,7 +496,11 @@ namespace LocalServer
         {
             var header = req.Headers["Authorization"] ?? "";
             var token = header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? header.Substring(7).Trim().ToLowerInvariant() : "";
-            var role = (string)LibraryList("users").FirstOrDefault(u => ((string)u["token"] ?? "").ToLowerInvariant() == token)?["role"];
+            var users = LibraryList("users");
+            // A registered token, or a signed-in session's token with its user's role
+            var role = (string)users.FirstOrDefault(u => ((string)u["token"] ?? "").ToLowerInvariant() == token)?["role"];
+            var login = role == null ? Authenticate(req) : null;
+            role ??= (string)users.FirstOrDefault(u => login != null && (string)u["login"] == login)?["role"];
             if (role == null) return Reply.Error(401, "unauthorized", "Unknown token");
             var path = string.Join("/", seg);
             var favorites = LibraryMap("favorites");

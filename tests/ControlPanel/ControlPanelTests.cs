@@ -12,7 +12,7 @@ using Message = Velveren.Interface.Message;
 namespace ControlPanelTests
 {
     /// <summary>
-    /// Конфигуратор с сервером-заменителем (свободный порт; RST-пакет 3 в папке данных);
+    /// Конфигуратор с сервером-заменителем (свободный порт; RST-пакет 3 поставляемых данных);
     /// плагин создается так же, как его создает InitApp
     /// </summary>
     public class ControlPanelTests
@@ -27,15 +27,7 @@ namespace ControlPanelTests
         {
             if (_port == 0)
                 _port = StartTests.StartHost.StartOwnServer(Path.Combine(Dir, "server"));
-            Directory.CreateDirectory(Package);
-            // RST-файл - zip с parameters.json: {"styleParameters":[{"name":"Main","params":[{"name":"Power","type":"Double"}]}]}
-            File.WriteAllBytes(Path.Combine(Package, "package.rst"), Convert.FromBase64String(
-                "UEsDBBQAAAAIAKm0jV0h9WTSPwAAAFEAAAAPAAAAcGFyYW1ldGVycy5qc29uq1YqLqnMSQ1ILErMTS1JLSpWsoquVsoDcpSslHwTM/OUdJQKQJIoEgH55alFQJmSygIQ1yW/NCknVak2FggBUEsBAhQDFAAAAAgAqbSNXSH1ZNI/AAAAUQAAAA8AAAAAAAAAAAAAAIABAAAAAHBhcmFtZXRlcnMuanNvblBLBQYAAAAAAQABAD0AAABsAAAAAAA="));
-            File.WriteAllText(Path.Combine(Package, "package.json"), JsonConvert.SerializeObject(new
-            {
-                PackageId = 3, PackageName = "Котел", EntityTypeId = "c59fd4c5-4050-47a0-b11a-f52c4799470c", RstVersion = "1",
-                Variants = new[] { new { RstVariantId = 1, StyleName = "Котел 24", SortOrder = 1, ValidationStatus = "valid", Values = new { Power = "24" } } },
-            }));
+            StartTests.StartHost.CopyServerData(Path.Combine(Dir, "server"));
             var config = PluginPaths.GetUserDataPath(ToolPackageConventions.GetUserConfigRelativePath("ControlPanel"));
             Directory.CreateDirectory(Path.GetDirectoryName(config));
             File.WriteAllText(config, JsonConvert.SerializeObject(new

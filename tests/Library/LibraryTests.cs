@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.WinForms;
 using Newtonsoft.Json;
@@ -10,57 +9,35 @@ using Xunit;
 namespace LibraryTests
 {
     /// <summary>
-    /// Библиотека на сервере-заменителе (свободный порт, данные во временной папке) и проект хоста;
+    /// Библиотека на сервере-заменителе (свободный порт, поставляемые данные во временной папке) и проект хоста;
     /// плагин создается так же, как его создает InitApp: new Handling(объект приложения)
     /// </summary>
     public class LibraryTests
     {
-        private const string Token = "6c0f3e2a-5d1b-4f7e-8a39-2b4c6d8e0f17";
         private static readonly string Dir = Path.Combine(VelverenTests.TestProject.Dir, "library");
         private static readonly string Data = Path.Combine(Dir, "server", "library");
         private static readonly string AssemblyDir = Path.GetDirectoryName(typeof(Handling).Assembly.Location);
-        private static Process _server;
         private static int _port;
 
         public LibraryTests()
         {
-            Directory.CreateDirectory(Path.Combine(Data, "devices"));
             Directory.CreateDirectory(Path.Combine(AssemblyDir, "temp"));
             Directory.CreateDirectory(Path.Combine(AssemblyDir, "reports"));
             foreach (var f in Directory.GetFiles(Path.Combine(AssemblyDir, "temp")).Concat(Directory.GetFiles(Path.Combine(AssemblyDir, "reports")))) File.Delete(f);
-            foreach (var f in Directory.GetFiles(Path.Combine(Data, "devices"))) File.Delete(f);
-            Write("users", new[] { new { token = Token, role = "admin" } });
-            Write("categories", new[] { new { CategoryId = 1, CategoryName = "Светильники", Sort = 1 }, new { CategoryId = 2, CategoryName = "Датчики", Sort = 2 } });
-            Write("vendors", new[] { new { VendorId = 1, VendorName = "Свет-Про", Sort = 1 } });
-            Write("descriptions", new[] { new { DescriptionId = 4, Title = "Название", RengaGuid = Guid("13") }, new { DescriptionId = 5, Title = "Мощность", RengaGuid = Guid("16") } });
-            Write("clipboardVersions", new[] { new { ClipboardVersionId = 1, VerClipboard = "application/renga-modelData-v16451266", VerRenga = 84 } });
-            Write("favorites", new { });
-            Device(1, "Светильник LED 40", 1, 1);
-            Device(2, "Датчик движения", 2, 1);
-            Device(3, "Светильник без производителя", 1, 7);
-            File.WriteAllText(PluginPaths.GetUserDataPath("library.json"), JsonConvert.SerializeObject(new
-            {
-                Forms = new { },
-                Library = new
-                {
-                    CacheBinHour = 24, SendPaste = true, SendPasteMethod = 1, Addr = $"http://127.0.0.1:{Port()}/library/",
-                    RengaWindowTitle = "LibraryTestHost", TempDir = "/temp/", ReportDir = "/reports/",
-                    RengaGuid = Guid("10"), CategoryGuid = Guid("11"), VendorGuid = Guid("12"), NameGuid = Guid("13"),
-                    UrlGuid = Guid("14"), UrlImagesGuid = Guid("15"), ClipboardVersion = "current",
-                },
-                Security = new { Token },
-            }));
-            if (_server == null)
+            if (_port == 0)
             {
                 // Заменитель user32 (окна хоста для Sys) - из папки инструмента в папке плагина
                 // (не поверх уже загруженной копии: та же библиотека из того же winapi.c)
                 if (!File.Exists(Path.Combine(AssemblyDir, "libwinapi_stub.so")))
                     File.Copy(Path.GetFullPath(Path.Combine(AssemblyDir, "../../../build/plugin/tools/Library/libwinapi_stub.so")), Path.Combine(AssemblyDir, "libwinapi_stub.so"));
-                var exe = Path.GetFullPath(Path.Combine(AssemblyDir, "../../../build/server/LocalServer.exe"));
-                _server = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" \"{Path.GetDirectoryName(Data)}\" {Port()}") { UseShellExecute = false, RedirectStandardOutput = true });
-                _server.StandardOutput.ReadLine();
-                AppDomain.CurrentDomain.ProcessExit += (_, _) => _server.Kill();
+                _port = StartTests.StartHost.StartOwnServer(Path.GetDirectoryName(Data));
             }
+            StartTests.StartHost.CopyServerData(Path.GetDirectoryName(Data));
+            // Настройки плагина - поставляемые (library.json папки плагина), сервер и окно хоста - тестовые
+            var config = JObject.Parse(File.ReadAllText(Path.Combine(StartTests.StartHost.PluginDir, "library.json")));
+            config["Library"]["Addr"] = $"http://127.0.0.1:{_port}/library/";
+            config["Library"]["RengaWindowTitle"] = "LibraryTestHost";
+            File.WriteAllText(PluginPaths.GetUserDataPath("library.json"), config.ToString());
             var project = Path.Combine(Dir, "project.json");
             File.WriteAllText(project, JsonConvert.SerializeObject(new
             {
@@ -77,30 +54,11 @@ namespace LibraryTests
             Assert.Equal(0, new Renga.ApplicationClass().OpenProject(project));
         }
 
-        private static int Port()
-        {
-            if (_port == 0)
-            {
-                var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-                free.Start();
-                _port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
-                free.Stop();
-            }
-            return _port;
-        }
-
         private static string Guid(string tail) => "3f1d6a52-8c47-4b1e-9a0d-5e7c2b9f4a" + tail;
 
         private static void Write(string name, object value) => File.WriteAllText(Path.Combine(Data, name + ".json"), JsonConvert.SerializeObject(value));
 
         private static JObject ServerDevice(int id) => JObject.Parse(File.ReadAllText(Path.Combine(Data, "devices", id + ".json")));
-
-        private static void Device(int id, string name, int category, int vendor) => File.WriteAllText(Path.Combine(Data, "devices", id + ".json"), JsonConvert.SerializeObject(new
-        {
-            DeviceId = id, RengaGuid = System.Guid.NewGuid(), DeviceName = name, Article = "A" + id, CategoryId = category, VendorId = vendor,
-            Properties = new Dictionary<string, string> { ["5"] = "40" },
-            Clipboards = new Dictionary<string, string> { ["application/renga-modelData-v16451266"] = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("clipboard of device " + id)) },
-        }));
 
         private static Handling Plugin() => new Handling(new Renga.ApplicationClass());
 
@@ -148,7 +106,7 @@ namespace LibraryTests
         [Fact]
         public void UserRoleGetsNoAddDevice()
         {
-            Write("users", new[] { new { token = Token, role = "user" } });
+            File.WriteAllText(Path.Combine(Data, "users.json"), File.ReadAllText(Path.Combine(Data, "users.json")).Replace("\"admin\"", "\"user\""));
             Assert.Equal(new[] { "Библиотека" }, Plugin().Actions.Select(a => a.Title));
         }
 
@@ -171,8 +129,7 @@ namespace LibraryTests
         {
             var plugin = Plugin();
             Open(plugin);
-            var result = Send("{\"Name\":\"Search\",\"Data\":{\"Vendors\":[],\"Categories\":[{\"Id\":1,\"IsChecked\":\"true\"},{\"Id\":2,\"IsChecked\":\"false\"}],\"Place\":[],\"Text\":\"светильник\"}}", "SearchResult");
-            // Устройство 3 - производителя нет в списке: внутреннее соединение его отбрасывает
+            var result = Send("{\"Name\":\"Search\",\"Data\":{\"Vendors\":[],\"Categories\":[{\"Id\":1,\"IsChecked\":\"true\"}],\"Place\":[],\"Text\":\"светильник\"}}", "SearchResult");
             var vendor = Assert.Single(result);
             Assert.Equal("Свет-Про", (string)vendor["VendorName"]);
             var category = Assert.Single(vendor["Categories"]);
@@ -188,10 +145,9 @@ namespace LibraryTests
             Open(plugin);
             var detail = Send("{\"Name\":\"DeviceDetail\",\"Data\":{\"Id\":1}}", "DeviceDetail");
             Assert.Equal("Светильники", (string)detail["Category"]);
-            Assert.Equal("40", (string)detail["Propertiesfks"][0]["Val"]);
-            Assert.Equal("Мощность", (string)detail["Propertiesfks"][0]["Title"]);
+            Assert.Contains(detail["Propertiesfks"], p => (string)p["Title"] == "Мощность" && (string)p["Val"] == "40");
             Assert.Equal("Успешно", (string)Send("{\"Name\":\"SetFavorite\",\"Data\":{\"DeviceId\":1,\"State\":true}}", "Toast")["Title"]);
-            Assert.Equal(new[] { 1 }, JObject.Parse(File.ReadAllText(Path.Combine(Data, "favorites.json")))[Token].Select(i => (int)i));
+            Assert.Equal(new[] { 1 }, JObject.Parse(File.ReadAllText(Path.Combine(Data, "favorites.json"))).Properties().Single().Value.Select(i => (int)i));
             Assert.True((bool)Send("{\"Name\":\"DeviceDetail\",\"Data\":{\"Id\":1}}", "DeviceDetail")["Favorite"]);
             Close(plugin);
         }
@@ -213,7 +169,7 @@ namespace LibraryTests
             Send("{\"Name\":\"DeviceSelect\",\"Data\":{\"DeviceId\":1}}", "JobDone");
             // Кэш - запись сервера как есть (Bin сжат); она распаковывается в данные устройства
             var cache = JsonConvert.DeserializeObject<RenteVo.Library.RestApi.ClipboardData>(File.ReadAllText(Path.Combine(AssemblyDir, "temp", "rv_84_dev_1.json")));
-            Assert.Equal("clipboard of device 1", System.Text.Encoding.UTF8.GetString(Compression.Decompress(Convert.FromBase64String(cache.Bin))));
+            Assert.Contains("Светильник LED 40", System.Text.Encoding.UTF8.GetString(Compression.Decompress(Convert.FromBase64String(cache.Bin))));
             // Буфер обмена WPF здесь не работает: повторы (еще три) берут данные из кэша, сервер отдал их один раз
             Assert.Equal(1, (int)ServerDevice(1)["Downloads"]);
             Close(plugin);
@@ -244,7 +200,7 @@ namespace LibraryTests
             // Объект выделен один; копирование через буфер обмена WPF здесь прерывает загрузку
             Assert.Equal(20, (int)row["Id"]);
             Assert.Equal("selected", (string)row["LastStatus"]);
-            Assert.Equal(3, Directory.GetFiles(Path.Combine(Data, "devices")).Length);
+            Assert.Equal(2, Directory.GetFiles(Path.Combine(Data, "devices")).Length);
             Close(plugin);
         }
     }

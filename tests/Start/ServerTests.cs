@@ -70,6 +70,25 @@ namespace StartTests
         }
 
         [Fact]
+        public void Configurator_OpenPlantsTheSiteCookieOfTheSignedInSession()
+        {
+            _host.OpenSettings();
+            _host.SendToSettings("{\"action\":\"zigguratLogin\"}");
+            StartHost.WaitFor(() => ZigguratDesktopSession.Instance.IsLoggedIn);
+            _host.PressToolMenuRow("Конфигуратор");
+            // The cookie the site (POST /auth/desktop) gave for the session's bearer, in the window's browser
+            WebForm Window() => Application.OpenForms.OfType<WebForm>().FirstOrDefault(f => f.GetType().Name == "ControlPanelWeb");
+            StartHost.WaitFor(() => _host.Ui(() => Window()?.ActiveCoreWebView2 != null));
+            var cookies = (System.Collections.IList)StartHost.Field(_host.Ui(() => Window().ActiveCoreWebView2.CookieManager), "_cookies");
+            StartHost.WaitFor(() => _host.Ui(() => cookies.Count) > 0, 10000);
+            var cookie = _host.Ui(() => cookies[0]);
+            Assert.Equal(ZigguratDesktopSession.Instance.Snapshot.AccessToken, cookie.GetType().GetProperty("Value", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(cookie));
+            _host.Ui(() => Window().Close());
+            _host.SendToSettings("{\"action\":\"zigguratLogout\"}");
+            StartHost.WaitFor(() => !ZigguratDesktopSession.Instance.IsLoggedIn);
+        }
+
+        [Fact]
         public void Statistics_AreSignedAndKeptByTheServer()
         {
             _host.Broker.Publish(new Message("renga/stat/Probe/Run/", "{\"n\":1}"));

@@ -27,10 +27,11 @@ namespace StartTests
         public StartHost()
         {
             _ = VelverenTests.TestProject.Dir; // the user data folder of the test run
-            // The seed files of the plug-in folder, beside the Velveren.dll this process uses
+            // The seed files of the plug-in folder (and its tools' configs), beside the Velveren.dll this process uses
             var velverenDir = Path.GetDirectoryName(typeof(Velveren.Common.PluginPaths).Assembly.Location);
             foreach (var seed in Directory.GetFiles(PluginDir, "*.json").Append(Path.Combine(PluginDir, "NLog.config")))
                 File.Copy(seed, Path.Combine(velverenDir, Path.GetFileName(seed)), true);
+            CopyTree(Path.Combine(PluginDir, "tools"), Path.Combine(velverenDir, "tools"), "config.json");
             ProjectPath = Path.Combine(VelverenTests.TestProject.Dir, "start.json");
             File.WriteAllText(ProjectPath, JsonConvert.SerializeObject(new
             {
@@ -45,11 +46,9 @@ namespace StartTests
             }));
             // The host example's folder first in PATH (explorer.exe), as RengaHost sets it
             Environment.SetEnvironmentVariable("PATH", Path.Combine(FindRoot(), "build", "host") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
-            // The local server stand-in (stubs/Server), where the seed settings point
+            // The local server stand-in (stubs/Server) on the shipped data, where the seed settings point
             ServerDir = Path.Combine(VelverenTests.TestProject.Dir, "server");
-            _server = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono",
-                $"\"{Path.Combine(FindRoot(), "build", "server", "LocalServer.exe")}\" \"{ServerDir}\" 8790") { UseShellExecute = false });
-            WaitFor(() => { try { using var c = new HttpClient(); return c.GetAsync("http://127.0.0.1:8790/health").Result.IsSuccessStatusCode; } catch { return false; } }, 20000);
+            _server = StartServer(ServerDir, 8790);
             var ready = new ManualResetEventSlim();
             var thread = new Thread(() =>
             {
@@ -136,15 +135,42 @@ namespace StartTests
             free.Start();
             var port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
+            var server = StartServer(dataDir, port);
+            AppDomain.CurrentDomain.ProcessExit += (_, _) => server.Kill();
+            return port;
+        }
+
+        /// <summary>
+        /// The server stand-in on a data folder that holds the shipped data (build/server-data); its
+        /// id goes to the file tests/run names in TEST_SERVER_PIDS (the run stops it by that id)
+        /// </summary>
+        private static System.Diagnostics.Process StartServer(string dataDir, int port)
+        {
+            CopyServerData(dataDir);
             var server = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono",
                 $"\"{Path.Combine(FindRoot(), "build", "server", "LocalServer.exe")}\" \"{dataDir}\" {port}") { UseShellExecute = false, RedirectStandardOutput = true });
+            if (Environment.GetEnvironmentVariable("TEST_SERVER_PIDS") is string pids && pids.Length > 0) File.AppendAllText(pids, server.Id + "\n");
             // The server writes a line when it listens, then one per request (read on, so its pipe never fills)
             var listening = new ManualResetEventSlim();
             server.OutputDataReceived += (_, _) => listening.Set();
             server.BeginOutputReadLine();
             listening.Wait(20000);
-            AppDomain.CurrentDomain.ProcessExit += (_, _) => server.Kill();
-            return port;
+            return server;
+        }
+
+        /// <summary>
+        /// The shipped server data as the build lays it out (build/server-data) copied over a data folder
+        /// </summary>
+        public static void CopyServerData(string dataDir) => CopyTree(Path.Combine(FindRoot(), "build", "server-data"), dataDir, "*");
+
+        private static void CopyTree(string from, string to, string pattern)
+        {
+            foreach (var file in Directory.GetFiles(from, pattern, SearchOption.AllDirectories))
+            {
+                var copy = Path.Combine(to, file.Substring(from.Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy, true);
+            }
         }
 
         /// <summary>

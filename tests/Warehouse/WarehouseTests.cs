@@ -40,14 +40,9 @@ namespace WarehouseTests
                 if (!File.Exists(Path.Combine(here, "libwinapi_stub.so")))
                     File.Copy(Path.GetFullPath(Path.Combine(here, "../../../build/plugin/tools/Warehouse/libwinapi_stub.so")), Path.Combine(here, "libwinapi_stub.so"));
             }
-            Directory.CreateDirectory(Path.Combine(Library, "devices"));
-            foreach (var f in Directory.GetFiles(Path.Combine(Library, "devices"))) File.Delete(f);
-            void Write(string name, object value) => File.WriteAllText(Path.Combine(Library, name + ".json"), JsonConvert.SerializeObject(value));
-            Write("users", new[] { new { token = ZigguratDesktopSession.Instance.Snapshot.AccessToken, role = "admin" } });
-            Write("categories", new[] { new { CategoryId = 1, CategoryName = "Светильники" } });
-            Write("vendors", new[] { new { VendorId = 1, VendorName = "Свет-Про" } });
-            Write("descriptions", new[] { new { DescriptionId = 4, Title = "Производитель", RengaGuid = VendorUid } });
-            Write("clipboardVersions", new[] { new { ClipboardVersionId = 1, VerClipboard = "application/renga-modelData-v84", VerRenga = 84 } });
+            // Поставляемые данные сервера: устройства - только они
+            Directory.Delete(Path.Combine(Library, "devices"), true);
+            StartTests.StartHost.CopyServerData(Path.Combine(Dir, "server"));
             Directory.CreateDirectory(Path.GetDirectoryName(PluginPaths.GetUserDataPath(ToolPackageConventions.GetUserConfigRelativePath("Warehouse"))));
             File.WriteAllText(PluginPaths.GetUserDataPath(ToolPackageConventions.GetUserConfigRelativePath("Warehouse")), JsonConvert.SerializeObject(new
             {
@@ -239,7 +234,7 @@ namespace WarehouseTests
             var messages = ((Renga.UIClass)new Renga.ApplicationClass().UI).Messages.Count;
             Window().Controls.OfType<WebView2>().First().SendFromPage("{\"Name\":\"AddDevice\"}");
             Pump(() => ((Renga.UIClass)new Renga.ApplicationClass().UI).Messages.Count > messages);
-            var device = JObject.Parse(File.ReadAllText(Path.Combine(Library, "devices", "1.json")));
+            var device = JObject.Parse(File.ReadAllText(Path.Combine(Library, "devices", "3.json")));
             Assert.Equal("Светильник 1", (string)device["DeviceName"]);
             Assert.Equal(1, (int)device["CategoryId"]);
             Assert.Equal("Свет-Про", (string)device["Properties"]["4"]);
