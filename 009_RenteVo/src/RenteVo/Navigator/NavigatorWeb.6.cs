@@ -128,9 +128,9 @@ namespace RenteVo.Navigator
                 result["moved"] = true;
                 result["removedLocalId"] = id;
                 SendMessageToWebView("GroupingTemplateMoved", result);
-                // Routing through the source handler persists the scope a second time and then
-                // reloads the cloud list for the new scope.
-                await HandleSetGroupingTemplateSourceAsync(new JObject { ["scope"] = toScope, ["isDrawingMode"] = isDrawingMode }).ConfigureAwait(true);
+                // Routing through the source handler persists the scope a second time, answers
+                // GroupingTemplateSourceChanged and then reloads the cloud list for the new scope.
+                await SetGroupingTemplateSource(new JObject { ["scope"] = toScope, ["isDrawingMode"] = isDrawingMode }).ConfigureAwait(true);
             }
             catch (Exception ex)
             {
@@ -202,7 +202,7 @@ namespace RenteVo.Navigator
                     moved = true,
                     activated = removedActive || string.Equals(currentActive, localId, StringComparison.OrdinalIgnoreCase)
                 });
-                await HandleSetGroupingTemplateSourceAsync(new JObject { ["scope"] = "local", ["isDrawingMode"] = isDrawingMode }).ConfigureAwait(true);
+                await SetGroupingTemplateSource(new JObject { ["scope"] = "local", ["isDrawingMode"] = isDrawingMode }).ConfigureAwait(true);
             }
             catch (Exception ex)
             {

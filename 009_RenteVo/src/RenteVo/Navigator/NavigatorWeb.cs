@@ -442,7 +442,7 @@ namespace RenteVo.Navigator
                         // The async handlers below are started and not awaited; their exceptions
                         // are not caught by the surrounding try and must be handled inside each
                         // handler.
-                        HandleSetGroupingTemplateSourceAsync(messageData);
+                        SetGroupingTemplateSource(messageData);
                         break;
                     case "ListCloudGroupingTemplates":
                         HandleListCloudGroupingTemplatesAsync(messageData);
