@@ -330,6 +330,37 @@ namespace NavigatorTests
         }
 
         [Fact]
+        public void TemplateSource_SwitchAnswersItsListAndTheTreeFollows()
+        {
+            ZigguratDesktopSession.Instance.LoginWithBrowserAsync().GetAwaiter().GetResult();
+            try
+            {
+                Open();
+                Tree();
+                var local = (string)Send("SaveGroupingTemplate", new { isDrawingMode = false, displayName = "По секциям",
+                    template = new { groupByLevel = false, groupByCategory = false, groupByProperties = new[] { "Секция" } } }, "GroupingTemplateSaved")["id"];
+                Send("SaveActiveGroupingTemplate", new { id = local, isDrawingMode = false }, "TreeUpdated");
+                Send("SetGroupingTemplateSource", new { scope = "personal", isDrawingMode = false }, "CloudGroupingTemplates");
+                var template = new { groupByLevel = true, groupByCategory = true, groupByProperties = new string[0] };
+                var cloud = (string)Send("SaveCloudGroupingTemplate", new { scope = "personal", isDrawingMode = false, displayName = "Облачный", template }, "CloudGroupingTemplateSaved")["id"];
+                Wait("NavigatorSettings");
+
+                var tree = Send("SetGroupingTemplateSource", new { scope = "local", isDrawingMode = false }, "TreeUpdated")["treeData"];
+                Assert.Equal(new[] { "levels", local }, Reply("GroupingTemplateSourceChanged")["groupings"].Select(g => (string)g["id"]));
+                Assert.Equal(new[] { "А", "Б", "Без значения" }, tree.Select(n => (string)n["name"]).OrderBy(n => n));
+
+                Assert.Contains(cloud, Send("SetGroupingTemplateSource", new { scope = "personal", isDrawingMode = false }, "CloudGroupingTemplates")["templates"].Select(t => (string)t["id"]));
+                Assert.Equal("personal", (string)Reply("GroupingTemplateSourceChanged")["source"]);
+
+                tree = Send("PullCloudGroupingTemplateToLocal", new { id = cloud, fromScope = "personal", isDrawingMode = false }, "TreeUpdated")["treeData"];
+                var pulled = (string)Reply("GroupingTemplateMoved")["id"];
+                Assert.Contains(pulled, Reply("GroupingTemplateSourceChanged")["groupings"].Select(g => (string)g["id"]));
+                Assert.Equal(new[] { "А", "Б", "Без значения" }, tree.Select(n => (string)n["name"]).OrderBy(n => n));
+            }
+            finally { ZigguratDesktopSession.Instance.LogoutAsync().GetAwaiter().GetResult(); }
+        }
+
+        [Fact]
         public void Journal_RemovedAndCreatedObjectsPatchTheTree()
         {
             Open();
