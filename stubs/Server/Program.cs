@@ -18,7 +18,8 @@
 // Usage: mono LocalServer.exe <dataDir> [port]   (port defaults to 8790)
 // The data folder that ships with it (stubs/Server/data, laid out by the build in build/server-data)
 // holds a small library: the token of 007's seed settings and the local user, a category, a
-// vendor, two devices and the RST package 3 (its package.rst/ folder is zipped into the file).
+// vendor, two devices and the RST package 3 (its package.rst/ folder is zipped into the file),
+// and the IFC export mapping files (a type's IFC entity, a type's layer, no values).
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;

@@ -45,12 +45,8 @@ namespace ExportTests
             File.Delete(ProjectPath + ".zq.json");
             // The shared model settings the tool reads (the Velveren tests keep theirs in transform.json)
             Configuration<Velveren.Config.Root>.Instance.LoadConfig(ToolPackageConventions.GetSharedModelDataRelativePath("config.json"));
-            // The mapping files on the server stand-in
-            var mappings = Path.Combine(_host.ServerDir, "export", "ifc");
-            Directory.CreateDirectory(mappings);
-            File.WriteAllText(Path.Combine(mappings, "EntityTypeMapping.json"), "{\"LightingFixture\":\"IfcLightFixture\"}");
-            File.WriteAllText(Path.Combine(mappings, "LayerMapping.json"), "{\"Wall\":\"Стены\"}");
-            File.WriteAllText(Path.Combine(mappings, "ValueMapping.json"), "{}");
+            // The shipped server data again (with its IFC mapping files, which a test removes)
+            StartHost.CopyServerData(_host.ServerDir);
             File.WriteAllText(ProjectPath, JsonConvert.SerializeObject(new
             {
                 levels = new[] { new { id = 1, name = "Этаж 1", elevation = 0 } },
