@@ -499,7 +499,7 @@ namespace LocalServer
             var token = header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? header.Substring(7).Trim().ToLowerInvariant() : "";
             var users = LibraryList("users");
             // A registered token, or a signed-in session's token with its user's role
-            var role = (string)users.FirstOrDefault(u => ((string)u["token"] ?? "").ToLowerInvariant() == token)?["role"];
+            var role = (string)users.FirstOrDefault(u => ((string)u["token"])?.ToLowerInvariant() == token)?["role"];
             var login = role == null ? Authenticate(req) : null;
             role ??= (string)users.FirstOrDefault(u => login != null && (string)u["login"] == login)?["role"];
             if (role == null) return Reply.Error(401, "unauthorized", "Unknown token");

@@ -252,6 +252,22 @@ namespace WarehouseTests
         }
 
         [Fact]
+        public void AddDeviceWhileSignedOutIsRefused()
+        {
+            var plugin = Open();
+            ZigguratDesktopSession.Instance.LogoutAsync().GetAwaiter().GetResult();
+            new Renga.ApplicationClass().Selection.SetSelectedObjects(new[] { 20 });
+            var ui = (Renga.UIClass)new Renga.ApplicationClass().UI;
+            var messages = ui.Messages.Count;
+            Window().Controls.OfType<WebView2>().First().SendFromPage("{\"Name\":\"AddDevice\"}");
+            Pump(() => ui.Messages.Count > messages);
+            ZigguratDesktopSession.Instance.LoginWithBrowserAsync().GetAwaiter().GetResult();
+            Assert.StartsWith("401 ", ui.Messages.Last().Text);
+            Assert.False(File.Exists(Path.Combine(Library, "devices", "3.json")));
+            plugin.Dispose();
+        }
+
+        [Fact]
         public void PropertyTemplateIsCapturedEvaluatedAndApplied()
         {
             var plugin = Open();
