@@ -224,6 +224,34 @@ namespace WarehouseTests
         }
 
         [Fact]
+        public void CtrlVWithAnotherProgramsTextPastesTheTextAndTheHostStillCopiesAndPastesObjects()
+        {
+            var plugin = Open();
+            // Ctrl+C в хосте: объект в буфере обмена в формате хоста
+            Assert.Contains("\"status\":\"success\"", SendLong("{\"Name\":\"GetDeviceData\",\"RequestId\":1,\"Data\":{\"DeviceId\":20}}", "GetDeviceDataResult"));
+            // Текст другой программы (xclip отдает его под любым форматом) - Ctrl+V в строке ввода окна
+            const string text = "{\"Name\":\"Version\"}";
+            var xclip = Process.Start(new ProcessStartInfo("xclip", "-selection clipboard -t UTF8_STRING -i") { UseShellExecute = false, RedirectStandardInput = true });
+            xclip.StandardInput.Write(text);
+            xclip.StandardInput.Close();
+            xclip.WaitForExit();
+            var input = Window().Controls.OfType<WebView2>().First().Controls.OfType<TextBox>().First(t => !t.Multiline && !t.ReadOnly);
+            Window().Activate();
+            input.Focus();
+            ObjectManagerTests.X11.Press(input.Handle, ObjectManagerTests.X11.ControlL, 0);
+            ObjectManagerTests.X11.Press(input.Handle, 'v', ObjectManagerTests.X11.ControlMask);
+            Pump(() => input.Text.Contains(text));
+            ObjectManagerTests.X11.Release(input.Handle, ObjectManagerTests.X11.ControlL);
+            Assert.EndsWith(text, input.Text);
+            // Объекты хоста по-прежнему копируются и вставляются
+            Assert.Contains("\"status\":\"success\"", SendLong("{\"Name\":\"GetDeviceData\",\"RequestId\":2,\"Data\":{\"DeviceId\":20}}", "GetDeviceDataResult"));
+            var bin = System.Text.Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { objects = new[] { new { type = "LightingFixture", name = "Светильник 2", levelId = 1, placement = new[] { 0, 0, 0 } } } }));
+            Send(JsonConvert.SerializeObject(new { Name = "DevicePaste", Data = new { DeviceId = 7, Bin = Convert.ToBase64String(Gzip(bin)), Format = "application/renga-modelData-v84" } }), "JobDone");
+            Assert.Equal("Светильник 2", Objects().GetById(Selected().Single()).Name);
+            plugin.Dispose();
+        }
+
+        [Fact]
         public void CopiedObjectIsRegisteredAsDeviceWithRequiredProperties()
         {
             var plugin = Open();

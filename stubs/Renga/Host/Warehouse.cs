@@ -8,7 +8,8 @@
 //   text box with selected text) puts the selected objects on the clipboard in the host's own format
 //   ("application/renga-modelData-v<major><minor>": UTF-8 JSON {"objects": [...]}, each object in
 //   the project file's form); Ctrl+V, while the clipboard holds that format, pastes its objects into
-//   the model in one operation (new ids, the first level when theirs is missing) and selects them.
+//   the model in one operation (new ids, the first level when theirs is missing) and selects them;
+//   without that format Ctrl+V goes on to the focused control (another program's text into a text box).
 using System.Text;
 using System.Windows.Forms;
 using Newtonsoft.Json;
@@ -39,7 +40,16 @@ namespace Renga
         /// <summary>Ctrl+V: объекты из буфера обмена формата хоста - в модель; false - в буфере нет этого формата</summary>
         public static bool PasteClipboard()
         {
-            var data = Clipboard.GetDataObject();
+            IDataObject data;
+            try { data = Clipboard.GetDataObject(); }
+            catch (System.Runtime.Serialization.SerializationException)
+            {
+                // Mono читает формат, который процесс сам клал в буфер, как сериализованный объект; у другой
+                // программы (отдает свои данные под любым форматом) это не он: формат больше не читается так,
+                // и Ctrl+V идет дальше - в элемент с фокусом
+                typeof(DataFormats.Format).GetField("is_serializable", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.SetValue(DataFormats.GetFormat(ClipboardFormat), false);
+                return false;
+            }
             if (_project == null || data == null || !data.GetDataPresent(ClipboardFormat)) return false;
             var bytes = data.GetData(ClipboardFormat) is MemoryStream stream ? stream.ToArray() : null;
             if (bytes == null) return false;
