@@ -66,13 +66,13 @@ namespace ObjectManagerTests
 
         private static object P(Guid g, string name, object value) => new { guid = g, name, type = value is string ? "String" : "Integer", value };
 
-        /// <summary>A project file of one level (elevation 0) and one drawing with the objects given</summary>
-        private static string WriteProject(string name, object[] objects)
+        /// <summary>A project file of one level (elevation 0), the levels given and one drawing with the objects given</summary>
+        private static string WriteProject(string name, object[] objects, params object[] levels)
         {
             var path = Path.Combine(VelverenTests.TestProject.Dir, name);
             File.WriteAllText(path, JsonConvert.SerializeObject(new
             {
-                levels = new[] { new { id = 1, name = "Этаж 1", elevation = 0 } },
+                levels = new object[] { new { id = 1, name = "Этаж 1", elevation = 0 } }.Concat(levels),
                 drawings = new[] { new { id = 500, name = "Лист 1" } },
                 propertyDefinitions = new[] { new { id = Cab, name = "Шкаф", type = "Integer" }, new { id = Lin, name = "Линия", type = "Integer" },
                                               new { id = Dev, name = "Устройство", type = "Integer" }, new { id = Label, name = "Метка", type = "String" } },
@@ -84,7 +84,7 @@ namespace ObjectManagerTests
         /// <summary>
         /// Opens a project of its own: a board whose line holds one fixture (a device of group Г1 in its control's
         /// outline), the board's route to it numbered and carrying a cable, and an electrical line of group Г1
-        /// outlining the fixture
+        /// outlining the fixture; on level 2 (elevation 3000) a device and an electrical line of group Г1 at the same place
         /// </summary>
         private void OpenLoneFixture()
         {
@@ -105,7 +105,11 @@ namespace ObjectManagerTests
                                           P(Group, "Группа", "Г1"), P(ObjType, "Тип объекта", "Контроллер DALI") } },
                 new { id = 61, type = "LineElectricalCircuit", name = "Контур", levelId = 1, placement = new[] { 2900, -100, 2700 }, box = new[] { 800, 800, 300 },
                       properties = new[] { P(Cab, "Шкаф", 9), P(Lin, "Линия", 9), P(Dev, "Устройство", 9), P(Group, "Группа", "Г1") } },
-            });
+                new { id = 22, type = "LightingFixture", name = "Светильник 2", levelId = 2, placement = new[] { 3000, 0, 2800 }, box = new[] { 600, 600, 100 },
+                      properties = new[] { P(Cab, "Шкаф", 1), P(Lin, "Линия", 1), P(Dev, "Устройство", 1), P(Group, "Группа", "Г1"), P(Category, "Категория", "Устройство") } },
+                new { id = 62, type = "LineElectricalCircuit", name = "Контур 2", levelId = 2, placement = new[] { 2900, -100, 2700 }, box = new[] { 800, 800, 300 },
+                      properties = new[] { P(Cab, "Шкаф", 8), P(Lin, "Линия", 8), P(Dev, "Устройство", 8), P(Group, "Группа", "Г1") } },
+            }, new { id = 2, name = "Этаж 2", elevation = 3000 });
             _host.Ui(() => _host.App.OpenProject(path));
             Flush();
         }
@@ -362,12 +366,14 @@ namespace ObjectManagerTests
         }
 
         [Fact]
-        public void NumberingAnalysis_ListsTheDeviceAndTheElectricalLineOutliningItWithOtherNumbers()
+        public void NumberingAnalysis_PairsEachDeviceWithTheElectricalLineOutliningItOnItsOwnLevel()
         {
             OpenLoneFixture();
             var log = Page("AnalyzeDeviceControlNumbering", null, "DeviceControlAnalysis");
-            Assert.Contains("\"TotalPairs\":1,\"Mismatches\":[{\"DeviceId\":20,", log);
+            Assert.Contains("\"TotalPairs\":2,\"Mismatches\":[{\"DeviceId\":20,", log);
             Assert.Contains("\"ControlId\":61,", log);
+            // The log shortens the message: its end holds the pair of device 22 (1.1.1) and line 62 (8.8.8)
+            Assert.Contains("\"DeviceCab\":1,\"DeviceLin\":1,\"DeviceDev\":1,\"ControlCab\":8,", log);
         }
 
         [Fact]

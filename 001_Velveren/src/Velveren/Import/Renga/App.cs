@@ -1495,6 +1495,9 @@ namespace Velveren.Import.Renga
                             // Категория - значение свойства категории (синонимы cat), слой - значение свойства типа (синонимы typ)
                             mesh.category = mesh.properties.FirstOrDefault(p => similary.cat.Contains(p.Name)).Value?.ToString() ?? "";
                             mesh.layerName = mesh.properties.FirstOrDefault(p => similary.typ.Contains(p.Name)).Value?.ToString() ?? "";
+                            // Отметка уровня объекта (параметр хоста "LevelId"): по ней 010 относит объект к уровню
+                            if (pColl.GetParameter(global::Renga.ParameterIds.LevelId)?.Value is int levelId && mos.GetById(levelId) is ILevel onLevel)
+                                mesh.H = (float)onLevel.Elevation;
                         }
 
                         if (withPorts)
