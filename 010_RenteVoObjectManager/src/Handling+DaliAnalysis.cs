@@ -387,7 +387,7 @@ namespace RenteVo.ObjectManager
             if (normalizedIds.Count == 0)
                 return false;
 
-            if (SelectionIdsMatchCurrent(normalizedIds) && selectedMeshes.Count > 0)
+            if (SelectionIdsMatchCurrent(normalizedIds) && this.selectedMeshes.Count > 0)
                 selectedMeshes = this.selectedMeshes.ToList();
             else
                 selectedMeshes = import.GetMeshesWithParamById(normalizedIds);

@@ -292,8 +292,9 @@ namespace RenteVo.ObjectManager
                                 {
                                     // One item can pair with several devices if its centre falls
                                     // inside each of their outlines, and the same pair can repeat
-                                    // across groups of the outer loop.
-                                    if (mesh1.IsPointInRect(p.Value))
+                                    // across groups of the outer loop. A control holds its own centre
+                                    // but is not its own pair.
+                                    if (mesh1.id != mesh.id && mesh1.IsPointInRect(p.Value))
                                     {
                                         pairs.Add((mesh.id, mesh1.id));
                                     }

@@ -377,6 +377,19 @@ namespace ObjectManagerTests
         }
 
         [Fact]
+        public void PairTargets_ASelectedDeviceLeadsToItsControl_AndTheControlToTheDevice()
+        {
+            OpenLoneFixture();
+            Run("Открыть менеджер обьектов");
+            Select(20);
+            var log = Page("ResolveAnalysisPairTargets", new { ids = new[] { 20 } }, "AnalysisPairTargets");
+            Assert.Contains("{\"Enabled\":true,\"Label\":\"Выделить контрол\",\"TargetIds\":[60]}", log);
+            Select(60);
+            log = Page("ResolveAnalysisPairTargets", new { ids = new[] { 60 } }, "AnalysisPairTargets");
+            Assert.Contains("{\"Enabled\":true,\"Label\":\"Выделить устройство\",\"TargetIds\":[20]}", log);
+        }
+
+        [Fact]
         public void CopyOnASelection_TheDeviceAloneGivesItsControlItsNumbers_AndASelectedPairTakesTheControls()
         {
             OpenLoneFixture();
