@@ -33,6 +33,16 @@ namespace VelverenTests
                     var dae = XDocument.Load(path);
                     Assert.Contains(dae.Descendants(), e => e.Name.LocalName == "node" && (string)e.Attribute("name") == "Стена 1");
                     Assert.Equal(triangles, dae.Descendants().Where(e => e.Name.LocalName == "triangles").Sum(e => (int)e.Attribute("count")));
+                    // Материал узла привязан к треугольникам его геометрии: symbol = material треугольников
+                    var instances = dae.Descendants().Where(e => e.Name.LocalName == "instance_geometry").ToList();
+                    Assert.NotEmpty(instances);
+                    foreach (var instance in instances)
+                    {
+                        var geometry = dae.Descendants().Single(e => e.Name.LocalName == "geometry" && "#" + (string)e.Attribute("id") == (string)instance.Attribute("url"));
+                        Assert.Equal(
+                            geometry.Descendants().Where(e => e.Name.LocalName == "triangles").Select(e => (string)e.Attribute("material")),
+                            instance.Descendants().Where(e => e.Name.LocalName == "instance_material").Select(e => (string)e.Attribute("symbol")));
+                    }
                     break;
                 case "OBJ":
                     Assert.Equal(triangles, File.ReadLines(path).Count(l => l.StartsWith("f ")));

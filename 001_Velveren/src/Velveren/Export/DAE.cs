@@ -195,7 +195,7 @@ namespace Velveren.Export
                 XmlElement instance_material = doc.CreateElement("instance_material");
                 // The material is dereferenced without a null check, so a grid whose material id
                 // has no match throws here and the caller logs and skips that mesh.
-                instance_material.SetAttribute("symbol", material.Name);
+                instance_material.SetAttribute("symbol", "mat_name_" + material.Id);
                 instance_material.SetAttribute("target", "#mat_" + material.Id);
                 technique_common.AppendChild(instance_material);
 
