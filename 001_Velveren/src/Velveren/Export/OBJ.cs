@@ -42,7 +42,7 @@ namespace Velveren.Export
                 {
                     // The flat face normal is repeated once per vertex so that normal indices line
                     // up with vertex indices.
-                    sw.WriteLine($"vn {normal.X} {normal.Y} {normal.Z}");
+                    sw.WriteLine($"vn {normal.X.ToString().Replace(",", ".")} {normal.Y.ToString().Replace(",", ".")} {normal.Z.ToString().Replace(",", ".")}");
                 }
             }
 
