@@ -90,9 +90,9 @@ namespace Velveren.Geometry
                 // убираем существующий агрегат
                 for (int i = deviceNodes.Count - 1; i >= 0; i--)
                 {
-                    // Any node with an id from 10 to 19 is treated as an old summary row and
-                    // dropped, even if it came from a mesh.
-                    if (deviceNodes[i].Id >= 10 && deviceNodes[i].Id <= 19)
+                    // Only the old summary rows (ids 10 and 11 with the all-zero Guid) are
+                    // dropped; a mesh node with one of these ids stays.
+                    if ((deviceNodes[i].Id == 10 || deviceNodes[i].Id == 11) && deviceNodes[i].UId == Guid.Empty)
                         deviceNodes.RemoveAt(i);
                 }
 
@@ -271,6 +271,7 @@ namespace Velveren.Geometry
                 .ToList();
 
             Stack<DeviceNode> stack = new Stack<DeviceNode>();
+            rootNodes.Reverse();
             foreach (var rootNode in rootNodes)
                 stack.Push(rootNode);
 
