@@ -275,7 +275,7 @@ namespace Velveren.Geometry
             float s = (a + b + c) / 2;
 
             // Площадь треугольника с использованием формулы Герона
-            return (float)(Math.Sqrt(s * (s - a) * (s - b) * (s - c)));
+            return (float)(Math.Sqrt(Math.Max(0f, s * (s - a) * (s - b) * (s - c))));
         }
 
         /// <summary>
