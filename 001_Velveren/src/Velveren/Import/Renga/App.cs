@@ -163,6 +163,10 @@ namespace Velveren.Import.Renga
             // Order matters here. Styles must exist before AdaptObj reads them, and materials must
             // be in meta before GatherExportData calls SafeAdd on that list. Geometry and metadata
             // are both gathered before MergedData joins them by object id.
+            meta.meshes.Clear();
+            meta.levels.Clear();
+            meta.materials.materials.Clear();
+            model.meshes.Clear();
             meta.source = renga.Project.FilePath;
             this.DictionaryStyles = new DictionaryStyles(renga, token);
             meta.materials.AddRange(GetAllMaterials(token));
@@ -747,6 +751,7 @@ namespace Velveren.Import.Renga
                     {
                         ILevel level = (ILevel)mo;
                         mesh.type = "level";
+                        type_string = "level";
                         mesh.name = level.LevelName;
                         mesh.id = mo.Id;
                         mesh.uid = mo.UniqueId;
@@ -1249,6 +1254,7 @@ namespace Velveren.Import.Renga
             // target plus the head route itself, which is appended last.
             var routesUp = GetRoutesUp(routeList, Id);
             var firstRoute = GetFirstRoute(routesUp);
+            if (routesUp.Count == 0) return GetRoutesDown(routeList, Id);
             var routesDown = GetRoutesDown(routeList, firstRoute.TargetId);
             var routeUp = routeList.Where(p => p.TargetId == firstRoute.TargetId && p.SourceId == firstRoute.SourceId)
                         .FirstOrDefault();
@@ -1510,8 +1516,7 @@ namespace Velveren.Import.Renga
                             }
                             int portIndex;
                             // The parent port is the SourcePortIndex of the route ending at this
-                            // object. An object with no incoming route makes route null here, and
-                            // the outer catch then stops the whole loop.
+                            // object. An object with no incoming route gets the default route's port 0.
                             var route = routes.Where(a => a.TargetId == mesh.id).FirstOrDefault();
                             portIndex = route.SourcePortIndex;
                             Velveren.Geometry.Property p = new Velveren.Geometry.Property
@@ -1715,11 +1720,20 @@ namespace Velveren.Import.Renga
                 Guid propGuid = (guid == null) ? Guid.NewGuid() : (Guid)guid;
                 var operation = renga.Project.CreateOperation();
                 operation.Start();
-                renga.Project.PropertyManager.RegisterProperty2(propGuid, propDesc);
-                operation.Apply();
+                try
+                {
+                    renga.Project.PropertyManager.RegisterProperty2(propGuid, propDesc);
+                    operation.Apply();
+                }
+                catch
+                {
+                    operation.Rollback();
+                    throw;
+                }
             }
-            catch
+            catch (Exception ex)
             {
+                logger.Error(ex, "Ошибка создания свойства");
                 return false;
             }
             return true;
