@@ -21,8 +21,7 @@ namespace Velveren.Import.Renga
         public int ModelObjectId { get { return this._eo.ModelObjectId; } }
         
         /// <summary>
-        /// Every mesh gets the object's id as its key, so more than one mesh makes Add throw on the
-        /// second.
+        /// Every mesh carries the object's id and is keyed by its index within the object.
         /// </summary>
         public Dictionary<int,Mesh> GetMeshes (bool withGrids, bool withTriangle) 
         {
@@ -49,7 +48,7 @@ namespace Velveren.Import.Renga
                         mesh.grids.Add(grid);
                     }
                 }
-                meshes.Add(mesh.id, mesh);
+                meshes.Add(i, mesh);
             }
             return meshes;
         }
