@@ -29,15 +29,14 @@ namespace Velveren.Import.Renga
         }
 
         /// <summary>
-        /// Matches layer ids against a base layer index. When no layer matches, Find returns null
-        /// and reading Id throws.
+        /// Reads the material id of the layer at the base layer index.
         /// </summary>
         public int BaseMaterialId
         {
             get 
             {
-                var baseLayer = _Layers.Find(x => x.Id == BaseLayerIndex);
-                return baseLayer.Id;
+                var baseLayer = this.layeredMaterial.Layers.Get(BaseLayerIndex);
+                return baseLayer.Material.Id;
             }
         }
 
