@@ -95,7 +95,7 @@ namespace Velveren.Transform
                 // Parameters found under no name are left out of the values given to the template.
                 if (orig.Name != null)
                 {
-                    values.Add(item, orig.Value.ToString());
+                    values.Add(item, orig.Value?.ToString() ?? "");
                 }
             }
             return templater.Render(values);
