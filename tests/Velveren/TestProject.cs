@@ -108,6 +108,11 @@ namespace VelverenTests
                         Prop("AW Группа", "String", "G1"), Prop("Метка", "String", "Контрол"), Prop("Уровень", "Integer", 2),
                     },
                 }),
+                // Плоский контрол без геометрии (габарита нет): гридов у меша нет
+                Obj(22, "WiringAccessory", "Выключатель 2", 2, new[] { 1800, 2400, 2950 }, null, new
+                {
+                    properties = new[] { Prop("Категория", "String", "D"), Prop("Плоский", "Boolean", true), Prop("AW Группа", "String", "G1") },
+                }),
                 Obj(30, "ElectricDistributionBoard", "Щит 1", 1, new[] { 4000, 500, 0 }, new[] { 600, 300, 1000 },
                     new { ports = new[] { new { name = "Port1", flowDirection = "Outlet" } } }),
                 Obj(40, "Route", "Трасса 1", 1, null, null, new

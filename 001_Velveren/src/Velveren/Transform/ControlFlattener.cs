@@ -38,7 +38,7 @@ namespace Velveren.Transform
 
                     List<float> _values = new List<float>();
 
-                    if (modifedList[i].grids != null && modifedList[i].type != "group")
+                    if (modifedList[i].grids != null && modifedList[i].grids.Count > 0 && modifedList[i].type != "group")
                     {
                         for (int j = 0; j < modifedList[i].grids.Count; j++)
                         {
@@ -109,8 +109,8 @@ namespace Velveren.Transform
             {
                 sum += (t.Square());
             }
-            // This is the mean triangle area, not the total: two triangles of 4 and 2 give 3.
-            return sum / grid.triangles.Count;
+            // This is the total triangle area: two triangles of 4 and 2 give 6.
+            return sum;
         }
 
     }
