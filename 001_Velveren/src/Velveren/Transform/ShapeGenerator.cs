@@ -19,6 +19,7 @@ namespace Velveren.Transform
 
             foreach (var tempModel in Model)
             {
+                int matId = 10;
                 #region Генерация фигур для групп свойств
 
                 // Сначала применяем трансформацию для каждой группы свойств
@@ -47,10 +48,8 @@ namespace Velveren.Transform
                             .ToDictionary(g => (float)g.Key, g => g.Select(x => x.Mesh).ToList());
 
 
-                        // Material ids start at 10 for every group and are reused across groups
-                        // and floors, so later groups overwrite or duplicate materials with the
-                        // same ids.
-                        int matId = 10;
+                        // Material ids start at 10 for the model and continue across groups
+                        // and floors.
                         // Далее выделяем нужные для dali
                         foreach (var meshGroup in meshGroups)
                         {
@@ -163,19 +162,19 @@ namespace Velveren.Transform
                     cosPhi = (float)Math.Cos(next_phi);
                     var p2 = new Point3D(cosPhi * sinTheta * radius, cosTheta * radius, sinPhi * sinTheta * radius);
 
-                    // p3 takes the next ring's height but keeps the next longitude, so each quad
-                    // yields one triangle shape, added twice with opposite winding except on the
-                    // top ring.
+                    // p3 and p4 lie on the next ring at the next and current longitude, so each
+                    // quad is split into two triangles.
                     float nextTheta = (lat + 1) * (float)Math.PI / latitudeSegments;
-                    sinTheta = (float)Math.Sin(nextTheta);
-                    cosTheta = (float)Math.Cos(nextTheta);
-                    var p3 = new Point3D(cosPhi * sinTheta * radius, cosTheta * radius, sinPhi * sinTheta * radius);
+                    float nextSinTheta = (float)Math.Sin(nextTheta);
+                    float nextCosTheta = (float)Math.Cos(nextTheta);
+                    var p3 = new Point3D(cosPhi * nextSinTheta * radius, nextCosTheta * radius, sinPhi * nextSinTheta * radius);
+                    var p4 = new Point3D((float)Math.Cos(phi) * nextSinTheta * radius, nextCosTheta * radius, (float)Math.Sin(phi) * nextSinTheta * radius);
 
-                    triangles.Add(new Triangle(p1, p2, p3));
+                    triangles.Add(new Triangle(p1, p3, p4));
 
-                    if (lat != 0)   // Avoid duplicate triangles at poles
+                    if (lat != 0)   // Avoid degenerate triangles at the top pole
                     {
-                        triangles.Add(new Triangle(p1, p3, p2));
+                        triangles.Add(new Triangle(p1, p2, p3));
                     }
                 }
             }
