@@ -289,10 +289,11 @@ namespace RenteVo.ControlPanel
             foreach (Cookie c in cookies)
             {
                 // Each cookie is re-created on the origin host with path "/", whatever domain or
-                // path the server gave it. Only the name, value and HttpOnly flag carry over.
+                // path the server gave it. Only the name, value, HttpOnly and Secure flags carry
+                // over.
                 var wv = core.CookieManager.CreateCookie(c.Name, c.Value, origin.Host, "/");
                 wv.IsHttpOnly = c.HttpOnly;
-                wv.IsSecure = false;
+                wv.IsSecure = c.Secure;
                 wv.SameSite = CoreWebView2CookieSameSiteKind.Lax;
                 core.CookieManager.AddOrUpdateCookie(wv);
             }
