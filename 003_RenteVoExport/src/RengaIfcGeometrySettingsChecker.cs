@@ -134,6 +134,20 @@ namespace RenteVo.Export
                     }
                 }
             }
+
+            // Required variants absent from the list are appended as enabled entries.
+            foreach (string required in EnabledItemNames)
+            {
+                if (!exportArr.OfType<JObject>().Any(e => string.Equals(e["itemName"]?.Value<string>(), required, StringComparison.OrdinalIgnoreCase)))
+                {
+                    exportArr.Add(new JObject
+                    {
+                        ["enable"] = true,
+                        ["itemName"] = required,
+                        ["profileClassName"] = ""
+                    });
+                }
+            }
         }
 
         /// <summary>

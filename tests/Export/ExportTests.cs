@@ -245,6 +245,9 @@ namespace ExportTests
             Assert.True((bool)patch["IfcVoidsAsReference"]);
             Assert.True((bool)patch["IfcSplitObjectsWithLayeredMaterialIntoParts"]);
             Assert.False((bool)patch["ifcGeometryTypesExportSettings"][0]["enable"]);
+            // The variants the file lacked are added enabled, so the written file passes the next check
+            Assert.Equal(new[] { ("Brep", false), ("FootPrint", true), ("TriangulatedFaceSet", true) },
+                patch["ifcGeometryTypesExportSettings"].Select(e => ((string)e["itemName"], (bool)e["enable"])));
         }
 
         [Fact]
