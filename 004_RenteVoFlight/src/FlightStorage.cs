@@ -767,7 +767,15 @@ namespace RenteVo.Flight
         /// </summary>
         internal FlightStartView GetStartView()
         {
-            FlightStartView start = LoadIndex()?.StartView;
+            FlightStartView start;
+            try
+            {
+                start = LoadIndex()?.StartView;
+            }
+            catch (Exception)
+            {
+                return null;
+            }
             // A half-filled record is reported as none, but it is left in the file.
             return IsValidStart(start) ? start : null;
         }
@@ -909,10 +917,10 @@ namespace RenteVo.Flight
             }
             catch (Exception ex)
             {
-                _logger.Error(ex, "Ошибка загрузки индекса, создаем новый");
-                // A damaged index is read as empty, and the next save overwrites it, so the
-                // entries it held are lost.
-                return new StorageIndex();
+                _logger.Error(ex, "Ошибка загрузки индекса");
+                // An unreadable index is not replaced by an empty one, so the entries it holds
+                // are kept on disk.
+                throw;
             }
         }
 

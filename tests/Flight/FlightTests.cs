@@ -462,6 +462,18 @@ namespace FlightTests
         }
 
         [Fact]
+        public void DamagedIndexIsNotOverwritten()
+        {
+            OpenTool();
+            Send("{\"Name\":\"AddView\"}", "ViewsUpdated");
+            var file = Path.Combine(Storage, "index.json");
+            var damaged = File.ReadAllText(file).TrimEnd().TrimEnd('}');
+            File.WriteAllText(file, damaged);
+            Send("{\"Name\":\"SetStartView\",\"Data\":{\"source\":\"local\",\"id\":\"x\"}}");
+            Assert.Equal(damaged, File.ReadAllText(file));
+        }
+
+        [Fact]
         public void BadInputIsReportedAndChangesNothing()
         {
             OpenTool();
