@@ -230,7 +230,7 @@ namespace RenteVo.Flight
                 _logger.Info($"Project changed to: {newProjectPath}");
 
                 // Сохраняем данные предыдущего проекта, если они есть
-                if (_storage != null && _state.Views.Count > 0)
+                if (_storage != null && (_state.Views.Count > 0 || _state.FlightPaths.Count > 0))
                 {
                     SaveAllData();
                 }
@@ -254,7 +254,7 @@ namespace RenteVo.Flight
         }
 
         /// <summary>
-        /// Saves under the same views-only condition as a project change, then drops storage so
+        /// Saves under the same condition as a project change, then drops storage so
         /// later saves become no-ops until a project is open again.
         /// </summary>
         private void ProjectManager_ProjectClosed(object sender, EventArgs e)
@@ -264,7 +264,7 @@ namespace RenteVo.Flight
                 _logger.Info("Project closed");
 
                 // Сохраняем данные
-                if (_storage != null && _state.Views.Count > 0)
+                if (_storage != null && (_state.Views.Count > 0 || _state.FlightPaths.Count > 0))
                 {
                     SaveAllData();
                 }
