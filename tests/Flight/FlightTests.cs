@@ -479,6 +479,7 @@ namespace FlightTests
             OpenTool();
             Send("{\"Name\":\"SetCameraPosition\",\"Data\":\"0 0 0 10 0 0\"}");
             Assert.Equal("Ошибка установки позиции камеры", (string)Toast("{\"Name\":\"SetCameraPosition\",\"Data\":\"1 2 x\"}"));
+            Send("{\"Name\":\"Play\"}");
             Assert.Equal(new float[] { 0, 0, 0, 10, 0, 0 }, CameraNumbers());
             Assert.Equal("Неверный индекс точки", (string)Toast("{\"Name\":\"DeletePoint\",\"Data\":{\"index\":\"first\"}}"));
             Assert.Equal("Неверный индекс вида", (string)Toast("{\"Name\":\"ApplyView\",\"Data\":{\"index\":5}}"));

@@ -89,8 +89,10 @@ namespace RenteVo.Flight.Handlers
                                 });
                             }
                         });
+                        return;
                     }
                 }
+                this.FlightWeb.SendMessageJobDone();
             }
             catch (Exception ex)
             {
