@@ -327,18 +327,26 @@ internal class ViewHandler : BaseHandler, IFlightMessageHandler
             // Read before the background work starts, so the pack is built for the project open at
             // the moment of the request.
             var projectId = FlightWeb.RequireProjectUniqueId();
+            // Kept across attempts, so a retry works from the same pack and does not add the view
+            // a second time.
+            CloudProfileDetail? packData = null;
+            var uploaded = false;
             RunCloud("AddCloudView", async () =>
             {
-                await EncodeThumbAsync(captured, png).ConfigureAwait(false);
-                var packData = await FlightWeb.CloudSync.EnsureOwnPackAsync(
-                    scope, projectId, FlightWeb.DefaultCloudPackName()).ConfigureAwait(false);
-                var views = FlightViewPackCodec.ParseViews(packData.Body);
-                // Named from the pack contents: a pack with 3 views gives the new view the suffix
-                // 4.
-                captured.Name = NextCloudViewName(views);
-                views.Add(captured);
-                await FlightWeb.CloudSync.UpdateAsync(scope, packData,
-                    FlightViewPackCodec.BuildPack(projectId, views)).ConfigureAwait(false);
+                if (!uploaded)
+                {
+                    await EncodeThumbAsync(captured, png).ConfigureAwait(false);
+                    packData ??= await FlightWeb.CloudSync.EnsureOwnPackAsync(
+                        scope, projectId, FlightWeb.DefaultCloudPackName()).ConfigureAwait(false);
+                    var views = FlightViewPackCodec.ParseViews(packData.Body);
+                    // Named from the pack contents: a pack with 3 views gives the new view the
+                    // suffix 4.
+                    captured.Name = NextCloudViewName(views);
+                    views.Add(captured);
+                    await FlightWeb.CloudSync.UpdateAsync(scope, packData,
+                        FlightViewPackCodec.BuildPack(projectId, views)).ConfigureAwait(false);
+                    uploaded = true;
+                }
                 await FlightWeb.RefreshCloudViewsAsync(scope).ConfigureAwait(false);
             });
         }
@@ -397,20 +405,33 @@ internal class ViewHandler : BaseHandler, IFlightMessageHandler
             var packId = ReadPackId(data);
             var index = ReadIndex(data);
             var projectId = FlightWeb.RequireProjectUniqueId();
+            // Kept across attempts, so a retry works from the same pack and does not repeat
+            // finished steps.
+            CloudProfileDetail? packData = null;
+            var adjusted = false;
+            var uploaded = false;
             RunCloud("DeleteCloudView", async () =>
             {
-                var packData = await LoadOwnedPackAsync(scope, packId).ConfigureAwait(false);
-                var views = FlightViewPackCodec.ParseViews(packData.Body);
-                if (index < 0 || index >= views.Count)
+                if (!uploaded)
                 {
-                    throw new InvalidOperationException(FlightConstants.ERROR_INVALID_VIEW_INDEX);
+                    packData ??= await LoadOwnedPackAsync(scope, packId).ConfigureAwait(false);
+                    var views = FlightViewPackCodec.ParseViews(packData.Body);
+                    if (index < 0 || index >= views.Count)
+                    {
+                        throw new InvalidOperationException(FlightConstants.ERROR_INVALID_VIEW_INDEX);
+                    }
+                    views.RemoveAt(index);
+                    // Called before the upload, so local start-view data is adjusted even if the
+                    // upload later fails.
+                    if (!adjusted)
+                    {
+                        Storage?.OnCloudViewDeleted(packId, index);
+                        adjusted = true;
+                    }
+                    await FlightWeb.CloudSync.UpdateAsync(scope, packData,
+                        FlightViewPackCodec.BuildPack(projectId, views)).ConfigureAwait(false);
+                    uploaded = true;
                 }
-                views.RemoveAt(index);
-                // Called before the upload, so local start-view data is adjusted even if the
-                // upload later fails.
-                Storage?.OnCloudViewDeleted(packId, index);
-                await FlightWeb.CloudSync.UpdateAsync(scope, packData,
-                    FlightViewPackCodec.BuildPack(projectId, views)).ConfigureAwait(false);
                 await FlightWeb.RefreshCloudViewsAsync(scope).ConfigureAwait(false);
             });
         }
