@@ -384,11 +384,12 @@ namespace RenteVo.Flight
         private async Task AwaitCloudStartFetchAsync(string projectId, string packId, int index)
         {
             ViewState view = null;
+            var fetch = _cloudStartFetch;
             try
             {
                 // ConfigureAwait(false) means the continuation may run on a pool thread, which is
                 // why state changes go through PostToSta.
-                view = await _cloudStartFetch.ConfigureAwait(false);
+                view = await fetch.ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -397,6 +398,11 @@ namespace RenteVo.Flight
 
             PostToSta(delegate
             {
+                if (!ReferenceEquals(_cloudStartFetch, fetch))
+                {
+                    return;
+                }
+
                 // The view is stored even when it cannot be applied yet, so a later
                 // TryRestoreStartView can use it.
                 _pendingCloudStartView = view;
