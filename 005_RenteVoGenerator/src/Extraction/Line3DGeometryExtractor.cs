@@ -116,13 +116,16 @@ namespace RenteVo.Generator.Extraction
 
             if (curve is ICurve3D straight)
             {
-                // The order matters here. A straight chord is tried first, but it fails when the
-                // begin and end points coincide, as with a closed curve. Sampling handles that
-                // case, and the arc fallback applies only when sampling adds nothing.
-                if (TryAppendSimpleCurve3DSegment(straight, objectId, levelId, result))
+                // The order matters here. A straight chord is used first only for a straight
+                // curve. Other curves, including closed ones, are sampled; the chord is the next
+                // fallback, and the arc fallback applies only when both add nothing.
+                if (IsStraightCurve3D(straight) && TryAppendSimpleCurve3DSegment(straight, objectId, levelId, result))
                     return;
 
                 if (TryAppendSampledCurve3DSegments(straight, objectId, levelId, result))
+                    return;
+
+                if (TryAppendSimpleCurve3DSegment(straight, objectId, levelId, result))
                     return;
 
                 TryAppendArcChordFallback(straight, objectId, levelId, result);
@@ -182,6 +185,27 @@ namespace RenteVo.Generator.Extraction
             catch
             {
                 // Unsupported curve type.
+            }
+        }
+
+        private static bool IsStraightCurve3D(ICurve3D curve)
+        {
+            try
+            {
+                Point3D p0 = curve.GetBeginPoint();
+                Point3D p1 = curve.GetEndPoint();
+                Point3D pm = curve.GetPointOn((curve.MinParameter + curve.MaxParameter) / 2);
+                if (!IsFinitePoint3D(p0) || !IsFinitePoint3D(p1) || !IsFinitePoint3D(pm))
+                    return true;
+
+                double dx = pm.X - (p0.X + p1.X) / 2;
+                double dy = pm.Y - (p0.Y + p1.Y) / 2;
+                double dz = pm.Z - (p0.Z + p1.Z) / 2;
+                return Math.Sqrt(dx * dx + dy * dy + dz * dz) < SegmentEpsilonMm;
+            }
+            catch
+            {
+                return true;
             }
         }
 
