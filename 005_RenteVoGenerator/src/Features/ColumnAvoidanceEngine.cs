@@ -296,7 +296,7 @@ namespace RenteVo.Generator.Features
                     // Uses Polygon first, so OriginalPolygon only counts when Polygon is null;
                     // this tests the hole's own vertices against the tile.
                     bool isOriginalFull = (col.Polygon ?? col.OriginalPolygon) is { } holePoly
-                        && PolygonOperations.AllVerticesInside(tile.Outline, holePoly);
+                        && PolygonOperations.AllVerticesInside(holePoly, tile.Outline);
 
                     // A hole wholly inside the tile stays as an opening in the panel instead of
                     // being cut out of its outline.
@@ -344,7 +344,7 @@ namespace RenteVo.Generator.Features
                     else if (area < 0.001)
                     {
                         bool isOriginalFullEmpty = (col.Polygon ?? col.OriginalPolygon) is { } holePolyEmpty
-                            && PolygonOperations.AllVerticesInside(tile.Outline, holePolyEmpty);
+                            && PolygonOperations.AllVerticesInside(holePolyEmpty, tile.Outline);
                         if (isOriginalFullEmpty && !IsOpeningAlreadyRegistered(tile.OpeningSpecs, col.Polygon))
                         {
                             var fallbackOutline = BuildOpeningOutline(col, wallGap);
@@ -481,8 +481,8 @@ namespace RenteVo.Generator.Features
             if (tileOutline == null || tileOutline.Count < 3 || columnPolys == null || columnPolys.Count == 0)
                 return false;
 
-            // A tile counts as inside a hole if the hole contains it, or if only its centroid
-            // falls in the hole, which also removes slivers left around a column.
+            // A tile counts as inside a hole if the hole contains it, or if its centroid falls in
+            // a hole the tile does not enclose, which also removes slivers left around a column.
             var centroid = PolygonOperations.PolygonCentroid(tileOutline);
             foreach (var polygon in columnPolys)
             {
@@ -490,7 +490,8 @@ namespace RenteVo.Generator.Features
                     continue;
                 if (PolygonOperations.PolygonContainsPolygonApprox(polygon, tileOutline))
                     return true;
-                if (PolygonOperations.PointInPolygon(polygon, centroid.X, centroid.Y))
+                if (PolygonOperations.PointInPolygon(polygon, centroid.X, centroid.Y)
+                    && !PolygonOperations.AllVerticesInside(polygon, tileOutline))
                     return true;
             }
             return false;
