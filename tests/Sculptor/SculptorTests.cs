@@ -15,6 +15,7 @@ namespace SculptorTests
     public class SculptorTests : IDisposable
     {
         internal static readonly Guid Thickness = new Guid("f2712442-b9df-44fe-ac7b-c3524342c804");
+        private static readonly Guid VerticalOffset = new Guid("337fd89b-763e-46dc-b1a9-7aecb253adbf");
         private readonly StartHost _host;
         private readonly string _path;
         private static readonly List<string> Posted = new List<string>();
@@ -47,6 +48,18 @@ namespace SculptorTests
         {
             _host.Ui(() => Form()?.Close());
             _host.Ui(() => _host.App.OpenProject(_host.ProjectPath));
+        }
+
+        /// <summary>Opens the test project with parameters added to floor 40 (the floors' template) and more objects</summary>
+        private void OpenProjectWith(object[] floor40Parameters, params object[] more)
+        {
+            var project = JObject.Parse(File.ReadAllText(_path));
+            var floor = (JObject)project["objects"].Single(o => (int)o["id"] == 40);
+            foreach (var p in floor40Parameters) ((JArray)floor["parameters"]).Add(JObject.FromObject(p));
+            foreach (var o in more) ((JArray)project["objects"]).Add(JObject.FromObject(o));
+            var path = Path.Combine(VelverenTests.TestProject.Dir, "sculptor-more.json");
+            File.WriteAllText(path, project.ToString());
+            _host.Ui(() => _host.App.OpenProject(path));
         }
 
         private Velveren.Common.WebForm Form() => _host.Ui(() => Application.OpenForms.Cast<Form>()
@@ -199,6 +212,27 @@ namespace SculptorTests
             var floors = Objects(Renga.ObjectTypes.Floor).Select(f => f.Id).ToList();
             Assert.DoesNotContain(43, floors);
             Assert.Contains(floors, id => id > 60);
+        }
+
+        [Fact]
+        public void Drape_OverABeam_TheLayerLiesOnItsTop()
+        {
+            // A support that is not a floor is read from the 3D export: the beam's top is at 300 mm
+            OpenProjectWith(new[] { new { guid = VerticalOffset, name = "Смещение по вертикали", type = "Double", value = 0 } },
+                new { id = 70, type = "Beam", name = "Балка", levelId = 1, placement = new[] { 0, 0, 0 }, box = new[] { 4000, 3000, 300 } });
+            Open(70);
+            Send("GetMiscSetup", new { miscSubType = "drape" }, "FloorDrapeState");
+            Send("FloorDrapeRememberSupport", new { }, "FloorDrapeState");
+            Send("FloorDrapeSetWalls", new { createWalls = false }, "FloorDrapeState");
+            lock (Posted) _mark = Posted.Count;
+            _host.Ui(() => _host.App.Selection.SetSelectedObjects(new[] { 43 }));
+            JToken state = null;
+            StartHost.WaitFor(() => (state = Reply("FloorDrapeState")) != null && (int)state["clipCount"] > 0);
+            Send("Create", new { surfacesType = "misc", miscSubType = "drape" }, "JobDone");
+            var layers = Objects(Renga.ObjectTypes.Floor).Where(f => f.Id > 70).ToList();
+            Assert.NotEmpty(layers);
+            // Its top (300) and the layer's default offset of 30 mm
+            Assert.Equal(330, layers.Max(f => f.GetParameters().Get(VerticalOffset).GetDoubleValue()), 1);
         }
 
         [Fact]

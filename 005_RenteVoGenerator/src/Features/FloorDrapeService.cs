@@ -358,8 +358,8 @@ namespace RenteVo.Generator.Features
                 // An explicit floor material overrides the material taken from each support.
                 if (floorMaterialId > 0) matId = floorMaterialId;
 
-                // Отметка слоя: Z размещения опоры (или её смещение по вертикали) плюс подъём.
-                double poundZ = (Math.Abs(piece.PlacementZ) > 1.0 ? piece.PlacementZ : baseVo) + liftMm;
+                // Отметка слоя: Z размещения опоры (или её смещение по вертикали, а для граней экспорта — верх) плюс подъём.
+                double poundZ = (piece.SlabMm > 0 ? (Math.Abs(piece.PlacementZ) > 1.0 ? piece.PlacementZ : baseVo) : PatchZ(piece)) + liftMm;
 
                 // Параметры слоя: толщина опорного перекрытия.
                 var fPlan = new FloorGridParameters
