@@ -16,6 +16,7 @@ namespace SculptorTests
     {
         internal static readonly Guid Thickness = new Guid("f2712442-b9df-44fe-ac7b-c3524342c804");
         private static readonly Guid VerticalOffset = new Guid("337fd89b-763e-46dc-b1a9-7aecb253adbf");
+        private static readonly Guid RoundingRadius = new Guid("3b97850d-d3ea-4a2d-91ff-0bc572d8795d");
         private readonly StartHost _host;
         private readonly string _path;
         private static readonly List<string> Posted = new List<string>();
@@ -184,6 +185,26 @@ namespace SculptorTests
             Assert.Equal(2, floors.Count);
             Assert.DoesNotContain(floors, f => f.Id == 40);
             Assert.Equal(new[] { 0.0, 2000.0 }, floors.Select(f => Math.Round(Outline(f).Min(p => p.X))).OrderBy(x => x));
+        }
+
+        [Fact]
+        public void Split_ThePiecesKeepTheRoundingRadiusOfTheFloor()
+        {
+            // 0.3 in the parameter (read as 300 mm) goes to the pieces as it stands
+            OpenProjectWith(new[] { new { guid = RoundingRadius, name = "Радиус скругления", type = "Double", value = 0.3 } });
+            Open(40);
+            Send("GetMiscSetup", new { miscSubType = "split" }, "FloorSplitState");
+            // The window keeps the state of a split made before: cancelling starts afresh
+            Send("FloorSplitCancel", new { }, "FloorSplitState");
+            Send("FloorSplitRemember", new { }, "FloorSplitState");
+            lock (Posted) _mark = Posted.Count;
+            _host.Ui(() => _host.App.Selection.SetSelectedObjects(new[] { 60 }));
+            JToken state = null;
+            StartHost.WaitFor(() => (state = Reply("FloorSplitState")) != null && (int)state["pieces"] == 2);
+            Send("Create", new { surfacesType = "misc", miscSubType = "split" }, "JobDone");
+            var pieces = Objects(Renga.ObjectTypes.Floor).Where(f => f.Id > 60).ToList();
+            Assert.Equal(2, pieces.Count);
+            Assert.All(pieces, f => Assert.Equal(0.3, f.GetParameters().Get(RoundingRadius).GetDoubleValue(), 6));
         }
 
         [Fact]

@@ -47,6 +47,7 @@ namespace RenteVo.Generator.Features
             public int MaterialId { get; set; }
             public double VerticalOffsetMm { get; set; }
             public double RoundingRadiusMm { get; set; }
+            public double RoundingRadiusRaw { get; set; }
             public List<(Guid Id, string Value)> PropertySnapshot { get; set; }
             public List<(Guid Id, ParameterValueType VType, object Value)> ParameterSnapshot { get; set; }
             public int OpeningCount { get; set; }
@@ -121,6 +122,7 @@ namespace RenteVo.Generator.Features
             source.MaterialId = ReadParamInt(pc, MaterialParameterIds.StyleLayeredMaterial);
             source.VerticalOffsetMm = ReadParamNumber(pc, GuidVerticalOffset);
             source.RoundingRadiusMm = ReadRoundingRadiusMm(pc);
+            source.RoundingRadiusRaw = Math.Max(0, ReadParamNumber(pc, GuidRoundingRadius));
             source.OpeningCount = CountOpeningsOn(_app?.Project?.Model, obj);
             // A zero or unreadable thickness falls back to 10 mm so the pieces still get a
             // positive thickness.
@@ -316,10 +318,11 @@ namespace RenteVo.Generator.Features
                 double tMid = MidParameter(curve);
                 Point3D mid = curve.GetPointOn(tMid);
                 double a0 = Math.Atan2(a.Y - cy, a.X - cx);
-                // Norm maps the angle from begin to mid into [0, 2π). A value above zero is read
-                // as a counterclockwise sweep. A mid point exactly at the begin angle gives 0 and
-                // is taken as clockwise.
-                bool ccw = Norm(Math.Atan2(mid.Y - cy, mid.X - cx) - a0) > 0;
+                // Norm maps the angle from begin to mid into [0, 2π). A value above zero and below
+                // π is read as a counterclockwise sweep. A mid point exactly at the begin angle
+                // gives 0 and is taken as clockwise.
+                double midAngle = Norm(Math.Atan2(mid.Y - cy, mid.X - cx) - a0);
+                bool ccw = midAngle > 0 && midAngle < Math.PI;
                 // The sweep is measured in the direction found above, so a 270° arc stays 270° and
                 // does not collapse to the short 90° way round. Begin and end at the same angle
                 // give 0, and such an arc is dropped below.
@@ -734,7 +737,7 @@ namespace RenteVo.Generator.Features
                         if (pc.Contains(GuidVerticalOffset))
                             pc.Get(GuidVerticalOffset).SetDoubleValue(source.VerticalOffsetMm);
                         if (pc.Contains(GuidRoundingRadius))
-                            pc.Get(GuidRoundingRadius).SetDoubleValue(source.RoundingRadiusMm);
+                            pc.Get(GuidRoundingRadius).SetDoubleValue(source.RoundingRadiusRaw);
                     }
 
                     if (source.PropertySnapshot != null && source.PropertySnapshot.Count > 0)
