@@ -251,9 +251,9 @@ namespace RenteVo.Generator.Features
                 };
             }
 
-            // Recreation through Replace runs only when nothing can be moved in place. When both
-            // lists are non-empty, only the in-place moves below are applied and the recreation
-            // items are never used.
+            // Recreation through Replace runs here only when nothing can be moved in place. When
+            // both lists are non-empty, the in-place moves below are applied first and the
+            // recreation items are passed to Replace afterwards.
             if (fallbackReplaceItems.Count > 0 && beamMovePlans.Count == 0)
             {
                 var fallback = Replace(app, fallbackReplaceItems);
@@ -342,6 +342,14 @@ namespace RenteVo.Generator.Features
                 }
             }
 
+            ObjectReplaceResult mixedFallback = null;
+            if (fallbackReplaceItems.Count > 0)
+            {
+                mixedFallback = Replace(app, fallbackReplaceItems);
+                foreach (var warning in mixedFallback.Warnings)
+                    warnings.Add(warning);
+            }
+
             foreach (var warning in warnings)
                 Logger.Warn("Object center by beam warning: {0}", warning);
 
@@ -350,8 +358,9 @@ namespace RenteVo.Generator.Features
 
             return new ObjectReplaceResult
             {
-                Success = operationApplied || movedCount == 0,
-                AffectedCount = operationApplied ? movedCount : 0,
+                Success = (operationApplied || movedCount == 0) && (mixedFallback?.Success ?? true),
+                AffectedCount = (operationApplied ? movedCount : 0) + (mixedFallback?.AffectedCount ?? 0),
+                NewObjectIds = mixedFallback?.NewObjectIds ?? Array.Empty<int>(),
                 Warnings = warnings
             };
         }
