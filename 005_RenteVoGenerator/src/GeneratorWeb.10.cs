@@ -100,6 +100,8 @@ namespace RenteVo.Generator
                 bxm.StopSelectionMonitoring();
                 try
                 {
+                try
+                {
                     // Clearing the selection may fail; that failure is ignored and the command
                     // continues.
                     bxm._rengaApp?.Selection?.SetSelectedObjects(Array.Empty<int>());
@@ -463,7 +465,6 @@ namespace RenteVo.Generator
                 {
                     branchWarnings.Add($"Стиль системы назначен не всем трассам: {systemStyleApplied}/{createdAfter.Count}.");
                 }
-                bxm.TryResumeSelectionMonitoringAfterProjectChange();
                 branchWarnings.Add(downstreamObjectId > 0
                     ? $"Создана ветка от узла {junctionObjectId}: 1 распайка, продолжение → {downstreamObjectId}, {createdAfter.Count} трасс."
                     : $"Создана ветка от узла {junctionObjectId}: 1 распайка, {createdAfter.Count} трасс.");
@@ -564,6 +565,11 @@ namespace RenteVo.Generator
                     MarkUsedPortIndex(fromId, fromPort, usedPortsByObject);
                     MarkUsedPortIndex(toId, toPort, usedPortsByObject);
                     connectedPortProbes.Add((fromId, fromPort));
+                }
+                }
+                finally
+                {
+                    bxm.TryResumeSelectionMonitoringAfterProjectChange();
                 }
             }
 
