@@ -49,7 +49,7 @@ namespace RenteVo.Generator
                 var rooms = _services.GeometryExtractor.ExtractRoomPerimetersByIds(GetEffectiveRoomIds());
                 // Every other branch later reads rooms[0], so a missing room must stop the run
                 // here.
-                if (!isZonesCell)
+                if (!isZonesCell || navRoomOverride)
                 {
                     if (rooms == null || rooms.Count == 0)
                     {
@@ -207,8 +207,8 @@ namespace RenteVo.Generator
                         SendMessageToast("Генератор контролов", "warning", new List<string> { "Нет допустимых ячеек навигации" }, true, null);
                         return 0;
                     }
-                    // rooms[0] is present here because the override never takes the
-                    // zones-by-selection path that skips the room check.
+                    // rooms[0] is present here because the room check above always runs
+                    // when the override is set.
                     int created = _services.Tessellator.CreateNavigationRoomFloorsFromPolygons(rooms[0], polys, navParamsRoom);
                     return _services.ControlOrchestrator.ApplyMaterialAndReturn(created, navParamsRoom.VerticalOffset);
                 }
