@@ -46,13 +46,13 @@ namespace RenteVo.Generator
                 var downstreamPortIndex = JsonValueInt(branch, "downstreamPortIndex", -1);
                 // Non-positive ids are dropped and duplicates removed; order does not matter here.
                 var replaceRouteIds = (branch["routeIdsToReplace"] as JArray)?
-                    .Select(x => x == null ? 0 : x.Value<int>())
+                    .Select(x => x == null || x.Type == JTokenType.Null ? 0 : x.Value<int>())
                     .Where(x => x > 0)
                     .Distinct()
                     .ToList() ?? new List<int>();
                 // Not de-duplicated; order is kept because consecutive ids are linked as a chain.
                 var branchObjectIds = (branch["branchObjectIds"] as JArray)?
-                    .Select(x => x == null ? 0 : x.Value<int>())
+                    .Select(x => x == null || x.Type == JTokenType.Null ? 0 : x.Value<int>())
                     .Where(x => x > 0)
                     .ToList() ?? new List<int>();
 

@@ -41,7 +41,7 @@ namespace RenteVo.Generator
  int continuationRouteId = data?["continuationRouteId"]?.Value<int>() ?? 0;
  // Non-positive and null entries are dropped and duplicates removed, so each object appears in the
  // chain at most once.
- List<int> routeChainObjectIds = (data?["routeChainObjectIds"] as JArray)?.Select(x => x != null ? x.Value<int>() : 0).Where(x => x > 0).Distinct().ToList() ?? new List<int>();
+ List<int> routeChainObjectIds = (data?["routeChainObjectIds"] as JArray)?.Select(x => x != null && x.Type != JTokenType.Null ? x.Value<int>() : 0).Where(x => x > 0).Distinct().ToList() ?? new List<int>();
  bool routeChainReverse = data?["routeChainReverse"]?.Value<bool>() ?? false;
  int feedObjectId = data?["feedObjectId"]?.Value<int>() ?? 0;
  // Filtered after the feed id is read, because the filter takes the feed object into account.
@@ -318,7 +318,7 @@ namespace RenteVo.Generator
  int upstreamId = branchJunction["upstreamObjectId"]?.Value<int>() ?? 0;
  int downstreamId = branchJunction["downstreamObjectId"]?.Value<int>() ?? 0;
  var branchIds = (branchJunction["branchObjectIds"] as JArray)
-     ?.Select(x => x != null ? x.Value<int>() : 0).Where(x => x > 0).ToList() ?? new List<int>();
+     ?.Select(x => x != null && x.Type != JTokenType.Null ? x.Value<int>() : 0).Where(x => x > 0).ToList() ?? new List<int>();
  var junctionPt = lightChainPoints.FirstOrDefault(p => p.Id == junctionId);
  if (junctionPt.Id == junctionId)
  {
@@ -508,7 +508,7 @@ namespace RenteVo.Generator
 
  JArray branchArray = routeBranch["branchObjectIds"] as JArray;
  // When branchObjectIds is absent, the whole chain is used as the branch.
- var branchPreviewIds = branchArray?.Select(x => x != null ? x.Value<int>() : 0).Where(x => x > 0).ToList() ??
+ var branchPreviewIds = branchArray?.Select(x => x != null && x.Type != JTokenType.Null ? x.Value<int>() : 0).Where(x => x > 0).ToList() ??
  routeChainObjectIds;
 
  if (branchPreviewIds.Count > 0)
@@ -546,7 +546,7 @@ namespace RenteVo.Generator
  int upstreamId = branchJunction["upstreamObjectId"]?.Value<int>() ?? 0;
  int downstreamId = branchJunction["downstreamObjectId"]?.Value<int>() ?? 0;
  var branchIds = (branchJunction["branchObjectIds"] as JArray)
-     ?.Select(x => x != null ? x.Value<int>() : 0).Where(x => x > 0).ToList() ?? new List<int>();
+     ?.Select(x => x != null && x.Type != JTokenType.Null ? x.Value<int>() : 0).Where(x => x > 0).ToList() ?? new List<int>();
  // Branch links start at splice S1. When S1 was not placed, only the links between branch devices
  // are drawn.
  if (spliceSlotDevicePoints.Count > 0)

@@ -122,7 +122,7 @@ namespace RenteVo.Generator
                 {
                     // Форсированная инвалидация кэшей геометрии для запрошенных/выбранных помещений.
                     var routeRoomIds = (param as JObject)?["roomIds"] is JArray jr
-                        ? jr.Select(t => (int)t).Where(v => v != 0).Distinct().ToArray()
+                        ? jr.Select(t => t?.Value<int?>() ?? 0).Where(v => v != 0).Distinct().ToArray()
                         : GetEffectiveRoomIds();
                     // Route previews clear the geometry caches of the requested rooms, or of the
                     // effective selection when no roomIds array is given. Zero ids and duplicates

@@ -435,7 +435,7 @@ namespace RenteVo.Generator
                 if (!(item?["routeIds"] is JArray ids))
                     continue;
                 foreach (var idToken in ids) {
-                    var id = idToken?.Value<int>() ?? 0;
+                    var id = idToken?.Value<int?>() ?? 0;
                     if (id > 0)
                         m[id] = styleId;
                 }
@@ -455,7 +455,7 @@ namespace RenteVo.Generator
                 return ids;
             foreach (var item in arr)
             {
-                int id = item?.Value<int>() ?? 0;
+                int id = item?.Value<int?>() ?? 0;
                 if (id > 0)
                     ids.Add(id);
             }
