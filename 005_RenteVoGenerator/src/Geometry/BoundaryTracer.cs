@@ -642,6 +642,8 @@ namespace RenteVo.Generator.Geometry
                 double pLen = Math.Sqrt(prevDirX * prevDirX + prevDirY * prevDirY);
                 if (pLen > 1e-9) { prevDirX /= pLen; prevDirY /= pLen; }
                 current = nextIdx;
+                if (current == startNode)
+                    break;
             }
 
             // A walk shorter than two curves counts as no boundary.
