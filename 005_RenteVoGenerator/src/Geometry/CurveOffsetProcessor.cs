@@ -809,7 +809,7 @@ namespace RenteVo.Generator.Geometry
                         return null;
 
                     // Создать trimmed дугу
-                    var trimmed = curve.GetTrimmed(Math.Min(tStart, tEnd), Math.Max(tStart, tEnd), tStart < tEnd ? 1 : -1);
+                    var trimmed = curve.GetTrimmed(tStart, tEnd, tStart < tEnd ? 1 : -1);
                     if (trimmed != null)
                     {
                         return trimmed;
