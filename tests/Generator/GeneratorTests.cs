@@ -337,6 +337,14 @@ namespace GeneratorTests
         }
 
         [Fact]
+        public void Generator_Preview_OfARoomWithAClosedOutline_AnswersAllItsSides()
+        {
+            OpenGeneratorWith("8.12", new object[] { new { id = 36, type = "Room", name = "Помещение 3", levelId = 1, placement = new[] { 0, 5000, 0 }, box = new[] { 3000, 3000, 3000 } } }, new[] { 36 });
+            var sides = Send("Preview", Grid(), "PreviewData")["roomSegments"];
+            Assert.Equal(4, sides.Count());
+        }
+
+        [Fact]
         public void Generator_Create_MakesTheFloorsWithStatistic_AndUndoTakesThemBack()
         {
             OpenGenerator(30);

@@ -767,8 +767,15 @@ public static partial class PolygonOperations
         }
 
         // The closing-duplicate rule in this helper also drops an open polyline's last point when
-        // it lies within 0.1 of the first.
-        return RemoveNearDuplicateVertices(pts, 0.1);
+        // it lies within 0.1 of the first, so that end point is put back afterwards.
+        var deduped = RemoveNearDuplicateVertices(pts, 0.1);
+        var end = pts[pts.Count - 1];
+        if (deduped.Count > 0 && !deduped[deduped.Count - 1].Equals(end)
+            && Math.Abs(pts[0].X - end.X) <= 0.1 && Math.Abs(pts[0].Y - end.Y) <= 0.1)
+        {
+            deduped.Add(end);
+        }
+        return deduped;
     }
 
     /// <summary>Tiefkopie einer PerimeterSegmentData.</summary>
