@@ -39,6 +39,8 @@ namespace SculptorTests
                     new { id = 41, type = "Floor", name = "Перекрытие с проемом", levelId = 1, placement = new[] { 5000, 0, 0 }, box = new[] { 2000, 2000, 200 } },
                     new { id = 43, type = "Floor", name = "Контур", levelId = 1, placement = new[] { 1000, 1000, 1000 }, box = new[] { 2000, 1000, 100 } },
                     new { id = 60, type = "Line3D", name = "Линия разреза", levelId = 1, placement = new[] { 0, 0, 0 }, axis = new[] { new[] { 2000, -500, 0 }, new[] { 2000, 3500, 0 } } },
+                    // A cut across the bottom side 0.45 mm short of the corner (4000, 0), on to the top side
+                    new { id = 61, type = "Line3D", name = "Линия у угла", levelId = 1, placement = new[] { 0, 0, 0 }, axis = new[] { new[] { 4999.55, -1000, 0 }, new[] { 699.55, 3300, 0 } } },
                     new { id = 42, type = "Opening", name = "Проем", levelId = 1, hostId = 41, placement = new[] { 5500, 500, 0 }, box = new[] { 500, 500, 200 } },
                 },
             }));
@@ -185,6 +187,18 @@ namespace SculptorTests
             Assert.Equal(2, floors.Count);
             Assert.DoesNotContain(floors, f => f.Id == 40);
             Assert.Equal(new[] { 0.0, 2000.0 }, floors.Select(f => Math.Round(Outline(f).Min(p => p.X))).OrderBy(x => x));
+        }
+
+        [Fact]
+        public void Split_ACutJustBesideACorner_MakesThePieces()
+        {
+            Open(40);
+            Send("GetMiscSetup", new { miscSubType = "split" }, "FloorSplitState");
+            Send("FloorSplitRemember", new { }, "FloorSplitState");
+            lock (Posted) _mark = Posted.Count;
+            _host.Ui(() => _host.App.Selection.SetSelectedObjects(new[] { 61 }));
+            JToken state = null;
+            StartHost.WaitFor(() => (state = Reply("FloorSplitState")) != null && (int)state["pieces"] == 2);
         }
 
         [Fact]

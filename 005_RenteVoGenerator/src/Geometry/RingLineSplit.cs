@@ -162,11 +162,12 @@ namespace RenteVo.Generator.Geometry
 				List<(double, double)> points = ArcPolygonClip.Intersect(seg, cut);
 				if (points == null || points.Count == 0)
 					continue;
+				double endTol = Math.Max(ParamEps, PointTolMm / SegLength(seg));
 				foreach ((double, double) p in points)
 				{
 					double t = ArcPolygonClip.Param(seg, p.Item1, p.Item2);
-					// Slack of 1e-6 lets points at segment ends through; values in that band are
-					// then snapped to exactly 0 or 1.
+					// Slack of 1e-6 lets points at segment ends through; values within PointTolMm of
+					// an end are then snapped to exactly 0 or 1.
 					if (t < -ParamEps || t > 1.000001)
 						continue;
 					double u = ArcPolygonClip.Param(cut, p.Item1, p.Item2);
@@ -174,9 +175,9 @@ namespace RenteVo.Generator.Geometry
 					// break the even hit count.
 					if (u < -cutTol || u > 1d + cutTol || IsTangential(seg, p, cut))
 						continue;
-					if (t < ParamEps)
+					if (t < endTol)
 						t = 0d;
-					else if (t > 0.999999)
+					else if (t > 1d - endTol)
 						t = 1d;
 					hits.Add(new Hit { Seg = i, T = t });
 				}
@@ -553,7 +554,10 @@ namespace RenteVo.Generator.Geometry
 			// is returned instead of a zero vector.
 			if (Dist(p, node) < MinLenMm)
 				return null;
-			return (p.Item1 - node.Item1, p.Item2 - node.Item2);
+			if (!ArcPolygonClip.IsArc(subs[sub].Seg))
+				return (p.Item1 - node.Item1, p.Item2 - node.Item2);
+			(double, double) d = DirectionAt(subs[sub].Seg, node);
+			return forward ? d : (-d.Item1, -d.Item2);
 		}
 
 		private static List<BaselineSegment> Assemble(List<HalfEdge> walk, List<Sub> subs, int[] hitSub, (double, double)[] nodes, BaselineSegment cut)
