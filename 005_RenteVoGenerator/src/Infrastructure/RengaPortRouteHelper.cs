@@ -256,6 +256,8 @@ namespace RenteVo.Generator.Infrastructure
                if (ids.Count == 0)
                     return queryResult;
 
+               var linkedObjectIds = processedObjectIds != null ? new HashSet<int>(processedObjectIds) : new HashSet<int>();
+
                if (!IsLegacyPortRouteRuntime)
                {
                     foreach (int objectId in ids)
@@ -315,6 +317,8 @@ namespace RenteVo.Generator.Infrastructure
                                    // routeLinksByObject is filled only by the legacy scan.
                                    queryResult.LinkCount++;
                               }
+                              if (!IsLegacyPortRouteRuntime)
+                                   linkedObjectIds.Add(objectId);
                          }
                          catch
                          {
@@ -325,7 +329,7 @@ namespace RenteVo.Generator.Infrastructure
 
                // Checked again rather than using else, because the port loop above can switch the
                // state to legacy on its first COM error; the scan then covers the same ids in one
-               // pass.
+               // pass and links those that the port loop or an earlier call did not.
                if (IsLegacyPortRouteRuntime)
                {
                     int legacyLinks = ScopedRouteScan(
@@ -336,7 +340,8 @@ namespace RenteVo.Generator.Infrastructure
                          connectedRoutePairs,
                          addRouteLink,
                          markRouteEndpoints,
-                         processedObjectIds);
+                         linkedObjectIds);
+                    processedObjectIds?.UnionWith(ids);
                     // UsedLegacyFallback stays false when the legacy scan found no links, even
                     // though the scan ran.
                     if (legacyLinks > 0)
@@ -505,9 +510,9 @@ namespace RenteVo.Generator.Infrastructure
                     // A negative port index means no port, so that end gets no link.
                     if (relevantObjectIds.Contains(sourceId) && routeParams.SourcePortIndex >= 0)
                     {
-                         // With a processed set, only objects already recorded by the port loop
-                         // get links here; a null set accepts every relevant end.
-                         if (processedObjectIds == null || processedObjectIds.Contains(sourceId))
+                         // With a processed set, objects already linked by the port loop or an
+                         // earlier call are skipped here; a null set accepts every relevant end.
+                         if (processedObjectIds == null || !processedObjectIds.Contains(sourceId))
                          {
                               // Both addRouteLink and AppendRouteLink are fed here, so links land
                               // in both outputs for legacy scans.
@@ -526,7 +531,7 @@ namespace RenteVo.Generator.Infrastructure
 
                     if (relevantObjectIds.Contains(targetId) && routeParams.TargetPortIndex >= 0)
                     {
-                         if (processedObjectIds == null || processedObjectIds.Contains(targetId))
+                         if (processedObjectIds == null || !processedObjectIds.Contains(targetId))
                          {
                               addRouteLink(routeModelObjectId, targetId, routeParams.TargetPortIndex, sourceId, routeParams, false);
                               AppendRouteLink(routeLinksByObject, targetId, new PortRouteLinkInfo(
