@@ -517,6 +517,7 @@ public class SpatialIndexService
             _spatialIndexDirty = true; // Также перестраиваем пространственный индекс
             _spatialIndexScopes.Clear();
             _spatialIndexEntriesByScope.Clear();
+            _awControlFilterCache.Clear();
         }
 
         try
@@ -1091,9 +1092,9 @@ public class SpatialIndexService
                 }
             }
 
-            // An all-levels scan replaces every earlier level scope of this type, so no object is
-            // merged into the index twice. A level scan leaves the other scopes of the type in
-            // place.
+            // An all-levels scan replaces every earlier level scope of this type, and a level scan
+            // replaces the type's all-levels scope, so no object is merged into the index twice. A
+            // level scan leaves the other level scopes of the type in place.
             if (normalizedLevelScope <= 0)
             {
                 // Скан по всем уровням заменяет прежние scope этого типа.
@@ -1104,6 +1105,11 @@ public class SpatialIndexService
                 {
                     _spatialIndexEntriesByScope.Remove(key);
                 }
+            }
+            else
+            {
+                // Скан одного уровня заменяет scope всех уровней этого типа.
+                _spatialIndexEntriesByScope.Remove(allLevelsScopeKey);
             }
 
             // The index is always rebuilt from the union of all scopes, so building one type or
