@@ -212,13 +212,16 @@ namespace RenteVo.Generator.Services
         // Throttle RevalidateCaches to max once per interval
         private DateTime _lastRevalidate = DateTime.MinValue;
         /// <summary>
-        /// Revalidation requests arriving within one second of the last are dropped, including ones
-        /// from project events.
+        /// Revalidation requests arriving within one second of the last are deferred to the next
+        /// HasModelChanged call, including ones from project events.
         /// </summary>
         private readonly TimeSpan _minRevalidateInterval = TimeSpan.FromSeconds(1);
 
         // Model obj.Count at last revalidation snapshot.
         private int _cachedObjectCount = -1;
+
+        // Set when a revalidation was skipped by the throttle; cleared once one runs.
+        private bool _revalidatePending;
 
         /// <summary>
         /// Detects project/model/object-count switch since last revalidation.
@@ -237,11 +240,12 @@ namespace RenteVo.Generator.Services
                 bool modelChanged = currentModelId != _cachedModelId;
                 bool objectCountChanged = currentObjectCount != _cachedObjectCount;
 
-                if (projectChanged || modelChanged || objectCountChanged)
+                if (projectChanged || modelChanged || objectCountChanged || _revalidatePending)
                 {
                     StoreModelSnapshot(currentProjectPath, currentModelId, currentObjectCount);
                     // The snapshot is stored before RevalidateCaches, which also stores it; if
-                    // that call is throttled, the new baseline is still kept.
+                    // that call is throttled, the new baseline is still kept and the skipped
+                    // revalidation runs on a later call.
                     RevalidateCaches("HasModelChanged");
                     return true;
                 }
@@ -386,10 +390,11 @@ namespace RenteVo.Generator.Services
             try
             {
                 var now = DateTime.UtcNow;
-                // Throttled calls return before the snapshot refresh, leaving the old baseline in
-                // place.
-                if (now - _lastRevalidate < _minRevalidateInterval) return;
+                // Throttled calls return before the snapshot refresh and mark the revalidation as
+                // pending for the next HasModelChanged call.
+                if (now - _lastRevalidate < _minRevalidateInterval) { _revalidatePending = true; return; }
                 _lastRevalidate = now;
+                _revalidatePending = false;
 
                 this.SpatialIndex.InvalidateCaches();
                 this.GeometryExtractor.InvalidateCaches();
