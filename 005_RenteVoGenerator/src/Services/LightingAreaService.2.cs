@@ -347,7 +347,7 @@ namespace RenteVo.Generator.Services
         }
 
         // Preview optimization: avoid rescanning/rebuilding the same floor ID set while the mouse moves.
-        // Key: (roomId, requiredToken).
+        // Key: (roomId, requiredToken plus a marker when the room polygon filter applies).
         private readonly Dictionary<(int RoomId, string Token), List<LightingAreaSource>> _previewSourcesCache = new();
 
         public LightingAreaService(
@@ -408,8 +408,9 @@ namespace RenteVo.Generator.Services
 
             try
             {
-                // This goes through the preview memo keyed by room id and "MS". Results match
-                // whatever an earlier call in the same preview scope returned.
+                // This goes through the preview memo keyed by room id and "MS" without the room
+                // filter. Results match whatever an earlier such call in the same preview scope
+                // returned.
                 var msSources = CollectSourcesInRoom(room, contypeSynonyms, "MS");
                 if (msSources == null || msSources.Count == 0)
                 {
@@ -745,7 +746,8 @@ namespace RenteVo.Generator.Services
             }
 
             // Per-preview memo: same room + same type token → reuse prior result.
-            var cacheKey = (room.ObjectId, requiredToken ?? string.Empty);
+            var roomFilterApplies = roomPolygon != null && roomPolygon.Count >= 4;
+            var cacheKey = (room.ObjectId, (requiredToken ?? string.Empty) + (roomFilterApplies ? "|room" : string.Empty));
             // Hits return the stored list itself, so a caller that modifies it changes what later
             // hits see until BeginPreviewScope or an invalidation clears the memo.
             if (_previewSourcesCache.TryGetValue(cacheKey, out var cached))
@@ -931,8 +933,9 @@ namespace RenteVo.Generator.Services
                 outlinesBuilt,
                 sw.ElapsedMilliseconds);
 
-            // The memo key is room id plus token only. roomPolygon is not part of it, so within
-            // one preview scope the first call for a room and token decides what later calls get.
+            // The memo key is room id plus token and whether the room filter applied. The polygon
+            // itself is not part of it, so within one preview scope the first filtered (or
+            // unfiltered) call for a room and token decides what later such calls get.
             // The same List instance is returned each time.
             _previewSourcesCache[cacheKey] = list;
             return list;
