@@ -319,8 +319,10 @@ namespace RenteVo.Library
                             }
                             catch (Exception ex)
                             {
-                                // On failure SendMessageJobDone is not sent for this case.
+                                // On failure a warning toast is shown and SendMessageJobDone is still sent.
                                 _logger.Error(ex, "Ошибка обработки события DeviceSelect");
+                                SendMessageToast("Ошибка", "warning", new() { "Ошибка при копировании в буфер обмена" }, true);
+                                SendMessageJobDone();
                             }                            
                             break;
                         }
