@@ -451,6 +451,8 @@ namespace RenteVo.Modules.Checks
                         }
 
                         var after = FormatDisplayValue(prop);
+                        if (before == null && after == null)
+                            continue;
 
                         if (IsOverride(formula.Expression, before, after))
                         {
@@ -461,7 +463,7 @@ namespace RenteVo.Modules.Checks
                                 ObjectTypeName = typeName,
                                 PropertyId = formula.PropertyId,
                                 PropertyName = formula.PropertyName,
-                                Value = before
+                                Value = before ?? string.Empty
                             });
                             // A hit is never queued for reset, so a value that truly differs from
                             // the formula result is reported and left alone.
@@ -709,9 +711,9 @@ namespace RenteVo.Modules.Checks
             catch (Exception ex)
             {
                 Logger.Debug(ex, "FormatDisplayValue failed");
-                // A formatting failure yields an empty string. If both before and after fail, they
-                // compare equal and the property is queued as a match.
-                return string.Empty;
+                // A formatting failure yields null, and Scan skips a property whose value could
+                // be read neither before nor after the reset.
+                return null;
             }
         }
     }
