@@ -217,6 +217,19 @@ namespace ModulesTests
         }
 
         [Fact]
+        public void PropertyConstructor_TemplateKeepsTheZerosOfAFraction()
+        {
+            Select(10);
+            Send("UpdatePropertyValue", new { objectId = 10, id = Number, value = "3.05" }, "JobDone");
+            var created = Send("CreateTemplate", new { name = "Номера" }, "TemplateCreated");
+            var id = (string)created.SelectToken("..Id") ?? (string)created.SelectToken("..id");
+            Send("GetSelectedObject", null, "ObjectInfo");
+            var source = Send("GetSourceOptions", null, "SourceOptions").SelectTokens("..path").Select(t => (string)t).First(p => p.Contains("Номер") || p.Contains(Number));
+            SendRaw("AddRow", new { templateId = id, rowData = new { label = "Номер", sourcePath = source, enabled = true } }, "RowAdded");
+            Assert.Contains("3.05", SendRaw("ExecuteTemplate", new { templateId = id }, "ExecutionResult"));
+        }
+
+        [Fact]
         public void ResetZTab_ReadsAndResetsTheSelection()
         {
             Select(12);

@@ -838,7 +838,7 @@ internal class TemplateExecutor
         // Паттерн для числа с опциональным знаком в начале: число с точкой/запятой и нулевой дробной частью в начале
         // Примеры: "3.0 text" -> "3 text", "-5.00 text" -> "-5 text", "123,00" -> "123"
         // Но: "3.5" -> "3.5" (не трогаем не-целые числа)
-        var pattern = @"^(-?\d+)[.,]0+(\s*.*)$";
+        var pattern = @"^(-?\d+)[.,]0+(?!\d)(\s*.*)$";
         var match = System.Text.RegularExpressions.Regex.Match(value, pattern);
         
         if (match.Success)
