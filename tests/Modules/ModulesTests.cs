@@ -230,6 +230,28 @@ namespace ModulesTests
         }
 
         [Fact]
+        public void PropertyConstructor_AnUnreadableTemplatesFileIsNotOverwritten()
+        {
+            var file = Path.Combine(PluginPaths.GetWritableDataDirectory(), "Modules", "property-constructor-templates.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            var kept = File.Exists(file) ? File.ReadAllText(file) : null;
+            // A file cut short, as an interrupted write leaves it
+            const string cut = "{\"Version\":\"1.0\",\"Templates\":[{\"Name\":\"Марки стен\"";
+            try
+            {
+                File.WriteAllText(file, cut);
+                var storage = Activator.CreateInstance(Plugin.GetType().Assembly.GetType("RenteVo.Modules.PropertyConstructor.TemplateStorage"), true);
+                storage.GetType().GetMethod("AddTemplate").Invoke(storage, new object[] { "Новый" });
+                storage.GetType().GetMethod("SaveTemplates").Invoke(storage, null);
+                Assert.Equal(cut, File.ReadAllText(file));
+            }
+            finally
+            {
+                if (kept == null) File.Delete(file); else File.WriteAllText(file, kept);
+            }
+        }
+
+        [Fact]
         public void ResetZTab_ReadsAndResetsTheSelection()
         {
             Select(12);

@@ -115,12 +115,12 @@ namespace RenteVo.Modules.PropertyConstructor
             }
             catch (Exception ex)
             {
-                // A corrupt or unreadable file yields an empty collection; the next save
-                // overwrites the file with it.
+                // A corrupt or unreadable file yields an empty collection that is not cached, so
+                // saves are refused and the file is left as it is until a load succeeds.
                 _logger.Error(ex, "Failed to load templates, creating new collection");
-                _cachedTemplates = CreateDefaultCollection();
+                _cachedTemplates = null;
                 HasUnsavedChanges = false;
-                return _cachedTemplates;
+                return CreateDefaultCollection();
             }
         }
 
