@@ -384,6 +384,22 @@ namespace NavigatorTests
             Assert.Equal(450.0, (double)Nodes(added["tree"]).Single(n => (string)n["id"] == "12")["levelOffsetMm"]);
         }
 
+        [Fact]
+        public void Journal_EditsThatKeepTheirBranchGetFreshLevelMetricsBesideOnesThatMove()
+        {
+            Open();
+            Tree();
+            _host.Ui(() =>
+            {
+                ((Renga.ModelObject)Object(10)).LevelId = 2;
+                Object(12).GetParameters().Get(new Guid(VerticalOffset)).SetDoubleValue(900);
+            });
+            lock (Posted) _mark = Posted.Count;
+            var edited = new[] { Object(10).UniqueId.ToString(), ColumnUid.ToString() };
+            _host.Broker.Publish(new Message("renga/event/navigator/journalRawDelta", JsonConvert.SerializeObject(new { editedUniqueIds = edited })));
+            Assert.Equal(900.0, (double)Wait("TreeLevelMetrics")["changes"].Single(c => (int)c["id"] == 12)["levelOffsetMm"]);
+        }
+
         // ---------------- rules the jobs rest on ----------------
 
         [Fact]

@@ -346,6 +346,8 @@ namespace RenteVo.Navigator
                 }
 
                 _logger.Debug("[NAV-JOURNAL] regroup count={0}", regrouped.Count);
+                // Ids that kept their placement may still have changed geometry.
+                PublishLevelMetricChanges(cacheKey, inTree.Except(regrouped).ToList());
                 // Remove from the old branches and re-add into the new ones.
                 ApplyJournalDelta(regrouped, regrouped);
             }
