@@ -593,6 +593,10 @@ namespace RenteVo.ObjectManager
             // is still treated as selection-initiated.
             bool isSelectionInitiated = ids != null;
             ids = (ids != null && ids.Count == 0) ? currentIds.ToList() : ids;
+            if (isSelectionInitiated && ids.Count == 0)
+            {
+                return 0;
+            }
             int countMeshes = 0;
 
             List<Mesh> meshes;

@@ -410,6 +410,15 @@ namespace ObjectManagerTests
         }
 
         [Fact]
+        public void CopyOnASelection_WithNothingSelectedNoControlTakesNumbers()
+        {
+            Select(20);
+            Select();
+            Run("Передать свойства устройства -> контролы");
+            Assert.Equal((2, 3, 4), (Int(60, Cab), Int(60, Lin), Int(60, Dev)));
+        }
+
+        [Fact]
         public void ProjectAutonumbering_NumbersAFixtureAloneOnItsBoardsLine()
         {
             OpenLoneFixture();
