@@ -203,19 +203,19 @@ namespace RenteVo.ObjectManager
                         //Берем список объектов контроллеров и приборов автоматики
                         var devmesh = kvp.Value.Where(m =>
                         {
-                            // Only the first "objtype" synonym is checked, compared
+                            // Every "objtype" synonym is checked, compared
                             // case-insensitively against the property name.
                             string? objType = m.properties.FirstOrDefault(
-                                p => string.Equals(
+                                p => sinonims.similary["objtype"].Any(s => string.Equals(
                                     p.Name,
-                                    sinonims.similary["objtype"].First(),
-                                    StringComparison.OrdinalIgnoreCase))
+                                    s,
+                                    StringComparison.OrdinalIgnoreCase)))
                                 .Name != null
                                 ? m.properties.FirstOrDefault(
-                                    p => string.Equals(
+                                    p => sinonims.similary["objtype"].Any(s => string.Equals(
                                         p.Name,
-                                        sinonims.similary["objtype"].First(),
-                                        StringComparison.OrdinalIgnoreCase)).Value as string
+                                        s,
+                                        StringComparison.OrdinalIgnoreCase))).Value as string
                                 : null;
 
                             bool IsDali =
