@@ -517,6 +517,9 @@ namespace RenteVo.ObjectManager
                 // are tried in list order for each device.
                 Parallel.ForEach(devicesInRoom, (device) =>
                 {
+                    if (!device.BoundingBoxCenter().HasValue || !device.CenterVertice().HasValue)
+                        return;
+
                     foreach (Mesh room in rooms)
                     {
                         if (room.IsPointInRect(device.BoundingBoxCenter().Value))

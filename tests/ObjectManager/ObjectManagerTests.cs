@@ -25,6 +25,8 @@ namespace ObjectManagerTests
         private static readonly Guid Group = new Guid("11111111-0000-0000-0000-000000000005");
         private static readonly Guid ObjType = new Guid("11111111-0000-0000-0000-000000000006");
         private static readonly Guid Category = new Guid("11111111-0000-0000-0000-000000000007");
+        private static readonly Guid RoomName = new Guid("11111111-0000-0000-0000-000000000008");
+        private static readonly Guid RoomNumber = new Guid("11111111-0000-0000-0000-000000000009");
         private readonly StartHost _host;
         private readonly IRengaPlugin _plugin;
 
@@ -416,6 +418,23 @@ namespace ObjectManagerTests
             Select();
             Run("Передать свойства устройства -> контролы");
             Assert.Equal((2, 3, 4), (Int(60, Cab), Int(60, Lin), Int(60, Dev)));
+        }
+
+        [Fact]
+        public void Rooms_ADeviceTakesItsRoomsNameAndNumber_BesideAGroupedObjectWithoutGeometry()
+        {
+            var path = WriteProject("objectmanager-room.json", new object[]
+            {
+                new { id = 80, type = "Room", name = "Помещение", levelId = 1, placement = new[] { 0, 0, 0 }, box = new[] { 6000, 6000, 3000 },
+                      properties = new[] { P(RoomName, "Имя помещения", "Щитовая"), P(RoomNumber, "Номер помещения", "101") } },
+                new { id = 20, type = "WiringAccessory", name = "Розетка", levelId = 1, placement = new[] { 3000, 3000, 300 }, box = new[] { 100, 100, 100 },
+                      properties = new[] { P(Group, "Группа", "Г1"), P(RoomName, "Имя помещения", ""), P(RoomNumber, "Номер помещения", "") } },
+                new { id = 50, type = "LineElectricalCircuit", name = "Кабель 1", levelId = 1, properties = new[] { P(Group, "Группа", "Г1") } },
+            });
+            _host.Ui(() => _host.App.OpenProject(path));
+            Flush();
+            Run("Помещения - определить положение устройств - в проекте");
+            Assert.Equal(("Щитовая", "101"), _host.Ui(() => (Prop(20, RoomName).GetStringValue(), Prop(20, RoomNumber).GetStringValue())));
         }
 
         [Fact]
