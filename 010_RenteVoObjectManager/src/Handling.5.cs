@@ -70,7 +70,7 @@ public partial class Handling : IRengaPlugin, IDisposable, IBrokerClient, IRenga
                 var result1 = new PropertiesBuilder();
                 //arrays (config)
                 var spropsObj = config.ConfigObject.copyRoute.listObjectSourceProperty;
-                var tpropsObj = config.ConfigObject.copyRoute.listObjectSourceProperty;
+                var tpropsObj = config.ConfigObject.copyRoute.listObjectTargetProperty;
                 var spropsRoute = config.ConfigObject.copyRoute.listRouteSourceProperty;
                 var tpropsRoute = config.ConfigObject.copyRoute.listRouteTargetProperty;
                 // Each source property name is paired by index with a route property name, so the

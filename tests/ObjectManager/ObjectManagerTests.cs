@@ -220,6 +220,20 @@ namespace ObjectManagerTests
         }
 
         [Fact]
+        public void CableJournal_TheRoutesTargetGivesThePropertiesOfTheTargetList()
+        {
+            var config = PluginPaths.GetUserDataPath("tools/ObjectManager/config.json");
+            var json = JObject.Parse(File.ReadAllText(config));
+            json["copyRoute"]["listObjectTargetProperty"] = new JArray("Устройство");
+            File.WriteAllText(config, json.ToString());
+            _host.Ui(() => _host.App.OpenProject(Path.Combine(VelverenTests.TestProject.Dir, "objectmanager.json")));
+            Flush();
+            // Route 2 runs from fixture 20 to fixture 21 (device 7): its line takes the target's device
+            Run("Кабельный журнал - заполнить трассы - в проекте");
+            Assert.Equal(7, Int(42, Lin));
+        }
+
+        [Fact]
         public void BrokerRequests_TextsWithGeometryAndCopyTextWithoutIdRun()
         {
             var reply = Request(new JObject { ["action"] = "getTextWithGeometry", ["ids"] = new JArray(70, 20) });
