@@ -104,16 +104,15 @@ namespace RenteVo.ObjectManager
         }
 
         /// <summary>
-        /// This can run more than once. The lifecycle subscription and the journal and view
-        /// handlers are removed before being added again, so an event is not delivered twice.
+        /// This can run more than once. The request handler, the lifecycle subscription and the
+        /// journal and view handlers are removed before being added again, so an event is not
+        /// delivered twice.
         /// </summary>
         public void InitBrokerClient(IMessageBroker broker)
         {
             _broker = broker;
-            _broker.Subscribe("renga/request/objectmanager", (Velveren.Interface.Message message) =>
-            {
-                GetMessage(message);
-            });
+            try { _broker.Unsubscribe("renga/request/objectmanager", GetMessage); } catch { }
+            _broker.Subscribe("renga/request/objectmanager", GetMessage);
 
             _lifecycleSubscription?.Dispose();
             _lifecycleSubscription = RengaProjectLifecycle.Subscribe(_broker, this, PluginName);
