@@ -122,6 +122,13 @@ namespace RenteVo.ObjectManager.Services
                 // Returning from inside try leaves committed false, so the finally block rolls
                 // back both deletions; the old route and any break route come back.
                 if (rejected != null) { error = rejected; return false; }
+                // The collection is fetched again before Apply so that a missing new route also
+                // rolls back; the route id is found through the new source port first, then
+                // through the target port.
+                objects = model.GetObjects();
+                if (!TryRouteAtPort(objects, fromId, fromPort, out newRouteId))
+                    TryRouteAtPort(objects, toId, toPort, out newRouteId);
+                if (newRouteId <= 0) { error = "Renga не создала трассу."; return false; }
                 operation.Apply();
                 committed = true;
             }
@@ -140,13 +147,6 @@ namespace RenteVo.ObjectManager.Services
                 }
             }
 
-            // The collection is fetched again after Apply so the newly created route is visible;
-            // the route id is found through the new source port first, then through the target
-            // port.
-            objects = model.GetObjects();
-            if (!TryRouteAtPort(objects, fromId, fromPort, out newRouteId))
-                TryRouteAtPort(objects, toId, toPort, out newRouteId);
-            if (newRouteId <= 0) { error = "Renga не создала трассу."; return false; }
             // The style is applied in a separate undoable operation after the connection, so undo
             // restores it in two steps; if no operation can be opened the route keeps the category
             // default style.
@@ -335,6 +335,13 @@ namespace RenteVo.ObjectManager.Services
                 Invoke(app, connector, ConnectionParameters(connector, catB), catB,
                     plan.BSrc, plan.BSrcPort, plan.BTgt, plan.BTgtPort, out rejected);
                 if (rejected != null) { error = rejected; return false; }
+                // Both new routes must be found before Apply; a missing one rolls the swap back.
+                objects = model.GetObjects();
+                if (!TryRouteAtPort(objects, plan.ASrc, plan.ASrcPort, out newRouteA))
+                    TryRouteAtPort(objects, plan.ATgt, plan.ATgtPort, out newRouteA);
+                if (!TryRouteAtPort(objects, plan.BSrc, plan.BSrcPort, out newRouteB))
+                    TryRouteAtPort(objects, plan.BTgt, plan.BTgtPort, out newRouteB);
+                if (newRouteA <= 0 || newRouteB <= 0) { error = "Renga не создала трассу."; return false; }
                 operation.Apply();
                 committed = true;
             }
@@ -353,13 +360,6 @@ namespace RenteVo.ObjectManager.Services
                 }
             }
 
-            objects = model.GetObjects();
-            // Unlike the other methods, a missing new route is not an error here; the ids simply
-            // stay 0 and are logged.
-            if (!TryRouteAtPort(objects, plan.ASrc, plan.ASrcPort, out newRouteA))
-                TryRouteAtPort(objects, plan.ATgt, plan.ATgtPort, out newRouteA);
-            if (!TryRouteAtPort(objects, plan.BSrc, plan.BSrcPort, out newRouteB))
-                TryRouteAtPort(objects, plan.BTgt, plan.BTgtPort, out newRouteB);
             if (newRouteA > 0 && plan.StyleA > 0) AssignStyle(project, model, newRouteA, plan.StyleA);
             if (newRouteB > 0 && plan.StyleB > 0) AssignStyle(project, model, newRouteB, plan.StyleB);
             Logger.Info("Route port swap obj={0} {1}<->{2} routes {3},{4} -> {5},{6} bad {7}->{8}",
@@ -462,6 +462,11 @@ namespace RenteVo.ObjectManager.Services
                     oldTargetId, oldTargetPort, oldSourceId, oldSourcePort,
                     out rejected);
                 if (rejected != null) { error = rejected; return false; }
+                // A missing new route is found before Apply, so the deletion is rolled back.
+                objects = model.GetObjects();
+                if (!TryRouteAtPort(objects, oldTargetId, oldTargetPort, out newRouteId))
+                    TryRouteAtPort(objects, oldSourceId, oldSourcePort, out newRouteId);
+                if (newRouteId <= 0) { error = "Renga не создала трассу."; return false; }
                 operation.Apply();
                 committed = true;
             }
@@ -480,14 +485,6 @@ namespace RenteVo.ObjectManager.Services
                 }
             }
 
-            objects = model.GetObjects();
-            if (!TryRouteAtPort(objects, oldTargetId, oldTargetPort, out newRouteId))
-                TryRouteAtPort(objects, oldSourceId, oldSourcePort, out newRouteId);
-            if (newRouteId <= 0)
-            {
-                error = "Renga не создала трассу.";
-                return false;
-            }
             if (styleId > 0) AssignStyle(project, model, newRouteId, styleId);
             return true;
         }
@@ -590,6 +587,11 @@ namespace RenteVo.ObjectManager.Services
                 category = Invoke(app, connector, parameters, category,
                     sourceId, sourcePort, targetId, targetPort, out rejected);
                 if (rejected != null) { error = rejected; return false; }
+                // A missing new route is found before Apply, so the deletions are rolled back.
+                objects = model.GetObjects();
+                if (!TryRouteAtPort(objects, sourceId, sourcePort, out newRouteId))
+                    TryRouteAtPort(objects, targetId, targetPort, out newRouteId);
+                if (newRouteId <= 0) { error = "Renga не создала трассу."; return false; }
                 operation.Apply();
                 committed = true;
             }
@@ -608,14 +610,6 @@ namespace RenteVo.ObjectManager.Services
                 }
             }
 
-            // newRouteId is always 0 at this point, so the lookup always runs.
-            if (newRouteId <= 0)
-            {
-                objects = model.GetObjects();
-                if (!TryRouteAtPort(objects, sourceId, sourcePort, out newRouteId))
-                    TryRouteAtPort(objects, targetId, targetPort, out newRouteId);
-            }
-            if (newRouteId <= 0) { error = "Renga не создала трассу."; return false; }
             if (desiredStyleId > 0) AssignStyle(project, model, newRouteId, desiredStyleId);
             return true;
         }
