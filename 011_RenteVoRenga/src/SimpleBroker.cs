@@ -53,7 +53,9 @@ public class SimpleBroker : IMessageBroker, IDisposable
         logger.Debug($"Брокер сообщений создан, слушает на {_listenUrl}");
     }
 
-    public void Publish(Message messageIn)
+    public void Publish(Message messageIn) => Publish(messageIn, _isRemoteEnable);
+
+    private void Publish(Message messageIn, bool forward)
     {
         var message = new Message(messageIn.Topic.ToLower(), messageIn.Payload);
         if (string.IsNullOrEmpty(message.Topic))
@@ -71,7 +73,7 @@ public class SimpleBroker : IMessageBroker, IDisposable
         
         _messageQueue.Enqueue(message);
         
-        if (_isRemoteEnable)
+        if (forward)
         {
             Task.Run(async () =>
             {
@@ -272,7 +274,7 @@ public class SimpleBroker : IMessageBroker, IDisposable
                         var message = JsonConvert.DeserializeObject<Message>(json);
                         if ( logger.IsDebugEnabled )
                             logger.Debug($"Получено сетевое сообщение с топиком {message.Topic}");
-                        Publish(message); // Проталкиваем напрямую в _messageQueue
+                        Publish(message, false); // Только в локальную очередь, без пересылки на _remoteAddr
                         
                         context.Response.StatusCode = 200;
                     }
