@@ -1444,6 +1444,7 @@ namespace RenteVo.Sculptor
             if (_floorDrapeBusy || _floorDrapeBed == null || contour == null || pieces == null || pieces.Count == 0)
             {
                 SendMessageToast("Прочее", "warning", new List<string> { "Сначала выделите перекрытие" });
+                try { SendMessageJobDone(); } catch { }
                 return;
             }
 
@@ -3663,6 +3664,7 @@ namespace RenteVo.Sculptor
             if (_floorSplitBusy || src == null || pieces == null || pieces.Count < 2)
             {
                 SendMessageToast("Прочее", "warning", new List<string> { "Сначала выделите линии разреза" });
+                try { SendMessageJobDone(); } catch { }
                 return;
             }
 

@@ -231,6 +231,15 @@ namespace SculptorTests
         }
 
         [Fact]
+        public void Split_CreateWithoutAFloor_WarnsAndEndsTheJob()
+        {
+            Open(40);
+            Send("GetMiscSetup", new { miscSubType = "split" }, "FloorSplitState");
+            Send("FloorSplitCancel", new { }, "FloorSplitState");
+            Assert.Contains("Сначала выделите линии разреза", Send("Create", new { surfacesType = "misc", miscSubType = "split" }, "Toast").ToString());
+        }
+
+        [Fact]
         public void Drape_SupportSettingsAndCreate_MakeTheDrapedFloor()
         {
             Open(40);
