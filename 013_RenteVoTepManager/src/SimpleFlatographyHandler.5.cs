@@ -237,7 +237,7 @@ namespace RenteVo.TepManager
             if (value is int i) return i;
             // Strings are parsed with the invariant culture first. A comma decimal is then retried
             // as a dot, so "12,5" gives 12.5.
-            if (double.TryParse(value.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out var parsed)) return parsed;
+            if (double.TryParse(value.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed)) return parsed;
             if (double.TryParse(value.ToString()?.Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out parsed)) return parsed;
             // Zero is also returned for every missing, non-Guid or unreadable property, so callers
             // cannot tell it apart from a real zero.
