@@ -294,9 +294,9 @@ internal static class SimpleFlatographySettingsMapper
     /// </summary>
     private static string NormalizeCsvDelimiter(string? delimiter)
     {
-        // Checked first because IsNullOrWhiteSpace treats a real tab as whitespace, which sends a
-        // lone tab to a comma rather than to the tab branch.
-        if (string.IsNullOrWhiteSpace(delimiter))
+        // Only null or empty is checked here, because IsNullOrWhiteSpace treats a real tab as
+        // whitespace, which would send a lone tab to a comma rather than to the tab branch.
+        if (string.IsNullOrEmpty(delimiter))
             return ",";
 
         if (delimiter is "\t" or "\\t" || string.Equals(delimiter, "tab", StringComparison.OrdinalIgnoreCase))
