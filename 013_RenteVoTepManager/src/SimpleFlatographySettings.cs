@@ -88,7 +88,7 @@ namespace RenteVo.TepManager
             if (s.ApartmentTypeStudioMaxResidentialRooms <= 0) s.ApartmentTypeStudioMaxResidentialRooms = 1;
             if (string.IsNullOrWhiteSpace(s.ApartmentTypeOverflowFallback)) s.ApartmentTypeOverflowFallback = "-";
             if (s.ExportPropertyIds == null || s.ExportPropertyIds.Count == 0) s.ExportPropertyIds = DefaultExportPropertyIds();
-            if (string.IsNullOrWhiteSpace(s.ExportCsvDelimiter)) s.ExportCsvDelimiter = ",";
+            if (string.IsNullOrEmpty(s.ExportCsvDelimiter)) s.ExportCsvDelimiter = ",";
             if (string.IsNullOrWhiteSpace(s.ExportDecimalSeparator)) s.ExportDecimalSeparator = ".";
             // Places outside 0 to 6 are reset to 2. For example, 7 or -1 both become 2.
             if (s.ExportDecimalPlaces < 0 || s.ExportDecimalPlaces > 6) s.ExportDecimalPlaces = 2;

@@ -332,6 +332,13 @@ namespace TepManagerTests
         }
 
         [Fact]
+        public void LocalPresets_KeepATabAsTheCsvDelimiter()
+        {
+            var id = (string)Send("SFG.SavePreset", With(Settings(), new { name = "Таб", ExportCsvDelimiter = "\t", ExportDecimalSeparator = "." }), "SFG.PresetSaved")["preset"]["id"];
+            Assert.Equal("\t", (string)Send("SFG.ApplyPreset", new { presetId = id }, "SFG.PresetApplied")["settings"]["ExportCsvDelimiter"]);
+        }
+
+        [Fact]
         public void ImportPreset_RejectsWhatIsNoPreset()
         {
             Assert.NotNull(Error("SFG.ImportPreset", new { json = "{\"nothing\":1}" }));
