@@ -1582,6 +1582,7 @@ namespace RenteVo.ViewportOverlay
             // is only remembered here, and TryRunDeferredStampFlush runs it once the stamp panel
             // is shown.
             _stampFlushDeferred = true;
+            Interlocked.Exchange(ref _stampFlushPosted, 0);
         }
 
         private void TryRunDeferredStampFlush()
@@ -2965,9 +2966,10 @@ namespace RenteVo.ViewportOverlay
         /// <summary>Корректный up-вектор после поворота orbit: перпендикуляризация глобального Z к направлению взгляда (targetToEye = eye − target).</summary>
         private static Point3D ViewportCameraDirections_ProjectUp(Point3D targetToEye)
         {
-            var forwardX = -targetToEye.X;
-            var forwardY = -targetToEye.Y;
-            var forwardZ = -targetToEye.Z;
+            var dir = targetToEye.Normalize();
+            var forwardX = -dir.X;
+            var forwardY = -dir.Y;
+            var forwardZ = -dir.Z;
             // Up is world Z with its component along the view direction removed: Z − f·(f·Z). When
             // the view runs along Z this leaves nothing, and +Y is used.
             var dotUp = forwardZ; // worldZ.Dot(forward), worldZ = (0,0,1)

@@ -136,6 +136,22 @@ namespace ViewportOverlayTests
         }
 
         [Fact]
+        public void ViewCube_TurnDownFromALevelViewLeavesTheUpAcrossTheView()
+        {
+            Send("FormViewCube", "CubeFaceClicked", new { face = "front" });
+            StartHost.WaitFor(() => Math.Abs(Direction().Z) < 0.001);
+            Thread.Sleep(300);
+
+            // A turn onto the pole: the camera's up must not run along the view
+            Send("FormViewCube", "CubeTurn", new { direction = "down" });
+            StartHost.WaitFor(() => Math.Abs(Direction().Z) > 0.999);
+            Thread.Sleep(400); // the animation's last frame
+            var d = Direction();
+            var up = _host.Ui(() => Camera().UpVector);
+            Assert.True(Math.Abs(up.X * d.X + up.Y * d.Y + up.Z * d.Z) < 0.01 * Math.Sqrt(up.X * up.X + up.Y * up.Y + up.Z * up.Z));
+        }
+
+        [Fact]
         public void PropertyStamp_DefaultAssignNavigationAndFix()
         {
             Send("FormPropertyStamp", "StampValueChanged", new { slotIndex = 0, propertyId = SectionId, value = "В" });
