@@ -394,10 +394,11 @@ namespace RenteVo.Warehouse.Rst
             };
 
             process.Start();
-            // Both streams are drained before waiting; reading stdout fully first can still stall
-            // if the tool fills the stderr pipe.
+            // Both streams are drained before waiting; stderr is read concurrently so a full
+            // stderr pipe cannot stall the stdout read.
+            var stderrTask = process.StandardError.ReadToEndAsync();
             var stdout = process.StandardOutput.ReadToEnd();
-            var stderr = process.StandardError.ReadToEnd();
+            var stderr = stderrTask.GetAwaiter().GetResult();
             // The wait's return value is not checked, so a timeout reaches ExitCode on a process
             // that is still running.
             process.WaitForExit(120_000);
