@@ -204,7 +204,7 @@ namespace RenteVo.Warehouse.Rst
                     styleCollection: typeEntry.StyleCollectionName,
                     propertyValues: propVals,
                     packageId: packageId,
-                    portStandardValues: pkgPortCounts);
+                    portStandardValues: portStandardValues.ToDictionary(kv => kv.Key, kv => kv.Value, System.StringComparer.OrdinalIgnoreCase));
                 _logger.Debug("RST App result: success={Success}, styleId={StyleId}, message={Message}, warnings={WarnCount}",
                     importResult.Success, importResult.StyleId, importResult.Message, importResult.Warnings?.Count ?? 0);
             }
