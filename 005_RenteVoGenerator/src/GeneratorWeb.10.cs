@@ -46,13 +46,13 @@ namespace RenteVo.Generator
                 var downstreamPortIndex = JsonValueInt(branch, "downstreamPortIndex", -1);
                 // Non-positive ids are dropped and duplicates removed; order does not matter here.
                 var replaceRouteIds = (branch["routeIdsToReplace"] as JArray)?
-                    .Select(x => x == null ? 0 : x.Value<int>())
+                    .Select(x => x == null || x.Type == JTokenType.Null ? 0 : x.Value<int>())
                     .Where(x => x > 0)
                     .Distinct()
                     .ToList() ?? new List<int>();
                 // Not de-duplicated; order is kept because consecutive ids are linked as a chain.
                 var branchObjectIds = (branch["branchObjectIds"] as JArray)?
-                    .Select(x => x == null ? 0 : x.Value<int>())
+                    .Select(x => x == null || x.Type == JTokenType.Null ? 0 : x.Value<int>())
                     .Where(x => x > 0)
                     .ToList() ?? new List<int>();
 
@@ -98,6 +98,8 @@ namespace RenteVo.Generator
                 var createdRouteIds = new List<int>();
 
                 bxm.StopSelectionMonitoring();
+                try
+                {
                 try
                 {
                     // Clearing the selection may fail; that failure is ignored and the command
@@ -463,7 +465,6 @@ namespace RenteVo.Generator
                 {
                     branchWarnings.Add($"Стиль системы назначен не всем трассам: {systemStyleApplied}/{createdAfter.Count}.");
                 }
-                bxm.TryResumeSelectionMonitoringAfterProjectChange();
                 branchWarnings.Add(downstreamObjectId > 0
                     ? $"Создана ветка от узла {junctionObjectId}: 1 распайка, продолжение → {downstreamObjectId}, {createdAfter.Count} трасс."
                     : $"Создана ветка от узла {junctionObjectId}: 1 распайка, {createdAfter.Count} трасс.");
@@ -564,6 +565,11 @@ namespace RenteVo.Generator
                     MarkUsedPortIndex(fromId, fromPort, usedPortsByObject);
                     MarkUsedPortIndex(toId, toPort, usedPortsByObject);
                     connectedPortProbes.Add((fromId, fromPort));
+                }
+                }
+                finally
+                {
+                    bxm.TryResumeSelectionMonitoringAfterProjectChange();
                 }
             }
 

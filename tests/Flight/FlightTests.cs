@@ -462,11 +462,24 @@ namespace FlightTests
         }
 
         [Fact]
+        public void DamagedIndexIsNotOverwritten()
+        {
+            OpenTool();
+            Send("{\"Name\":\"AddView\"}", "ViewsUpdated");
+            var file = Path.Combine(Storage, "index.json");
+            var damaged = File.ReadAllText(file).TrimEnd().TrimEnd('}');
+            File.WriteAllText(file, damaged);
+            Send("{\"Name\":\"SetStartView\",\"Data\":{\"source\":\"local\",\"id\":\"x\"}}");
+            Assert.Equal(damaged, File.ReadAllText(file));
+        }
+
+        [Fact]
         public void BadInputIsReportedAndChangesNothing()
         {
             OpenTool();
             Send("{\"Name\":\"SetCameraPosition\",\"Data\":\"0 0 0 10 0 0\"}");
             Assert.Equal("Ошибка установки позиции камеры", (string)Toast("{\"Name\":\"SetCameraPosition\",\"Data\":\"1 2 x\"}"));
+            Send("{\"Name\":\"Play\"}");
             Assert.Equal(new float[] { 0, 0, 0, 10, 0, 0 }, CameraNumbers());
             Assert.Equal("Неверный индекс точки", (string)Toast("{\"Name\":\"DeletePoint\",\"Data\":{\"index\":\"first\"}}"));
             Assert.Equal("Неверный индекс вида", (string)Toast("{\"Name\":\"ApplyView\",\"Data\":{\"index\":5}}"));

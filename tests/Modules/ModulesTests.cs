@@ -217,6 +217,41 @@ namespace ModulesTests
         }
 
         [Fact]
+        public void PropertyConstructor_TemplateKeepsTheZerosOfAFraction()
+        {
+            Select(10);
+            Send("UpdatePropertyValue", new { objectId = 10, id = Number, value = "3.05" }, "JobDone");
+            var created = Send("CreateTemplate", new { name = "Номера" }, "TemplateCreated");
+            var id = (string)created.SelectToken("..Id") ?? (string)created.SelectToken("..id");
+            Send("GetSelectedObject", null, "ObjectInfo");
+            var source = Send("GetSourceOptions", null, "SourceOptions").SelectTokens("..path").Select(t => (string)t).First(p => p.Contains("Номер") || p.Contains(Number));
+            SendRaw("AddRow", new { templateId = id, rowData = new { label = "Номер", sourcePath = source, enabled = true } }, "RowAdded");
+            Assert.Contains("3.05", SendRaw("ExecuteTemplate", new { templateId = id }, "ExecutionResult"));
+        }
+
+        [Fact]
+        public void PropertyConstructor_AnUnreadableTemplatesFileIsNotOverwritten()
+        {
+            var file = Path.Combine(PluginPaths.GetWritableDataDirectory(), "Modules", "property-constructor-templates.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            var kept = File.Exists(file) ? File.ReadAllText(file) : null;
+            // A file cut short, as an interrupted write leaves it
+            const string cut = "{\"Version\":\"1.0\",\"Templates\":[{\"Name\":\"Марки стен\"";
+            try
+            {
+                File.WriteAllText(file, cut);
+                var storage = Activator.CreateInstance(Plugin.GetType().Assembly.GetType("RenteVo.Modules.PropertyConstructor.TemplateStorage"), true);
+                storage.GetType().GetMethod("AddTemplate").Invoke(storage, new object[] { "Новый" });
+                storage.GetType().GetMethod("SaveTemplates").Invoke(storage, null);
+                Assert.Equal(cut, File.ReadAllText(file));
+            }
+            finally
+            {
+                if (kept == null) File.Delete(file); else File.WriteAllText(file, kept);
+            }
+        }
+
+        [Fact]
         public void ResetZTab_ReadsAndResetsTheSelection()
         {
             Select(12);

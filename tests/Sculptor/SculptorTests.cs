@@ -15,6 +15,8 @@ namespace SculptorTests
     public class SculptorTests : IDisposable
     {
         internal static readonly Guid Thickness = new Guid("f2712442-b9df-44fe-ac7b-c3524342c804");
+        private static readonly Guid VerticalOffset = new Guid("337fd89b-763e-46dc-b1a9-7aecb253adbf");
+        private static readonly Guid RoundingRadius = new Guid("3b97850d-d3ea-4a2d-91ff-0bc572d8795d");
         private readonly StartHost _host;
         private readonly string _path;
         private static readonly List<string> Posted = new List<string>();
@@ -37,6 +39,8 @@ namespace SculptorTests
                     new { id = 41, type = "Floor", name = "Перекрытие с проемом", levelId = 1, placement = new[] { 5000, 0, 0 }, box = new[] { 2000, 2000, 200 } },
                     new { id = 43, type = "Floor", name = "Контур", levelId = 1, placement = new[] { 1000, 1000, 1000 }, box = new[] { 2000, 1000, 100 } },
                     new { id = 60, type = "Line3D", name = "Линия разреза", levelId = 1, placement = new[] { 0, 0, 0 }, axis = new[] { new[] { 2000, -500, 0 }, new[] { 2000, 3500, 0 } } },
+                    // A cut across the bottom side 0.45 mm short of the corner (4000, 0), on to the top side
+                    new { id = 61, type = "Line3D", name = "Линия у угла", levelId = 1, placement = new[] { 0, 0, 0 }, axis = new[] { new[] { 4999.55, -1000, 0 }, new[] { 699.55, 3300, 0 } } },
                     new { id = 42, type = "Opening", name = "Проем", levelId = 1, hostId = 41, placement = new[] { 5500, 500, 0 }, box = new[] { 500, 500, 200 } },
                 },
             }));
@@ -47,6 +51,18 @@ namespace SculptorTests
         {
             _host.Ui(() => Form()?.Close());
             _host.Ui(() => _host.App.OpenProject(_host.ProjectPath));
+        }
+
+        /// <summary>Opens the test project with parameters added to floor 40 (the floors' template) and more objects</summary>
+        private void OpenProjectWith(object[] floor40Parameters, params object[] more)
+        {
+            var project = JObject.Parse(File.ReadAllText(_path));
+            var floor = (JObject)project["objects"].Single(o => (int)o["id"] == 40);
+            foreach (var p in floor40Parameters) ((JArray)floor["parameters"]).Add(JObject.FromObject(p));
+            foreach (var o in more) ((JArray)project["objects"]).Add(JObject.FromObject(o));
+            var path = Path.Combine(VelverenTests.TestProject.Dir, "sculptor-more.json");
+            File.WriteAllText(path, project.ToString());
+            _host.Ui(() => _host.App.OpenProject(path));
         }
 
         private Velveren.Common.WebForm Form() => _host.Ui(() => Application.OpenForms.Cast<Form>()
@@ -174,12 +190,53 @@ namespace SculptorTests
         }
 
         [Fact]
+        public void Split_ACutJustBesideACorner_MakesThePieces()
+        {
+            Open(40);
+            Send("GetMiscSetup", new { miscSubType = "split" }, "FloorSplitState");
+            Send("FloorSplitRemember", new { }, "FloorSplitState");
+            lock (Posted) _mark = Posted.Count;
+            _host.Ui(() => _host.App.Selection.SetSelectedObjects(new[] { 61 }));
+            JToken state = null;
+            StartHost.WaitFor(() => (state = Reply("FloorSplitState")) != null && (int)state["pieces"] == 2);
+        }
+
+        [Fact]
+        public void Split_ThePiecesKeepTheRoundingRadiusOfTheFloor()
+        {
+            // 0.3 in the parameter (read as 300 mm) goes to the pieces as it stands
+            OpenProjectWith(new[] { new { guid = RoundingRadius, name = "Радиус скругления", type = "Double", value = 0.3 } });
+            Open(40);
+            Send("GetMiscSetup", new { miscSubType = "split" }, "FloorSplitState");
+            // The window keeps the state of a split made before: cancelling starts afresh
+            Send("FloorSplitCancel", new { }, "FloorSplitState");
+            Send("FloorSplitRemember", new { }, "FloorSplitState");
+            lock (Posted) _mark = Posted.Count;
+            _host.Ui(() => _host.App.Selection.SetSelectedObjects(new[] { 60 }));
+            JToken state = null;
+            StartHost.WaitFor(() => (state = Reply("FloorSplitState")) != null && (int)state["pieces"] == 2);
+            Send("Create", new { surfacesType = "misc", miscSubType = "split" }, "JobDone");
+            var pieces = Objects(Renga.ObjectTypes.Floor).Where(f => f.Id > 60).ToList();
+            Assert.Equal(2, pieces.Count);
+            Assert.All(pieces, f => Assert.Equal(0.3, f.GetParameters().Get(RoundingRadius).GetDoubleValue(), 6));
+        }
+
+        [Fact]
         public void Split_Cancel_ForgetsTheFloor()
         {
             Open(40);
             Send("GetMiscSetup", new { miscSubType = "split" }, "FloorSplitState");
             Send("FloorSplitRemember", new { }, "FloorSplitState");
             Assert.False((bool)Send("FloorSplitCancel", new { }, "FloorSplitState")["haveSource"]);
+        }
+
+        [Fact]
+        public void Split_CreateWithoutAFloor_WarnsAndEndsTheJob()
+        {
+            Open(40);
+            Send("GetMiscSetup", new { miscSubType = "split" }, "FloorSplitState");
+            Send("FloorSplitCancel", new { }, "FloorSplitState");
+            Assert.Contains("Сначала выделите линии разреза", Send("Create", new { surfacesType = "misc", miscSubType = "split" }, "Toast").ToString());
         }
 
         [Fact]
@@ -199,6 +256,27 @@ namespace SculptorTests
             var floors = Objects(Renga.ObjectTypes.Floor).Select(f => f.Id).ToList();
             Assert.DoesNotContain(43, floors);
             Assert.Contains(floors, id => id > 60);
+        }
+
+        [Fact]
+        public void Drape_OverABeam_TheLayerLiesOnItsTop()
+        {
+            // A support that is not a floor is read from the 3D export: the beam's top is at 300 mm
+            OpenProjectWith(new[] { new { guid = VerticalOffset, name = "Смещение по вертикали", type = "Double", value = 0 } },
+                new { id = 70, type = "Beam", name = "Балка", levelId = 1, placement = new[] { 0, 0, 0 }, box = new[] { 4000, 3000, 300 } });
+            Open(70);
+            Send("GetMiscSetup", new { miscSubType = "drape" }, "FloorDrapeState");
+            Send("FloorDrapeRememberSupport", new { }, "FloorDrapeState");
+            Send("FloorDrapeSetWalls", new { createWalls = false }, "FloorDrapeState");
+            lock (Posted) _mark = Posted.Count;
+            _host.Ui(() => _host.App.Selection.SetSelectedObjects(new[] { 43 }));
+            JToken state = null;
+            StartHost.WaitFor(() => (state = Reply("FloorDrapeState")) != null && (int)state["clipCount"] > 0);
+            Send("Create", new { surfacesType = "misc", miscSubType = "drape" }, "JobDone");
+            var layers = Objects(Renga.ObjectTypes.Floor).Where(f => f.Id > 70).ToList();
+            Assert.NotEmpty(layers);
+            // Its top (300) and the layer's default offset of 30 mm
+            Assert.Equal(330, layers.Max(f => f.GetParameters().Get(VerticalOffset).GetDoubleValue()), 1);
         }
 
         [Fact]
