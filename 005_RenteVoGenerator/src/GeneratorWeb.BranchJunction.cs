@@ -10,7 +10,7 @@ namespace RenteVo.Generator
 {
     public partial class GeneratorWeb : Velveren.Common.WebForm
     {
-        private sealed partial class gk
+        private sealed partial class BranchJunctionRequest
         {
             /// <summary>
             /// Returns false only when chainMode is not "branch-junction"; bad parameters throw.
@@ -74,8 +74,8 @@ namespace RenteVo.Generator
                 var branchCategory = (SystemCategory)categoryValue;
                 EnsureElectricalSpliceSupported(branchCategory, "Ветка от занятого узла");
 
-                var requireDaliBranchPorts = bxm.ResolveRequireControlLinePorts(branchCategory, data);
-                var relaxPortDirectionBranch = bxm.ResolveRelaxPortDirection(data);
+                var requireDaliBranchPorts = owner.ResolveRequireControlLinePorts(branchCategory, data);
+                var relaxPortDirectionBranch = owner.ResolveRelaxPortDirection(data);
 
                 // An unset style is auto-resolved and written back to the field. If it is still
                 // unset afterwards, the command cannot place a splice.
@@ -90,21 +90,21 @@ namespace RenteVo.Generator
                 }
 
                 dynamic branchConnector = Features.EngineeringRouteTwoPortHelper.GetEngineeringObjectConnector(project);
-                var branchParameters = CreateEngineeringConnectionParameters(bxm, branchConnector, branchCategory, heightMm, offsetMm, considerEnclosingStructures, lineStyleId);
+                var branchParameters = CreateEngineeringConnectionParameters(owner, branchConnector, branchCategory, heightMm, offsetMm, considerEnclosingStructures, lineStyleId);
                 // A copy, so branch messages do not reach the shared list. Only the success result
                 // carries them.
                 var branchWarnings = new List<string>(warnings);
 
                 var createdRouteIds = new List<int>();
 
-                bxm.StopSelectionMonitoring();
+                owner.StopSelectionMonitoring();
                 try
                 {
                 try
                 {
                     // Clearing the selection may fail; that failure is ignored and the command
                     // continues.
-                    bxm._rengaApp?.Selection?.SetSelectedObjects(Array.Empty<int>());
+                    owner._rengaApp?.Selection?.SetSelectedObjects(Array.Empty<int>());
                 }
                 catch
                 {
@@ -114,7 +114,7 @@ namespace RenteVo.Generator
                 {
                     // Cleared so the check after deletion sees only errors raised by this
                     // deletion.
-                    bxm._rengaApp.LastError = string.Empty;
+                    owner._rengaApp.LastError = string.Empty;
                     var deleteOperation = project.CreateOperationWithUndo(model.Id);
                     if (deleteOperation == null)
                     {
@@ -152,7 +152,7 @@ namespace RenteVo.Generator
                         }
                     }
 
-                    var deleteError = bxm._rengaApp?.LastError ?? string.Empty;
+                    var deleteError = owner._rengaApp?.LastError ?? string.Empty;
                     if (!string.IsNullOrWhiteSpace(deleteError))
                     {
                         throw new InvalidOperationException("Не удалось удалить существующие трассы узла: " + deleteError);
@@ -183,7 +183,7 @@ namespace RenteVo.Generator
                 // The exported geometry center is preferred, with the engineering object point as
                 // fallback. The splice position depends on this point.
                 if (!TryResolveExportedGeometryCenter(project, junctionObjectId, out (double X, double Y) junctionPoint, branchExportedObjects) &&
-                    !bxm.TryResolveEngineeringObjectPoint(junctionObject, out junctionPoint))
+                    !owner.TryResolveEngineeringObjectPoint(junctionObject, out junctionPoint))
                 {
                     throw new InvalidOperationException($"Не удалось определить координаты узла {junctionObjectId}.");
                 }
@@ -198,7 +198,7 @@ namespace RenteVo.Generator
                 }
 
                 if (!TryResolveExportedGeometryCenter(project, firstBranchObjectId, out (double X, double Y) firstBranchPoint, branchExportedObjects) &&
-                    !bxm.TryResolveEngineeringObjectPoint(firstBranchObject, out firstBranchPoint))
+                    !owner.TryResolveEngineeringObjectPoint(firstBranchObject, out firstBranchPoint))
                 {
                     throw new InvalidOperationException($"Не удалось определить координаты головного объекта {firstBranchObjectId}.");
                 }
@@ -456,9 +456,9 @@ namespace RenteVo.Generator
                 }
 
                 // New routes are those at the probed ports that were not in the earlier snapshot.
-                var createdAfter = bxm.ResolveCreatedRouteIdsAtPorts(model, linkedRoutesBefore, connectedPortProbes);
+                var createdAfter = owner.ResolveCreatedRouteIdsAtPorts(model, linkedRoutesBefore, connectedPortProbes);
 
-                var systemStyleApplied = bxm.AssignSystemStyleToCreatedRoutes(project, model, createdAfter, systemStyleId);
+                var systemStyleApplied = owner.AssignSystemStyleToCreatedRoutes(project, model, createdAfter, systemStyleId);
                 // Warns only when a system style was requested and some routes did not get it. For
                 // example, 2/3 means one route was missed.
                 if (systemStyleId > 0 && systemStyleApplied < createdAfter.Count)
@@ -493,7 +493,7 @@ namespace RenteVo.Generator
                         return true;
                     }
 
-                    return bxm.TryResolveEngineeringObjectPoint(modelObject, out point);
+                    return owner.TryResolveEngineeringObjectPoint(modelObject, out point);
                 }
 
                 // The preferred chain port comes first. When control-line ports are required there
@@ -548,11 +548,11 @@ namespace RenteVo.Generator
                         throw new InvalidOperationException("Не найдены порты для шага: " + stepLabel + ".");
                     }
 
-                    branchCategory = InvokeEngineeringSystemConnection(bxm, branchConnector, branchParameters, branchCategory, fromId, fromPort, toId, toPort, branchWarnings);
+                    branchCategory = InvokeEngineeringSystemConnection(owner, branchConnector, branchParameters, branchCategory, fromId, fromPort, toId, toPort, branchWarnings);
 
                     // A non-empty LastError after the call is taken as Renga rejecting the
                     // connection. The whole chain operation then rolls back.
-                    var lastApiError = bxm._rengaApp?.LastError ?? string.Empty;
+                    var lastApiError = owner._rengaApp?.LastError ?? string.Empty;
                     if (!string.IsNullOrWhiteSpace(lastApiError))
                     {
                         var fromObj = modelObjects.GetById(fromId) as Renga.IEntityWithPorts;
@@ -569,7 +569,7 @@ namespace RenteVo.Generator
                 }
                 finally
                 {
-                    bxm.TryResumeSelectionMonitoringAfterProjectChange();
+                    owner.TryResumeSelectionMonitoringAfterProjectChange();
                 }
             }
 

@@ -17,9 +17,9 @@ namespace RenteVo.Generator
     public partial class GeneratorWeb : WebForm
     {
         /// <summary>The request the branch-junction command works on (its closure state).</summary>
-        private sealed partial class gk
+        private sealed partial class BranchJunctionRequest
         {
-            public GeneratorWeb bxm;
+            public GeneratorWeb owner;
             public JToken data;
             public List<string> warnings;
             public IProject project;
@@ -42,9 +42,9 @@ namespace RenteVo.Generator
             var model = project?.Model;
             if (project == null || model == null)
                 throw new InvalidOperationException("Проект не открыт.");
-            var request = new gk
+            var request = new BranchJunctionRequest
             {
-                bxm = this,
+                owner = this,
                 data = data,
                 warnings = new List<string>(),
                 project = project,
