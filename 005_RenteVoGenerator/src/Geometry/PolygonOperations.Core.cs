@@ -13,7 +13,7 @@ public static partial class PolygonOperations
     private const double EnsureClosedToleranceLoose = 0.5;
     private const double AxisAlignedEpsilonRad = 1e-3;
     // Clipper scale of BufferAndUnionLines (mm -> 1/1000 mm)
-    private const double SharpContourMaxFilletRadiusMm = 1000.0;
+    private const double ClipperIntegerScale = 1000.0;
     private const int ClipperPrecision = 3;
 
     public enum SharpCornerKind { Sharp, ChamferCorner, RadiusCorner, KeptArc }

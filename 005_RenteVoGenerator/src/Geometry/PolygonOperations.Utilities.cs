@@ -200,10 +200,10 @@ public static partial class PolygonOperations
 		if (lines == null || lines.Count == 0 || bufferDistance <= 0)
 			return new List<(double X, double Y)>();
 
-		// SharpContourMaxFilletRadiusMm serves as the integer scale factor here, so coordinates
+		// ClipperIntegerScale serves as the integer scale factor here, so coordinates
 		// round to 1/scale of a millimetre before clipping; DifferencePolygonWithPolygon uses the
 		// same factor, so results of both land on one grid.
-		const double scale = SharpContourMaxFilletRadiusMm;
+		const double scale = ClipperIntegerScale;
 		var allPaths = new Paths64();
 		foreach (var (a, b) in lines)
 		{
@@ -281,15 +281,15 @@ public static partial class PolygonOperations
 			return result;
 		// Points are scaled to integers by the same factor used in BufferAndUnionLines and
 		// rounded; whether the input is closed does not matter to Clipper.
-		var subjectPaths = new Paths64(1) { new Path64(subject.Select(p => new Point64((long)Math.Round(p.X * SharpContourMaxFilletRadiusMm), (long)Math.Round(p.Y * SharpContourMaxFilletRadiusMm)))) };
-		var clipPaths = new Paths64(1) { new Path64(clip.Select(p => new Point64((long)Math.Round(p.X * SharpContourMaxFilletRadiusMm), (long)Math.Round(p.Y * SharpContourMaxFilletRadiusMm)))) };
+		var subjectPaths = new Paths64(1) { new Path64(subject.Select(p => new Point64((long)Math.Round(p.X * ClipperIntegerScale), (long)Math.Round(p.Y * ClipperIntegerScale)))) };
+		var clipPaths = new Paths64(1) { new Path64(clip.Select(p => new Point64((long)Math.Round(p.X * ClipperIntegerScale), (long)Math.Round(p.Y * ClipperIntegerScale)))) };
 		var diff = Clipper.Difference(subjectPaths, clipPaths, FillRule.NonZero);
 		foreach (var path in diff)
 		{
 			if (path.Count < 3) continue;
 			var list = new List<(double X, double Y)>();
 			foreach (var pt in path)
-				list.Add((pt.X / SharpContourMaxFilletRadiusMm, pt.Y / SharpContourMaxFilletRadiusMm));
+				list.Add((pt.X / ClipperIntegerScale, pt.Y / ClipperIntegerScale));
 			if (list.Count > 0)
 			{
 				if (list[0].X != list[list.Count - 1].X || list[0].Y != list[list.Count - 1].Y)
