@@ -823,7 +823,7 @@ public partial class GeneratorWeb : WebForm
         // Hosted params as fallback
         var hostedParams = ReadHostedParams(obj);
 
-        return new PayloadRow8<int, int, string, string, string, string, List<string>, object?, List<object>, List<object>, object?>(
+        return new PayloadInspectedObject<int, int, string, string, string, string, List<string>, object?, List<object>, List<object>, object?>(
             selectedIds.Count,
             obj.Id,
             modelObject.ObjectType.ToString(),

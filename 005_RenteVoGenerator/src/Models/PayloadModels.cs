@@ -39,9 +39,9 @@ namespace RenteVo.Generator
     }
 
     /// <summary>The inspected object: selection count, id, types, name, unique id, interfaces, placement, parameters, properties, hosted parameters.</summary>
-    public sealed class PayloadRow8<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11>
+    public sealed class PayloadInspectedObject<T1, T2, T3, T4, T5, T6, T7, T8, T9, T10, T11>
     {
-        public PayloadRow8(T1 selectedCount, T2 id, T3 objectType, T4 objectTypeS, T5 name, T6 uniqueId, T7 interfaces, T8 placement,
+        public PayloadInspectedObject(T1 selectedCount, T2 id, T3 objectType, T4 objectTypeS, T5 name, T6 uniqueId, T7 interfaces, T8 placement,
             T9 parameters, T10 properties, T11 hostedParams)
         {
             SelectedCount = selectedCount; Id = id; ObjectType = objectType; ObjectTypeS = objectTypeS; Name = name; UniqueId = uniqueId;
