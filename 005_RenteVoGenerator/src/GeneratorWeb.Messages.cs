@@ -476,18 +476,18 @@ namespace RenteVo.Generator
                             {
                                 _logger.Info(
                                     "CreateEngineeringRoute request source={0} sourcePort={1} targetMode={2} target={3} targetPort={4} targetRoute={5} chainMode={6} chainCount={7} category={8} systemStyle={9} lineStyle={10} spliceStyle={11}",
-                                    (int)(dataToken?["sourceObjectId"]?.Value<int>() ?? 0),
-                                    (int)(dataToken?["sourcePortIndex"]?.Value<int>() ?? -1),
-                                    (string)(dataToken?["targetMode"]?.Value<string>() ?? ""),
-                                    (int)(dataToken?["targetObjectId"]?.Value<int>() ?? 0),
-                                    (int)(dataToken?["targetPortIndex"]?.Value<int>() ?? -1),
-                                    (int)(dataToken?["targetRouteId"]?.Value<int>() ?? 0),
-                                    (string)(dataToken?["chainMode"]?.Value<string>() ?? ""),
-                                    (int)((dataToken?["routeChainObjectIds"] as JArray)?.Count ?? 0),
-                                    (int)(dataToken?["systemCategory"]?.Value<int>() ?? 0),
-                                    (int)(dataToken?["systemStyleId"]?.Value<int>() ?? 0),
-                                    (int)(dataToken?["lineStyleId"]?.Value<int>() ?? 0),
-                                    (int)(dataToken?["spliceStyleId"]?.Value<int>() ?? 0));
+                                    dataToken?["sourceObjectId"]?.Value<int>() ?? 0,
+                                    dataToken?["sourcePortIndex"]?.Value<int>() ?? -1,
+                                    dataToken?["targetMode"]?.Value<string>() ?? "",
+                                    dataToken?["targetObjectId"]?.Value<int>() ?? 0,
+                                    dataToken?["targetPortIndex"]?.Value<int>() ?? -1,
+                                    dataToken?["targetRouteId"]?.Value<int>() ?? 0,
+                                    dataToken?["chainMode"]?.Value<string>() ?? "",
+                                    (dataToken?["routeChainObjectIds"] as JArray)?.Count ?? 0,
+                                    dataToken?["systemCategory"]?.Value<int>() ?? 0,
+                                    dataToken?["systemStyleId"]?.Value<int>() ?? 0,
+                                    dataToken?["lineStyleId"]?.Value<int>() ?? 0,
+                                    dataToken?["spliceStyleId"]?.Value<int>() ?? 0);
                             }
                             catch { }
                             var result = CreateEngineeringRouteFromParams(dataToken);
