@@ -200,8 +200,7 @@ namespace RenteVo.Generator.ReflexGrid
                 var outer = offsetProcessor.OffsetAndExtractOuterBoundary(curves, outset);
                 if (outer != null) return outer;
                 // Fallback: positive offset
-                var positive = offsetProcessor.OffsetAndChainCurves(curves, outset);
-                return positive;
+                return offsetProcessor.OffsetAndChainCurves(curves, outset);
             }
             catch (Exception ex)
             {
