@@ -55,8 +55,8 @@ namespace RenteVo.Generator
             int systemStyleId = GetConfigValue<int>("Parameters.Engineering.Routes.SystemStyleId", 0);
             int lineStyleId = GetConfigValue<int>("Parameters.Engineering.Routes.LineStyleId", 0);
             int spliceStyleId = GetConfigValue<int>("Parameters.Engineering.Routes.SpliceStyleId", 0);
-            double heightMm = GetConfigValue<double>("Parameters.Engineering.Routes.HeightMm", 2400);
-            double offsetMm = GetConfigValue<double>("Parameters.Engineering.Routes.OffsetMm", -20);
+            double heightMm = GetConfigValue<double>("Parameters.Engineering.Routes.HeightMm", Features.EngineeringRouteTwoPortHelper.DefaultHeightMm);
+            double offsetMm = GetConfigValue<double>("Parameters.Engineering.Routes.OffsetMm", Features.EngineeringRouteTwoPortHelper.DefaultOffsetMm);
             bool respectEnclosing = GetConfigValue<bool>("Parameters.Engineering.Routes.ConsiderEnclosingStructures", false);
             bool createSplice = GetConfigValue<bool>("Parameters.Engineering.Routes.SpliceRequired", true);
             bool spliceStyleAutoMatched = false;

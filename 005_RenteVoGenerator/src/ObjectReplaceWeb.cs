@@ -237,8 +237,8 @@ namespace RenteVo.Generator
                 return;
             }
 
-            var heightMm = (data?["heightMm"])?.Value<double?>() ?? 2400;
-            var offsetMm = (data?["offsetMm"])?.Value<double?>() ?? -20;
+            var heightMm = (data?["heightMm"])?.Value<double?>() ?? EngineeringRouteTwoPortHelper.DefaultHeightMm;
+            var offsetMm = (data?["offsetMm"])?.Value<double?>() ?? EngineeringRouteTwoPortHelper.DefaultOffsetMm;
             var considerEnclosing = (data?["considerEnclosing"])?.Value<bool?>() ?? false;
             var lineStyleId = (data?["lineStyleId"])?.Value<int?>() ?? 0;
             var skipReconnect = (data?["skipReconnect"])?.Value<bool?>() ?? false;

@@ -297,8 +297,8 @@ namespace RenteVo.Generator.Features
                 // and line style for every edge. The fixed defaults apply only when there are no
                 // items at all.
                 var options = routeOptions ?? itemById.Values.FirstOrDefault();
-                var heightMm = options != null ? options.HeightMm : 2400d;
-                var offsetMm = options != null ? options.OffsetMm : -20d;
+                var heightMm = options != null ? options.HeightMm : EngineeringRouteTwoPortHelper.DefaultHeightMm;
+                var offsetMm = options != null ? options.OffsetMm : EngineeringRouteTwoPortHelper.DefaultOffsetMm;
                 var considerEnclosing = options != null && options.ConsiderEnclosing;
                 // A line style set in the options overrides the one read from the old route's
                 // segments.
