@@ -69,7 +69,7 @@ namespace RenteVo.Generator
                 // An undefined stored category falls back to 22. The field itself is overwritten.
                 if (!Enum.IsDefined(typeof(SystemCategory), categoryValue))
                 {
-                    categoryValue = 22;
+                    categoryValue = DataMediaSystemCategory;
                 }
                 var branchCategory = (SystemCategory)categoryValue;
                 EnsureElectricalSpliceSupported(branchCategory, "Ветка от занятого узла");

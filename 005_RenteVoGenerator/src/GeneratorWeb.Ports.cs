@@ -132,7 +132,7 @@ namespace RenteVo.Generator
         {
             var explicitValue = data?["requireControlLinePorts"]?.Value<bool?>();
             if (explicitValue.HasValue) return explicitValue.Value;
-            return category == 22 || category == 20;
+            return category == DataMediaSystemCategory || category == 20;
         }
 
         private bool ResolveRelaxPortDirection(JToken data) =>

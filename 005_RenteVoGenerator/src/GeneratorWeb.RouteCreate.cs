@@ -62,7 +62,7 @@ namespace RenteVo.Generator
                 return branch;
 
             if (!Enum.IsDefined(typeof(SystemCategory), request.categoryValue))
-                request.categoryValue = 22;
+                request.categoryValue = DataMediaSystemCategory;
             var category = (SystemCategory)request.categoryValue;
             bool requireControlLine = ResolveRequireControlLinePorts(category, data);
             bool relax = ResolveRelaxPortDirection(data);
