@@ -410,7 +410,7 @@ namespace RenteVo.Generator
                                 lineHeightDefault = 0,
                                 connectorSetup = BuildEmptyEngineeringRouteConnectorSetup(),
                                 roomRegionSupported = IsRoomRegionApiSupported(),
-                                roomRegionRequiredVersion = "8.12+",
+                                roomRegionRequiredVersion = Infrastructure.RengaRoomRegionApi.MinVersionLabel,
                                 currentRengaVersion = GetCurrentRengaVersionLabel()
                             });
                         }
