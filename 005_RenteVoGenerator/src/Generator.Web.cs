@@ -174,7 +174,7 @@ namespace RenteVo.Generator
                     // floor data. The line preview is still sent.
                     try
                     {
-                        var project = ((IApplication)_rengaApp)?.Project;
+                        var project = _rengaApp?.Project;
                         var m = project?.Model;
                         var objs = m?.GetObjects();
                         if (objs != null)

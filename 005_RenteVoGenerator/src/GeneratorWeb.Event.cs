@@ -107,7 +107,7 @@ namespace RenteVo.Generator
 
             try
             {
-                IProject project = ((IApplication)_rengaApp)?.Project;
+                IProject project = _rengaApp?.Project;
                 IModel model = project?.Model;
                 IModelObjectCollection modelObjects = model?.GetObjects();
                 _logger.Info("EngineeringRouteConnectorSetup.Build start assignDefaultPair={0} project={1} model={2} objectsCollection={3}",
@@ -1823,14 +1823,14 @@ namespace RenteVo.Generator
 
             // Runs even after an exception, so the returned chain is always filtered against the
             // current model with the feed taken into account.
-            chainObjectIds = FilterRouteChainObjectIds(chainObjectIds, ((IApplication)_rengaApp)?.Project?.Model?.GetObjects(), feedObjectId);
+            chainObjectIds = FilterRouteChainObjectIds(chainObjectIds, _rengaApp?.Project?.Model?.GetObjects(), feedObjectId);
             if (continuationRouteId > 0)
             {
                 chainReverse = false;
             }
 
             string categorySetupWarning = null;
-            IProject projectForSetupCategory = ((IApplication)_rengaApp)?.Project;
+            IProject projectForSetupCategory = _rengaApp?.Project;
             IModelObjectCollection modelObjectsForSetupCategory = projectForSetupCategory?.Model?.GetObjects();
             if (projectForSetupCategory != null && modelObjectsForSetupCategory != null)
             {

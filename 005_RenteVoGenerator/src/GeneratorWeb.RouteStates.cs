@@ -220,7 +220,7 @@ namespace RenteVo.Generator
                 // An error reported by the application after the call means the link was refused;
                 // the step throws with both objects' port lists so the log shows why. Ports are
                 // marked used only after this check, so a refused link leaves them free.
-                string lastError = ((IApplication)context.owner._rengaApp)?.LastError ?? string.Empty;
+                string lastError = context.owner._rengaApp?.LastError ?? string.Empty;
                 if (!string.IsNullOrWhiteSpace(lastError))
                 {
                     var fromPorts = context.modelObjects.GetById(fromId) as IEntityWithPorts;
