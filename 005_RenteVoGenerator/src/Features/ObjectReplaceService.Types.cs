@@ -105,9 +105,9 @@ namespace RenteVo.Generator.Features
         /// checking for repeats. Nothing is added when the collection is null or the group is not
         /// in the state's allowed group set.
         /// </summary>
-        private static void CollectStyles(object collection, string group, ref StyleCollectState a)
+        private static void CollectStyles(object collection, string group, ref StyleCollectState state)
         {
-            if (collection == null || !a.groups.Contains(group)) return;
+            if (collection == null || !state.groups.Contains(group)) return;
             try
             {
                 dynamic list = collection;
@@ -129,7 +129,7 @@ namespace RenteVo.Generator.Features
                         // Falls back to a name built from the id when the style has none, for
                         // example "Стиль 12" for id 12.
                         string styleName = item.Name ?? "Стиль " + styleId.ToString();
-                        a.result.Add(new {
+                        state.result.Add(new {
                             id = styleId,
                             name = styleName,
                             groupName = group
@@ -145,9 +145,9 @@ namespace RenteVo.Generator.Features
         /// Does the same as CollectStyles, but keeps each style id only once across the whole
         /// result.
         /// </summary>
-        private static void CollectUniqueStyles(object collection, string group, ref UniqueStyleCollectState a)
+        private static void CollectUniqueStyles(object collection, string group, ref UniqueStyleCollectState state)
         {
-            if (collection == null || !a.groups.Contains(group)) return;
+            if (collection == null || !state.groups.Contains(group)) return;
             try
             {
                 dynamic list = collection;
@@ -163,9 +163,9 @@ namespace RenteVo.Generator.Features
                         // Skips an id already in the result from any earlier call or group, so the
                         // first group that yields a style keeps it. The scan is linear, so
                         // collecting n styles costs about n²/2 comparisons.
-                        if (a.result.Any(entry => (int)((dynamic)entry).id == id)) continue;
+                        if (state.result.Any(entry => (int)((dynamic)entry).id == id)) continue;
                         string name = (string)item.Name ?? $"Стиль {id}";
-                        a.result.Add(new {
+                        state.result.Add(new {
                             id,
                             name,
                             groupName = group
