@@ -1,6 +1,6 @@
 namespace RenteVo.ObjectManager
 {
-    // Итог анализа нумерации устройств и контролов (Handling.6), уходит на страницу как JSON
+    // Итог анализа нумерации устройств и контролов (Handling.DeviceControlNumbering), уходит на страницу как JSON
     public class DeviceControlAnalysisResult
     {
         public int TotalPairs { get; set; }

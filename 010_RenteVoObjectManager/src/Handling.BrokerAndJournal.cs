@@ -566,7 +566,7 @@ namespace RenteVo.ObjectManager
             return prop.Value.ToString();
         }
 
-#if false // повтор GetLevelId(Mesh): действует форма из Handling.3
+#if false // повтор GetLevelId(Mesh): действует форма из Handling.PairLookup
         internal static int? GetLevelId(Mesh mesh)
         {
             if (mesh?.properties == null) return null;
