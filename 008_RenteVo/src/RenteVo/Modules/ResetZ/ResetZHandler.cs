@@ -303,7 +303,7 @@ namespace RenteVo.Modules.ResetZ
             return new JObject
             {
                 ["empty"] = false,
-                ["same"] = Math.Abs(max - min) < 0.01,
+                ["same"] = Math.Abs(max - min) < ResetZConstants.Z_TOLERANCE_MM,
                 ["value"] = Math.Round(list[0], 2),
                 ["min"] = Math.Round(min, 2),
                 ["max"] = Math.Round(max, 2)

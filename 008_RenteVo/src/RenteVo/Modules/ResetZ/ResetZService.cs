@@ -242,7 +242,7 @@ namespace RenteVo.Modules.ResetZ
                 }
 
                 // Страховка от погрешности: меньше 0,01 мм не сдвигаем.
-                if (Math.Abs(info.LocalZ.Value) < 0.01)
+                if (Math.Abs(info.LocalZ.Value) < ResetZConstants.Z_TOLERANCE_MM)
                 {
                     result.AlreadyZero++;
                     continue;
@@ -386,7 +386,7 @@ namespace RenteVo.Modules.ResetZ
 
                         // A stricter 1e-6 tolerance is used here because the value is the
                         // parameter itself, not a computed coordinate.
-                        if (Math.Abs(value) <= 1e-6) { result.AlreadyZero++; continue; }
+                        if (Math.Abs(value) <= ResetZConstants.OFFSET_TOLERANCE) { result.AlreadyZero++; continue; }
 
                         // The setter matches the stored value type, so an int parameter gets
                         // SetIntValue and a double gets SetDoubleValue.
@@ -534,7 +534,7 @@ namespace RenteVo.Modules.ResetZ
                 var check = ReadOne(obj, info.Id, null, new Dictionary<int, double> { { info.LevelId, info.LevelElevation } });
                 // Only a warning: the move is kept even when the host placed the object slightly
                 // off zero.
-                if (check.LocalZ.HasValue && Math.Abs(check.LocalZ.Value) > 0.01)
+                if (check.LocalZ.HasValue && Math.Abs(check.LocalZ.Value) > ResetZConstants.Z_TOLERANCE_MM)
                     result.Warnings.Add(Describe(info) + $": после сброса локальный Z = {check.LocalZ.Value:0.##} мм (Renga скорректировал положение)");
             }
             catch { }
@@ -629,7 +629,7 @@ namespace RenteVo.Modules.ResetZ
             {
                 // A key missing from the after snapshot counts as a change, as does a difference
                 // over 1e-6.
-                if (!after.TryGetValue(kv.Key, out var now) || Math.Abs(now - kv.Value) > 1e-6)
+                if (!after.TryGetValue(kv.Key, out var now) || Math.Abs(now - kv.Value) > ResetZConstants.OFFSET_TOLERANCE)
                     changed.Add(kv.Key.Split('|')[0]);
             }
             return changed;
