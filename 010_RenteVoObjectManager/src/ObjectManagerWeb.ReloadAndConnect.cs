@@ -180,7 +180,7 @@ namespace RenteVo.ObjectManager
                 _fullReloadDeferCount++;
                 // Defer delay grows by 50 ms per attempt, capped at ReloadDeferMaxMs: attempt 1
                 // waits 300 ms, attempt 2 waits 350 ms, attempt 5 waits 500 ms.
-                int next = Math.Min(ReloadDeferMaxMs, 300 + 50 * (_fullReloadDeferCount - 1));
+                int next = Math.Min(ReloadDeferMaxMs, ReloadDeferMinMs + 50 * (_fullReloadDeferCount - 1));
                 // Only the first deferral and every tenth one go to Info, so a long COM outage
                 // does not flood the log; the rest go to Debug.
                 if (_fullReloadDeferCount == 1 || _fullReloadDeferCount % 10 == 0)
@@ -342,7 +342,7 @@ namespace RenteVo.ObjectManager
 
             _keepPortCacheOnce = true;
             _keepMembersCacheOnce = true;
-            ScheduleFullReload("journal", 300);
+            ScheduleFullReload("journal", JournalReloadDebounceMs);
         }
 
         private void MarkOwnStructureOp()

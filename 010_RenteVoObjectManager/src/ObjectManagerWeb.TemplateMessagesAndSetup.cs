@@ -612,7 +612,7 @@ namespace RenteVo.ObjectManager
         {
             // 0x0312 is WM_HOTKEY. WParam holds the registered id, which is the HotKeysActions
             // value added in InitHotKeys.
-            if (m.Msg == 0x0312)
+            if (m.Msg == MessageConstants.WM_HOTKEY)
             {
                 var action = (HotKeysActions)m.WParam.ToInt32();
                 if (action is HotKeysActions.SetDev or HotKeysActions.SetMemory)
