@@ -41,7 +41,7 @@ namespace RenteVo.ObjectManager
                 var groupValues = allMeshes
                     .SelectMany(m => m.properties
                     .Where(p => sinon.Contains(p.Name))
-                    .Select(p => (object)p.Value))
+                    .Select(p => p.Value))
                     .Distinct();
                 var controlToDevices = new Dictionary<int, List<int>>();
                 var pairs = new List<DeviceControlPair>();
@@ -58,7 +58,7 @@ namespace RenteVo.ObjectManager
                         .SelectMany(m => levels.Where(n => n.H == m.H).Select(n => new { Mesh = m, n.H }))
                         .GroupBy(x => x.H)
                         .ToDictionary(
-                            g => (float)g.Key,
+                            g => g.Key,
                             g => g.Select(x => x.Mesh).ToList()
                         );
                     foreach (var grp in devicesInGroup)

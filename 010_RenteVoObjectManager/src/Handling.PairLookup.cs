@@ -196,7 +196,7 @@ namespace RenteVo.ObjectManager
                     .GroupBy(x => x.H);
 
                     //Выбираем объекты в зависимости от уровня их отметки по высоте
-                    var typedict = typelvl.ToDictionary(g => (float)g.Key, g => g.Select(x => x.Mesh).ToList());
+                    var typedict = typelvl.ToDictionary(g => g.Key, g => g.Select(x => x.Mesh).ToList());
 
                     foreach (var kvp in typedict)
                     {

@@ -436,7 +436,7 @@ namespace RenteVo.ObjectManager
                         .FirstOrDefault()?
                         .properties
                         .Where(property => paramNames[i].Contains(property.Name))
-                        .Select(property => (object)property.Value);
+                        .Select(property => property.Value);
 
                     if (targetPropertyValues == null || targetPropertyValues.Count() == 0)
                     {
@@ -450,7 +450,7 @@ namespace RenteVo.ObjectManager
                         .Skip(1)
                         .All(mesh => !mesh.properties
                             .Where(property => paramNames[i].Contains(property.Name))
-                            .Select(property => (object)property.Value)
+                            .Select(property => property.Value)
                             .Except(targetPropertyValues)
                             .Any());
 
