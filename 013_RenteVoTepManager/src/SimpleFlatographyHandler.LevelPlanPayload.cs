@@ -28,10 +28,10 @@ internal partial class SimpleFlatographyHandler : TepManagerHandlerBase, ITepMes
                 if (room != null && !roomsById.ContainsKey(room.Id)) roomsById[room.Id] = room;
             }
 
-            // Despite the names, these maps are keyed by room id, not group id: every room of a
+            // These maps are keyed by room id, not group id: every room of a
             // matched group maps to that group's proposed number and floor.
-            var assignmentByGroup = new Dictionary<int, int>();
-            var proposedFloorByGroup = new Dictionary<int, int>();
+            var assignmentByRoom = new Dictionary<int, int>();
+            var proposedFloorByRoom = new Dictionary<int, int>();
             var matchedGroupRoomIds = new HashSet<int>();
             var floorEnabled = !string.IsNullOrWhiteSpace(Request?.FloorNumberPropertyId);
             if (Matches != null)
@@ -42,10 +42,10 @@ internal partial class SimpleFlatographyHandler : TepManagerHandlerBase, ITepMes
                     {
                         // If a room id appears in several matched groups, the last match wins for
                         // number and floor, but the room stays in matchedGroupRoomIds either way.
-                        assignmentByGroup[id] = match.ProposedNumber;
+                        assignmentByRoom[id] = match.ProposedNumber;
                         // A proposed floor of zero or below means no floor proposal, so such rooms
                         // have no entry and later lookups yield null.
-                        if (match.ProposedFloorNumber > 0) proposedFloorByGroup[id] = match.ProposedFloorNumber;
+                        if (match.ProposedFloorNumber > 0) proposedFloorByRoom[id] = match.ProposedFloorNumber;
                         matchedGroupRoomIds.Add(id);
                     }
                 }
@@ -170,7 +170,7 @@ internal partial class SimpleFlatographyHandler : TepManagerHandlerBase, ITepMes
                             // The first room of the group found in the assignment map supplies the
                             // proposal; other rooms of the same group are not checked for
                             // disagreement.
-                            if (assignmentByGroup.TryGetValue(rid, out var n))
+                            if (assignmentByRoom.TryGetValue(rid, out var n))
                             {
                                 proposed = n;
                                 matched = true;
@@ -233,7 +233,7 @@ internal partial class SimpleFlatographyHandler : TepManagerHandlerBase, ITepMes
                         ["number"] = existingNumber.HasValue ? (JToken)existingNumber.Value : JValue.CreateNull(),
                         ["proposedNumber"] = proposed.HasValue ? (JToken)proposed.Value : JValue.CreateNull(),
                         ["floorNumber"] = floorEnabled && ExistingFloorNumber(g.RoomIds, rooms) is var fn && fn.HasValue ? (JToken)fn.Value : JValue.CreateNull(),
-                        ["proposedFloorNumber"] = floorEnabled && proposed.HasValue ? ProposedFloorForRooms(g.RoomIds, proposedFloorByGroup) : JValue.CreateNull(),
+                        ["proposedFloorNumber"] = floorEnabled && proposed.HasValue ? ProposedFloorForRooms(g.RoomIds, proposedFloorByRoom) : JValue.CreateNull(),
                         ["pathIndex"] = pathIdx.HasValue ? (JToken)pathIdx.Value : JValue.CreateNull(),
                         ["empty"] = groupPropertiesEmpty,
                         ["matched"] = matched,
@@ -255,9 +255,9 @@ internal partial class SimpleFlatographyHandler : TepManagerHandlerBase, ITepMes
                 {
                     if (t is not JObject jo) continue;
                     var id = jo["id"]?.Value<int>() ?? 0;
-                    if (id > 0 && assignmentByGroup.TryGetValue(id, out var n))
+                    if (id > 0 && assignmentByRoom.TryGetValue(id, out var n))
                         jo["proposedGroupNumber"] = n;
-                    if (id > 0 && floorEnabled && proposedFloorByGroup.TryGetValue(id, out var flr))
+                    if (id > 0 && floorEnabled && proposedFloorByRoom.TryGetValue(id, out var flr))
                         jo["proposedFloorNumber"] = flr;
                 }
             }
