@@ -573,14 +573,14 @@ internal partial class SimpleFlatographyHandler : TepManagerHandlerBase, ITepMes
         try
         {
             request = ParseLevelPlanRequest(data);
-            var (levels, levelElevations) = ScanRoomsAndLevels(objects, SelectedIdsIfNeeded(request));
-            var wpRooms = ExtractRoomsForPlan(project, request, objects, levels, out var roomsById);
-            if (!TryResolveAnchorLevel(objects, request, wpRooms, levelElevations, false, out var levelId, out var levelNm))
+            var (scannedRooms, levelElevations) = ScanRoomsAndLevels(objects, SelectedIdsIfNeeded(request));
+            var allRooms = ExtractRoomsForPlan(project, request, objects, scannedRooms, out var roomsById);
+            if (!TryResolveAnchorLevel(objects, request, allRooms, levelElevations, false, out var levelId, out var levelNm))
                 return false;
             _logger.Debug("SimpleFlatography: WriteGroupNumbers live levelId={LevelId} '{LevelName}' view={View}",
                 levelId, levelNm, request.PlanViewMode);
 
-            matches = CollectScopedMatches(request, project, objects, wpRooms, levelElevations, levelId, true,
+            matches = CollectScopedMatches(request, project, objects, allRooms, levelElevations, levelId, true,
                 out _, out _, out _, out _, out _, roomsById);
             // A match counts as filled only when its proposed number is positive. Unmatched counts
             // every match without a pair, so the two need not add up to matches.Count.
