@@ -21,11 +21,11 @@ namespace RenteVo.TepManager {
 
             // A cube gets a section key only when a section property is configured. Without one,
             // every cube is keyed by level alone and receives whole-floor totals.
-            var cubestSectionEnabled = !string.IsNullOrWhiteSpace(settings.SectionPropertyId);
+            var sectionsEnabled = !string.IsNullOrWhiteSpace(settings.SectionPropertyId);
             // The three write-property arguments are null, so FindCubes does not read back
             // previously written values here.
             var cubes = FindCubes(project, settings.CubeObjectType, settings.CubeStyleName,
-                settings.SectionPropertyId, cubestSectionEnabled,
+                settings.SectionPropertyId, sectionsEnabled,
                 null,
                 null,
                 null);
