@@ -80,8 +80,7 @@ namespace RenteVo.TepManager
                 // existing items stay the same. Index-based writes elsewhere depend on this order.
                 var updated = new List<string>(labels) { trimmed };
 
-                dynamic defDyn = definition;
-                defDyn.SetEnumerationItems(updated.ToArray());
+                definition.SetEnumerationItems(updated.ToArray());
 
                 // The cache is dropped right after the change so the next FetchEnumerationLabels
                 // call sees the extended list.

@@ -234,12 +234,10 @@ namespace RenteVo.TepManager
             var defsByGuid = IndexDefinitions(propertyDefinitions);
             var seeds = CollectReferencedFields(settings).ToList();
 
-            IPropertyManager pm = propertyManager;
-
             var coveredGuids = new HashSet<Guid>();
             foreach (var field in seeds)
             {
-                var item = EvaluateField(pm, field, defsByGuid);
+                var item = EvaluateField(propertyManager, field, defsByGuid);
                 report.Items.Add(item);
 
                 if (SimpleFlatographyFieldRef.TryParse(field.FieldId, out var r)
@@ -250,7 +248,7 @@ namespace RenteVo.TepManager
             }
 
             foreach (var dep in CollectFormulaDependencyFields(propertyDefinitions, coveredGuids))
-                report.Items.Add(EvaluateField(pm, dep, defsByGuid));
+                report.Items.Add(EvaluateField(propertyManager, dep, defsByGuid));
 
             report.BlocksActions = BlocksActionsFromItems(report.Items);
             // This must list the same non-blocking statuses as BlocksActionsFromItems, or the
@@ -839,8 +837,7 @@ namespace RenteVo.TepManager
                     var enumList = new List<string>();
                     try
                     {
-                        dynamic dynDesc = description;
-                        string[] items = dynDesc.GetEnumerationItems();
+                        string[] items = description.GetEnumerationItems();
                         if (items != null)
                         {
                             enumList.AddRange(items.Where(x => !string.IsNullOrWhiteSpace(x)));

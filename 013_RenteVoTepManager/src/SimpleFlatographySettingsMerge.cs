@@ -125,11 +125,10 @@ internal static class SimpleFlatographySettingsMerge
         if (fromRevision < 7 && toRevision >= 7)
         {
             var d = user["ExportCsvDelimiter"]?.Value<string>();
-            var t = d;
             // A literal "tab" value counts as a tab too. The decimal separator is switched to "."
             // only together with the delimiter, so a "," delimiter and a "," decimal never end up
             // together.
-            if (t == "\t" || string.Equals(t, "tab", StringComparison.OrdinalIgnoreCase))
+            if (d == "\t" || string.Equals(d, "tab", StringComparison.OrdinalIgnoreCase))
             {
                 user["ExportCsvDelimiter"] = ",";
                 var s = user["ExportDecimalSeparator"]?.Value<string>();
