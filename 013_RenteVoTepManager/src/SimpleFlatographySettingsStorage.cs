@@ -132,15 +132,15 @@ namespace RenteVo.TepManager
             try
             {
                 var filePath = GetSettingsFilePath();
-                // 14 is the default revision, used when there is no file, the key is absent or the
-                // existing file fails to parse.
-                var configRevision = 14;
+                // DEFAULT_CONFIG_REVISION is the default revision, used when there is no file, the key
+                // is absent or the existing file fails to parse.
+                var configRevision = SimpleFlatographyConstants.DEFAULT_CONFIG_REVISION;
                 if (File.Exists(filePath))
                 {
                     try
                     {
                         var existing = JObject.Parse(File.ReadAllText(filePath));
-                        configRevision = existing["configRevision"]?.Value<int>() ?? 14;
+                        configRevision = existing["configRevision"]?.Value<int>() ?? SimpleFlatographyConstants.DEFAULT_CONFIG_REVISION;
                     }
                     catch
                     {
@@ -202,7 +202,7 @@ namespace RenteVo.TepManager
                 session.SelectedPresetId = migrated?.Id;
                 session.PresetScope = "local";
 
-                var configRevision = root["configRevision"]?.Value<int>() ?? 14;
+                var configRevision = root["configRevision"]?.Value<int>() ?? SimpleFlatographyConstants.DEFAULT_CONFIG_REVISION;
                 var minimalRoot = BuildSessionRoot(session, configRevision);
                 String tempPath = null;
                 try
@@ -311,7 +311,7 @@ namespace RenteVo.TepManager
             if (session == null) session = new SimpleFlatographySession();
             return new JObject
             {
-                ["configRevision"] = configRevision > 0 ? configRevision : 14,
+                ["configRevision"] = configRevision > 0 ? configRevision : SimpleFlatographyConstants.DEFAULT_CONFIG_REVISION,
                 ["selectedPresetId"] = session.SelectedPresetId ?? string.Empty,
                 ["presetScope"] = SimpleFlatographySession.NormalizeScope(session.PresetScope)
             };
@@ -358,7 +358,7 @@ namespace RenteVo.TepManager
 
             var probe = root.ToObject<SimpleFlatographySettings>() ?? new SimpleFlatographySettings();
             // The revision is read separately and is 0 when the key is absent, not the session
-            // default of 14.
+            // default of DEFAULT_CONFIG_REVISION.
             probe.ConfigRevision = root["configRevision"]?.Value<int>() ?? 0;
             return probe;
         }
