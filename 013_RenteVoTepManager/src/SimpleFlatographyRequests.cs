@@ -59,7 +59,7 @@ namespace RenteVo.TepManager
         public List<string> ExportPropertyIds { get; set; } = new List<string>();
         public string ExportCsvDelimiter { get; set; } = ",";
         public string ExportDecimalSeparator { get; set; } = ".";
-        public int ExportDecimalPlaces { get; set; } = 2;
+        public int ExportDecimalPlaces { get; set; } = SimpleFlatographyConstants.DEFAULT_EXPORT_DECIMAL_PLACES;
         public Dictionary<string, string> ExportColumnNames { get; set; } = new Dictionary<string, string>();
         public List<string> ExportColumnOrder { get; set; } = new List<string>();
         public Dictionary<string, bool> ExportColumnEnabled { get; set; } = new Dictionary<string, bool>();

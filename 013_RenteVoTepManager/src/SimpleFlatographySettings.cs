@@ -91,7 +91,7 @@ namespace RenteVo.TepManager
             if (string.IsNullOrEmpty(s.ExportCsvDelimiter)) s.ExportCsvDelimiter = ",";
             if (string.IsNullOrWhiteSpace(s.ExportDecimalSeparator)) s.ExportDecimalSeparator = ".";
             // Places outside 0 to 6 are reset to 2. For example, 7 or -1 both become 2.
-            if (s.ExportDecimalPlaces < 0 || s.ExportDecimalPlaces > 6) s.ExportDecimalPlaces = 2;
+            if (s.ExportDecimalPlaces < 0 || s.ExportDecimalPlaces > 6) s.ExportDecimalPlaces = SimpleFlatographyConstants.DEFAULT_EXPORT_DECIMAL_PLACES;
             // This has to run after both separators have their defaults, so the comparison sees
             // the final values.
             EnsureDecimalCsvDelimiterCompatible(s);
@@ -309,7 +309,7 @@ namespace RenteVo.TepManager
         public List<string> ExportPropertyIds { get; set; } = new List<string>();
         public string ExportCsvDelimiter { get; set; } = ",";
         public string ExportDecimalSeparator { get; set; } = ".";
-        public int ExportDecimalPlaces { get; set; } = 2;
+        public int ExportDecimalPlaces { get; set; } = SimpleFlatographyConstants.DEFAULT_EXPORT_DECIMAL_PLACES;
         public Dictionary<string, string> ExportColumnNames { get; set; } = new Dictionary<string, string>();
         public List<string> ExportColumnOrder { get; set; } = new List<string>();
         public Dictionary<string, bool> ExportColumnEnabled { get; set; } = new Dictionary<string, bool>();
