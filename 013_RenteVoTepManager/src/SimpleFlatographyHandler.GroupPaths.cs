@@ -75,7 +75,7 @@ namespace RenteVo.TepManager
             foreach (var lid in levelOrder)
             {
                 {
-                    double level = GetLevelSortElevation(lid, elevMap);
+                    double levelElevation = GetLevelSortElevation(lid, elevMap);
                     string levelName = LevelDisplayName(objects, lid, allRooms);
                     // In building scope only the anchor storey yields rows and groups. In the
                     // other mode every storey does.
@@ -113,7 +113,7 @@ namespace RenteVo.TepManager
                                 FloorPropertyEmpty = r.FloorPropertyEmpty,
                                 LevelId = lid,
                                 LevelName = levelName,
-                                LevelElevation = level,
+                                LevelElevation = levelElevation,
                                 X = centroid.Value.Item1,
                                 Y = centroid.Value.Item2,
                                 Outline = outline
@@ -136,7 +136,7 @@ namespace RenteVo.TepManager
                                 ["sectionKey"] = r.SectionKey != null ? new JValue(r.SectionKey) : JValue.CreateNull(),
                                 ["levelId"] = lid,
                                 ["levelName"] = levelName,
-                                ["levelElevation"] = level,
+                                ["levelElevation"] = levelElevation,
                                 ["passedFilter"] = r.PassedFilter,
                                 ["cx"] = centroid != null ? (JToken)centroid.Value.Item1 : JValue.CreateNull(),
                                 ["cy"] = centroid != null ? (JToken)centroid.Value.Item2 : JValue.CreateNull(),
@@ -197,7 +197,7 @@ namespace RenteVo.TepManager
                     // when it sits strictly above the anchor.
                     bool upperCarrierLevel = !buildingScope
                         && lid != anchorLevelId
-                        && level > anchorZ;
+                        && levelElevation > anchorZ;
                     bool upperHasTemplates = upperCarrierLevel
                         && resolved.Templates != null
                         && resolved.Templates.Any(t => t?.Contour != null && t.Contour.Count >= 3);
@@ -248,7 +248,7 @@ namespace RenteVo.TepManager
                         continue;
                     }
 
-                    GroupPathMatching.StampMatchLevel(levelMatches, lid, level);
+                    GroupPathMatching.StampMatchLevel(levelMatches, lid, levelElevation);
                     matches.AddRange(levelMatches);
 
                     if (upperHasTemplates && outputRequested)
