@@ -349,7 +349,7 @@ namespace RenteVo.TepManager
                             : "__value__:" + groupLabel;
                 }
 
-                var lambda = 0d;
+                var livingArea = 0d;
                 var fullArea = 0d;
                 var totalArea = 0d;
                 var summerArea = 0d;
@@ -366,7 +366,7 @@ namespace RenteVo.TepManager
                 // are forced false.
                 if (!planFieldsOnly)
                 {
-                    lambda = SimpleFlatographyFieldAccess.ReadNumericValue(room, request.ReadLivingAreaPropertyId);
+                    livingArea = SimpleFlatographyFieldAccess.ReadNumericValue(room, request.ReadLivingAreaPropertyId);
                     fullArea = SimpleFlatographyFieldAccess.ReadNumericValue(room, request.ReadFullAreaPropertyId);
                     totalArea = SimpleFlatographyFieldAccess.ReadNumericValue(room, request.ReadTotalAreaPropertyId);
                     isSummerRoom = IsSummerRoomName(room, roomData, request.SummerRoomNameTokens);
@@ -427,7 +427,7 @@ namespace RenteVo.TepManager
                     FilterPropertyEmpty = filterEmpty,
                     FilterPartitionKey = filterPartitionKey,
                     FilterPartitionGroupingKey = filterPartitionGroupingKey,
-                    LivingArea = lambda,
+                    LivingArea = livingArea,
                     FullArea = fullArea,
                     TotalArea = totalArea,
                     SummerArea = summerArea,
