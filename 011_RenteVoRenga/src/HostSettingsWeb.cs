@@ -1240,8 +1240,7 @@ public sealed class HostSettingsWeb : WebForm
 
     private static string ReadColorOrFallback(JToken node, string camel, string pascal, string fallback)
     {
-        var c = node[camel]?.Value<string>() ?? node[pascal]?.Value<string>() ?? fallback;
-        return c;
+        return node[camel]?.Value<string>() ?? node[pascal]?.Value<string>() ?? fallback;
     }
 
     /// <summary>

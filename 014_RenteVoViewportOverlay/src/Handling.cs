@@ -1896,8 +1896,7 @@ namespace RenteVo.ViewportOverlay
                 return new List<string>();
             }
 
-            var one = new List<string> { display };
-            return one;
+            return new List<string> { display };
         }
 
         private (string controlValue, string displayKindName) ResolveStampControlValue(
@@ -3175,7 +3174,6 @@ namespace RenteVo.ViewportOverlay
                 if (!ViewportCameraDirections.TryComputeLookAt(cam, face, out var intended, out var lookTarget, out var lookUp))
                     return;
                 // Диагностика: начальное и конечное положение камеры.
-                var key2 = key;
                 var startYaw = MathF.Atan2(startUp.Y, startUp.X) * radToDeg;
                 var endYaw = MathF.Atan2(lookUp.Y, lookUp.X) * radToDeg;
                 var toTxStart = target.X - position.X;
@@ -3197,7 +3195,7 @@ namespace RenteVo.ViewportOverlay
                 Logger.Debug("[ViewCube:nav] kind={Kind} key={Face} mode={Mode} endDirZ={EDZ:F3} " +
                     "start eye=({Ex:F3},{Ey:F3},{Ez:F3}) up=({Ux:F3},{Uy:F3},{Uz:F3}) yaw={Yaw:F1} screenFwdYaw={SYaw:F1} | " +
                     "end eye=({EEx:F3},{EEy:F3},{EEz:F3}) lookAtUp=({Lx:F3},{Ly:F3},{Lz:F3}) bakedYaw={EYaw:F1} upDot={Dot:F3}",
-                    faceKind, key2, mode, endDirZ,
+                    faceKind, key, mode, endDirZ,
                     position.X, position.Y, position.Z,
                     startUp.X, startUp.Y, startUp.Z, startYaw, screenFwdYaw,
                     intended.X, intended.Y, intended.Z,

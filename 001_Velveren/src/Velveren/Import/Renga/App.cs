@@ -441,8 +441,7 @@ namespace Velveren.Import.Renga
                     int baseMaterialIndex = lm.BaseLayerIndex;
                     var layers = objectWithLayeredMaterial.GetLayers();
                     var baseMaterial = layers.Get(baseMaterialIndex);
-                    int materialId = baseMaterial.MaterialId;
-                    return materialId;
+                    return baseMaterial.MaterialId;
                 }
                 return 0;
             }
@@ -1273,8 +1272,7 @@ namespace Velveren.Import.Renga
             // -1 comes back when every source also appears as a target, and then no route matches
             // below.
             int rootId = MeshIdWithoutParent(routes);
-            var rit = routes.Where(p => p.SourceId == rootId).FirstOrDefault();
-            return rit;
+            return routes.Where(p => p.SourceId == rootId).FirstOrDefault();
         }
         /// <summary>
         /// Ищем Id, который не имеет родителя 
@@ -1888,8 +1886,7 @@ namespace Velveren.Import.Renga
         public Camera GetCameraPosition()
         {
             RengaApplication rengaApp = new RengaApplication(renga);
-            Camera cam = rengaApp.ActiveView.ModelView.View3DParams.Camera;
-            return cam;
+            return rengaApp.ActiveView.ModelView.View3DParams.Camera;
         }
         public static List<Point3D> GetIntermediatePoints(Point3D startPoint, Point3D endPoint, int numberOfPoints)
         {

@@ -46,8 +46,7 @@ namespace Velveren.Import.Renga
         public int Version {
             get
             {
-                int ver = System.Convert.ToInt32(this._app.Version.Major.ToString() + this._app.Version.Minor.ToString());
-                return ver;
+                return System.Convert.ToInt32(this._app.Version.Major.ToString() + this._app.Version.Minor.ToString());
             }
         }
         public void Quit()
@@ -62,8 +61,7 @@ namespace Velveren.Import.Renga
 
         public int CloseProject(bool discardChanges)
         {
-            int res = this._app.CloseProject(discardChanges);
-            return res;
+            return this._app.CloseProject(discardChanges);
         }
 
         /// <summary>
