@@ -936,9 +936,9 @@ namespace RenteVo.Flight
                 // Calculate new target position: maintain the same camera-target distance
                 // from the new camera position along the same viewing direction
                 var newTargetPosition = new Point3D(
-                    newCameraPosition.X + (float)(directionNormalized.X * directionMagnitude),
-                    newCameraPosition.Y + (float)(directionNormalized.Y * directionMagnitude),
-                    newCameraPosition.Z + (float)(directionNormalized.Z * directionMagnitude)
+                    newCameraPosition.X + directionNormalized.X * directionMagnitude,
+                    newCameraPosition.Y + directionNormalized.Y * directionMagnitude,
+                    newCameraPosition.Z + directionNormalized.Z * directionMagnitude
                 );
 
                 // Use current up vector from Renga to maintain camera orientation

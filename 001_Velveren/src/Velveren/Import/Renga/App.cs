@@ -961,7 +961,7 @@ namespace Velveren.Import.Renga
             List<Point3D> normals = new List<Point3D>(normalCount);
             for (int j = 0; j < normalCount; j++)
             {
-                FloatVector3D normal = grid.GetNormal((int)j);
+                FloatVector3D normal = grid.GetNormal(j);
                 normals.Add(new Point3D(normal.X, normal.Y, normal.Z));
             }
             // The normals go onto the last grid of the last mesh in model, so this must run right
@@ -975,7 +975,7 @@ namespace Velveren.Import.Renga
             List<Point3D> vertices = new List<Point3D>(vertexCount);
             for (int j = 0; j < vertexCount; j++)
             {
-                FloatPoint3D vertex = grid.GetVertex((int)j);
+                FloatPoint3D vertex = grid.GetVertex(j);
                 vertices.Add(new Point3D(vertex.X, vertex.Y, vertex.Z));
             }
             // Same rule as for normals: the vertices attach to the most recently added grid.

@@ -69,15 +69,15 @@ namespace Velveren.Import.Renga
             global::Renga.FloatPoint3D target = new global::Renga.FloatPoint3D();
             global::Renga.FloatPoint3D camPos = new global::Renga.FloatPoint3D();
             global::Renga.FloatVector3D up = new global::Renga.FloatVector3D();
-            target.X = (float)(targetPosition.X * 1.0f);
-            target.Y = (float)(targetPosition.Y * 1.0f);
-            target.Z = (float)(targetPosition.Z * 1.0f);
-            camPos.X = (float)(cameraPosition.X * 1.0f);
-            camPos.Y = (float)(cameraPosition.Y * 1.0f);
-            camPos.Z = (float)(cameraPosition.Z * 1.0f);
-            up.X = (float)(upVector.X * 1.0f);
-            up.Y = (float)(upVector.Y * 1.0f);
-            up.Z = (float)(upVector.Z * 1.0f);
+            target.X = targetPosition.X * 1.0f;
+            target.Y = targetPosition.Y * 1.0f;
+            target.Z = targetPosition.Z * 1.0f;
+            camPos.X = cameraPosition.X * 1.0f;
+            camPos.Y = cameraPosition.Y * 1.0f;
+            camPos.Z = cameraPosition.Z * 1.0f;
+            up.X = upVector.X * 1.0f;
+            up.Y = upVector.Y * 1.0f;
+            up.Z = upVector.Z * 1.0f;
             // The host call takes the focus point first and the camera position second, in the
             // reverse order of this method's parameters.
             this._camera.LookAt(target, camPos, up);
