@@ -210,8 +210,8 @@ namespace RenteVo.Flight
                 Name = name,
                 Points = new List<string>(_points), // 复制当前航线点位
                 GeneratedPoints = new List<string>(_generatedPoints), // 复制当前生成点位
-                Frames = 60, // 默认帧数
-                Interval = 11 // 默认插值步长
+                Frames = FlightConstants.DEFAULT_FRAMES, // 默认帧数
+                Interval = FlightConstants.DEFAULT_INTERVAL // 默认插值步长
             };
             
             _flightPaths.Add(newPath);
@@ -300,7 +300,7 @@ namespace RenteVo.Flight
         /// <summary>
         /// 设置当前航线的生成参数
         /// </summary>
-        public void SetGenerationParameters(string generationType, int frames, int interval = 11)
+        public void SetGenerationParameters(string generationType, int frames, int interval = FlightConstants.DEFAULT_INTERVAL)
         {
             if (_currentFlightPathId.HasValue)
             {

@@ -594,9 +594,9 @@ namespace RenteVo.Flight
                 // numbers and are not read from config.
                 var parameters = new JObject
                 {
-                    ["frames"] = 60,
-                    ["interval"] = 11,
-                    ["sleep"] = 33,
+                    ["frames"] = FlightConstants.DEFAULT_FRAMES,
+                    ["interval"] = FlightConstants.DEFAULT_INTERVAL,
+                    ["sleep"] = FlightConstants.DEFAULT_SLEEP,
                     ["ziggurat"] = _cloudSync.GetSessionStatus(),
                     ["cloudScope"] = CloudScope
                 };
@@ -662,7 +662,7 @@ namespace RenteVo.Flight
                     tempScreenshot = Path.Combine(tempDir, $"flight_view_{uniqueId}.png");
                     // A 600x600 PNG embedded as a data URI; base64 makes the string about a third
                     // larger than the file.
-                    _handling.Import.MakeScreenShot(600, 600, tempScreenshot);
+                    _handling.Import.MakeScreenShot(FlightConstants.DEFAULT_SCREENSHOT_WIDTH, FlightConstants.DEFAULT_SCREENSHOT_HEIGHT, tempScreenshot);
 
                     // Конвертируем скриншот в base64
                     if (File.Exists(tempScreenshot))

@@ -889,7 +889,7 @@ namespace RenteVo.Flight
 
                 // Adds a 1.2 margin, then scales by 0.02. For example, diameter 12.1 with a 60°
                 // FOV gives 6.05 / 0.577 × 1.2 × 0.02 ≈ 0.25.
-                double requiredDistance = (effectiveObjectDiameter / 2.0) / tanHalfFov * 1.2f * 0.02f;
+                double requiredDistance = (effectiveObjectDiameter / 2.0) / tanHalfFov * FlightConstants.FRAME_PADDING_FACTOR * FlightConstants.FRAME_DISTANCE_FACTOR;
                 
                 // Get camera direction from current camera position and target
                 var currentCameraPos = currentCamera.CameraPosition;

@@ -85,7 +85,7 @@ namespace RenteVo.Flight.Handlers
                         State.SetGeneratedPoints(generatedPoints);
                         // The interval is not used by straight generation; 11 is stored only to
                         // fill the field.
-                        State.SetGenerationParameters("Generate", frames, 11);
+                        State.SetGenerationParameters("Generate", frames, FlightConstants.DEFAULT_INTERVAL);
 
                         SaveAndUpdateUI();
                     }
@@ -113,7 +113,7 @@ namespace RenteVo.Flight.Handlers
                     {
                         // 11 is used when "interval" is absent or unparsable; the value is only
                         // recorded and is not passed to the smoothing.
-                        int interval = 11;
+                        int interval = FlightConstants.DEFAULT_INTERVAL;
                         if (generateData["interval"] != null && int.TryParse(generateData["interval"].ToString(), out int intervalValue))
                         {
                             interval = intervalValue;
@@ -132,7 +132,7 @@ namespace RenteVo.Flight.Handlers
 
                         // Smoothing runs over the whole route at once, unlike straight generation,
                         // which interpolates segment by segment.
-                        List<Vector> smoothedPoints = Handling.Import.SmoothVectors(pointsVectors, frames, 0.5f);
+                        List<Vector> smoothedPoints = Handling.Import.SmoothVectors(pointsVectors, frames, FlightConstants.DEFAULT_SMOOTHNESS);
 
                         List<string> generatedPoints = new List<string>();
                         foreach (Vector vector in smoothedPoints)

@@ -646,7 +646,7 @@ internal class ViewHandler : BaseHandler, IFlightMessageHandler
         // Encoding runs on the thread pool to keep it off the caller's thread; the result is
         // stored as a data URI in ScreenshotPath.
         view.ScreenshotPath = await Task.Run(() =>
-            FlightWebPThumb.EncodeDataUri(png, 480, 70)).ConfigureAwait(false);
+            FlightWebPThumb.EncodeDataUri(png, FlightWebPThumb.DefaultMaxEdge, FlightWebPThumb.DefaultQuality)).ConfigureAwait(false);
     }
 
     /// <summary>

@@ -38,6 +38,6 @@ namespace RenteVo.Flight.Models
         /// <summary>
         /// Interval for smooth generation
         /// </summary>
-        public int Interval { get; set; } = 11;
+        public int Interval { get; set; } = FlightConstants.DEFAULT_INTERVAL;
     }
 }
