@@ -627,8 +627,8 @@ namespace RenteVo.Export
                 var entityTypeMergeValues = renga.GetRengaIfcJsonFiles();
                 var fileProvider = new IfcFileProvider(
                     entityTypeMergeValues.Item1, // EntityType
-                    entityTypeMergeValues.Item2, // Layer
-                    entityTypeMergeValues.Item3);// PropertySet
+                    entityTypeMergeValues.Item2, // Value
+                    entityTypeMergeValues.Item3);// Layer
 
                 // Steps recorded while the config files were prepared are sent to the callback
                 // before any check, so the UI sees them even when export then stops.

@@ -110,7 +110,7 @@ namespace Velveren.Import.Renga
             return rengaApp.ExportIfc(fileName, entityTypeMappingFilePath, layerMappingFilePath, valueMappingFilePath);
         }
 
-        public (string entityTypeMapping, string layerMapping, string valueMapping) GetRengaIfcJsonFiles()
+        public (string entityTypeMapping, string valueMapping, string layerMapping) GetRengaIfcJsonFiles()
         {
             return rengaApp.GetRengaIfcJsonFiles();
         }

@@ -107,14 +107,14 @@ namespace Velveren.Import.Renga
         /// Reads the mapping paths from freshly created export settings, which are the defaults the
         /// application supplies.
         /// </summary>
-        public (string icmjf, string ivmjf, string ilmjf) GetRengaIfcJsonFiles()
+        public (string entityTypeMapping, string valueMapping, string layerMapping) GetRengaIfcJsonFiles()
         {
             var renga = this._app;
             var settings = renga.CreateIfcExportSettings();
-            string ict = settings.EntityTypeMappingFilePath;
-            string itd = settings.ValueMappingFilePath;
-            string ich = settings.LayerMappingFilePath;
-            return (ict, itd, ich);
+            string entityTypeMapping = settings.EntityTypeMappingFilePath;
+            string valueMapping = settings.ValueMappingFilePath;
+            string layerMapping = settings.LayerMappingFilePath;
+            return (entityTypeMapping, valueMapping, layerMapping);
         }
 
     }
