@@ -55,9 +55,7 @@ public class LibraryWeb : WebForm
             safe = safe.Replace(ch, '_');
         }
 
-        var suffix = safe.Length > 80 ? safe[..80] : safe;
-
-        return suffix;
+        return safe.Length > 80 ? safe[..80] : safe;
     }
     private static readonly Dictionary<string, LibraryWeb> _instances = new Dictionary<string, LibraryWeb>();
     private static readonly object _lock = new object();

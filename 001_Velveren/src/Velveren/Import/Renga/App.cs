@@ -1188,9 +1188,7 @@ namespace Velveren.Import.Renga
             }
             ids = ids.Distinct().ToList();
 
-            var meshes = GetMeshesWithParamById(ids, withPropParam: false);
-
-            return meshes;
+            return GetMeshesWithParamById(ids, withPropParam: false);
 
         }
 
