@@ -1341,7 +1341,7 @@ namespace Velveren.Import.Renga
             var routes
                 = GetRoutes(styleIds: null, meshes: null);
             var boardsWithTargetIdAndPortIndex = new List<(int boarId, int targetId, List<Mesh> devices,
-                List<Route> route, DeviceTree deviceTree, int myp4, int myp3)>();
+                List<Route> route, DeviceTree deviceTree, int cab, int lin)>();
 
             foreach (var board in electronBoards)
             {
@@ -1377,7 +1377,7 @@ namespace Velveren.Import.Renga
                     boardsClone.SortByDFS(orderFields);
                     // Numbering restarts at startDev for every board port in every pass. With
                     // startDev=1 and three nodes the numbers are 1, 2 and 3.
-                    int myp2 = startDev;
+                    int dev = startDev;
                     if (property == "Route")
                     {
                         for (int i = 0; i < boardsClone.deviceNodes.Count; i++)
@@ -1393,9 +1393,9 @@ namespace Velveren.Import.Renga
                                 boardsClone.deviceNodes[i] = new DeviceNode
                                     (s.MeshId, s.UId, s.Name, o.Fields,
                                     o.ParentId, o.RelationStyleId, o.ModelId);
-                                DaliId daliId = new DaliId(boardDaliMp4, targetPortIdex, myp2);
+                                DaliId daliId = new DaliId(boardDaliMp4, targetPortIdex, dev);
                                 boardsClone.deviceNodes[i].Dali = daliId;
-                                myp2 = myp2 + 1;
+                                dev = dev + 1;
                             }
                             catch
                             {
@@ -1416,9 +1416,9 @@ namespace Velveren.Import.Renga
                         {
                             if (node != null)
                             {
-                                DaliId id = new DaliId(boardDaliMp4, targetPortIdex, myp2);
+                                DaliId id = new DaliId(boardDaliMp4, targetPortIdex, dev);
                                 node.Dali = id;
-                                myp2 = myp2 + 1;
+                                dev = dev + 1;
                             }
                         }
                     }
