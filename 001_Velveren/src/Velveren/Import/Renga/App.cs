@@ -1603,11 +1603,11 @@ namespace Velveren.Import.Renga
             var t = renga.Project.Model.GetObjects();
             foreach (var meshFields in meshProperties)
             {
-                var dueToHMmodel = new PropertyCollection(t.GetById(meshFields.Key).GetProperties());
+                var objectProperties = new PropertyCollection(t.GetById(meshFields.Key).GetProperties());
 
                 foreach (var field in meshFields.Value)
                 {
-                    var prop = dueToHMmodel.GetProperty(field.Key);
+                    var prop = objectProperties.GetProperty(field.Key);
                     // Values are compared by their ToString text. On any mismatch or missing
                     // property, the object's full requested set is recorded, not just the
                     // differing field.
@@ -1648,10 +1648,10 @@ namespace Velveren.Import.Renga
                     Dictionary<Guid, object> testProperties;
                     if (meshProperties.TryGetValue(mo.Id, out testProperties))
                     {
-                        var dueToHMmodel = new PropertyCollection(mo.GetProperties());
+                        var objectProperties = new PropertyCollection(mo.GetProperties());
                         foreach (var meshFieldsParam in testProperties)
                         {
-                            var prop = dueToHMmodel.GetProperty(meshFieldsParam.Key);
+                            var prop = objectProperties.GetProperty(meshFieldsParam.Key);
                             if (prop != null)
                             {
                                 logger.Debug($"Обновление параметра {prop.Name} значение {prop.Value}");
