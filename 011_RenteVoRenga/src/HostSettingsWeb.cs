@@ -992,7 +992,7 @@ public sealed class HostSettingsWeb : WebForm
             bool hasSlot = slots.Any(s => string.Equals(s.PropertyId, pid, StringComparison.OrdinalIgnoreCase));
             // At most two stamp slots exist: the property is added only into a free slot, and an
             // existing slot gets the default label only when its value is empty.
-            if (!hasSlot && slots.Count < 2)
+            if (!hasSlot && slots.Count < PropertyStampSettingsHelper.MaxSlots)
             {
                 slots.Add(new PropertyStampSlotSettings
                 {
@@ -1143,7 +1143,7 @@ public sealed class HostSettingsWeb : WebForm
         {
             // Keeps at most two slots and the first of each ID after normalization, so ["{A}",
             // "a"] for the same GUID gives one slot.
-            if (list.Count >= 2)
+            if (list.Count >= PropertyStampSettingsHelper.MaxSlots)
             {
                 break;
             }
