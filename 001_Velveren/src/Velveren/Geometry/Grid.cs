@@ -20,7 +20,7 @@ namespace Velveren.Geometry
 
         public string GetVerticesAsString() => GeometryText.Vertices(triangles);
         public string GetVerticesIndexAsString() => GeometryText.Indices(triangles);
-        public string GetNormalsAsString(bool rdu) => GeometryText.Normals(triangles, rdu);
+        public string GetNormalsAsString(bool normalize) => GeometryText.Normals(triangles, normalize);
     }
 
     /// <summary>
@@ -36,7 +36,7 @@ namespace Velveren.Geometry
         public static string Indices(IEnumerable<Triangle> triangles) =>
             string.Join(" ", Enumerable.Range(0, (triangles ?? Enumerable.Empty<Triangle>()).Count() * 3));
 
-        public static string Normals(IEnumerable<Triangle> triangles, bool rdu) =>
-            string.Join(" ", (triangles ?? Enumerable.Empty<Triangle>()).Select(t => t.Normal(rdu)).SelectMany(n => new[] { n, n, n }).Select(p => $"{F(p.X)} {F(p.Y)} {F(p.Z)}"));
+        public static string Normals(IEnumerable<Triangle> triangles, bool normalize) =>
+            string.Join(" ", (triangles ?? Enumerable.Empty<Triangle>()).Select(t => t.Normal(normalize)).SelectMany(n => new[] { n, n, n }).Select(p => $"{F(p.X)} {F(p.Y)} {F(p.Z)}"));
     }
 }

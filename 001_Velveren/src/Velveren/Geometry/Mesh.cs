@@ -24,7 +24,7 @@ namespace Velveren.Geometry
 
         public string GetVerticesAsString() => GeometryText.Vertices(Triangles());
         public string GetVerticesIndexAsString() => GeometryText.Indices(Triangles());
-        public string GetNormalsAsString(bool rdu) => GeometryText.Normals(Triangles(), rdu);
+        public string GetNormalsAsString(bool normalize) => GeometryText.Normals(Triangles(), normalize);
 
         /// <summary>
         /// Все вершины гридов меша

@@ -231,7 +231,7 @@ namespace Velveren.Geometry
         /// <summary>
         /// Возвращает нормаль к плоскости заданной этими точками
         /// </summary>
-        public Point3D Normal(bool rdu = true)
+        public Point3D Normal(bool normalize = true)
         {
             Point3D edge1 = new Point3D(P2.X - P1.X, P2.Y - P1.Y, P2.Z - P1.Z);
             Point3D edge2 = new Point3D(P3.X - P1.X, P3.Y - P1.Y, P3.Z - P1.Z);
@@ -245,7 +245,7 @@ namespace Velveren.Geometry
 
             // Нормализация нормали (приведение к единичной длине)
             float length = (float)Math.Sqrt(normal.X * normal.X + normal.Y * normal.Y + normal.Z * normal.Z);
-            if (length != 0 && rdu)
+            if (length != 0 && normalize)
             {
                 normal.X /= length;
                 normal.Y /= length;
