@@ -2,7 +2,6 @@ using NLog;
 using Velveren.Common;
 using Velveren.Geometry;
 using Velveren.Interface;
-using Velveren.Geometry;
 using RenteVo.Flight.Handlers;
 using RenteVo.Flight.Models;
 using Newtonsoft.Json;

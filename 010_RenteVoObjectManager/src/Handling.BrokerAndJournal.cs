@@ -23,7 +23,6 @@ using NlogLogger = NLog.Logger;
 using Velveren.Config;
 using IOFile = System.IO.File;
 using IOPath = System.IO.Path;
-using Velveren.Geometry;
 
 namespace RenteVo.ObjectManager
 {

@@ -13,10 +13,8 @@ using System.Windows.Forms;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Velveren.Geometry;
-using Velveren.Common;
 using RenteVo.Modules;
 using Velveren.Interface;
-using Velveren.Geometry;
 using NLog;
 
 namespace RenteVo.Navigator;

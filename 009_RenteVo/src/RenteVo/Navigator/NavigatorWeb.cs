@@ -1,9 +1,7 @@
 using System.Reflection;
 using Velveren.Common;
-using Velveren.Common;
 using Velveren.Import.Renga;
 using Velveren.Interface;
-using Velveren.Geometry;
 using Velveren.Geometry;
 using RenteVo.Modules;
 using RenteVo.Modules.ResetZ;
