@@ -94,5 +94,25 @@ namespace VelverenTests
             Assert.True(modifier.Modified);
             Checks[name](modifier.ModifiedModel);
         }
+
+        /// <summary>
+        /// Навигационный контрол (категория "N") без гридов заменяется узлом с именем по шаблону navigation
+        /// </summary>
+        [Fact]
+        public void ControlDefiner_NavigationControlWithoutGrids_IsReplacedByItsNode()
+        {
+            var model = TestProject.Load();
+            model.meshes.Add(new Mesh
+            {
+                id = 50, type = "Camera", grids = null,
+                properties = new List<Property> { new Property { Name = "Категория", Value = "N" }, new Property { Name = "Вид", Value = "План" } },
+            });
+            var modifier = (IModify)Velveren.Transform.Helper.CreateInstance("ControlDefiner");
+            modifier.Model = new List<Model> { model };
+
+            Assert.True(modifier.Transform(""));
+            var node = Assert.Single(modifier.ModifiedModel.Single().meshes, m => m.type == "Camera");
+            Assert.Equal((100000050, "План"), (node.id, node.name));
+        }
     }
 }

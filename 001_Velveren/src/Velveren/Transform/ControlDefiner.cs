@@ -136,7 +136,7 @@ namespace Velveren.Transform
                             levelId = item.levelId,
 
                             properties = item.properties,
-                            grids = isNavigation ? new(item.grids) : null,
+                            grids = isNavigation && item.grids != null ? new(item.grids) : null,
                             materialId = item.materialId
                         };
                         model.meshes.Add(kn);
