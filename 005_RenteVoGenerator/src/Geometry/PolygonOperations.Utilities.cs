@@ -458,10 +458,18 @@ public static partial class PolygonOperations
 					if (hole == null || hole.Count < 3)
 						continue;
 					// After each subtraction only the largest piece survives; smaller fragments of
-					// the cell are discarded.
-					ring = SelectLargestPolygon(DifferencePolygonWithPolygon(ring, hole));
+					// the cell are discarded. A hole left inside it (an earlier cell lying strictly
+					// inside this one) is joined to the ring by a cut between their nearest
+					// vertices, so the one ring keeps the overlap out.
+					var pieces = DifferencePolygonWithPolygon(ring, hole);
+					ring = SelectLargestPolygon(pieces);
 					if (ring == null || ring.Count < 3)
 						break;
+					foreach (var inner in pieces.Where(p => p.Count >= 4 && PolygonArea(p) * PolygonArea(ring) < 0 && PointInPolygon(p[0].X, p[0].Y, ring)).ToList())
+					{
+						var (r, h) = (from a in Enumerable.Range(0, ring.Count - 1) from b in Enumerable.Range(0, inner.Count - 1) orderby DistanceBetweenPoints(ring[a], inner[b]) select (a, b)).First();
+						ring = ring.Take(r + 1).Concat(inner.Skip(h)).Concat(inner.Skip(1).Take(h)).Concat(ring.Skip(r)).ToList();
+					}
 				}
 				if (ring == null || ring.Count < 3)
 					break;
